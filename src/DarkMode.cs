@@ -1,0 +1,32 @@
+using System.Drawing;
+using Rhino;
+using Rhino.Commands;
+
+namespace Corgi
+{
+    public class DarkMode : Command
+    {
+        public DarkMode()
+        {
+            Instance = this;
+        }
+
+        public static DarkMode Instance { get; private set; }
+
+        public override string EnglishName
+        {
+            get { return "DarkMode"; }
+        }
+
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            var c = Color.FromArgb(20, 20, 20);
+
+            Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor = c;
+            doc.Views.RedrawEnabled = true;
+            doc.Views.Redraw();
+
+            return Result.Success;
+        }
+    }
+}

@@ -1,0 +1,79 @@
+using System;
+using Rhino;
+using Rhino.Commands;
+using Rhino.Geometry;
+using Rhino.Input;
+using Rhino.Input.Custom;
+using Rhino.DocObjects;
+
+namespace RhinoCommands
+{
+    public class ReducePolysrf : Command
+    {
+        static ReducePolysrf _instance;
+        public ReducePolysrf()
+        {
+            _instance = this;
+        }
+
+        ///<summary>The only instance of the ReducePolysrf command.</summary>
+        public static ReducePolysrf Instance
+        {
+            get { return _instance; }
+        }
+
+        public override string EnglishName => "ReducePolysrf";
+
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            OptionToggle keepOption = new OptionToggle(true, "Keep", "Delete");
+            GetObject go = new GetObject();
+            go.SetCommandPrompt("reduce brep to single face");
+            go.GeometryFilter = ObjectType.Brep;
+            go.GroupSelect = true;
+            go.GetMultiple(1, 0);
+            go.SubObjectSelect = false;
+            go.EnableClearObjectsOnEntry(false);
+            go.DeselectAllBeforePostSelect = false;
+            go.AddOptionToggle("Delete Input Surfaces", ref keepOption);
+            go.SetCommandPrompt("Select Surfaces");
+            if (go.CommandResult() != Result.Success)
+            {
+                return go.CommandResult();
+            }
+
+            for (int i = 0; i < go.ObjectCount; i++)
+            {
+                var rh_object = go.Object(i).Object();
+                var attibs = new ObjectAttributes();
+                attibs = rh_object.Attributes;
+                var brep = (Brep)rh_object.Geometry;
+
+                var arealist = 0.0;
+                BrepFace bface = null;
+                for (int j = 0; j < brep.Faces.Count; j++)
+                {
+                    var face = brep.Faces[j];
+                    var area = AreaMassProperties.Compute(brep.Faces[j]).Area;
+                    if (area > arealist)
+                    {
+                        arealist = area;
+                        bface = face;
+                    }
+
+                }
+                var surface = bface.UnderlyingSurface();
+                Brep DeBrep = Brep.CopyTrimCurves(bface, surface, doc.ModelAbsoluteTolerance);
+
+                doc.Objects.AddBrep(DeBrep, attibs);
+
+                if (keepOption.CurrentValue)
+                {
+                    doc.Objects.Delete(rh_object, true);
+                }
+
+            }
+            return Result.Success;
+        }
+    }
+}

@@ -1,0 +1,210 @@
+using Rhino;
+using Rhino.Collections;
+using Rhino.Commands;
+using Rhino.Display;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.Input;
+using Rhino.Input.Custom;
+using Rhino.UI;
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+
+namespace Corgi
+{
+    public class PlansFromNamedCPlanes : Command
+    {
+        public PlansFromNamedCPlanes()
+        {
+            Instance = this;
+        }
+
+        public static PlansFromNamedCPlanes Instance { get; private set; }
+
+        public override string EnglishName => "PlansFromNamedCPlanes";
+
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            // run this command, and it will generate from named cplanes plan sections and plan layouts
+            if (doc.NamedConstructionPlanes.Count < 1)
+            {
+                RhinoApp.WriteLine("no Named CPlanes saved in the file. Make 1 Named CPlane to start. Command cancelled.");
+                return Result.Nothing;
+            }
+            double scale = 1200;
+            Result r = RhinoGet.GetNumber("Scale 1:x", true, ref scale);
+            if (r != Result.Success) return Result.Cancel;
+            double farOffset = 4;
+            r = RhinoGet.GetNumber("Clipping Offset", true, ref farOffset);
+            if (r != Result.Success) return Result.Cancel;
+            uint sn = doc.BeginUndoRecord("PlansFromNamedCPlanes");
+            int cutLineIndex = 0;
+            int farClippingIndex = 0;
+            MakeLayers(doc, ref cutLineIndex, ref farClippingIndex);
+            Plane[] planes = new Plane[doc.NamedConstructionPlanes.Count];
+            for (int i = 0; i < planes.Length; i++)
+            {
+                planes[i] = doc.NamedConstructionPlanes[i].Plane;
+            }
+            // orders the planes by height from lowest to highest
+            Array.Sort(planes, (c1, c2) =>
+            {
+                double heightC1 = c1.Origin.Z;
+                return heightC1.CompareTo(c2.Origin.Z);
+            });
+            for (int i = 0; i < planes.Length; i++)
+            {
+                AddPlan(doc, planes[i], scale, farOffset, cutLineIndex, farClippingIndex);
+            }
+            doc.EndUndoRecord(sn);
+            return Result.Success;
+        }
+
+        private bool MakeLayers(RhinoDoc doc, ref int cutLineIndex, ref int farClippingIndex)
+        {
+            bool rc = true;
+            int current = doc.Layers.CurrentLayerIndex;
+            int parentIndex = doc.Layers.FindByFullPath("02 GEOMETRY CTRL", -1);
+            Layer parentLayer;
+            if (parentIndex == -1)
+            {
+                Layer newLayer = new Layer();
+                newLayer.Name = "02 GEOMETRY CTRL";
+                newLayer.Color = System.Drawing.Color.FromArgb(243, 243, 243);
+                newLayer.PlotColor = System.Drawing.Color.FromArgb(243, 243, 243);
+                newLayer.PlotWeight = 0.001;
+                parentIndex = doc.Layers.Add(newLayer);
+                if (parentIndex < 0) rc = false;
+            }
+            parentLayer = doc.Layers.FindIndex(parentIndex);
+            cutLineIndex = doc.Layers.FindByFullPath("02 GEOMETRY CTRL::Section Cut Line", -1);
+            if (cutLineIndex == -1)
+            {
+                Layer newLayer = new Layer();
+                newLayer.ParentLayerId = parentLayer.Id;
+                newLayer.Name = "Section Cut Line";
+                newLayer.Color = System.Drawing.Color.FromArgb(1, 1, 1);
+                newLayer.PlotColor = System.Drawing.Color.FromArgb(1, 1, 1);
+                newLayer.PlotWeight = 0.7;
+                cutLineIndex = doc.Layers.Add(newLayer);
+                if (cutLineIndex < 0) rc = false;
+            }
+            farClippingIndex = doc.Layers.FindByFullPath("02 GEOMETRY CTRL::Section Far Clipping", -1);
+            if (farClippingIndex == -1)
+            {
+                Layer newLayer = new Layer();
+
+                newLayer.ParentLayerId = parentLayer.Id;
+                newLayer.Name = "Section Far Clipping";
+                newLayer.Color = System.Drawing.Color.FromArgb(127, 127, 127);
+                newLayer.PlotColor = System.Drawing.Color.FromArgb(127, 127, 127);
+                newLayer.PlotWeight = 0;
+                farClippingIndex = doc.Layers.Add(newLayer);
+                if (farClippingIndex < 0) rc = false;
+            }
+            return rc;
+        }
+
+        public static Result AddPlan(RhinoDoc doc, Plane cPlane, double scale, double farOffset, int cutLineIndex, int farClippingIndex)
+        {
+            double scaleFactorUnit = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
+            double nearOffset = 0.0;
+            nearOffset = 1.2 * scaleFactorUnit;
+            double scaleFactorPage = RhinoMath.UnitScale(UnitSystem.Inches, doc.PageUnitSystem);
+            double midRes = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.PageUnitSystem);
+            double ANSIc1 = 17 * scaleFactorPage;
+            double ANSIc2 = 11 * scaleFactorPage;
+            //Layout Setup
+            bool ISO = false;
+
+            switch (doc.ModelUnitSystem)
+            {
+                case UnitSystem.Millimeters:
+                    ISO = true;
+                    break;
+                case UnitSystem.Meters:
+                    ISO = true;
+                    break;
+                case UnitSystem.Decimeters:
+                    ISO = true;
+                    break;
+                case UnitSystem.Centimeters:
+                    ISO = true;
+                    break;
+
+                case UnitSystem.Dekameters:
+                    ISO = true;
+                    break;
+                case UnitSystem.Hectometers:
+                    ISO = true;
+                    break;
+                case UnitSystem.Megameters:
+                    ISO = true;
+                    break;
+                case UnitSystem.Kilometers:
+                    ISO = true;
+                    break;
+                case UnitSystem.Gigameters:
+                    ISO = true;
+                    break;
+            }
+
+            if (ISO) { ANSIc1 = 420 * midRes; ANSIc2 = 297 * midRes; }
+
+
+            RhinoPageView[] allViews = doc.Views.GetPageViews();
+            string number = string.Format("{0:0.000}", cPlane.Origin.Z);
+            string name = string.Format("Plan " + number);
+            // creates page of list paper Size
+            RhinoPageView page = doc.Views.AddPageView(name, ANSIc1, ANSIc2);
+            if (page != null)
+            {
+                Point2d vertex1 = new Point2d(0, ANSIc2);
+                Point2d vertex2 = new Point2d(ANSIc1, 0);
+                DetailViewObject detail1 = page.AddDetailView(name, vertex1, vertex2, DefinedViewportProjection.Top);
+                if (detail1 != null)
+                {
+                    page.SetActiveDetail(detail1.Id);
+                    // we can then get the detail and change stuff
+                    detail1.Viewport.SetConstructionPlane(cPlane); // changes the detail's cplane
+                    detail1.CommitChanges();
+                    detail1.Viewport.SetToPlanView(cPlane.Origin, cPlane.XAxis, cPlane.YAxis, true); // changes the cPlane we look to
+                    detail1.CommitViewportChanges();
+                    detail1.Viewport.DisplayMode = DisplayModeDescription.GetDisplayMode(DisplayModeDescription.AmbientOcclusionId);
+                    detail1.CommitViewportChanges();
+                    detail1.Viewport.ConstructionGridVisible = false; // disables all gridVeiews
+                    detail1.CommitViewportChanges();
+                    detail1.Viewport.ConstructionAxesVisible = false; // disables construction axis lines
+                    detail1.Viewport.WorldAxesVisible = false; // disables world axis lines
+                    detail1.CommitViewportChanges();
+                    detail1.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, UnitSystem.Inches);
+                    detail1.DetailGeometry.IsProjectionLocked = true;
+                    detail1.CommitChanges();
+                    // add cut planes
+                    List<Guid> clippedObjects = new List<Guid>();
+                    clippedObjects.Add(detail1.Viewport.Id);
+                    var cutParams = new ObjectAttributes();
+                    cutParams.Visible = false;
+                    cutParams.LayerIndex = cutLineIndex;
+                    cutParams.Name = name;
+                    var nearCutPlane = new Plane(cPlane.PointAt(0, 0, nearOffset), cPlane.PointAt(-1, 0, nearOffset), cPlane.PointAt(0, 1, nearOffset));
+                    Guid nearCutPlaneId = doc.Objects.AddClippingPlane(nearCutPlane, 1, 1, clippedObjects, cutParams);
+                    var farCutPlane = new Plane(cPlane.PointAt(0, 0, -farOffset), cPlane.PointAt(1, 0, -farOffset), cPlane.PointAt(0, 1, -farOffset));
+                    var farParams = new ObjectAttributes();
+                    farParams.Visible = false;
+                    farParams.LayerIndex = farClippingIndex;
+                    farParams.Name = name;
+                    Guid farCutPlaneId = doc.Objects.AddClippingPlane(farCutPlane, farOffset*.5, farOffset*.5, clippedObjects, farParams);
+                    detail1.DetailGeometry.SetUserString("nearClipID", nearCutPlaneId.ToString());
+                    detail1.DetailGeometry.SetUserString("nearClip offset", nearOffset.ToString());
+                    detail1.DetailGeometry.SetUserString("farClipID", farCutPlaneId.ToString());
+                    detail1.DetailGeometry.SetUserString("farClip offset", farOffset.ToString());
+                }
+                return Result.Success;
+            }
+            return Result.Failure;
+        }
+    }
+}
