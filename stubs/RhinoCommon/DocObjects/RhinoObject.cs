@@ -1,0 +1,101 @@
+// Stand-in for RhinoCommon's document objects (Rhino.DocObjects): an object is its geometry plus its
+// attributes, owned by a document. Edits to Attributes apply on CommitChanges, as in Rhino.
+using System;
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects
+{
+    public class RhinoObject
+    {
+        ObjectAttributes _attributes;
+        ObjectAttributes _edited;
+        internal int SelectionState;
+
+        internal RhinoObject(GeometryBase geometry, ObjectAttributes attributes)
+        {
+            Geometry = geometry;
+            _attributes = attributes;
+        }
+
+        /// <summary>The document object that holds this geometry (its class follows the geometry, as in Rhino).</summary>
+        internal static RhinoObject Create(GeometryBase geometry, ObjectAttributes attributes)
+        {
+            switch (geometry)
+            {
+                case Curve _: return new CurveObject(geometry, attributes);
+                case Point _: return new PointObject(geometry, attributes);
+                default: return new RhinoObject(geometry, attributes);
+            }
+        }
+
+        public RhinoDoc Document { get; internal set; }
+        public GeometryBase Geometry { get; internal set; }
+        public Guid Id => _attributes.ObjectId;
+        public ObjectType ObjectType => Geometry.ObjectType;
+        public bool IsDeleted { get; internal set; }
+        public bool IsLocked => _attributes.Mode == ObjectMode.Locked;
+        public bool IsHidden => _attributes.Mode == ObjectMode.Hidden;
+        public bool Visible => _attributes.Visible && !IsHidden;
+        public bool IsNormal => _attributes.Mode == ObjectMode.Normal;
+        public bool IsReference => Document?.Layers.FindIndex(_attributes.LayerIndex)?.IsReference ?? false;
+        public string Name => _attributes.Name;
+
+        /// <summary>The committed attributes; edits made through this property apply on CommitChanges.</summary>
+        public ObjectAttributes Attributes
+        {
+            get { return _edited ?? (_edited = _attributes.Duplicate()); }
+            set { _edited = value?.Duplicate(); }
+        }
+        internal ObjectAttributes CommittedAttributes
+        {
+            get { return _attributes; }
+            set { _attributes = value; _edited = null; }
+        }
+
+        public bool CommitChanges()
+        {
+            if (Document == null || _edited == null) return false;
+            var edited = _edited;
+            _edited = null;
+            return Document.Objects.ModifyAttributes(this, edited, true);
+        }
+
+        public GeometryBase DuplicateGeometry() => Geometry.Duplicate();
+
+        public int IsSelected(bool checkSubObjects) => SelectionState;
+        public int Select(bool on) => Select(on, true);
+        public int Select(bool on, bool syncHighlight)
+        {
+            if (on && (IsHidden || IsLocked || !Visible)) return 0;
+            SelectionState = on ? 2 : 0;
+            return on ? 1 : 0;
+        }
+        public bool IsSelectable() => Visible && !IsLocked;
+    }
+
+    public class CurveObject : RhinoObject
+    {
+        internal CurveObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+        public Curve CurveGeometry => (Curve)Geometry;
+    }
+
+    public class PointObject : RhinoObject
+    {
+        internal PointObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+        public Point PointGeometry => (Point)Geometry;
+    }
+
+    /// <summary>A reference to a document object, as a get returns it.</summary>
+    public class ObjRef
+    {
+        readonly RhinoObject _object;
+        public ObjRef(RhinoObject rhinoObject) { _object = rhinoObject; }
+        public ObjRef(RhinoDoc doc, Guid id) { _object = doc.Objects.FindId(id); }
+        public RhinoObject Object() => _object;
+        public Guid ObjectId => _object?.Id ?? Guid.Empty;
+        public RhinoDoc Document => _object?.Document;
+        public GeometryBase Geometry() => _object?.Geometry;
+        public Curve Curve() => _object?.Geometry as Curve;
+        public Point Point() => _object?.Geometry as Point;
+    }
+}

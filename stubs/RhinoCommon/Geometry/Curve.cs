@@ -1,0 +1,308 @@
+// Stand-in for RhinoCommon's Curve family (Rhino.Geometry): real evaluation, length, division, closest point
+// and frames for line, polyline, arc and NURBS curves. Every curve defines PointAt over its Domain and its
+// span breaks; the rest is computed from those.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rhino.DocObjects;
+using Rhino.FileIO;
+
+namespace Rhino.Geometry
+{
+    public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot, UniformPeriodic, ChordPeriodic, ChordSquareRootPeriodic }
+
+    public abstract class Curve : GeometryBase
+    {
+        public override ObjectType ObjectType => ObjectType.Curve;
+        public abstract Interval Domain { get; set; }
+        public abstract Point3d PointAt(double t);
+        /// <summary>Parameters where the curve's pieces meet, domain ends included.</summary>
+        internal virtual double[] SpanBreaks() => new[] { Domain.T0, Domain.T1 };
+        public virtual int SpanCount => SpanBreaks().Length - 1;
+
+        public Point3d PointAtStart => PointAt(Domain.T0);
+        public Point3d PointAtEnd => PointAt(Domain.T1);
+        public Vector3d TangentAtStart => TangentAt(Domain.T0);
+        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
+        public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) <= RhinoMath.ZeroTolerance && GetLength() > 0;
+
+        /// <summary>First derivative; one-sided at span breaks (from above, from below at the end).</summary>
+        public virtual Vector3d DerivativeAt(double t)
+        {
+            var d = Domain; var h = 1e-7 * Math.Max(1, Math.Abs(d.Length));
+            double a = t, b = t + h;
+            if (b > d.T1) { a = t - h; b = t; }
+            return (PointAt(b) - PointAt(a)) / (b - a);
+        }
+        public Vector3d TangentAt(double t) { var v = DerivativeAt(t); v.Unitize(); return v; }
+        public Vector3d CurvatureAt(double t)
+        {
+            var d = Domain; var h = 1e-4 * Math.Max(1e-3, d.Length);
+            double a = Math.Max(d.T0, t - h), b = Math.Min(d.T1, t + h);
+            var d1 = DerivativeAt(t);
+            var d2 = (DerivativeAt(b) - DerivativeAt(a)) / (b - a);
+            var l2 = d1.SquareLength;
+            if (l2 == 0) return Vector3d.Zero;
+            return (d2 - d1 * ((d1 * d2) / l2)) / l2;
+        }
+
+        public double GetLength() => GetLength(Domain);
+        public double GetLength(Interval subdomain)
+        {
+            double t0 = subdomain.Min, t1 = subdomain.Max, len = 0;
+            var breaks = SpanBreaks();
+            for (int i = 0; i + 1 < breaks.Length; i++)
+            {
+                double a = Math.Max(t0, breaks[i]), b = Math.Min(t1, breaks[i + 1]);
+                if (b > a) len += SpanLength(a, b);
+            }
+            return len;
+        }
+        /// <summary>Arc length of a piece inside one span (Gauss-Legendre).</summary>
+        internal virtual double SpanLength(double a, double b)
+        {
+            double[] x = { -0.9602898564975363, -0.7966664774136267, -0.5255324099163290, -0.1834346424956498, 0.1834346424956498, 0.5255324099163290, 0.7966664774136267, 0.9602898564975363 };
+            double[] w = { 0.1012285362903763, 0.2223810344533745, 0.3137066458778873, 0.3626837833783620, 0.3626837833783620, 0.3137066458778873, 0.2223810344533745, 0.1012285362903763 };
+            const int pieces = 8;
+            double sum = 0, step = (b - a) / pieces;
+            for (int p = 0; p < pieces; p++)
+            {
+                double lo = a + p * step, mid = lo + step / 2;
+                for (int i = 0; i < 8; i++) sum += w[i] * DerivativeAt(mid + x[i] * step / 2).Length * step / 2;
+            }
+            return sum;
+        }
+        public bool LengthParameter(double segmentLength, out double t)
+        {
+            t = Domain.T0;
+            if (segmentLength < 0) return false;
+            var breaks = SpanBreaks();
+            double acc = 0;
+            for (int i = 0; i + 1 < breaks.Length; i++)
+            {
+                var l = SpanLength(breaks[i], breaks[i + 1]);
+                if (acc + l >= segmentLength || i + 2 == breaks.Length)
+                {
+                    double lo = breaks[i], hi = breaks[i + 1], need = segmentLength - acc;
+                    if (need >= l) { t = hi; return need - l <= RhinoMath.ZeroTolerance * 10 + 1e-9 * l; }
+                    for (int k = 0; k < 60; k++)
+                    {
+                        var mid = 0.5 * (lo + hi);
+                        if (SpanLength(breaks[i], mid) < need) lo = mid; else hi = mid;
+                    }
+                    t = 0.5 * (lo + hi);
+                    return true;
+                }
+                acc += l;
+            }
+            return false;
+        }
+        public bool NormalizedLengthParameter(double s, out double t) => LengthParameter(s * GetLength(), out t);
+
+        public double[] DivideByLength(double segmentLength, bool includeEnds, out Point3d[] points)
+        {
+            points = null;
+            var total = GetLength();
+            if (segmentLength <= 0 || total < segmentLength) return null;
+            var ts = new List<double>();
+            if (includeEnds) ts.Add(Domain.T0);
+            int n = (int)Math.Floor(total / segmentLength + 1e-9);
+            for (int k = 1; k <= n; k++)
+            {
+                if (k * segmentLength >= total - 1e-9 * total && !includeEnds) break;
+                if (!LengthParameter(Math.Min(k * segmentLength, total), out var t)) break;
+                ts.Add(t);
+            }
+            if (includeEnds && ts.Last() < Domain.T1 && IsClosed == false && Math.Abs(n * segmentLength - total) <= 1e-9 * total) ts[ts.Count - 1] = Domain.T1;
+            points = ts.Select(PointAt).ToArray();
+            return ts.ToArray();
+        }
+        public double[] DivideByLength(double segmentLength, bool includeEnds) => DivideByLength(segmentLength, includeEnds, out _);
+        public double[] DivideByCount(int segmentCount, bool includeEnds, out Point3d[] points)
+        {
+            points = null;
+            if (segmentCount < 1) return null;
+            var total = GetLength();
+            var ts = new List<double>();
+            int last = IsClosed ? segmentCount - 1 : segmentCount;
+            for (int k = includeEnds ? 0 : 1; k <= (includeEnds ? last : segmentCount - 1); k++)
+            {
+                if (k == 0) { ts.Add(Domain.T0); continue; }
+                if (k == segmentCount) { ts.Add(Domain.T1); continue; }
+                LengthParameter(total * k / segmentCount, out var t);
+                ts.Add(t);
+            }
+            points = ts.Select(PointAt).ToArray();
+            return ts.ToArray();
+        }
+        public double[] DivideByCount(int segmentCount, bool includeEnds) => DivideByCount(segmentCount, includeEnds, out _);
+
+        public virtual bool ClosestPoint(Point3d testPoint, out double t)
+        {
+            var breaks = SpanBreaks();
+            double best = double.MaxValue; t = Domain.T0;
+            for (int i = 0; i + 1 < breaks.Length; i++)
+            {
+                double a = breaks[i], b = breaks[i + 1];
+                const int n = 32;
+                int bi = 0; double bd = double.MaxValue;
+                for (int k = 0; k <= n; k++)
+                {
+                    var d = PointAt(a + (b - a) * k / n).DistanceToSquared(testPoint);
+                    if (d < bd) { bd = d; bi = k; }
+                }
+                double lo = a + (b - a) * Math.Max(0, bi - 1) / n, hi = a + (b - a) * Math.Min(n, bi + 1) / n;
+                for (int k = 0; k < 80; k++)
+                {
+                    double m1 = lo + (hi - lo) / 3, m2 = hi - (hi - lo) / 3;
+                    if (PointAt(m1).DistanceToSquared(testPoint) < PointAt(m2).DistanceToSquared(testPoint)) hi = m2; else lo = m1;
+                }
+                var tt = 0.5 * (lo + hi);
+                var dd = PointAt(tt).DistanceToSquared(testPoint);
+                if (dd < best) { best = dd; t = tt; }
+            }
+            return true;
+        }
+        public bool ClosestPoint(Point3d testPoint, out double t, double maximumDistance)
+        {
+            ClosestPoint(testPoint, out t);
+            return maximumDistance <= 0 || PointAt(t).DistanceTo(testPoint) <= maximumDistance;
+        }
+
+        /// <summary>Frenet frame: X the tangent, Y toward the centre of curvature, Z the binormal.</summary>
+        public bool FrameAt(double t, out Plane plane)
+        {
+            plane = Plane.Unset;
+            var x = TangentAt(t);
+            if (!x.IsValid || x.IsZero) return false;
+            var k = CurvatureAt(t);
+            Vector3d y;
+            if (k.Length > 1e-9) { y = k; y.Unitize(); }
+            else
+            {
+                y = Vector3d.CrossProduct(Vector3d.ZAxis, x);
+                if (!y.Unitize()) y = Vector3d.CrossProduct(Vector3d.YAxis, x);
+                y.Unitize();
+            }
+            plane = new Plane(PointAt(t), x, y);
+            return true;
+        }
+
+        public bool IsLinear() => IsLinear(RhinoMath.ZeroTolerance);
+        public virtual bool IsLinear(double tolerance)
+        {
+            var line = new Line(PointAtStart, PointAtEnd);
+            if (line.Length <= tolerance) return false;
+            var breaks = SpanBreaks();
+            for (int i = 0; i + 1 < breaks.Length; i++)
+                for (int k = 0; k <= 8; k++)
+                    if (line.DistanceTo(PointAt(breaks[i] + (breaks[i + 1] - breaks[i]) * k / 8), false) > tolerance) return false;
+            return true;
+        }
+
+        public override bool IsValid => Domain.IsIncreasing && GetLength() > 0;
+        public override BoundingBox GetBoundingBox(bool accurate)
+        {
+            var box = BoundingBox.Empty;
+            var breaks = SpanBreaks();
+            for (int i = 0; i + 1 < breaks.Length; i++)
+                for (int k = 0; k <= 32; k++) box.Union(PointAt(breaks[i] + (breaks[i + 1] - breaks[i]) * k / 32));
+            return box;
+        }
+        public abstract bool Reverse();
+        public abstract NurbsCurve ToNurbsCurve();
+        public Curve DuplicateCurve() => (Curve)Duplicate();
+
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) =>
+            NurbsCurve.Interpolate(points.ToArray(), degree, knots);
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) =>
+            CreateInterpolatedCurve(points, degree, CurveKnotStyle.Chord);
+        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree)
+        {
+            var pts = points.ToArray();
+            if (pts.Length < 2) return null;
+            if (degree == 1 || pts.Length == 2) return new PolylineCurve(pts);
+            return NurbsCurve.Create(false, Math.Min(degree, pts.Length - 1), pts);
+        }
+    }
+
+    public class LineCurve : Curve
+    {
+        Line _line; Interval _domain;
+        public LineCurve(Line line) { _line = line; _domain = new Interval(0, line.Length); }
+        public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
+        public Line Line { get { return _line; } set { _line = value; } }
+        public override Interval Domain { get { return _domain; } set { _domain = value; } }
+        public override Point3d PointAt(double t) => _line.PointAt(_domain.NormalizedParameterAt(t));
+        public override Vector3d DerivativeAt(double t) => _line.Direction / _domain.Length;
+        internal override double SpanLength(double a, double b) => _line.Length * (b - a) / _domain.Length;
+        public override bool Transform(Transform xform) { _line.Transform(xform); return true; }
+        public override GeometryBase Duplicate() => new LineCurve(_line) { Domain = _domain };
+        public override bool Reverse() { _line.Flip(); return true; }
+        public override NurbsCurve ToNurbsCurve() { var n = NurbsCurve.Create(false, 1, new[] { _line.From, _line.To }); n.Domain = _domain; return n; }
+        internal override string TextKind => "line";
+        internal override IEnumerable<string> TextArgs() => new[] { _line.From.ToString(), _line.To.ToString() };
+    }
+
+    public class PolylineCurve : Curve
+    {
+        Point3d[] _points;
+        public PolylineCurve(IEnumerable<Point3d> points) { _points = points.ToArray(); Domain = new Interval(0, Math.Max(1, _points.Length - 1)); }
+        public override Interval Domain { get; set; }
+        public int PointCount => _points.Length;
+        public Point3d Point(int index) => _points[index];
+        public void SetPoint(int index, Point3d point) => _points[index] = point;
+        public Polyline ToPolyline() => new Polyline(_points);
+        double Local(double t) => Domain.NormalizedParameterAt(t) * (_points.Length - 1);
+        double Global(int i) => Domain.ParameterAt((double)i / (_points.Length - 1));
+        internal override double[] SpanBreaks() => Enumerable.Range(0, _points.Length).Select(Global).ToArray();
+        public override Point3d PointAt(double t) => new Polyline(_points).PointAt(Local(t));
+        public override Vector3d DerivativeAt(double t)
+        {
+            var s = Local(t); int i = (int)Math.Floor(s);
+            if (i >= _points.Length - 1) i = _points.Length - 2;
+            if (i < 0) i = 0;
+            return (_points[i + 1] - _points[i]) * ((_points.Length - 1) / Domain.Length);
+        }
+        internal override double SpanLength(double a, double b) => DerivativeAt(0.5 * (a + b)).Length * (b - a);
+        public override bool Transform(Transform xform) { for (int i = 0; i < _points.Length; i++) _points[i] = xform * _points[i]; return true; }
+        public override GeometryBase Duplicate() => new PolylineCurve(_points) { Domain = Domain };
+        public override bool Reverse() { Array.Reverse(_points); return true; }
+        public override NurbsCurve ToNurbsCurve() { var n = NurbsCurve.Create(false, 1, _points); n.Domain = Domain; return n; }
+        internal override string TextKind => "polyline";
+        internal override IEnumerable<string> TextArgs() => _points.Select(p => p.ToString());
+    }
+
+    public class ArcCurve : Curve
+    {
+        Arc _arc;
+        public ArcCurve(Arc arc) { _arc = arc; Domain = arc.AngleDomain; }
+        public ArcCurve(Circle circle) : this(new Arc(circle, 2 * Math.PI)) { }
+        public Arc Arc => _arc;
+        public double Radius => _arc.Radius;
+        public bool IsCompleteCircle => _arc.IsCircle;
+        public override Interval Domain { get; set; }
+        double Angle(double t) => _arc.AngleDomain.ParameterAt(Domain.NormalizedParameterAt(t));
+        public override Point3d PointAt(double t) => _arc.PointAt(Angle(t));
+        public override Vector3d DerivativeAt(double t)
+        {
+            var a = Angle(t); var p = _arc.Plane;
+            return (p.XAxis * -Math.Sin(a) + p.YAxis * Math.Cos(a)) * (_arc.Radius * _arc.Angle / Domain.Length);
+        }
+        internal override double SpanLength(double a, double b) => _arc.Radius * _arc.Angle * (b - a) / Domain.Length;
+        public override bool IsClosed => _arc.IsCircle;
+        public override bool Transform(Transform xform) { _arc.Transform(xform); return true; }
+        public override GeometryBase Duplicate() => new ArcCurve(_arc) { Domain = Domain };
+        public override bool Reverse()
+        {
+            var c = _arc.Center; var x = _arc.EndPoint - c; x.Unitize(); var z = -_arc.Plane.ZAxis;
+            _arc = new Arc(new Plane(c, x, Vector3d.CrossProduct(z, x)), _arc.Radius, _arc.Angle);
+            return true;
+        }
+        public override NurbsCurve ToNurbsCurve() => NurbsCurve.FromArc(_arc, Domain);
+        internal override string TextKind => _arc.IsCircle ? "circle" : "arc";
+        internal override IEnumerable<string> TextArgs() => _arc.IsCircle
+            ? new[] { _arc.Center.ToString(), ModelText.Num(_arc.Radius), _arc.Plane.ZAxis.ToString(), _arc.Plane.XAxis.ToString() }
+            : new[] { _arc.StartPoint.ToString(), _arc.MidPoint.ToString(), _arc.EndPoint.ToString() };
+    }
+}

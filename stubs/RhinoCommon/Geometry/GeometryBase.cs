@@ -1,0 +1,32 @@
+// Stand-in for RhinoCommon's GeometryBase (Rhino.Geometry): the base of every geometry type. Each type
+// writes its plain text form (TextKind + TextArgs) that the host's model files hold; ModelText parses it back.
+using System.Collections.Generic;
+using Rhino.DocObjects;
+
+namespace Rhino.Geometry
+{
+    public abstract class GeometryBase
+    {
+        public abstract ObjectType ObjectType { get; }
+        public virtual bool IsValid => true;
+        public abstract bool Transform(Transform xform);
+        public abstract BoundingBox GetBoundingBox(bool accurate);
+        public BoundingBox GetBoundingBox(Transform xform)
+        {
+            var dup = Duplicate();
+            dup.Transform(xform);
+            return dup.GetBoundingBox(true);
+        }
+        public BoundingBox GetBoundingBox(Plane plane) => GetBoundingBox(Geometry.Transform.ChangeBasis(Plane.WorldXY, plane));
+        public abstract GeometryBase Duplicate();
+        public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
+        public bool Rotate(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter) =>
+            Transform(Geometry.Transform.Rotation(angleRadians, rotationAxis, rotationCenter));
+        public bool Scale(double scaleFactor) => Transform(Geometry.Transform.Scale(Point3d.Origin, scaleFactor));
+
+        /// <summary>The first word of this geometry's text form in a host model file.</summary>
+        internal abstract string TextKind { get; }
+        /// <summary>The tokens after the kind in this geometry's text form.</summary>
+        internal abstract IEnumerable<string> TextArgs();
+    }
+}

@@ -1,0 +1,254 @@
+// Stand-in for RhinoCommon's command-line input (Rhino.Input, Rhino.Input.Custom). Prompts are answered by
+// the macro's next tokens (Rhino.Runtime.Host.NextToken): object ids ending on "_Enter" (or the preselected
+// objects), "x,y,z" points, numbers, strings, option names ("Name" or "Name=Value"); "_Enter" gives the
+// default or nothing; "_Cancel", or no token left, cancels.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Rhino.Commands;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.Input.Custom;
+using Rhino.Runtime;
+
+namespace Rhino.Input
+{
+    public enum GetResult
+    {
+        NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Color = 5, Undo = 6, Miss = 7, Point = 8,
+        Point2d = 9, Line2d = 10, Rectangle2d = 11, Object = 12, String = 13, CustomMessage = 14, Timeout = 15,
+        Circle = 16, Plane = 17, Cylinder = 18, Sphere = 19, Angle = 20, Distance = 21, Direction = 22, Frame = 23,
+        ExitRhino = 0x0FFFFFFF
+    }
+
+    public static class RhinoGet
+    {
+        public static Result GetMultipleObjects(string prompt, bool acceptNothing, ObjectType filter, out ObjRef[] rhObjects)
+        {
+            var go = new GetObject();
+            go.SetCommandPrompt(prompt);
+            go.AcceptNothing(acceptNothing);
+            go.GeometryFilter = filter;
+            go.GetMultiple(1, 0);
+            rhObjects = go.CommandResult() == Result.Success ? go.Objects() : null;
+            return go.CommandResult();
+        }
+
+        public static Result GetOneObject(string prompt, bool acceptNothing, ObjectType filter, out ObjRef rhObject)
+        {
+            var go = new GetObject();
+            go.SetCommandPrompt(prompt);
+            go.AcceptNothing(acceptNothing);
+            go.GeometryFilter = filter;
+            go.Get();
+            rhObject = go.CommandResult() == Result.Success ? go.Object(0) : null;
+            return go.CommandResult();
+        }
+
+        public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber, double lowerLimit, double upperLimit)
+        {
+            var gn = new GetNumber();
+            gn.SetCommandPrompt(prompt);
+            gn.AcceptNothing(acceptNothing);
+            gn.SetDefaultNumber(outputNumber);
+            gn.SetLowerLimit(lowerLimit, false);
+            gn.SetUpperLimit(upperLimit, false);
+            gn.Get();
+            if (gn.CommandResult() != Result.Success) return gn.CommandResult();
+            outputNumber = gn.Number();
+            return Result.Success;
+        }
+
+        public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
+            GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
+    }
+}
+
+namespace Rhino.Input.Custom
+{
+    public class CommandLineOption
+    {
+        internal CommandLineOption(int index, string englishName) { Index = index; EnglishName = englishName; }
+        public int Index { get; }
+        public string EnglishName { get; }
+        public string LocalName => EnglishName;
+        public int CurrentListOptionIndex { get; internal set; } = -1;
+    }
+
+    public class OptionToggle
+    {
+        public OptionToggle(bool initialValue, string offValue, string onValue) { CurrentValue = initialValue; OffValue = offValue; OnValue = onValue; }
+        public bool CurrentValue { get; set; }
+        internal string OffValue { get; }
+        internal string OnValue { get; }
+    }
+
+    public class OptionDouble
+    {
+        public OptionDouble(double initialValue) { CurrentValue = initialValue; }
+        public OptionDouble(double initialValue, double lowerLimit, double upperLimit) : this(initialValue) { LowerLimit = lowerLimit; UpperLimit = upperLimit; }
+        public double CurrentValue { get; set; }
+        internal double LowerLimit { get; } = double.MinValue;
+        internal double UpperLimit { get; } = double.MaxValue;
+    }
+
+    /// <summary>The prompt machinery all gets share: the prompt, its options, and its result.</summary>
+    public abstract class GetBaseClass
+    {
+        readonly List<CommandLineOption> _options = new List<CommandLineOption>();
+        readonly List<Action<string, Func<string>>> _setters = new List<Action<string, Func<string>>>();
+        bool _acceptNothing;
+        CommandLineOption _option;
+        protected internal GetResult Result { get; set; } = GetResult.NoResult;
+
+        public string Prompt { get; private set; }
+        public void SetCommandPrompt(string prompt) => Prompt = prompt;
+        public void AcceptNothing(bool enable) => _acceptNothing = enable;
+        public void ClearCommandOptions() { _options.Clear(); _setters.Clear(); }
+
+        public int AddOption(string englishOption) => AddOption(englishOption, (v, next) => { });
+        public int AddOptionToggle(string englishName, ref OptionToggle toggleValue)
+        {
+            var toggle = toggleValue;
+            return AddOption(englishName, (v, next) =>
+            {
+                if (v == null) toggle.CurrentValue = !toggle.CurrentValue;
+                else toggle.CurrentValue = Is(v, toggle.OnValue) || (!Is(v, toggle.OffValue) && bool.TryParse(v, out var b) && b);
+            });
+        }
+        public int AddOptionDouble(string englishName, ref OptionDouble numberValue)
+        {
+            var number = numberValue;
+            return AddOption(englishName, (v, next) =>
+            {
+                var text = v ?? next();
+                if (text != null && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
+                    number.CurrentValue = Math.Max(number.LowerLimit, Math.Min(number.UpperLimit, d));
+            });
+        }
+        int AddOption(string name, Action<string, Func<string>> setter)
+        {
+            var option = new CommandLineOption(_options.Count + 1, name);
+            _options.Add(option);
+            _setters.Add(setter);
+            return option.Index;
+        }
+        public CommandLineOption Option() => _option;
+        public int OptionIndex() => _option?.Index ?? -1;
+
+        internal static bool Is(string token, string word) => string.Equals(token?.TrimStart('_'), word, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Reads the next token; answers Enter, Cancel and options, and hands any other token back.</summary>
+        internal string NextAnswer(out GetResult handled)
+        {
+            handled = GetResult.NoResult;
+            var token = Host.NextToken();
+            if (token == null || Is(token, "Cancel") || Is(token, "Escape")) { handled = GetResult.Cancel; return null; }
+            if (Is(token, "Enter")) { handled = _acceptNothing ? GetResult.Nothing : GetResult.Cancel; return token; }
+            var name = token.TrimStart('_');
+            var eq = name.IndexOf('=');
+            var optionName = eq > 0 ? name.Substring(0, eq) : name;
+            var index = _options.FindIndex(o => string.Equals(o.EnglishName, optionName, StringComparison.OrdinalIgnoreCase));
+            if (index >= 0)
+            {
+                _option = _options[index];
+                _setters[index](eq > 0 ? name.Substring(eq + 1).TrimStart('_') : null, Host.NextToken);
+                handled = GetResult.Option;
+                return null;
+            }
+            return token;
+        }
+
+        public Commands.Result CommandResult()
+        {
+            switch (Result)
+            {
+                case GetResult.Cancel: return Commands.Result.Cancel;
+                case GetResult.Nothing: return Commands.Result.Nothing;
+                case GetResult.NoResult: return Commands.Result.Failure;
+                default: return Commands.Result.Success;
+            }
+        }
+    }
+
+    public class GetObject : GetBaseClass
+    {
+        readonly List<ObjRef> _picked = new List<ObjRef>();
+        bool _preSelect = true, _usedPreselection;
+        public ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
+        public bool GroupSelect { get; set; }
+        public bool SubObjectSelect { get; set; } = true;
+        public bool ReferenceObjectSelect { get; set; } = true;
+        public bool DeselectAllBeforePostSelect { get; set; } = true;
+        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) => _preSelect = enable;
+        public void EnableClearObjectsOnEntry(bool enable) { }
+        public void EnableHighlight(bool enable) { }
+        public int ObjectCount => _picked.Count;
+        public ObjRef Object(int index) => _picked[index];
+        public ObjRef[] Objects() => _picked.ToArray();
+
+        /// <summary>True when the object may be picked here: selectable, and of the filtered kind.</summary>
+        protected virtual bool Accepts(RhinoObject obj) =>
+            obj != null && obj.IsSelectable() && (ReferenceObjectSelect || !obj.IsReference) && (obj.ObjectType & GeometryFilter) != 0;
+
+        public GetResult Get() => GetMultiple(1, 1);
+        public GetResult GetMultiple(int minimumNumber, int maximumNumber)
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            if (_preSelect && !_usedPreselection && _picked.Count == 0)
+            {
+                _usedPreselection = true;
+                var pre = doc.Objects.GetSelectedObjects(false, false).Where(Accepts).ToList();
+                if (pre.Count > 0)
+                {
+                    _picked.AddRange(pre.Take(maximumNumber > 0 ? maximumNumber : pre.Count).Select(o => new ObjRef(o)));
+                    return Result = GetResult.Object;
+                }
+            }
+            while (true)
+            {
+                var token = NextAnswer(out var handled);
+                if (handled == GetResult.Option || handled == GetResult.Cancel) return Result = handled;
+                if (Is(token, "Enter"))
+                {
+                    if (_picked.Count > 0 && _picked.Count >= minimumNumber) return Result = GetResult.Object;
+                    return Result = handled;
+                }
+                var obj = Guid.TryParse(token, out var id) ? doc.Objects.FindId(id) : null;
+                if (!Accepts(obj)) { RhinoApp.WriteLine("Not an object that can be picked here: " + token); continue; }
+                if (_picked.All(p => p.ObjectId != obj.Id)) _picked.Add(new ObjRef(obj));
+                if (maximumNumber > 0 && _picked.Count >= maximumNumber) return Result = GetResult.Object;
+            }
+        }
+    }
+
+    public class GetNumber : GetBaseClass
+    {
+        double? _default;
+        double _number, _lower = double.MinValue, _upper = double.MaxValue;
+        public void SetDefaultNumber(double defaultNumber) => _default = defaultNumber;
+        public void SetLowerLimit(double lowerLimit, bool strictlyGreaterThan) => _lower = lowerLimit;
+        public void SetUpperLimit(double upperLimit, bool strictlyLessThan) => _upper = upperLimit;
+        public double Number() => _number;
+        public GetResult Get()
+        {
+            while (true)
+            {
+                var token = NextAnswer(out var handled);
+                if (handled == GetResult.Option || (handled == GetResult.Cancel && token == null)) return Result = handled;
+                if (Is(token, "Enter"))
+                {
+                    if (_default.HasValue) { _number = _default.Value; return Result = GetResult.Number; }
+                    return Result = handled;
+                }
+                if (double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && d >= _lower && d <= _upper)
+                {
+                    _number = d;
+                    return Result = GetResult.Number;
+                }
+                RhinoApp.WriteLine("Not a number in range: " + token);
+            }
+        }
+    }
+}

@@ -1,0 +1,3 @@
+// Stand-in: namespaces that Corgi's files import; their types come with the files that use them.
+namespace Rhino.UI.Forms { internal static class NamespaceMarker { } }
+namespace Rhino.Render { internal static class NamespaceMarker { } }

@@ -1,0 +1,47 @@
+// Stand-in for RhinoCommon's Rhino.UI panels and Eto glue: registered panels are created once when first
+// opened and told they are shown; the main window is a plain Eto window.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Rhino.PlugIns;
+
+namespace Rhino.UI
+{
+    public enum ShowPanelReason { Show = 0, ShowOnDeactivate = 1, Hide = 2 }
+
+    public interface IPanel
+    {
+        void PanelShown(uint documentSerialNumber, ShowPanelReason reason);
+        void PanelHidden(uint documentSerialNumber, ShowPanelReason reason);
+        void PanelClosing(uint documentSerialNumber, bool onCloseDocument);
+    }
+
+    public static class Panels
+    {
+        static readonly Dictionary<Guid, Type> Registered = new Dictionary<Guid, Type>();
+        static readonly Dictionary<Guid, object> Open = new Dictionary<Guid, object>();
+
+        public static void RegisterPanel(PlugIn plugin, Type panelType, string caption, System.Drawing.Icon icon)
+        {
+            Registered[panelType.GUID] = panelType;
+        }
+
+        public static void OpenPanel(Guid panelId)
+        {
+            if (!Registered.TryGetValue(panelId, out var type)) return;
+            if (!Open.TryGetValue(panelId, out var panel)) Open[panelId] = panel = Activator.CreateInstance(type);
+            (panel as IPanel)?.PanelShown(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0, ShowPanelReason.Show);
+        }
+    }
+
+    public static class RhinoEtoApp
+    {
+        public static Eto.Forms.Window MainWindow { get; } = new Eto.Forms.Dialog { Title = "Rhino" };
+    }
+
+    public static class EtoExtensions
+    {
+        public static void UseRhinoStyle(this Eto.Forms.Window window) { }
+    }
+}
