@@ -12,7 +12,7 @@ using Rhino.UI;
 
 namespace ZBuffer
 {
-    public class ZBufferCommand : Command
+    public class ZBufferCommand : Rhino.Commands.Command
     {
         Bitmap originalBitmap;
         Bitmap editedBitmap;

@@ -152,7 +152,7 @@ namespace Corgi
             if (fromPlane != Plane.Unset && toPlane != Plane.Unset)
             {
                 // Compute transform from source to target plane
-                Transform transform = Transform.ChangeBasis(toPlane, fromPlane);
+                Transform transform = Transform.PlaneToPlane(fromPlane, toPlane);
 
                 var selectedObjects = doc.Objects.GetSelectedObjects(true, false);
                 foreach (var obj in selectedObjects)
