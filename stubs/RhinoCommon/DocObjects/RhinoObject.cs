@@ -24,6 +24,13 @@ namespace Rhino.DocObjects
             {
                 case Curve _: return new CurveObject(geometry, attributes);
                 case Point _: return new PointObject(geometry, attributes);
+                case Brep _: return new BrepObject(geometry, attributes);
+                case Mesh _: return new MeshObject(geometry, attributes);
+                case Hatch _: return new HatchObject(geometry, attributes);
+                case TextEntity _: return new TextObject(geometry, attributes);
+                case TextDot _: return new TextDotObject(geometry, attributes);
+                case PointCloud _: return new PointCloudObject(geometry, attributes);
+                case InstanceReferenceGeometry _: return new InstanceObject(geometry, attributes);
                 default: return new RhinoObject(geometry, attributes);
             }
         }
@@ -85,6 +92,41 @@ namespace Rhino.DocObjects
         public Point PointGeometry => (Point)Geometry;
     }
 
+    public class BrepObject : RhinoObject
+    {
+        internal BrepObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+        public Brep BrepGeometry => (Brep)Geometry;
+    }
+
+    public class MeshObject : RhinoObject
+    {
+        internal MeshObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+        public Mesh MeshGeometry => (Mesh)Geometry;
+    }
+
+    public class HatchObject : RhinoObject
+    {
+        internal HatchObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+        public Hatch HatchGeometry => (Hatch)Geometry;
+    }
+
+    public class TextObject : RhinoObject
+    {
+        internal TextObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+        public TextEntity TextGeometry => (TextEntity)Geometry;
+    }
+
+    public class TextDotObject : RhinoObject
+    {
+        internal TextDotObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+    }
+
+    public class PointCloudObject : RhinoObject
+    {
+        internal PointCloudObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+        public PointCloud PointCloudGeometry => (PointCloud)Geometry;
+    }
+
     /// <summary>A reference to a document object, as a get returns it.</summary>
     public class ObjRef
     {
@@ -97,5 +139,11 @@ namespace Rhino.DocObjects
         public GeometryBase Geometry() => _object?.Geometry;
         public Curve Curve() => _object?.Geometry as Curve;
         public Point Point() => _object?.Geometry as Point;
+        public Brep Brep() => _object?.Geometry as Brep;
+        public Surface Surface() => _object?.Geometry is Brep b && b.Faces.Count == 1 ? b.Faces[0] : null;
+        public Mesh Mesh() => _object?.Geometry as Mesh;
+        public Hatch Hatch() => _object?.Geometry as Hatch;
+        public PointCloud PointCloud() => _object?.Geometry as PointCloud;
+        public TextEntity TextEntity() => _object?.Geometry as TextEntity;
     }
 }

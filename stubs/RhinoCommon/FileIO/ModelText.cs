@@ -117,7 +117,22 @@ namespace Rhino.FileIO
                 }
                 return new NurbsCurve(degree, cps, knots);
             },
+            ["planesurface"] = a =>
+            {
+                var plane = new Plane(a.Point(), a.Vector(), a.Vector());
+                var u = a.Next().Split(',').Select(ParseDouble).ToArray(); var v = a.Next().Split(',').Select(ParseDouble).ToArray();
+                return new PlaneSurface(plane, new Interval(u[0], u[1]), new Interval(v[0], v[1]));
+            },
+            ["brep"] = Brep.Parse,
+            ["mesh"] = Mesh.Parse,
+            ["hatch"] = Hatch.Parse,
+            ["text"] = TextEntity.Parse,
+            ["textdot"] = a => new TextDot(a.Next(), a.Point()),
+            ["pointcloud"] = PointCloud.Parse,
+            ["insert"] = InstanceReferenceGeometry.Parse,
         };
+        /// <summary>The document a record is being read into.</summary>
+        internal static RhinoDoc ReadingDoc;
 
         internal static string GeometryText(GeometryBase g) => string.Join(" ", new[] { g.TextKind }.Concat(g.TextArgs().Select(Quote)));
 
@@ -129,6 +144,7 @@ namespace Rhino.FileIO
             (doc, a) => a.ColorSource == ObjectColorSource.ColorFromObject ? new[] { Pair("color", ColorText(a.ObjectColor)) } : new string[0],
             (doc, a) => a.Visible ? new string[0] : new[] { "visible=false" },
             (doc, a) => a.Mode == ObjectMode.Normal ? new string[0] : new[] { "mode=" + a.Mode.ToString().ToLowerInvariant() },
+            (doc, a) => a.GroupCount == 0 ? new string[0] : new[] { "groups=" + string.Join(",", a.GetGroupList()) },
             (doc, a) => a.GetUserStrings().AllKeys.Select(k => Pair("user." + k, a.GetUserString(k))),
         };
         internal static readonly Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>> AttributeReaders = new Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>>(StringComparer.OrdinalIgnoreCase)
@@ -139,6 +155,8 @@ namespace Rhino.FileIO
             ["color"] = (doc, a, v) => { a.ObjectColor = ParseColor(v); a.ColorSource = ObjectColorSource.ColorFromObject; },
             ["visible"] = (doc, a, v) => a.Visible = bool.Parse(v),
             ["mode"] = (doc, a, v) => a.Mode = (ObjectMode)Enum.Parse(typeof(ObjectMode), v, true),
+            ["groups"] = (doc, a, v) => { foreach (var g in v.Split(',')) { var i = int.Parse(g); while (doc.Groups.Count <= i) doc.Groups.Add(); a.AddToGroup(i); } },
+            ["block"] = (doc, a, v) => { },
         };
         internal static string AttributesText(RhinoDoc doc, ObjectAttributes a) => string.Join(" ", AttributeWriters.SelectMany(w => w(doc, a)));
         internal static ObjectAttributes ReadAttributes(RhinoDoc doc, RecordArgs args)
@@ -160,6 +178,9 @@ namespace Rhino.FileIO
             ["units"] = (doc, a) => doc.ModelUnitSystem = (Rhino.UnitSystem)Enum.Parse(typeof(Rhino.UnitSystem), a.Next(), true),
             ["tolerance"] = (doc, a) => doc.ModelAbsoluteTolerance = a.Double(),
             ["string"] = (doc, a) => doc.Strings.SetString(a.Next(), a.Next()),
+            ["group"] = (doc, a) => doc.Groups.Add(a.Next()),
+            ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
+            ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))),
             ["layer"] = (doc, a) =>
             {
                 var layer = doc.Layers[doc.Layers.EnsureFullPath(a.Next())];
@@ -186,6 +207,12 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Select(l =>
                 "layer " + Quote(l.FullPath) + " id=" + l.Id + " color=" + ColorText(l.Color)
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc =>
+                Enumerable.Range(1, doc.HatchPatterns.Count - 1).Select(i => "hatchpattern " + Quote(doc.HatchPatterns[i].Name))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
+                Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.SelectMany(d =>
+                new[] { "block " + Quote(d.Name) + " id=" + d.Id }.Concat(d.GetObjects().Select(o => ObjectText(o) + " " + Pair("block", d.Name))))),
         };
 
         internal static string ObjectText(RhinoObject o) => GeometryText(o.Geometry) + " " + AttributesText(o.Document, o.CommittedAttributes);
@@ -196,12 +223,15 @@ namespace Rhino.FileIO
             var trimmed = line.Trim();
             if (trimmed.Length == 0 || trimmed.StartsWith("#")) return;
             var args = Parse(trimmed);
+            ReadingDoc = doc;
             if (RecordReaders.TryGetValue(args.Kind, out var reader)) { reader(doc, args); return; }
             if (!GeometryParsers.TryGetValue(args.Kind, out var parse)) throw new FormatException("Unknown record kind '" + args.Kind + "'");
             var attributes = ReadAttributes(doc, args);
             var obj = RhinoObject.Create(parse(args), attributes);
             if (attributes.ObjectId == Guid.Empty) attributes.ObjectId = Guid.NewGuid();
-            doc.Objects.AddObject(obj);
+            var block = args.Get("block");
+            if (block != null) doc.InstanceDefinitions.AddMember(doc.InstanceDefinitions.Find(block) ?? throw new FormatException("No block definition " + block), obj);
+            else doc.Objects.AddObject(obj);
         }
     }
 }

@@ -188,9 +188,14 @@ namespace Rhino.Input.Custom
         public ObjRef Object(int index) => _picked[index];
         public ObjRef[] Objects() => _picked.ToArray();
 
-        /// <summary>True when the object may be picked here: selectable, and of the filtered kind.</summary>
-        protected virtual bool Accepts(RhinoObject obj) =>
-            obj != null && obj.IsSelectable() && (ReferenceObjectSelect || !obj.IsReference) && (obj.ObjectType & GeometryFilter) != 0;
+        /// <summary>True when the object may be picked here: selectable, and of the filtered kind (a one-face Brep
+        /// passes a Surface filter, a Brep of more faces a polysurface filter).</summary>
+        protected virtual bool Accepts(RhinoObject obj)
+        {
+            if (obj == null || !obj.IsSelectable() || (!ReferenceObjectSelect && obj.IsReference)) return false;
+            if ((obj.ObjectType & GeometryFilter) != 0) return true;
+            return obj.Geometry is Brep b && (GeometryFilter & (b.Faces.Count == 1 ? ObjectType.Surface : ObjectType.PolysrfFilter)) != 0;
+        }
 
         public GetResult Get() => GetMultiple(1, 1);
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)

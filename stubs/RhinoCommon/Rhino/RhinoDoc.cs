@@ -34,6 +34,8 @@ namespace Rhino
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
             Views = new ViewTable(this);
+            Groups = new GroupTable(this);
+            InstanceDefinitions = new InstanceDefinitionTable(this);
             Layers.Add(new Layer { Name = "Default" });
             Documents.Add(this);
             Modified = false;
@@ -45,6 +47,9 @@ namespace Rhino
         public LayerTable Layers { get; }
         public StringTable Strings { get; } = new StringTable();
         public ViewTable Views { get; }
+        public GroupTable Groups { get; }
+        public InstanceDefinitionTable InstanceDefinitions { get; }
+        public HatchPatternTable HatchPatterns { get; } = new HatchPatternTable();
         public Worksession Worksession { get; } = new Worksession();
         public string Path { get; internal set; }
         public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);

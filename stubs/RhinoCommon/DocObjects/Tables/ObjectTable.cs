@@ -68,6 +68,15 @@ namespace Rhino.DocObjects.Tables
         public Guid AddPoint(Point3d point, ObjectAttributes attributes) => Add(new Point(point), attributes);
         public Guid AddPolyline(IEnumerable<Point3d> points) => Add(new PolylineCurve(points), null);
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes) => Add(new PolylineCurve(points), attributes);
+        public Guid AddBrep(Brep brep) => Add(brep, null);
+        public Guid AddBrep(Brep brep, ObjectAttributes attributes) => Add(brep, attributes);
+        public Guid AddSurface(Surface surface) => Add(surface?.ToBrep(), null);
+        public Guid AddHatch(Hatch hatch, ObjectAttributes attributes) => Add(hatch, attributes);
+        public Guid AddText(TextEntity text) => Add(text, null);
+        public Guid AddText(TextEntity text, ObjectAttributes attributes) => Add(text, attributes);
+        public Guid AddTextDot(TextDot dot, ObjectAttributes attributes) => Add(dot, attributes);
+        public Guid AddPointCloud(PointCloud cloud) => Add(cloud, null);
+        public Guid AddPointCloud(PointCloud cloud, ObjectAttributes attributes) => Add(cloud, attributes);
 
         ObjectAttributes PrepareAttributes(ObjectAttributes attributes)
         {
