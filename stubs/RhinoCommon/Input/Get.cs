@@ -209,7 +209,7 @@ namespace Rhino.Input.Custom
             while (true)
             {
                 var token = NextAnswer(out var handled);
-                if (handled == GetResult.Option || handled == GetResult.Cancel) return Result = handled;
+                if (handled == GetResult.Option || (handled == GetResult.Cancel && token == null)) return Result = handled;
                 if (Is(token, "Enter"))
                 {
                     if (_picked.Count > 0 && _picked.Count >= minimumNumber) return Result = GetResult.Object;
@@ -248,6 +248,21 @@ namespace Rhino.Input.Custom
                     return Result = GetResult.Number;
                 }
                 RhinoApp.WriteLine("Not a number in range: " + token);
+            }
+        }
+    }
+
+    /// <summary>A prompt that only offers options: an option name sets it, Enter ends (when accepted).</summary>
+    public class GetOption : GetBaseClass
+    {
+        public void AcceptEnterWhenDone(bool enable) { }
+        public GetResult Get()
+        {
+            while (true)
+            {
+                var token = NextAnswer(out var handled);
+                if (handled != GetResult.NoResult) return Result = handled;
+                RhinoApp.WriteLine("Not an option here: " + token);
             }
         }
     }

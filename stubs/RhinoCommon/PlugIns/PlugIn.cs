@@ -53,5 +53,7 @@ namespace Rhino
         T Get<T>(string key, T defaultValue) => _values.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
         public double GetDouble(string key, double defaultValue) => Get(key, defaultValue);
         public void SetDouble(string key, double value) => _values[key] = value;
+        public bool GetBool(string key, bool defaultValue) => Get(key, defaultValue);
+        public void SetBool(string key, bool value) => _values[key] = value;
     }
 }
