@@ -188,9 +188,14 @@ namespace Rhino.Input.Custom
         public ObjRef Object(int index) => _picked[index];
         public ObjRef[] Objects() => _picked.ToArray();
 
-        /// <summary>True when the object may be picked here: selectable, and of the filtered kind.</summary>
-        protected virtual bool Accepts(RhinoObject obj) =>
-            obj != null && obj.IsSelectable() && (ReferenceObjectSelect || !obj.IsReference) && (obj.ObjectType & GeometryFilter) != 0;
+        /// <summary>True when the object may be picked here: selectable, and of the filtered kind (a one-face Brep
+        /// passes a Surface filter, a Brep of more faces a polysurface filter).</summary>
+        protected virtual bool Accepts(RhinoObject obj)
+        {
+            if (obj == null || !obj.IsSelectable() || (!ReferenceObjectSelect && obj.IsReference)) return false;
+            if ((obj.ObjectType & GeometryFilter) != 0) return true;
+            return obj.Geometry is Brep b && (GeometryFilter & (b.Faces.Count == 1 ? ObjectType.Surface : ObjectType.PolysrfFilter)) != 0;
+        }
 
         public GetResult Get() => GetMultiple(1, 1);
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)
@@ -209,7 +214,7 @@ namespace Rhino.Input.Custom
             while (true)
             {
                 var token = NextAnswer(out var handled);
-                if (handled == GetResult.Option || handled == GetResult.Cancel) return Result = handled;
+                if (handled == GetResult.Option || (handled == GetResult.Cancel && token == null)) return Result = handled;
                 if (Is(token, "Enter"))
                 {
                     if (_picked.Count > 0 && _picked.Count >= minimumNumber) return Result = GetResult.Object;
@@ -248,6 +253,21 @@ namespace Rhino.Input.Custom
                     return Result = GetResult.Number;
                 }
                 RhinoApp.WriteLine("Not a number in range: " + token);
+            }
+        }
+    }
+
+    /// <summary>A prompt that only offers options: an option name sets it, Enter ends (when accepted).</summary>
+    public class GetOption : GetBaseClass
+    {
+        public void AcceptEnterWhenDone(bool enable) { }
+        public GetResult Get()
+        {
+            while (true)
+            {
+                var token = NextAnswer(out var handled);
+                if (handled != GetResult.NoResult) return Result = handled;
+                RhinoApp.WriteLine("Not an option here: " + token);
             }
         }
     }
