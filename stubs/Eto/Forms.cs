@@ -12,6 +12,8 @@ using Eto.Drawing;
 namespace Eto.Forms
 {
     public enum VerticalAlignment { Stretch, Top, Center, Bottom }
+    public enum TextAlignment { Left, Center, Right }
+    public enum WindowStyle { Default, None, Utility }
 
     public class MouseEventArgs : EventArgs { public bool Handled { get; set; } }
 
@@ -52,8 +54,16 @@ namespace Eto.Forms
         public bool Maximizable { get; set; }
         public bool Minimizable { get; set; }
         public bool ShowInTaskbar { get; set; }
+        public WindowStyle WindowStyle { get; set; }
         public bool IsOpen { get; protected set; }
-        public void Close() { IsOpen = false; }
+        public event EventHandler<EventArgs> Closed;
+        public void Close()
+        {
+            if (!IsOpen) return;
+            IsOpen = false;
+            Closed?.Invoke(this, EventArgs.Empty);
+        }
+        public void Dispose() { }
         protected void OpenModal()
         {
             IsOpen = true;
@@ -64,7 +74,15 @@ namespace Eto.Forms
     public class Dialog : Window
     {
         public Button AbortButton { get; set; }
+        public Button DefaultButton { get; set; }
         public void ShowModal(Control owner = null) { OpenModal(); Close(); }
+    }
+
+    /// <summary>A dialog that gives a result: what its buttons set before it closes.</summary>
+    public class Dialog<T> : Dialog
+    {
+        public T Result { get; set; }
+        public new T ShowModal(Control owner = null) { base.ShowModal(owner); return Result; }
     }
 
     public class Label : Control
@@ -72,6 +90,7 @@ namespace Eto.Forms
         public string Text { get; set; }
         public Font Font { get; set; }
         public VerticalAlignment VerticalAlignment { get; set; }
+        public TextAlignment TextAlignment { get; set; }
     }
 
     public class Button : Control
@@ -91,6 +110,40 @@ namespace Eto.Forms
             set { if (_checked == value) return; _checked = value; CheckedChanged?.Invoke(this, EventArgs.Empty); }
         }
         public event EventHandler<EventArgs> CheckedChanged;
+    }
+
+    /// <summary>A radio button; those made with the same controller are one group, where checking one unchecks the others.</summary>
+    public class RadioButton : Control
+    {
+        readonly List<RadioButton> _group;
+        bool _checked;
+        public RadioButton(RadioButton controller = null) { _group = controller?._group ?? new List<RadioButton>(); _group.Add(this); }
+        public string Text { get; set; }
+        public bool Checked
+        {
+            get { return _checked; }
+            set { _checked = value; if (value) foreach (var other in _group) if (other != this) other._checked = false; }
+        }
+    }
+
+    public class Slider : Control
+    {
+        int _value;
+        public int Width { get; set; }
+        public int MinValue { get; set; }
+        public int MaxValue { get; set; } = 100;
+        public int Value
+        {
+            get { return _value; }
+            set { value = Math.Max(MinValue, Math.Min(MaxValue, value)); if (_value == value) return; _value = value; ValueChanged?.Invoke(this, EventArgs.Empty); }
+        }
+        public event EventHandler<EventArgs> ValueChanged;
+    }
+
+    public class ImageView : Control
+    {
+        public Image Image { get; set; }
+        public Size Size { get; set; }
     }
 
     public class TextBox : Control
@@ -139,7 +192,13 @@ namespace Eto.Forms
         readonly List<Control> _items = new List<Control>();
         public Padding Padding { get; set; }
         public Size DefaultSpacing { get; set; }
+        public Size Spacing { get; set; }
         public void AddRow(params Control[] controls) { if (controls != null) _items.AddRange(controls); }
+        public void AddColumn(params Control[] controls) { if (controls != null) _items.AddRange(controls); }
+        public void BeginVertical() { }
+        public void EndVertical() { }
+        public void BeginHorizontal() { }
+        public void EndHorizontal() { }
         public void Add(Control control, bool? xscale = null, bool? yscale = null) { _items.Add(control); }
         protected override IEnumerable<Control> Controls => _items;
     }

@@ -25,6 +25,8 @@ namespace Rhino.Commands
     {
         PersistentSettings _settings;
         public abstract string EnglishName { get; }
+        /// <summary>The result of the last command the host ran (built-in ones included).</summary>
+        public static Result LastCommandResult { get; internal set; }
         public virtual string LocalName => EnglishName;
         public Guid Id => GetType().GetCustomAttributes(typeof(GuidAttribute), false).OfType<GuidAttribute>().Select(a => new Guid(a.Value)).FirstOrDefault();
         public PlugIn PlugIn { get; internal set; }

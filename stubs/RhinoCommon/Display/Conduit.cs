@@ -83,7 +83,10 @@ namespace Rhino.Display
     {
         public List<Guid> DrawnObjects { get; } = new List<Guid>();
         public List<Curve> DrawnCurves { get; } = new List<Curve>();
-        internal void Clear() { DrawnObjects.Clear(); DrawnCurves.Clear(); }
+        public List<Box> DrawnBoxes { get; } = new List<Box>();
+        internal void Clear() { DrawnObjects.Clear(); DrawnCurves.Clear(); DrawnBoxes.Clear(); }
+        public void DrawBox(Box box, Color color) => DrawnBoxes.Add(box);
+        public void DrawObject(RhinoObject rhinoObject, Transform xform) => DrawnObjects.Add(rhinoObject.Id);
         public void DrawCurve(Curve curve, Color color, int thickness) => DrawnCurves.Add(curve);
         public void DrawCurve(Curve curve, Color color) => DrawnCurves.Add(curve);
     }

@@ -24,6 +24,7 @@ namespace Rhino.DocObjects
             {
                 case Curve _: return new CurveObject(geometry, attributes);
                 case Point _: return new PointObject(geometry, attributes);
+                case ClippingPlaneSurface _: return new ClippingPlaneObject(geometry, attributes);
                 case Brep _: return new BrepObject(geometry, attributes);
                 case Mesh _: return new MeshObject(geometry, attributes);
                 case Hatch _: return new HatchObject(geometry, attributes);
@@ -34,6 +35,12 @@ namespace Rhino.DocObjects
                 default: return new RhinoObject(geometry, attributes);
             }
         }
+
+        static uint _nextSerialNumber = 1;
+        /// <summary>The number the next object added to a document gets.</summary>
+        public static uint NextRuntimeSerialNumber => _nextSerialNumber;
+        public uint RuntimeSerialNumber { get; private set; }
+        internal void TakeRuntimeSerialNumber() => RuntimeSerialNumber = _nextSerialNumber++;
 
         public RhinoDoc Document { get; internal set; }
         public GeometryBase Geometry { get; internal set; }
@@ -140,6 +147,7 @@ namespace Rhino.DocObjects
         public Curve Curve() => _object?.Geometry as Curve;
         public Point Point() => _object?.Geometry as Point;
         public Brep Brep() => _object?.Geometry as Brep;
+        public ClippingPlaneSurface ClippingPlaneSurface() => _object?.Geometry as ClippingPlaneSurface;
         public Surface Surface() => _object?.Geometry is Brep b && b.Faces.Count == 1 ? b.Faces[0] : null;
         public Mesh Mesh() => _object?.Geometry as Mesh;
         public Hatch Hatch() => _object?.Geometry as Hatch;

@@ -123,6 +123,14 @@ namespace Rhino.FileIO
                 var u = a.Next().Split(',').Select(ParseDouble).ToArray(); var v = a.Next().Split(',').Select(ParseDouble).ToArray();
                 return new PlaneSurface(plane, new Interval(u[0], u[1]), new Interval(v[0], v[1]));
             },
+            ["clippingplane"] = a =>
+            {
+                var plane = new Plane(a.Point(), a.Vector(), a.Vector());
+                var u = a.Next().Split(',').Select(ParseDouble).ToArray(); var v = a.Next().Split(',').Select(ParseDouble).ToArray();
+                var surface = new ClippingPlaneSurface(plane, new Interval(u[0], u[1]), new Interval(v[0], v[1]));
+                while (a.HasMore) surface.Viewports.Add(Guid.Parse(a.Next()));
+                return surface;
+            },
             ["brep"] = Brep.Parse,
             ["mesh"] = Mesh.Parse,
             ["hatch"] = Hatch.Parse,
@@ -179,6 +187,20 @@ namespace Rhino.FileIO
             ["tolerance"] = (doc, a) => doc.ModelAbsoluteTolerance = a.Double(),
             ["string"] = (doc, a) => doc.Strings.SetString(a.Next(), a.Next()),
             ["group"] = (doc, a) => doc.Groups.Add(a.Next()),
+            ["cplane"] = (doc, a) => doc.NamedConstructionPlanes.Add(a.Next(), new Plane(a.Point(), a.Vector(), a.Vector())),
+            ["view"] = (doc, a) =>
+            {
+                var name = a.Next();
+                var view = doc.Views.GetStandardRhinoViews().FirstOrDefault(v => string.Equals(v.MainViewport.Name, name, StringComparison.OrdinalIgnoreCase))
+                    ?? throw new FormatException("No view " + name);
+                var vp = view.MainViewport;
+                Point3d location = a.Point(), target = a.Point();
+                vp.SetCamera(location, target, target - location, a.Vector(), a.Next() == "parallel");
+                vp.Camera35mmLensLength = a.Double();
+                vp.SetConstructionPlane(new Plane(a.Point(), a.Vector(), a.Vector()));
+                if (a.Get("id") != null) vp.Id = Guid.Parse(a.Get("id"));
+                if (a.Get("active") == "true") doc.Views.ActiveView = view;
+            },
             ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
             ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))),
             ["layer"] = (doc, a) =>
@@ -209,11 +231,18 @@ namespace Rhino.FileIO
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc =>
                 Enumerable.Range(1, doc.HatchPatterns.Count - 1).Select(i => "hatchpattern " + Quote(doc.HatchPatterns[i].Name))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.Views.GetStandardRhinoViews().Select(v =>
+                "view " + Quote(v.MainViewport.Name) + " " + ViewText(v.MainViewport) + " id=" + v.MainViewport.Id + (v == doc.Views.ActiveView ? " active=true" : ""))
+                .Concat(doc.NamedConstructionPlanes.Select(c => "cplane " + Quote(c.Name) + " " + PlaneText(c.Plane)))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
                 Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.SelectMany(d =>
                 new[] { "block " + Quote(d.Name) + " id=" + d.Id }.Concat(d.GetObjects().Select(o => ObjectText(o) + " " + Pair("block", d.Name))))),
         };
+
+        static string PlaneText(Plane p) => p.Origin + " " + p.XAxis + " " + p.YAxis;
+        static string ViewText(Display.RhinoViewport vp) => vp.CameraLocation + " " + vp.CameraTarget + " " + vp.CameraUp + " "
+            + (vp.IsParallelProjection ? "parallel " : "perspective ") + Num(vp.Camera35mmLensLength) + " " + PlaneText(vp.ConstructionPlane());
 
         internal static string ObjectText(RhinoObject o) => GeometryText(o.Geometry) + " " + AttributesText(o.Document, o.CommittedAttributes);
 

@@ -30,6 +30,8 @@ namespace Rhino.Geometry
         public Vector3d YAxis { get; set; }
         public Vector3d ZAxis { get; set; }
         public Vector3d Normal => ZAxis;
+        public static bool operator ==(Plane a, Plane b) => a.Origin == b.Origin && a.XAxis == b.XAxis && a.YAxis == b.YAxis && a.ZAxis == b.ZAxis;
+        public static bool operator !=(Plane a, Plane b) => !(a == b);
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
         public static Plane WorldYZ => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
         public static Plane WorldZX => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
@@ -101,6 +103,13 @@ namespace Rhino.Geometry
         public static Transform Identity => new Transform(1);
         public bool IsIdentity { get { for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) if (this[i, j] != (i == j ? 1 : 0)) return false; return true; } }
         public bool IsValid => _m != null;
+        public static bool operator ==(Transform a, Transform b)
+        {
+            if (!a.IsValid || !b.IsValid) return a.IsValid == b.IsValid;
+            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) if (a[i, j] != b[i, j]) return false;
+            return true;
+        }
+        public static bool operator !=(Transform a, Transform b) => !(a == b);
 
         public static Transform Translation(Vector3d motion)
         {

@@ -146,3 +146,36 @@ namespace Rhino.Geometry
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
     }
 }
+
+namespace Rhino.Geometry
+{
+    /// <summary>A box: a plane and the intervals along its axes. Corners 0-3 at the bottom (counter-clockwise from
+    /// the minimum), 4-7 above them.</summary>
+    public struct Box
+    {
+        public Box(Plane basePlane, Interval xSize, Interval ySize, Interval zSize) { Plane = basePlane; X = xSize; Y = ySize; Z = zSize; }
+        public Box(Plane basePlane, BoundingBox box) : this(basePlane, new Interval(box.Min.X, box.Max.X), new Interval(box.Min.Y, box.Max.Y), new Interval(box.Min.Z, box.Max.Z)) { }
+        public Box(Box other) : this(other.Plane, other.X, other.Y, other.Z) { }
+        public Plane Plane { get; set; }
+        public Interval X { get; set; }
+        public Interval Y { get; set; }
+        public Interval Z { get; set; }
+        public Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
+        public Point3d[] GetCorners()
+        {
+            var b = this;
+            return new[] { (0, 0, 0), (1, 0, 0), (1, 1, 0), (0, 1, 0), (0, 0, 1), (1, 0, 1), (1, 1, 1), (0, 1, 1) }
+                .Select(c => b.Plane.PointAt(c.Item1 == 0 ? b.X.T0 : b.X.T1, c.Item2 == 0 ? b.Y.T0 : b.Y.T1, c.Item3 == 0 ? b.Z.T0 : b.Z.T1)).ToArray();
+        }
+        /// <summary>Transforms the plane; the box becomes the box in that plane around the transformed corners.</summary>
+        public bool Transform(Transform xform)
+        {
+            var corners = GetCorners().Select(c => xform * c).ToArray();
+            var plane = Plane;
+            if (!plane.Transform(xform)) return false;
+            var local = new BoundingBox(corners.Select(c => { plane.RemapToPlaneSpace(c, out var p); return p; }));
+            this = new Box(plane, local);
+            return true;
+        }
+    }
+}

@@ -18,8 +18,14 @@ namespace Rhino
 
         public static bool RunScript(string script, bool echo) => Runtime.Host.RunMacro(script, echo);
 
-        /// <summary>Lets pending host work run: the idle handlers and queued UI invokes.</summary>
-        public static void Wait() => Runtime.Host.Pump();
+        /// <summary>Lets pending host work run: the idle handlers and queued UI invokes; with a mouse callback
+        /// enabled, the user's next mouse action (Rhino.Runtime.Host.WaitForUser).</summary>
+        public static void Wait()
+        {
+            Runtime.Host.Pump();
+            if (UI.MouseCallback.EnabledCallbacks.Count > 0) Runtime.Host.WaitForUser();
+        }
+        internal static void RaiseEscapeKeyPressed() => EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
 
         internal static void RaiseIdle()
         {

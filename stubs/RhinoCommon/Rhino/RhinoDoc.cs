@@ -47,6 +47,7 @@ namespace Rhino
         public LayerTable Layers { get; }
         public StringTable Strings { get; } = new StringTable();
         public ViewTable Views { get; }
+        public NamedConstructionPlaneTable NamedConstructionPlanes { get; } = new NamedConstructionPlaneTable();
         public GroupTable Groups { get; }
         public InstanceDefinitionTable InstanceDefinitions { get; }
         public HatchPatternTable HatchPatterns { get; } = new HatchPatternTable();

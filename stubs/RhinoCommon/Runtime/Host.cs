@@ -28,7 +28,71 @@ namespace Rhino.Runtime
                 RhinoApp.WriteLine("Saved " + doc.Path);
                 return Result.Success;
             },
+            ["CopyToClipboard"] = (doc, mode) =>
+            {
+                var go = new Input.Custom.GetObject();
+                go.GetMultiple(1, 0);
+                if (go.CommandResult() != Result.Success) return go.CommandResult();
+                Clipboard.Clear();
+                Clipboard.AddRange(go.Objects().Select(o => FileIO.ModelText.ObjectText(o.Object())));
+                return Result.Success;
+            },
+            ["Paste"] = (doc, mode) =>
+            {
+                if (Clipboard.Count == 0) { RhinoApp.WriteLine("Nothing to paste."); return Result.Nothing; }
+                doc.Objects.UnselectAll();
+                foreach (var record in Clipboard)
+                {
+                    var args = FileIO.ModelText.Parse(record);
+                    var attributes = FileIO.ModelText.ReadAttributes(doc, args);
+                    attributes.ObjectId = Guid.Empty;
+                    doc.Objects.Select(doc.Objects.Add(FileIO.ModelText.GeometryParsers[args.Kind](args), attributes));
+                }
+                return Result.Success;
+            },
+            ["Move"] = (doc, mode) => TransformObjects(doc, 2, p => Geometry.Transform.Translation(p[1] - p[0])),
+            ["Scale1D"] = (doc, mode) => TransformObjects(doc, 3, p =>
+            {
+                var axis = p[1] - p[0];
+                return Geometry.Transform.Scale(new Geometry.Plane(p[0], axis), 1, 1, (p[2] - p[0]) * axis / axis.SquareLength);
+            }),
         };
+
+        /// <summary>The host's clipboard: the text records of the objects copied to it.</summary>
+        static readonly List<string> Clipboard = new List<string>();
+        static readonly Stack<Queue<string>> OuterTokens = new Stack<Queue<string>>();
+
+        /// <summary>The host commands that transform objects: the objects (selected, or ids up to _Enter), then points
+        /// ("x,y,z" on the active construction plane, "wx,y,z" in world coordinates) that give the transform.</summary>
+        static Result TransformObjects(RhinoDoc doc, int pointCount, Func<Geometry.Point3d[], Geometry.Transform> xform)
+        {
+            var go = new Input.Custom.GetObject();
+            go.GetMultiple(1, 0);
+            if (go.CommandResult() != Result.Success) return go.CommandResult();
+            var points = new Geometry.Point3d[pointCount];
+            var cplane = doc.Views.ActiveView.ActiveViewport.ConstructionPlane();
+            for (int i = 0; i < pointCount; i++)
+            {
+                var token = NextToken();
+                var xyz = token?.TrimStart('w', 'W').Split(',');
+                if (xyz?.Length != 3 || !xyz.All(v => double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)))
+                    return Result.Cancel;
+                var p = FileIO.ModelText.ParsePoint(token.TrimStart('w', 'W'));
+                points[i] = char.ToLowerInvariant(token[0]) == 'w' ? p : cplane.PointAt(p.X, p.Y, p.Z);
+            }
+            var t = xform(points);
+            foreach (var o in go.Objects()) doc.Objects.Transform(o, t, true);
+            return Result.Success;
+        }
+
+        /// <summary>While a command waits with a mouse callback enabled, the user acts: the next token is a mouse action
+        /// (Rhino.UI.MouseCallback) or Escape, as the end of input is.</summary>
+        internal static void WaitForUser()
+        {
+            var token = NextToken();
+            if (token == null || string.Equals(token.TrimStart('_'), "Escape", StringComparison.OrdinalIgnoreCase)) RhinoApp.RaiseEscapeKeyPressed();
+            else if (!UI.MouseCallback.Act(token)) RhinoApp.WriteLine("Not a mouse action: " + token);
+        }
 
         /// <summary>Where more tokens come from when a prompt finds none left (the example host reads standard input).</summary>
         public static Func<string> ReadMoreInput { get; set; }
@@ -73,6 +137,7 @@ namespace Rhino.Runtime
         internal static bool RunMacro(string macro, bool echo)
         {
             var saved = _tokens;
+            OuterTokens.Push(saved);
             _tokens = new Queue<string>(FileIO.ModelText.Tokenize(macro ?? ""));
             try
             {
@@ -84,7 +149,7 @@ namespace Rhino.Runtime
                 }
                 return ok;
             }
-            finally { _tokens = saved; }
+            finally { _tokens = saved; OuterTokens.Pop(); }
         }
 
         static Result RunCommand(string token, bool echo)
@@ -95,8 +160,8 @@ namespace Rhino.Runtime
             var doc = RhinoDoc.ActiveDoc;
             if (echo) RhinoApp.WriteLine("Command: " + token);
             var command = PlugIn.Loaded.SelectMany(p => p.Commands).FirstOrDefault(c => string.Equals(c.EnglishName, name, StringComparison.OrdinalIgnoreCase));
-            if (command != null) return command.Run(doc, mode);
-            if (BuiltIns.TryGetValue(name, out var builtIn)) return builtIn(doc, mode);
+            if (command != null) return Command.LastCommandResult = command.Run(doc, mode);
+            if (BuiltIns.TryGetValue(name, out var builtIn)) return Command.LastCommandResult = builtIn(doc, mode);
             RhinoApp.WriteLine("Unknown command: " + token);
             return Result.UnknownCommand;
         }
@@ -109,7 +174,13 @@ namespace Rhino.Runtime
                 var line = ReadMoreInput();
                 if (line != null) foreach (var t in FileIO.ModelText.Tokenize(line)) _tokens.Enqueue(t);
             }
-            return _tokens.Count > 0 ? _tokens.Dequeue() : null;
+            var token = _tokens.Count > 0 ? _tokens.Dequeue() : null;
+            if (token == null || !string.Equals(token.TrimStart('_'), "Pause", StringComparison.OrdinalIgnoreCase)) return token;
+            // a script's "_Pause": the user answers, from the input that ran the script
+            var script = _tokens;
+            _tokens = OuterTokens.Count > 0 ? OuterTokens.Peek() : new Queue<string>();
+            try { return NextToken(); }
+            finally { _tokens = script; }
         }
     }
 }

@@ -43,5 +43,14 @@ namespace Rhino.UI
     public static class EtoExtensions
     {
         public static void UseRhinoStyle(this Eto.Forms.Window window) { }
+        public static Eto.Drawing.Bitmap ToEto(this System.Drawing.Bitmap bitmap)
+        {
+            using (var stream = new System.IO.MemoryStream())
+            {
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                stream.Position = 0;
+                return new Eto.Drawing.Bitmap(stream);
+            }
+        }
     }
 }

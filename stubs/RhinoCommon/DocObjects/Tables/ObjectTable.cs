@@ -77,6 +77,15 @@ namespace Rhino.DocObjects.Tables
         public Guid AddTextDot(TextDot dot, ObjectAttributes attributes) => Add(dot, attributes);
         public Guid AddPointCloud(PointCloud cloud) => Add(cloud, null);
         public Guid AddPointCloud(PointCloud cloud, ObjectAttributes attributes) => Add(cloud, attributes);
+        /// <summary>A clipping plane reaching the magnitudes either side of the plane's origin, clipping the viewports.</summary>
+        public Guid AddClippingPlane(Plane plane, double uMagnitude, double vMagnitude, IEnumerable<Guid> viewportIds, ObjectAttributes attributes)
+        {
+            var surface = new ClippingPlaneSurface(plane, new Interval(-uMagnitude, uMagnitude), new Interval(-vMagnitude, vMagnitude));
+            surface.Viewports.AddRange(viewportIds ?? new Guid[0]);
+            return Add(surface, attributes);
+        }
+        public Guid AddClippingPlane(Plane plane, double uMagnitude, double vMagnitude, Guid viewportId, ObjectAttributes attributes) =>
+            AddClippingPlane(plane, uMagnitude, vMagnitude, new[] { viewportId }, attributes);
 
         ObjectAttributes PrepareAttributes(ObjectAttributes attributes)
         {
@@ -89,6 +98,7 @@ namespace Rhino.DocObjects.Tables
         internal Guid AddObject(RhinoObject obj)
         {
             obj.Document = _doc;
+            obj.TakeRuntimeSerialNumber();
             _objects.Add(obj);
             _byId[obj.Id] = obj;
             _doc.Modified = true;
@@ -98,6 +108,9 @@ namespace Rhino.DocObjects.Tables
 
         // ---- lookup
         public RhinoObject FindId(Guid id) => _byId.TryGetValue(id, out var o) && !o.IsDeleted ? o : null;
+        public RhinoObject Find(uint runtimeSerialNumber) => _objects.FirstOrDefault(o => !o.IsDeleted && o.RuntimeSerialNumber == runtimeSerialNumber);
+        /// <summary>The objects added (or replaced) since the serial number was the next one.</summary>
+        public RhinoObject[] AllObjectsSince(uint runtimeSerialNumber) => _objects.Where(o => !o.IsDeleted && o.RuntimeSerialNumber >= runtimeSerialNumber).ToArray();
         public RhinoObject[] FindByLayer(Layer layer) =>
             layer == null ? new RhinoObject[0] : _objects.Where(o => !o.IsDeleted && o.CommittedAttributes.LayerIndex == layer.Index).ToArray();
         public RhinoObject[] FindByLayer(string layerName) => FindByLayer(_doc.Layers.FindName(layerName));
@@ -119,6 +132,7 @@ namespace Rhino.DocObjects.Tables
             RhinoDoc.RaiseDeleteRhinoObject(obj);
             return true;
         }
+        public bool Delete(RhinoObject obj) => Delete(obj, true);
         public bool Delete(Guid objectId, bool quiet) => Delete(FindId(objectId), quiet);
         public bool Delete(ObjRef objref, bool quiet) => Delete(objref?.Object(), quiet);
         public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(id, quiet));
@@ -130,6 +144,7 @@ namespace Rhino.DocObjects.Tables
             if (old == null || geometry == null) return false;
             var replacement = RhinoObject.Create(geometry.Duplicate(), old.CommittedAttributes.Duplicate());
             replacement.Document = _doc;
+            replacement.TakeRuntimeSerialNumber();
             replacement.SelectionState = old.SelectionState;
             old.IsDeleted = true;
             _objects[_objects.IndexOf(old)] = replacement;
