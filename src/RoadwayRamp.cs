@@ -133,8 +133,8 @@ namespace Corgi
                 return Result.Failure;
             }
             //apply end conditions
-            nc1.SetEndCondition(false, NurbsCurve.NurbsCurveEndConditionType.Tangent, modStart, tanStart);
-            nc1.SetEndCondition(true, NurbsCurve.NurbsCurveEndConditionType.Tangent, modEnd, tanEnd);
+            nc1.SetEndCondition(false, NurbsCurve.NurbsCurveEndConditionType.Tangency, modStart, tanStart);
+            nc1.SetEndCondition(true, NurbsCurve.NurbsCurveEndConditionType.Tangency, modEnd, tanEnd);
 
 
 

@@ -42,8 +42,8 @@ namespace Corgi
       bool endcornerbool = false;
       bool deleteinput = false;
       RhinoGet.GetBool("Keep Tangent Start", true, "Off", "On", ref startcornerbool);
-      RhinoGet.GetBool("Keep Tangent End", true, "Keep End Tangent", "Constant Slope", ref endcornerbool);
-      RhinoGet.GetBool("delete input", true, "delete", "keep", ref deleteinput);
+      RhinoGet.GetBool("Keep Tangent End", true, "Constant Slope", "Keep End Tangent", ref endcornerbool);
+      RhinoGet.GetBool("delete input", true, "keep", "delete", ref deleteinput);
 
 
 

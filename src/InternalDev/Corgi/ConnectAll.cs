@@ -26,14 +26,14 @@ namespace Corgi
         {
             RhinoApp.WriteLine("Select first group of points.");
 
-            OptionToggle connectMethod = new OptionToggle(true, "Connect All", "Nearest");
+            OptionToggle connectMethod = new OptionToggle(true, "Nearest", "Connect All");
 
             GetObject groupOnePoints = new GetObject();
             groupOnePoints.SetCommandPrompt("Select first points");
             groupOnePoints.GeometryFilter = ObjectType.Point;
             groupOnePoints.GroupSelect = true;
-            groupOnePoints.GetMultiple(1, 0);
             groupOnePoints.AddOptionToggle("Connect Method", ref connectMethod);
+            groupOnePoints.GetMultiple(1, 0);
 
             if (groupOnePoints.CommandResult() != Result.Success)
                 return groupOnePoints.CommandResult();

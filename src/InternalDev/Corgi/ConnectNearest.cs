@@ -32,8 +32,8 @@ namespace Corgi
             groupOnePoints.SetCommandPrompt("Select first points");
             groupOnePoints.GeometryFilter = ObjectType.Point;
             groupOnePoints.GroupSelect = true;
-            groupOnePoints.GetMultiple(1, 0);
             groupOnePoints.AddOptionToggle("Connect Method", ref connectMethod);
+            groupOnePoints.GetMultiple(1, 0);
 
             if (groupOnePoints.CommandResult() != Result.Success)
                 return groupOnePoints.CommandResult();

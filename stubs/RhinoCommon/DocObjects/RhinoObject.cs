@@ -95,7 +95,7 @@ namespace Rhino.DocObjects
         public Guid ObjectId => _object?.Id ?? Guid.Empty;
         public RhinoDoc Document => _object?.Document;
         public GeometryBase Geometry() => _object?.Geometry;
-        public Curve Curve() => _object?.Geometry as Curve;
+        public Curve Curve() => _object?.Geometry.Duplicate() as Curve; // a copy: changing it leaves the document's curve alone, as in Rhino
         public Point Point() => _object?.Geometry as Point;
     }
 }

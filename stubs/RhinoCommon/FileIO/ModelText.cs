@@ -117,6 +117,12 @@ namespace Rhino.FileIO
                 }
                 return new NurbsCurve(degree, cps, knots);
             },
+            ["polycurve"] = a =>
+            {
+                var polycurve = new PolyCurve();
+                while (a.HasMore) { var segment = Parse(a.Next()); polycurve.Append((Curve)GeometryParsers[segment.Kind](segment)); }
+                return polycurve;
+            },
         };
 
         internal static string GeometryText(GeometryBase g) => string.Join(" ", new[] { g.TextKind }.Concat(g.TextArgs().Select(Quote)));
@@ -130,6 +136,7 @@ namespace Rhino.FileIO
             (doc, a) => a.Visible ? new string[0] : new[] { "visible=false" },
             (doc, a) => a.Mode == ObjectMode.Normal ? new string[0] : new[] { "mode=" + a.Mode.ToString().ToLowerInvariant() },
             (doc, a) => a.GetUserStrings().AllKeys.Select(k => Pair("user." + k, a.GetUserString(k))),
+            (doc, a) => a.GroupCount == 0 ? new string[0] : new[] { "groups=" + string.Join(",", a.GetGroupList()) },
         };
         internal static readonly Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>> AttributeReaders = new Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>>(StringComparer.OrdinalIgnoreCase)
         {
@@ -139,6 +146,7 @@ namespace Rhino.FileIO
             ["color"] = (doc, a, v) => { a.ObjectColor = ParseColor(v); a.ColorSource = ObjectColorSource.ColorFromObject; },
             ["visible"] = (doc, a, v) => a.Visible = bool.Parse(v),
             ["mode"] = (doc, a, v) => a.Mode = (ObjectMode)Enum.Parse(typeof(ObjectMode), v, true),
+            ["groups"] = (doc, a, v) => { foreach (var i in v.Split(',').Select(int.Parse)) { doc.Groups.EnsureIndex(i); a.AddToGroup(i); } },
         };
         internal static string AttributesText(RhinoDoc doc, ObjectAttributes a) => string.Join(" ", AttributeWriters.SelectMany(w => w(doc, a)));
         internal static ObjectAttributes ReadAttributes(RhinoDoc doc, RecordArgs args)

@@ -211,12 +211,96 @@ namespace Rhino.Geometry
         }
         public abstract bool Reverse();
         public abstract NurbsCurve ToNurbsCurve();
+        /// <summary>Moves the curve's start (end) to the point; false where the curve's kind cannot do that.</summary>
+        public virtual bool SetStartPoint(Point3d point) => false;
+        public virtual bool SetEndPoint(Point3d point) => false;
         public Curve DuplicateCurve() => (Curve)Duplicate();
 
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) =>
             NurbsCurve.Interpolate(points.ToArray(), degree, knots);
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) =>
             CreateInterpolatedCurve(points, degree, CurveKnotStyle.Chord);
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, 2 * RhinoMath.ZeroTolerance);
+        /// <summary>Chains copies of the curves whose ends meet within the tolerance (reversing where needed): lines and
+        /// polylines into one polyline, other chains into a polycurve; a curve that meets none comes back alone.</summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
+        {
+            var left = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            var joined = new List<Curve>();
+            while (left.Count > 0)
+            {
+                var chain = new List<Curve> { left[0] };
+                left.RemoveAt(0);
+                for (bool grown = true; grown;)
+                {
+                    grown = false;
+                    Point3d head = chain[0].PointAtStart, tail = chain[chain.Count - 1].PointAtEnd;
+                    if (head.DistanceTo(tail) <= joinTolerance) break;
+                    for (int i = 0; i < left.Count && !grown; i++)
+                    {
+                        var c = left[i];
+                        grown = true;
+                        if (tail.DistanceTo(c.PointAtStart) <= joinTolerance) chain.Add(c);
+                        else if (tail.DistanceTo(c.PointAtEnd) <= joinTolerance) { c.Reverse(); chain.Add(c); }
+                        else if (head.DistanceTo(c.PointAtEnd) <= joinTolerance) chain.Insert(0, c);
+                        else if (head.DistanceTo(c.PointAtStart) <= joinTolerance) { c.Reverse(); chain.Insert(0, c); }
+                        else grown = false;
+                        if (grown) left.RemoveAt(i);
+                    }
+                }
+                if (chain.Count == 1) joined.Add(chain[0]);
+                else if (chain.All(c => c is LineCurve || c is PolylineCurve))
+                {
+                    var points = new List<Point3d> { chain[0].PointAtStart };
+                    foreach (var c in chain) points.AddRange((c as PolylineCurve)?.ToPolyline().Skip(1) ?? new[] { c.PointAtEnd });
+                    joined.Add(new PolylineCurve(points));
+                }
+                else
+                {
+                    var polycurve = new PolyCurve();
+                    foreach (var c in chain) polycurve.Append(c);
+                    joined.Add(polycurve);
+                }
+            }
+            return joined.ToArray();
+        }
+
+        /// <summary>Rounds each corner of a polyline (or line) with a tangent arc of the radius, as a polycurve of lines
+        /// and arcs; null (Rhino's failure answer) for other curves or when the arcs do not fit on the segments.</summary>
+        public static Curve CreateFilletCornersCurve(Curve curve, double radius, double tolerance, double angleTolerance)
+        {
+            var pl = curve is PolylineCurve pc ? pc.ToPolyline() : curve is LineCurve lc ? new Polyline(new[] { lc.Line.From, lc.Line.To }) : null;
+            if (pl == null || pl.Count < 2 || radius < 0) return null;
+            bool closed = pl.IsClosed;
+            int n = pl.Count, corners = closed ? n - 1 : n;
+            var cut = new double[n];
+            var arcs = new Arc?[n];
+            for (int i = closed ? 0 : 1; i < n - 1; i++)
+            {
+                Vector3d u1 = pl[i == 0 ? n - 2 : i - 1] - pl[i], u2 = pl[i + 1] - pl[i];
+                if (!u1.Unitize() || !u2.Unitize()) return null;
+                double angle = Vector3d.VectorAngle(u1, u2);
+                if (radius == 0 || Math.PI - angle <= angleTolerance) continue;
+                var bisector = u1 + u2; bisector.Unitize();
+                cut[i] = radius / Math.Tan(angle / 2);
+                var center = pl[i] + bisector * (radius / Math.Sin(angle / 2));
+                arcs[i] = new Arc(pl[i] + u1 * cut[i], center - bisector * radius, pl[i] + u2 * cut[i]);
+            }
+            var result = new PolyCurve();
+            for (int i = 0; i < n - 1; i++)
+            {
+                int j = (i + 1) % corners;
+                var span = pl[i + 1] - pl[i];
+                double length = span.Length;
+                if (cut[i] + cut[j] > length + tolerance) return null;
+                span.Unitize();
+                Point3d a = pl[i] + span * cut[i], b = pl[i + 1] - span * cut[j];
+                if (a.DistanceTo(b) > tolerance) result.Append(new LineCurve(a, b));
+                if (arcs[j].HasValue) result.Append(new ArcCurve(arcs[j].Value));
+            }
+            return result;
+        }
+
         public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree)
         {
             var pts = points.ToArray();
@@ -240,6 +324,8 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => new LineCurve(_line) { Domain = _domain };
         public override bool Reverse() { _line.Flip(); return true; }
         public override NurbsCurve ToNurbsCurve() { var n = NurbsCurve.Create(false, 1, new[] { _line.From, _line.To }); n.Domain = _domain; return n; }
+        public override bool SetStartPoint(Point3d point) { _line.From = point; return true; }
+        public override bool SetEndPoint(Point3d point) { _line.To = point; return true; }
         internal override string TextKind => "line";
         internal override IEnumerable<string> TextArgs() => new[] { _line.From.ToString(), _line.To.ToString() };
     }
@@ -269,6 +355,8 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => new PolylineCurve(_points) { Domain = Domain };
         public override bool Reverse() { Array.Reverse(_points); return true; }
         public override NurbsCurve ToNurbsCurve() { var n = NurbsCurve.Create(false, 1, _points); n.Domain = Domain; return n; }
+        public override bool SetStartPoint(Point3d point) { _points[0] = point; return true; }
+        public override bool SetEndPoint(Point3d point) { _points[_points.Length - 1] = point; return true; }
         internal override string TextKind => "polyline";
         internal override IEnumerable<string> TextArgs() => _points.Select(p => p.ToString());
     }

@@ -1,9 +1,11 @@
 // Stand-in for RhinoCommon's NurbsCurve (Rhino.Geometry): rational B-spline evaluation (de Boor), knots in
-// Rhino's form (no end superfluous knots), global interpolation through points.
+// Rhino's form (no end superfluous knots), global interpolation through points; Greville (edit) points, end
+// conditions, degree raising (exact, by interpolating the curve in the raised knot space) and joining.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Rhino.Collections;
 using Rhino.FileIO;
 
 namespace Rhino.Geometry
@@ -122,6 +124,98 @@ namespace Rhino.Geometry
             return true;
         }
         public override NurbsCurve ToNurbsCurve() => (NurbsCurve)Duplicate();
+        public override bool SetStartPoint(Point3d point) => Points.SetPoint(0, point);
+        public override bool SetEndPoint(Point3d point) => Points.SetPoint(Points.Count - 1, point);
+
+        public enum NurbsCurveEndConditionType { Tangency }
+
+        /// <summary>Greville abscissa of a control point: the average of the degree knots it spans.</summary>
+        public double GrevilleParameter(int index)
+        {
+            double sum = 0;
+            for (int i = index; i < index + Degree; i++) sum += Knots[i];
+            return sum / Degree;
+        }
+        public Point3dList GrevillePoints() => new Point3dList(Enumerable.Range(0, Points.Count).Select(i => PointAt(GrevilleParameter(i))));
+        /// <summary>Moves the control points so that the curve passes through the points at the Greville abscissae.</summary>
+        public bool SetGrevillePoints(IEnumerable<Point3d> points)
+        {
+            var q = points.ToArray();
+            int n = Points.Count;
+            if (q.Length != n) return false;
+            var u = FullKnots();
+            var a = new double[n, n];
+            var sums = new double[n];
+            for (int i = 0; i < n; i++)
+                for (int j = 0; j < n; j++) { a[i, j] = Basis(u, j, Degree, GrevilleParameter(i), n) * Points[j].Weight; sums[i] += a[i, j]; }
+            var x = Solve(a, q.Select((p, i) => p.X * sums[i]).ToArray());
+            var y = Solve(a, q.Select((p, i) => p.Y * sums[i]).ToArray());
+            var z = Solve(a, q.Select((p, i) => p.Z * sums[i]).ToArray());
+            if (x == null) return false;
+            for (int j = 0; j < n; j++) Points.SetPoint(j, new Point3d(x[j], y[j], z[j]));
+            return true;
+        }
+        /// <summary>Tangency: puts the end control point on the point and the next one on the tangent line, as far off as before.</summary>
+        public bool SetEndCondition(bool bSetEnd, NurbsCurveEndConditionType continuity, Point3d point, Vector3d tangent)
+        {
+            int n = Points.Count, end = bSetEnd ? n - 1 : 0, next = bSetEnd ? n - 2 : 1;
+            if (n < 3 || !tangent.Unitize()) return false;
+            var reach = Points[end].Location.DistanceTo(Points[next].Location);
+            Points.SetPoint(end, point);
+            Points.SetPoint(next, bSetEnd ? point - tangent * reach : point + tangent * reach);
+            return true;
+        }
+        /// <summary>Raises the degree keeping the shape: every distinct knot gains the added multiplicity, and the new
+        /// control points interpolate the (homogeneous) curve at the new Greville abscissae.</summary>
+        public bool IncreaseDegree(int desiredDegree)
+        {
+            int p = Degree, n = Points.Count, d = desiredDegree;
+            if (d <= p) return d == p;
+            var rational = IsRational;
+            var u = FullKnots();
+            var knots = Knots.GroupBy(k => k).SelectMany(g => Enumerable.Repeat(g.Key, g.Count() + d - p)).ToList();
+            var raised = new NurbsCurve(d, new ControlPoint[knots.Count - d + 1], knots);
+            int m = raised.Points.Count;
+            var v = raised.FullKnots();
+            var a = new double[m, m];
+            var h = new double[4][];
+            for (int c = 0; c < 4; c++) h[c] = new double[m];
+            for (int i = 0; i < m; i++)
+            {
+                var g = raised.GrevilleParameter(i);
+                for (int j = 0; j < m; j++) a[i, j] = Basis(v, j, d, g, m);
+                for (int j = 0; j < n; j++)
+                {
+                    var b = Basis(u, j, p, g, n) * Points[j].Weight; var loc = Points[j].Location;
+                    h[0][i] += b * loc.X; h[1][i] += b * loc.Y; h[2][i] += b * loc.Z; h[3][i] += b;
+                }
+            }
+            var s = h.Select(col => Solve(a, col)).ToArray();
+            if (s[0] == null) return false;
+            Degree = d;
+            Knots = raised.Knots;
+            var w = rational ? s[3] : Enumerable.Repeat(1.0, m).ToArray();
+            Points = new NurbsCurvePointList(Enumerable.Range(0, m).Select(j => new ControlPoint(new Point3d(s[0][j] / w[j], s[1][j] / w[j], s[2][j] / w[j]), w[j])));
+            return true;
+        }
+        /// <summary>Joins clamped curves end to start into one of the highest degree (weights scaled to meet).</summary>
+        internal static NurbsCurve Concatenate(IEnumerable<NurbsCurve> curves)
+        {
+            NurbsCurve joined = null;
+            var list = curves.ToList();
+            int d = list.Max(c => c.Degree);
+            foreach (var c in list)
+            {
+                c.IncreaseDegree(d);
+                if (joined == null) { joined = c; continue; }
+                var t = joined.Domain.T1;
+                c.Domain = new Interval(t, t + c.Domain.Length);
+                var scale = joined.Points[joined.Points.Count - 1].Weight / c.Points[0].Weight;
+                joined = new NurbsCurve(d, joined.Points.Concat(c.Points.Skip(1).Select(cp => new ControlPoint(cp.Location, cp.Weight * scale))),
+                    joined.Knots.Concat(c.Knots.Skip(d)));
+            }
+            return joined;
+        }
 
         internal static NurbsCurve FromArc(Arc arc, Interval domain)
         {

@@ -9,6 +9,7 @@ namespace Rhino.Geometry
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
         public Point3d(Point3f p) : this(p.X, p.Y, p.Z) { }
+        public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }

@@ -62,6 +62,19 @@ namespace Rhino.Input
 
         public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
             GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
+
+        /// <summary>Answered by the off or the on word; Enter keeps the value.</summary>
+        public static Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool boolValue)
+        {
+            var go = new GetOption();
+            go.SetCommandPrompt(prompt);
+            go.AcceptNothing(acceptNothing);
+            go.AddOption(offPrompt);
+            var on = go.AddOption(onPrompt);
+            if (go.Get() != GetResult.Option) return go.CommandResult();
+            boolValue = go.OptionIndex() == on;
+            return Result.Success;
+        }
     }
 }
 
@@ -263,6 +276,52 @@ namespace Rhino.Input.Custom
                 var token = NextAnswer(out var handled);
                 if (handled != GetResult.NoResult) return Result = handled;
                 RhinoApp.WriteLine("Not an option here: " + token);
+            }
+        }
+    }
+
+    /// <summary>A point prompt: "x,y,z" (or "x,y").</summary>
+    public class GetPoint : GetBaseClass
+    {
+        Point3d _point;
+        public Point3d Point() => _point;
+        public GetResult Get()
+        {
+            while (true)
+            {
+                var token = NextAnswer(out var handled);
+                if (handled != GetResult.NoResult) return Result = handled;
+                var parts = token.Split(',');
+                var values = parts.Select(p => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN).ToArray();
+                if ((parts.Length == 2 || parts.Length == 3) && !values.Any(double.IsNaN))
+                {
+                    _point = new Point3d(values[0], values[1], parts.Length == 3 ? values[2] : 0);
+                    return Result = GetResult.Point;
+                }
+                RhinoApp.WriteLine("Not a point: " + token);
+            }
+        }
+    }
+
+    /// <summary>A line from two point prompts; a zero-length line only when accepted.</summary>
+    public class GetLine
+    {
+        public bool AcceptZeroLengthLine { get; set; }
+        public string FirstPointPrompt { get; set; }
+        public Commands.Result Get(out Line line)
+        {
+            line = new Line(Point3d.Unset, Point3d.Unset);
+            var first = new GetPoint();
+            first.SetCommandPrompt(FirstPointPrompt ?? "Start of line");
+            if (first.Get() != GetResult.Point) return first.CommandResult();
+            while (true)
+            {
+                var second = new GetPoint();
+                second.SetCommandPrompt("End of line");
+                if (second.Get() != GetResult.Point) return second.CommandResult();
+                line = new Line(first.Point(), second.Point());
+                if (AcceptZeroLengthLine || line.Length > 0) return Commands.Result.Success;
+                RhinoApp.WriteLine("The line has no length.");
             }
         }
     }

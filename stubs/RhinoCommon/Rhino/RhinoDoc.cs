@@ -33,6 +33,7 @@ namespace Rhino
             IsHeadless = headless;
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
+            Groups = new GroupTable(this);
             Views = new ViewTable(this);
             Layers.Add(new Layer { Name = "Default" });
             Documents.Add(this);
@@ -43,12 +44,17 @@ namespace Rhino
         public bool IsHeadless { get; }
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
+        public GroupTable Groups { get; }
         public StringTable Strings { get; } = new StringTable();
         public ViewTable Views { get; }
         public Worksession Worksession { get; } = new Worksession();
         public string Path { get; internal set; }
         public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);
         public bool Modified { get; set; }
+        uint _undoRecords;
+        /// <summary>Undo is not kept: a record is only numbered.</summary>
+        public uint BeginUndoRecord(string description) => ++_undoRecords;
+        public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= _undoRecords;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1);

@@ -112,6 +112,8 @@ namespace Rhino.DocObjects.Tables
         }
         public bool Delete(Guid objectId, bool quiet) => Delete(FindId(objectId), quiet);
         public bool Delete(ObjRef objref, bool quiet) => Delete(objref?.Object(), quiet);
+        public bool Delete(ObjRef objref, bool quiet, bool ignoreModes) => Delete(objref?.Object(), quiet);
+        public bool Delete(RhinoObject obj) => Delete(obj, false);
         public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(id, quiet));
 
         // ---- replacing and modifying
