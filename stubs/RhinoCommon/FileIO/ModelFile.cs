@@ -56,7 +56,7 @@ namespace Rhino.FileIO
         }
 
         static IEnumerable<RhinoObject> ObjectsToWrite(RhinoDoc doc, FileWriteOptions options) =>
-            doc.Objects.All.Where(o => !options.WriteSelectedObjectsOnly || o.IsSelected(false) != 0);
+            doc.Objects.All.Where(o => !o.IsReference && !options.WriteSelectedObjectsOnly || o.IsSelected(false) != 0);
 
         static IEnumerable<PlugIn> PlugInsWriting(FileWriteOptions options) => PlugIn.Loaded.Where(p => p.CallShouldWriteDocument(options));
 

@@ -183,7 +183,7 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => new[]
                 { "units " + doc.ModelUnitSystem, "tolerance " + Num(doc.ModelAbsoluteTolerance) }
                 .Concat(Enumerable.Range(0, doc.Strings.Count).Select(i => "string " + Quote(doc.Strings.GetKey(i)) + " " + Quote(doc.Strings.GetValue(i))))),
-            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Select(l =>
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Where(l => !l.IsReference).Select(l =>
                 "layer " + Quote(l.FullPath) + " id=" + l.Id + " color=" + ColorText(l.Color)
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),
         };

@@ -17,7 +17,7 @@ namespace Rhino.Runtime
         static Queue<string> _tokens = new Queue<string>();
         static readonly Dictionary<string, Func<RhinoDoc, RunMode, Result>> BuiltIns = new Dictionary<string, Func<RhinoDoc, RunMode, Result>>(StringComparer.OrdinalIgnoreCase)
         {
-            ["New"] = (doc, mode) => { RhinoDoc.NewActive(); return Result.Success; },
+            ["New"] = (doc, mode) => { TakeToken("None"); RhinoDoc.NewActive(); return Result.Success; },
             ["Open"] = (doc, mode) => { var path = NextToken(); return path != null && RhinoDoc.OpenActive(path) ? Result.Success : Result.Failure; },
             ["Save"] = (doc, mode) =>
             {
@@ -27,6 +27,13 @@ namespace Rhino.Runtime
                 doc.Modified = false;
                 RhinoApp.WriteLine("Saved " + doc.Path);
                 return Result.Success;
+            },
+            // -Worksession _Open <file.rws>: attaches the reference models the file lists (one path a line).
+            ["Worksession"] = (doc, mode) =>
+            {
+                if (!string.Equals(NextToken()?.TrimStart('_'), "Open", StringComparison.OrdinalIgnoreCase)) { RhinoApp.WriteLine("-Worksession: only _Open <path> is known"); return Result.Failure; }
+                var path = NextToken();
+                return path != null && doc.Worksession.Open(doc, path) ? Result.Success : Result.Failure;
             },
         };
 
@@ -80,6 +87,7 @@ namespace Rhino.Runtime
                 while (_tokens.Count > 0)
                 {
                     var name = _tokens.Dequeue();
+                    if (string.Equals(name.TrimStart('_'), "Enter", StringComparison.OrdinalIgnoreCase)) continue; // Enter with no command running does nothing
                     ok &= RunCommand(name, echo) == Result.Success;
                 }
                 return ok;
@@ -99,6 +107,14 @@ namespace Rhino.Runtime
             if (BuiltIns.TryGetValue(name, out var builtIn)) return builtIn(doc, mode);
             RhinoApp.WriteLine("Unknown command: " + token);
             return Result.UnknownCommand;
+        }
+
+        /// <summary>Takes the next token when it is the given option name (a leading "_" ignored).</summary>
+        static bool TakeToken(string option)
+        {
+            if (_tokens.Count == 0 || !string.Equals(_tokens.Peek().TrimStart('_'), option, StringComparison.OrdinalIgnoreCase)) return false;
+            _tokens.Dequeue();
+            return true;
         }
 
         /// <summary>The next token that answers a prompt, or null when there is none.</summary>

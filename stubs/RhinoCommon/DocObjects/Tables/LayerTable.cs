@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 
 namespace Rhino.DocObjects.Tables
@@ -100,9 +101,48 @@ namespace Rhino.DocObjects
     /// <summary>A document's worksession: the file it was opened from and the reference models it holds.</summary>
     public class Worksession
     {
+        static uint _nextModelSerial = 1;
         internal readonly Dictionary<uint, string> ModelPaths = new Dictionary<uint, string>();
         public string FileName { get; internal set; }
         public string ModelPathFromSerialNumber(uint modelSerialNumber) =>
             ModelPaths.TryGetValue(modelSerialNumber, out var path) ? path : null;
+
+        /// <summary>Opens a worksession file (one model path a line, relative to its folder) in the document without
+        /// reopening it: each model not yet attached brings its layers, under a layer named for its file, as reference
+        /// layers, and its objects as reference objects.</summary>
+        internal bool Open(RhinoDoc doc, string path)
+        {
+            if (!File.Exists(path)) { RhinoApp.WriteLine("File not found: " + path); return false; }
+            FileName = Path.GetFullPath(path);
+            var modified = doc.Modified;
+            foreach (var line in File.ReadAllLines(FileName).Select(l => l.Trim()).Where(l => l.Length > 0))
+            {
+                var modelPath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(FileName), line));
+                if (ModelPaths.ContainsValue(modelPath) || string.Equals(modelPath, doc.Path, StringComparison.OrdinalIgnoreCase)) continue;
+                using (var model = RhinoDoc.OpenHeadless(modelPath))
+                {
+                    if (model == null) { RhinoApp.WriteLine("Reference model not found: " + modelPath); continue; }
+                    var serial = _nextModelSerial++;
+                    ModelPaths[serial] = modelPath;
+                    var firstNew = doc.Layers.Count;
+                    var layerMap = model.Layers.ToDictionary(l => l.Index, l =>
+                    {
+                        var index = doc.Layers.EnsureFullPath(Path.GetFileName(modelPath) + Layer.PathSeparator + l.FullPath);
+                        doc.Layers[index].Color = l.Color;
+                        doc.Layers[index].IsVisible = l.IsVisible;
+                        return index;
+                    });
+                    for (int i = firstNew; i < doc.Layers.Count; i++) { doc.Layers[i].IsReference = true; doc.Layers[i].ReferenceModelSerialNumber = serial; }
+                    foreach (var o in model.Objects.All)
+                    {
+                        var attributes = o.CommittedAttributes.Duplicate();
+                        attributes.LayerIndex = layerMap[attributes.LayerIndex];
+                        doc.Objects.Add(o.Geometry.Duplicate(), attributes);
+                    }
+                }
+            }
+            doc.Modified = modified;
+            return true;
+        }
     }
 }
