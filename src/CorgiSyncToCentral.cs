@@ -37,7 +37,7 @@ namespace Corgi
 
             if(!CentralUtility.TryGetOriginalPathFromUserCopy(userDoc.Path, out var originalPath) || !File.Exists(originalPath))
             {
-                RhinoApp.WriteLine($"Active file is not a Central user copy. Use CentralOpen to start.");
+                RhinoApp.WriteLine($"Active file is not a Central user copy. Use OpenFromCentral to start.");
                 return Result.Failure;
             }
 
@@ -144,7 +144,7 @@ namespace Corgi
             var idx = toDoc.Layers.FindByFullPath(layer.FullPath, -1);
             if (idx < 0)
             {
-                idx = toDoc.Layers.Add(layer.Name, layer.Color);
+                idx = toDoc.Layers.AddPath(layer.FullPath, layer.Color);
             }
             return idx < 0 ? fromIndex : idx;
         }

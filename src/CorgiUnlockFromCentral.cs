@@ -39,7 +39,7 @@ namespace Corgi
 
             if(!CentralUtility.TryGetOriginalPathFromUserCopy(doc.Path, out var originalPath) || !File.Exists(originalPath))
             {
-                RhinoApp.WriteLine("Active file is not a Central user copy. Use CentralOpen to start.");
+                RhinoApp.WriteLine("Active file is not a Central user copy. Use OpenFromCentral to start.");
                 return Result.Failure;
             }
 

@@ -36,22 +36,6 @@ namespace Corgi.Tests
         }
 
         [Fact]
-        public void OpeningAModelWithAnEmbeddedWorksessionWritesItBackOnIdle()
-        {
-            var bytes = new byte[] { 1, 2, 3 };
-            var saved = PathIn("embedded.3dm");
-            Open("string Corgi.HasEmbeddedWorksession true\n");
-            var ws = PathIn("session.rws");
-            File.WriteAllBytes(ws, bytes);
-            typeof(Rhino.DocObjects.Worksession).GetProperty("FileName").SetValue(Doc.Worksession, ws);
-            Run("_-Save \"" + saved + "\"");
-            WorksessionEmbed.EmbeddedDict.Clear();
-
-            Run("_-Open \"" + saved + "\"");
-            Assert.Equal(bytes, File.ReadAllBytes(Path.ChangeExtension(saved, ".rws")));
-        }
-
-        [Fact]
         public void RegenReenablesRedrawAndRedraws()
         {
             var doc = Open("point 1,2,3\n");

@@ -40,6 +40,15 @@ namespace Rhino.DocObjects.Tables
             return copy.Index;
         }
         public int Add(string layerName, Color layerColor) => Add(new Layer { Name = layerName, Color = layerColor });
+        /// <summary>Adds the layer at a full path with its missing parents; the index of that layer.</summary>
+        public int AddPath(string layerPath, Color layerColor)
+        {
+            if (string.IsNullOrEmpty(layerPath)) return -1;
+            var count = _layers.Count;
+            var index = EnsureFullPath(layerPath);
+            if (index >= count) _layers[index].Color = layerColor;
+            return index;
+        }
 
         public Layer FindIndex(int index) => index >= 0 && index < _layers.Count && !_layers[index].IsDeleted ? _layers[index] : null;
         public Layer FindId(Guid layerId) => _layers.FirstOrDefault(l => !l.IsDeleted && l.Id == layerId);
@@ -124,6 +133,7 @@ namespace Rhino.DocObjects
                     if (model == null) { RhinoApp.WriteLine("Reference model not found: " + modelPath); continue; }
                     var serial = _nextModelSerial++;
                     ModelPaths[serial] = modelPath;
+                    RhinoApp.WriteLine("Reference model attached: " + modelPath);
                     var firstNew = doc.Layers.Count;
                     var layerMap = model.Layers.ToDictionary(l => l.Index, l =>
                     {
