@@ -33,8 +33,9 @@ namespace Rhino
             IsHeadless = headless;
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
-            Groups = new GroupTable(this);
             Views = new ViewTable(this);
+            Groups = new GroupTable(this);
+            InstanceDefinitions = new InstanceDefinitionTable(this);
             Layers.Add(new Layer { Name = "Default" });
             Documents.Add(this);
             Modified = false;
@@ -44,9 +45,11 @@ namespace Rhino
         public bool IsHeadless { get; }
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
-        public GroupTable Groups { get; }
         public StringTable Strings { get; } = new StringTable();
         public ViewTable Views { get; }
+        public GroupTable Groups { get; }
+        public InstanceDefinitionTable InstanceDefinitions { get; }
+        public HatchPatternTable HatchPatterns { get; } = new HatchPatternTable();
         public Worksession Worksession { get; } = new Worksession();
         public string Path { get; internal set; }
         public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);
