@@ -5,6 +5,22 @@ using System.IO;
 
 namespace Rhino.UI
 {
+    public class OpenFileDialog
+    {
+        public string Title { get; set; }
+        public string Filter { get; set; }
+        public bool MultiSelect { get; set; }
+        public string FileName { get; set; }
+
+        public bool ShowOpenDialog()
+        {
+            var token = Runtime.Host.NextToken();
+            if (token == null || string.Equals(token.TrimStart('_'), "Cancel", StringComparison.OrdinalIgnoreCase)) return false;
+            FileName = Path.GetFullPath(token);
+            return true;
+        }
+    }
+
     public class SaveFileDialog
     {
         public string Title { get; set; }
