@@ -27,6 +27,7 @@ namespace Corgi
 
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
+      RhinoApp.WriteLine(SyncHash.DumpHeader(doc.Path, new TextLog()));
       return Result.Success;
     }
 

@@ -17,7 +17,20 @@ namespace Eto.Forms
 
     public abstract class Control
     {
+        Size _size;
         public string ToolTip { get; set; }
+        public bool Visible { get; set; } = true;
+        public bool Enabled { get; set; } = true;
+        public Color BackgroundColor { get; set; }
+        /// <summary>The container this control was put in.</summary>
+        public Container Parent { get; internal set; }
+        public Size Size
+        {
+            get { return _size; }
+            set { if (_size.Width == value.Width && _size.Height == value.Height) return; _size = value; SizeChanged?.Invoke(this, EventArgs.Empty); }
+        }
+        public int Height { get { return _size.Height; } set { Size = new Size(_size.Width, value); } }
+        public event EventHandler<EventArgs> SizeChanged;
         public event EventHandler<MouseEventArgs> MouseDoubleClick;
         public event EventHandler<EventArgs> LostFocus;
 
@@ -28,6 +41,8 @@ namespace Eto.Forms
     public abstract class Container : Control
     {
         protected abstract IEnumerable<Control> Controls { get; }
+        public void UpdateLayout() { }
+        internal T Adopt<T>(T control) where T : Control { if (control != null) control.Parent = this; return control; }
         public override IEnumerable<Control> Children =>
             Controls.Where(c => c != null).SelectMany(c => new[] { c }.Concat(c.Children));
     }
@@ -35,7 +50,7 @@ namespace Eto.Forms
     public class Panel : Container
     {
         Control _content;
-        public Control Content { get { return _content; } set { _content = value; } }
+        public Control Content { get { return _content; } set { _content = Adopt(value); } }
         public Padding Padding { get; set; }
         protected override IEnumerable<Control> Controls { get { yield return _content; } }
     }
@@ -71,6 +86,7 @@ namespace Eto.Forms
     {
         public string Text { get; set; }
         public Font Font { get; set; }
+        public WrapMode Wrap { get; set; }
         public VerticalAlignment VerticalAlignment { get; set; }
     }
 
@@ -139,8 +155,8 @@ namespace Eto.Forms
         readonly List<Control> _items = new List<Control>();
         public Padding Padding { get; set; }
         public Size DefaultSpacing { get; set; }
-        public void AddRow(params Control[] controls) { if (controls != null) _items.AddRange(controls); }
-        public void Add(Control control, bool? xscale = null, bool? yscale = null) { _items.Add(control); }
+        public void AddRow(params Control[] controls) { if (controls != null) _items.AddRange(controls.Select(c => Adopt(c))); }
+        public void Add(Control control, bool? xscale = null, bool? yscale = null) { _items.Add(Adopt(control)); }
         protected override IEnumerable<Control> Controls => _items;
     }
 }

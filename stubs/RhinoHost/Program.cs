@@ -1,7 +1,8 @@
 // The example host: does the host's part that Rhino does for the Corgi plug-in. It loads Corgi.dll from
 // beside itself as Rhino loads a plug-in, opens the model named on its command line (a .3dm or a text
 // model), passes each line of standard input to RhinoApp.RunScript (a prompt that runs out of tokens reads
-// the next line), lets idle work run after each, and shuts the plug-in down at the end of input.
+// the next line), lets idle work run after each, and at the end of input lets background work land, then
+// shuts the plug-in down.
 using System;
 using System.IO;
 using System.Reflection;
@@ -26,6 +27,10 @@ namespace RhinoHost
                 RhinoApp.RunScript(line, true);
                 Host.Pump();
             }
+            // Work a command left running in the background (Task.Run) lands through queued UI invokes: keep the
+            // idle loop going until none has come for half a second.
+            for (var quiet = System.Diagnostics.Stopwatch.StartNew(); quiet.ElapsedMilliseconds < 500; System.Threading.Thread.Sleep(10))
+                if (Host.Pump()) quiet.Restart();
             Host.Shutdown();
             return 0;
         }

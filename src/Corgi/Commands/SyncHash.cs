@@ -25,6 +25,10 @@ namespace Corgi
 
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
+      var older = new Rhino.UI.OpenFileDialog { Title = "Older .3dm to compare", Filter = "Rhino 3D Models (*.3dm)|*.3dm" };
+      if (!older.ShowOpenDialog())
+        return Result.Cancel;
+      CompareDictionaries(Get3dmChunkHashes(older.FileName), Get3dmChunkHashes(doc.Path));
       return Result.Success;
     }
 
@@ -292,9 +296,9 @@ namespace Corgi
         TCODE_HISTORYRECORD_TABLE
     };
 
-    private static List<string> Get3dmChunkHashes(string filePath)
+    private static Dictionary<Guid, byte[]> Get3dmChunkHashes(string filePath)
     {
-        var chunkHashes = new List<string>();
+        var chunkHashes = new Dictionary<Guid, byte[]>();
         int version;
         string commentBlock;
 
@@ -318,9 +322,15 @@ namespace Corgi
             long chunkValue;
             var chunkPosition = archive.Reader.CurrentPosition;
             archive.Reader.BeginRead3dmChunk(out tcode, out chunkValue);
+            if (tcode == TCODE_OBJECT_TABLE)
+              continue; // read its object records one by one
 
-            byte[] chunkData = ReadChunkData(archive.Reader, tcode, chunkValue);
+            byte[] chunkData = ReadChunkData(archive.Reader, tcode, IsShortChunk(tcode) ? 0 : chunkValue);
             archive.Reader.EndRead3dmChunk(false);
+            if (tcode == TCODE_OBJECT_RECORD)
+              chunkHashes[ObjectRecordId(chunkData)] = chunkData;
+            if (tcode == TCODE_ENDOFTABLE)
+              archive.Reader.EndRead3dmChunk(false); // end of the object table
             chunkPosition = archive.Reader.CurrentPosition;
           }
         }
@@ -898,6 +908,17 @@ namespace Corgi
       return result;
     }
 
+    // The object id: the Guid after the int that starts the record's attributes chunk (chunk headers: TCODE + 8-byte length).
+    private static Guid ObjectRecordId(byte[] record)
+    {
+      for (int at = 4; at + 12 <= record.Length; at += 12 + (IsShortChunk(BitConverter.ToUInt32(record, at)) ? 0 : (int)BitConverter.ToInt64(record, at + 4)))
+      {
+        if (BitConverter.ToUInt32(record, at) == TCODE_OBJECT_RECORD_ATTRIBUTES)
+          return new Guid(record.Skip(at + 16).Take(16).ToArray());
+      }
+      return Guid.Empty;
+    }
+
     public static int SizeofChunkLength(int version)
     {
       return (version < 50) ? 4 : 8;
@@ -953,6 +974,11 @@ namespace Corgi
         if (!oldData.ContainsKey(pair.Key))
           added.Add(pair.Key);
       }
+
+      RhinoApp.WriteLine($"SyncHash: {added.Count} added, {different.Count} changed, {deleted.Count} deleted.");
+      added.ForEach(id => RhinoApp.WriteLine("Added " + id));
+      different.ForEach(id => RhinoApp.WriteLine("Changed " + id));
+      deleted.ForEach(id => RhinoApp.WriteLine("Deleted " + id));
     }
 
   }

@@ -16,6 +16,8 @@ namespace Rhino.Display
         public string Name { get; set; }
         public Plane ConstructionPlane() => _cplane;
         public void SetConstructionPlane(Plane plane) => _cplane = plane;
+        /// <summary>Display is plain: there is no camera to move.</summary>
+        public bool ZoomExtentsSelected() => true;
     }
 
     public class RhinoView

@@ -66,7 +66,7 @@ namespace Rhino.DocObjects
         public int Select(bool on) => Select(on, true);
         public int Select(bool on, bool syncHighlight)
         {
-            if (on && (IsHidden || IsLocked || !Visible)) return 0;
+            if (on && (IsHidden || IsLocked || !Visible || _attributes.Mode == ObjectMode.InstanceDefinitionObject)) return 0;
             SelectionState = on ? 2 : 0;
             return on ? 1 : 0;
         }

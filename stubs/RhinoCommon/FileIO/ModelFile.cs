@@ -32,11 +32,12 @@ namespace Rhino.FileIO
             }
         }
 
-        internal static bool Read(RhinoDoc doc, string path)
+        /// <summary>Reads a file into the document; given a list, plug-in data is not read but its plug-in ids listed.</summary>
+        internal static bool Read(RhinoDoc doc, string path, List<Guid> plugInData = null)
         {
             try
             {
-                if (Is3dm(path)) Read3dm(doc, path); else ReadText(doc, path);
+                if (Is3dm(path)) Read3dm(doc, path, plugInData); else ReadText(doc, path);
                 return true;
             }
             catch (Exception e) when (e is FormatException || e is IOException || e is InvalidDataException || e is ArgumentException || e is IndexOutOfRangeException)
@@ -146,7 +147,7 @@ namespace Rhino.FileIO
             }
         }
 
-        static void Read3dm(RhinoDoc doc, string path)
+        static void Read3dm(RhinoDoc doc, string path, List<Guid> plugInData)
         {
             using (var fs = File.OpenRead(path))
             {
@@ -155,7 +156,7 @@ namespace Rhino.FileIO
                 while (!r.AtEnd() && r.BeginRead3dmChunk(out var table, out _))
                 {
                     if (table == TypeCode.EndOfFile) { r.EndRead3dmChunk(true); break; }
-                    if (table == TypeCode.UserTable) ReadUserTable(doc, r);
+                    if (table == TypeCode.UserTable) ReadUserTable(doc, r, plugInData);
                     else if (table == TypeCode.ObjectTable || RecordTypeOfTable.ContainsKey(table))
                     {
                         while (!r.AtEnd() && r.BeginRead3dmChunk(out var record, out _))
@@ -195,12 +196,13 @@ namespace Rhino.FileIO
             return geometry + " " + attributes;
         }
 
-        static void ReadUserTable(RhinoDoc doc, BinaryArchiveReader r)
+        static void ReadUserTable(RhinoDoc doc, BinaryArchiveReader r, List<Guid> plugInData)
         {
             PlugIn plugin = null;
             while (!r.AtEnd() && r.BeginRead3dmChunk(out var part, out _))
             {
-                if (part == TypeCode.UserTableUuid) { var id = r.ReadGuid(); plugin = PlugIn.Loaded.FirstOrDefault(p => p.Id == id); }
+                if (part == TypeCode.UserTableUuid && plugInData != null) plugInData.Add(r.ReadGuid());
+                else if (part == TypeCode.UserTableUuid) { var id = r.ReadGuid(); plugin = PlugIn.Loaded.FirstOrDefault(p => p.Id == id); }
                 else if (part == TypeCode.UserRecord && plugin != null) plugin.CallReadDocument(doc, r, new FileReadOptions());
                 r.EndRead3dmChunk(true);
             }

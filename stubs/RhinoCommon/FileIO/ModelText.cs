@@ -117,6 +117,13 @@ namespace Rhino.FileIO
                 }
                 return new NurbsCurve(degree, cps, knots);
             },
+            ["instance"] = a =>
+            {
+                var definitionId = Guid.Parse(a.Next());
+                var xform = Transform.Identity;
+                if (a.HasMore) { var m = a.Next().Split(',').Select(ParseDouble).ToArray(); for (int i = 0; i < 16; i++) xform[i / 4, i % 4] = m[i]; }
+                return new InstanceReferenceGeometry(definitionId, xform);
+            },
         };
 
         internal static string GeometryText(GeometryBase g) => string.Join(" ", new[] { g.TextKind }.Concat(g.TextArgs().Select(Quote)));
@@ -130,6 +137,7 @@ namespace Rhino.FileIO
             (doc, a) => a.Visible ? new string[0] : new[] { "visible=false" },
             (doc, a) => a.Mode == ObjectMode.Normal ? new string[0] : new[] { "mode=" + a.Mode.ToString().ToLowerInvariant() },
             (doc, a) => a.GetUserStrings().AllKeys.Select(k => Pair("user." + k, a.GetUserString(k))),
+            (doc, a) => a.GroupCount == 0 ? new string[0] : new[] { "groups=" + string.Join(",", a.GetGroupList()) },
         };
         internal static readonly Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>> AttributeReaders = new Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>>(StringComparer.OrdinalIgnoreCase)
         {
@@ -139,6 +147,7 @@ namespace Rhino.FileIO
             ["color"] = (doc, a, v) => { a.ObjectColor = ParseColor(v); a.ColorSource = ObjectColorSource.ColorFromObject; },
             ["visible"] = (doc, a, v) => a.Visible = bool.Parse(v),
             ["mode"] = (doc, a, v) => a.Mode = (ObjectMode)Enum.Parse(typeof(ObjectMode), v, true),
+            ["groups"] = (doc, a, v) => { foreach (var g in v.Split(',')) a.AddToGroup(int.Parse(g, CultureInfo.InvariantCulture)); },
         };
         internal static string AttributesText(RhinoDoc doc, ObjectAttributes a) => string.Join(" ", AttributeWriters.SelectMany(w => w(doc, a)));
         internal static ObjectAttributes ReadAttributes(RhinoDoc doc, RecordArgs args)
@@ -176,6 +185,9 @@ namespace Rhino.FileIO
                     }
                 }
             },
+            ["group"] = (doc, a) => doc.Groups.Add(a.Next(), Guid.Parse(a.Get("id") ?? Guid.Empty.ToString())),
+            ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), Guid.Parse(a.Get("id") ?? Guid.Empty.ToString()),
+                (a.Get("objects") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse)),
         };
         /// <summary>Writers of the records that are not objects, in file order, with the 3dm table each goes in.</summary>
         internal static readonly List<KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>> RecordWriters = new List<KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>>
@@ -186,6 +198,9 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Select(l =>
                 "layer " + Quote(l.FullPath) + " id=" + l.Id + " color=" + ColorText(l.Color)
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc => doc.Groups.Select(g => "group " + Quote(g.Name) + " id=" + g.Id)),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.Select(d =>
+                "block " + Quote(d.Name) + " id=" + d.Id + " objects=" + string.Join(",", d.GetObjectIds()))),
         };
 
         internal static string ObjectText(RhinoObject o) => GeometryText(o.Geometry) + " " + AttributesText(o.Document, o.CommittedAttributes);

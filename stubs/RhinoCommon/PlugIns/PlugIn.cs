@@ -9,6 +9,12 @@ using Rhino.FileIO;
 
 namespace Rhino.PlugIns
 {
+    public class PlugInInfo
+    {
+        internal PlugInInfo(string name) { Name = name; }
+        public string Name { get; }
+    }
+
     public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
     public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2, WhenNeededIgnoreDockingBars = 6, WhenNeededOrOptionsDialog = 10, WhenNeededOrTabbedDockBar = 18 }
 
@@ -29,6 +35,9 @@ namespace Rhino.PlugIns
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
         public PersistentSettings Settings => _settings ?? (_settings = new PersistentSettings());
         public Command[] GetCommands() => Commands.ToArray();
+        /// <summary>What the host knows of a loaded plug-in; null for one it has not loaded.</summary>
+        public static PlugInInfo GetPlugInInfo(Guid pluginId) =>
+            Loaded.Where(p => p.Id == pluginId).Select(p => new PlugInInfo(p.Name)).FirstOrDefault();
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
         protected virtual void OnShutdown() { }

@@ -27,22 +27,27 @@ namespace Rhino
         public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
         public static event EventHandler<RhinoTransformObjectsEventArgs> BeforeTransformObjects;
 
-        internal RhinoDoc(bool headless)
+        /// <summary>A model (a File3dm's records) is no open document and raises no document events.</summary>
+        internal RhinoDoc(bool headless, bool model = false)
         {
             RuntimeSerialNumber = _nextSerial++;
             IsHeadless = headless;
+            IsModel = model;
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
             Views = new ViewTable(this);
             Layers.Add(new Layer { Name = "Default" });
-            Documents.Add(this);
+            if (!model) Documents.Add(this);
             Modified = false;
         }
 
         public uint RuntimeSerialNumber { get; }
         public bool IsHeadless { get; }
+        internal bool IsModel { get; }
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
+        public GroupTable Groups { get; } = new GroupTable();
+        public InstanceDefinitionTable InstanceDefinitions { get; } = new InstanceDefinitionTable();
         public StringTable Strings { get; } = new StringTable();
         public ViewTable Views { get; }
         public Worksession Worksession { get; } = new Worksession();
@@ -123,7 +128,7 @@ namespace Rhino
             return true;
         }
 
-        internal static void RaiseAddRhinoObject(RhinoObject o) => AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o));
+        internal static void RaiseAddRhinoObject(RhinoObject o) { if (o.Document?.IsModel != true) AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o)); }
         internal static void RaiseDeleteRhinoObject(RhinoObject o) => DeleteRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o));
         internal static void RaiseReplaceRhinoObject(RhinoObject oldObject, RhinoObject newObject) =>
             ReplaceRhinoObject?.Invoke(null, new RhinoReplaceObjectEventArgs(oldObject, newObject));

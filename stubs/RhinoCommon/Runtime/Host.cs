@@ -59,15 +59,18 @@ namespace Rhino.Runtime
             PlugIn.Loaded.Clear();
         }
 
-        /// <summary>Runs the idle handlers and queued UI work, as Rhino's idle loop does.</summary>
-        public static void Pump()
+        /// <summary>Runs the idle handlers and queued UI work, as Rhino's idle loop does; true when queued work ran.</summary>
+        public static bool Pump()
         {
+            bool ran = false;
             for (int round = 0; round < 100; round++)
             {
                 bool any = Eto.Forms.Application.Instance.RunPending();
                 RhinoApp.RaiseIdle();
+                ran |= any;
                 if (!any) break;
             }
+            return ran;
         }
 
         internal static bool RunMacro(string macro, bool echo)

@@ -1,5 +1,6 @@
-// Stand-in for RhinoCommon's Rhino.UI panels and Eto glue: registered panels are created once when first
-// opened and told they are shown; the main window is a plain Eto window.
+// Stand-in for RhinoCommon's Rhino.UI panels, file dialogs and Eto glue: registered panels are created once
+// when first opened and told they are shown; the main window is a plain Eto window; a file dialog takes the
+// path typed as the next token.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,8 +31,25 @@ namespace Rhino.UI
         public static void OpenPanel(Guid panelId)
         {
             if (!Registered.TryGetValue(panelId, out var type)) return;
-            if (!Open.TryGetValue(panelId, out var panel)) Open[panelId] = panel = Activator.CreateInstance(type);
-            (panel as IPanel)?.PanelShown(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0, ShowPanelReason.Show);
+            var serial = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0;
+            // Rhino hands the document's serial number to a panel constructor that takes one.
+            if (!Open.TryGetValue(panelId, out var panel))
+                Open[panelId] = panel = type.GetConstructor(new[] { typeof(uint) }) != null ? Activator.CreateInstance(type, serial) : Activator.CreateInstance(type);
+            (panel as IPanel)?.PanelShown(serial, ShowPanelReason.Show);
+        }
+    }
+
+    public class OpenFileDialog
+    {
+        public string Title { get; set; }
+        public string Filter { get; set; }
+        public string FileName { get; set; }
+        public bool ShowOpenDialog()
+        {
+            var path = Runtime.Host.NextToken();
+            if (path == null || path.TrimStart('_').Equals("Cancel", StringComparison.OrdinalIgnoreCase)) return false;
+            FileName = path;
+            return true;
         }
     }
 

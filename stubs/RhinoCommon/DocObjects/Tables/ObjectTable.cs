@@ -23,6 +23,7 @@ namespace Rhino.DocObjects
         internal bool Accepts(RhinoObject o)
         {
             if (o.IsDeleted && !DeletedObjects) return false;
+            if (o.CommittedAttributes.Mode == ObjectMode.InstanceDefinitionObject) return false;
             if ((o.ObjectType & ObjectTypeFilter) == 0) return false;
             if (o.IsHidden || !o.CommittedAttributes.Visible) { if (!HiddenObjects) return false; }
             else if (o.IsLocked) { if (!LockedObjects) return false; }
