@@ -1,7 +1,7 @@
 // Part of the Rhino host stand-in: the plain text form of a model's records, one record a line, that the
 // host's text models hold and its .3dm container frames. A record is its kind, its positional tokens, and
 // name=value tokens; an object record is a geometry's text form with its attributes as name=value tokens
-// (id, layer, name, color, visible, mode, user.<key>). Tokens holding spaces are quoted.
+// (id, layer, name, color, visible, mode, user.<key>, groups). Tokens holding spaces are quoted.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
