@@ -12,11 +12,11 @@ namespace Corgi.Tests
     {
         // A block "Chair" of two members with two instances in group "Chairs", two walls in group "Walls", a point.
         const string Model = "layer Walls::Interior\nlayer Furniture\ngroup Chairs\ngroup Walls\n"
-            + "block Chair id=11111111-0000-0000-0000-000000000000 objects=22222222-0000-0000-0000-000000000000,33333333-0000-0000-0000-000000000000\n"
-            + "line 0,0,0 1,0,0 id=22222222-0000-0000-0000-000000000000 layer=Furniture mode=instancedefinitionobject\n"
-            + "circle 0,0,0 0.5 id=33333333-0000-0000-0000-000000000000 layer=Furniture mode=instancedefinitionobject\n"
-            + "instance 11111111-0000-0000-0000-000000000000 id=44444444-0000-0000-0000-000000000000 layer=Furniture groups=0\n"
-            + "instance 11111111-0000-0000-0000-000000000000 1,0,0,5,0,1,0,0,0,0,1,0,0,0,0,1 id=55555555-0000-0000-0000-000000000000 layer=Furniture groups=0\n"
+            + "block Chair id=11111111-0000-0000-0000-000000000000\n"
+            + "line 0,0,0 1,0,0 id=22222222-0000-0000-0000-000000000000 layer=Furniture block=Chair\n"
+            + "circle 0,0,0 0.5 id=33333333-0000-0000-0000-000000000000 layer=Furniture block=Chair\n"
+            + "insert Chair 0,0,0 id=44444444-0000-0000-0000-000000000000 layer=Furniture groups=0\n"
+            + "insert 11111111-0000-0000-0000-000000000000 1,0,0,5,0,1,0,0,0,0,1,0,0,0,0,1 id=55555555-0000-0000-0000-000000000000 layer=Furniture groups=0\n"
             + "polyline 0,0,0 9,0,0 9,9,0 0,9,0 0,0,0 id=66666666-0000-0000-0000-000000000000 layer=Walls::Interior name=outline groups=1\n"
             + "line 0,0,0 4,0,0 id=77777777-0000-0000-0000-000000000000 layer=Walls::Interior groups=1\n"
             + "point 1,2,3 id=88888888-0000-0000-0000-000000000000\n";

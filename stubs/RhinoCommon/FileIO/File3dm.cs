@@ -1,7 +1,9 @@
-// Stand-in for RhinoCommon's File3dm and TextLog (Rhino.FileIO). A File3dm is a .3dm file read into memory by
-// the same record reading as a document (ModelFile, ModelText), into a headless model that is no open
-// document and raises no document events; each plug-in's user table is kept by its id, not handed to the
-// plug-in. The host embeds no files and saves no textures, so a model read here has none.
+// Stand-in for RhinoCommon's File3dm and TextLog (Rhino.FileIO), and the file's form of a block definition
+// (Rhino.Geometry.InstanceDefinitionGeometry). A File3dm is a .3dm file read into memory by the same record
+// reading as a document (ModelFile, ModelText), into a headless model that is no open document and raises no
+// document events; its objects are the object table's records in file order (the document's objects, then
+// the block definitions' objects); each plug-in's user table is kept by its id, not handed to the plug-in.
+// The host embeds no files and saves no textures, so a model read here has none.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,7 +23,9 @@ namespace Rhino.FileIO
         {
             _model = model;
             ArchiveVersion = archiveVersion;
-            Objects = model.Objects.All.Select(o => new File3dmObject(o)).ToList();
+            Objects = ModelFile.ObjectsToWrite(model, new FileWriteOptions()).Select(o => new File3dmObject(o)).ToList();
+            AllInstanceDefinitions = new File3dmInstanceDefinitionTable(model.InstanceDefinitions.Select(d =>
+                new InstanceDefinitionGeometry(d.Name, d.Id, d.GetObjects().Select(o => o.Id))));
             PlugInData = plugIns.Select(id => new File3dmPlugInData(id)).ToList();
         }
 
@@ -41,11 +45,20 @@ namespace Rhino.FileIO
         public IReadOnlyList<File3dmObject> Objects { get; }
         public LayerTable AllLayers => _model.Layers;
         public GroupTable AllGroups => _model.Groups;
-        public InstanceDefinitionTable AllInstanceDefinitions => _model.InstanceDefinitions;
+        public File3dmInstanceDefinitionTable AllInstanceDefinitions { get; }
         public IEnumerable<File3dmEmbeddedFile> EmbeddedFiles => Enumerable.Empty<File3dmEmbeddedFile>();
         public IEnumerable<RenderTexture> RenderTextures => Enumerable.Empty<RenderTexture>();
         public IEnumerable<File3dmPlugInData> PlugInData { get; }
         public void Dispose() { }
+    }
+
+    public class File3dmInstanceDefinitionTable : IEnumerable<InstanceDefinitionGeometry>
+    {
+        readonly List<InstanceDefinitionGeometry> _definitions;
+        internal File3dmInstanceDefinitionTable(IEnumerable<InstanceDefinitionGeometry> definitions) { _definitions = definitions.ToList(); }
+        public InstanceDefinitionGeometry FindId(Guid id) => _definitions.FirstOrDefault(d => d.Id == id);
+        public IEnumerator<InstanceDefinitionGeometry> GetEnumerator() => _definitions.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class File3dmObject
@@ -80,5 +93,17 @@ namespace Rhino.FileIO
         readonly System.Text.StringBuilder _text = new System.Text.StringBuilder();
         public void Print(string text) => _text.Append(text);
         public override string ToString() => _text.ToString();
+    }
+}
+
+namespace Rhino.Geometry
+{
+    public class InstanceDefinitionGeometry
+    {
+        readonly List<Guid> _objectIds;
+        internal InstanceDefinitionGeometry(string name, Guid id, IEnumerable<Guid> objectIds) { Name = name; Id = id; _objectIds = objectIds.ToList(); }
+        public string Name { get; }
+        public Guid Id { get; }
+        public Guid[] GetObjectIds() => _objectIds.ToArray();
     }
 }

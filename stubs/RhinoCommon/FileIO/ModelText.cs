@@ -1,7 +1,7 @@
 // Part of the Rhino host stand-in: the plain text form of a model's records, one record a line, that the
 // host's text models hold and its .3dm container frames. A record is its kind, its positional tokens, and
 // name=value tokens; an object record is a geometry's text form with its attributes as name=value tokens
-// (id, layer, name, color, visible, mode, user.<key>, groups). Tokens holding spaces are quoted.
+// (id, layer, name, color, visible, mode, user.<key>). Tokens holding spaces are quoted.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -117,14 +117,22 @@ namespace Rhino.FileIO
                 }
                 return new NurbsCurve(degree, cps, knots);
             },
-            ["instance"] = a =>
+            ["planesurface"] = a =>
             {
-                var definitionId = Guid.Parse(a.Next());
-                var xform = Transform.Identity;
-                if (a.HasMore) { var m = a.Next().Split(',').Select(ParseDouble).ToArray(); for (int i = 0; i < 16; i++) xform[i / 4, i % 4] = m[i]; }
-                return new InstanceReferenceGeometry(definitionId, xform);
+                var plane = new Plane(a.Point(), a.Vector(), a.Vector());
+                var u = a.Next().Split(',').Select(ParseDouble).ToArray(); var v = a.Next().Split(',').Select(ParseDouble).ToArray();
+                return new PlaneSurface(plane, new Interval(u[0], u[1]), new Interval(v[0], v[1]));
             },
+            ["brep"] = Brep.Parse,
+            ["mesh"] = Mesh.Parse,
+            ["hatch"] = Hatch.Parse,
+            ["text"] = TextEntity.Parse,
+            ["textdot"] = a => new TextDot(a.Next(), a.Point()),
+            ["pointcloud"] = PointCloud.Parse,
+            ["insert"] = InstanceReferenceGeometry.Parse,
         };
+        /// <summary>The document a record is being read into.</summary>
+        internal static RhinoDoc ReadingDoc;
 
         internal static string GeometryText(GeometryBase g) => string.Join(" ", new[] { g.TextKind }.Concat(g.TextArgs().Select(Quote)));
 
@@ -136,8 +144,9 @@ namespace Rhino.FileIO
             (doc, a) => a.ColorSource == ObjectColorSource.ColorFromObject ? new[] { Pair("color", ColorText(a.ObjectColor)) } : new string[0],
             (doc, a) => a.Visible ? new string[0] : new[] { "visible=false" },
             (doc, a) => a.Mode == ObjectMode.Normal ? new string[0] : new[] { "mode=" + a.Mode.ToString().ToLowerInvariant() },
-            (doc, a) => a.GetUserStrings().AllKeys.Select(k => Pair("user." + k, a.GetUserString(k))),
             (doc, a) => a.GroupCount == 0 ? new string[0] : new[] { "groups=" + string.Join(",", a.GetGroupList()) },
+            (doc, a) => doc.InstanceDefinitions.Where(d => d.GetObjects().Any(o => o.Id == a.ObjectId)).Take(1).Select(d => Pair("block", d.Name)),
+            (doc, a) => a.GetUserStrings().AllKeys.Select(k => Pair("user." + k, a.GetUserString(k))),
         };
         internal static readonly Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>> AttributeReaders = new Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>>(StringComparer.OrdinalIgnoreCase)
         {
@@ -147,7 +156,8 @@ namespace Rhino.FileIO
             ["color"] = (doc, a, v) => { a.ObjectColor = ParseColor(v); a.ColorSource = ObjectColorSource.ColorFromObject; },
             ["visible"] = (doc, a, v) => a.Visible = bool.Parse(v),
             ["mode"] = (doc, a, v) => a.Mode = (ObjectMode)Enum.Parse(typeof(ObjectMode), v, true),
-            ["groups"] = (doc, a, v) => { foreach (var g in v.Split(',')) a.AddToGroup(int.Parse(g, CultureInfo.InvariantCulture)); },
+            ["groups"] = (doc, a, v) => { foreach (var g in v.Split(',')) { var i = int.Parse(g); while (doc.Groups.Count <= i) doc.Groups.Add(); a.AddToGroup(i); } },
+            ["block"] = (doc, a, v) => { },
         };
         internal static string AttributesText(RhinoDoc doc, ObjectAttributes a) => string.Join(" ", AttributeWriters.SelectMany(w => w(doc, a)));
         internal static ObjectAttributes ReadAttributes(RhinoDoc doc, RecordArgs args)
@@ -169,6 +179,9 @@ namespace Rhino.FileIO
             ["units"] = (doc, a) => doc.ModelUnitSystem = (Rhino.UnitSystem)Enum.Parse(typeof(Rhino.UnitSystem), a.Next(), true),
             ["tolerance"] = (doc, a) => doc.ModelAbsoluteTolerance = a.Double(),
             ["string"] = (doc, a) => doc.Strings.SetString(a.Next(), a.Next()),
+            ["group"] = (doc, a) => doc.Groups.Add(a.Next()),
+            ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
+            ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))),
             ["layer"] = (doc, a) =>
             {
                 var layer = doc.Layers[doc.Layers.EnsureFullPath(a.Next())];
@@ -185,9 +198,6 @@ namespace Rhino.FileIO
                     }
                 }
             },
-            ["group"] = (doc, a) => doc.Groups.Add(a.Next(), Guid.Parse(a.Get("id") ?? Guid.Empty.ToString())),
-            ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), Guid.Parse(a.Get("id") ?? Guid.Empty.ToString()),
-                (a.Get("objects") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse)),
         };
         /// <summary>Writers of the records that are not objects, in file order, with the 3dm table each goes in.</summary>
         internal static readonly List<KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>> RecordWriters = new List<KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>>
@@ -195,12 +205,16 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => new[]
                 { "units " + doc.ModelUnitSystem, "tolerance " + Num(doc.ModelAbsoluteTolerance) }
                 .Concat(Enumerable.Range(0, doc.Strings.Count).Select(i => "string " + Quote(doc.Strings.GetKey(i)) + " " + Quote(doc.Strings.GetValue(i))))),
-            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Select(l =>
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Where(l => !l.IsReference).Select(l =>
                 "layer " + Quote(l.FullPath) + " id=" + l.Id + " color=" + ColorText(l.Color)
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),
-            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc => doc.Groups.Select(g => "group " + Quote(g.Name) + " id=" + g.Id)),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc =>
+                Enumerable.Range(1, doc.HatchPatterns.Count - 1).Select(i => "hatchpattern " + Quote(doc.HatchPatterns[i].Name))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
+                Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
+            // A definition's objects follow the document's objects (ModelFile.ObjectsToWrite), each with block=<name>.
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.Select(d =>
-                "block " + Quote(d.Name) + " id=" + d.Id + " objects=" + string.Join(",", d.GetObjectIds()))),
+                "block " + Quote(d.Name) + " id=" + d.Id)),
         };
 
         internal static string ObjectText(RhinoObject o) => GeometryText(o.Geometry) + " " + AttributesText(o.Document, o.CommittedAttributes);
@@ -211,12 +225,15 @@ namespace Rhino.FileIO
             var trimmed = line.Trim();
             if (trimmed.Length == 0 || trimmed.StartsWith("#")) return;
             var args = Parse(trimmed);
+            ReadingDoc = doc;
             if (RecordReaders.TryGetValue(args.Kind, out var reader)) { reader(doc, args); return; }
             if (!GeometryParsers.TryGetValue(args.Kind, out var parse)) throw new FormatException("Unknown record kind '" + args.Kind + "'");
             var attributes = ReadAttributes(doc, args);
             var obj = RhinoObject.Create(parse(args), attributes);
             if (attributes.ObjectId == Guid.Empty) attributes.ObjectId = Guid.NewGuid();
-            doc.Objects.AddObject(obj);
+            var block = args.Get("block");
+            if (block != null) doc.InstanceDefinitions.AddMember(doc.InstanceDefinitions.Find(block) ?? throw new FormatException("No block definition " + block), obj);
+            else doc.Objects.AddObject(obj);
         }
     }
 }

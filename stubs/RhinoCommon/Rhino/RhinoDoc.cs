@@ -36,6 +36,8 @@ namespace Rhino
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
             Views = new ViewTable(this);
+            Groups = new GroupTable(this);
+            InstanceDefinitions = new InstanceDefinitionTable(this);
             Layers.Add(new Layer { Name = "Default" });
             if (!model) Documents.Add(this);
             Modified = false;
@@ -46,10 +48,11 @@ namespace Rhino
         internal bool IsModel { get; }
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
-        public GroupTable Groups { get; } = new GroupTable();
-        public InstanceDefinitionTable InstanceDefinitions { get; } = new InstanceDefinitionTable();
         public StringTable Strings { get; } = new StringTable();
         public ViewTable Views { get; }
+        public GroupTable Groups { get; }
+        public InstanceDefinitionTable InstanceDefinitions { get; }
+        public HatchPatternTable HatchPatterns { get; } = new HatchPatternTable();
         public Worksession Worksession { get; } = new Worksession();
         public string Path { get; internal set; }
         public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);

@@ -1,6 +1,5 @@
-// Stand-in for RhinoCommon's Rhino.UI panels, file dialogs and Eto glue: registered panels are created once
-// when first opened and told they are shown; the main window is a plain Eto window; a file dialog takes the
-// path typed as the next token.
+// Stand-in for RhinoCommon's Rhino.UI panels and Eto glue: registered panels are created once when first
+// opened and told they are shown; the main window is a plain Eto window.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,20 +35,6 @@ namespace Rhino.UI
             if (!Open.TryGetValue(panelId, out var panel))
                 Open[panelId] = panel = type.GetConstructor(new[] { typeof(uint) }) != null ? Activator.CreateInstance(type, serial) : Activator.CreateInstance(type);
             (panel as IPanel)?.PanelShown(serial, ShowPanelReason.Show);
-        }
-    }
-
-    public class OpenFileDialog
-    {
-        public string Title { get; set; }
-        public string Filter { get; set; }
-        public string FileName { get; set; }
-        public bool ShowOpenDialog()
-        {
-            var path = Runtime.Host.NextToken();
-            if (path == null || path.TrimStart('_').Equals("Cancel", StringComparison.OrdinalIgnoreCase)) return false;
-            FileName = path;
-            return true;
         }
     }
 
