@@ -24,8 +24,8 @@ namespace Corgi
             GetObject go = new GetObject();
             go.SetCommandPrompt("select geometry to move");
             go.GeometryFilter = ObjectType.AnyObject;
-            go.GetMultiple(1, 0);
             go.GroupSelect = true;
+            go.GetMultiple(1, 0);
             if (go.CommandResult() != Result.Success) return go.CommandResult();
 
             var objrefs = go.Objects();

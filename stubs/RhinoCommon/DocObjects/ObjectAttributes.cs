@@ -39,6 +39,11 @@ namespace Rhino.DocObjects
         public Color ObjectColor { get; set; } = Color.Black;
         public ActiveSpace Space { get; set; } = ActiveSpace.ModelSpace;
         public Guid ViewportId { get; set; }
+        public int WireDensity { get; set; } = 1;
+        public ObjectMaterialSource MaterialSource { get; set; } = ObjectMaterialSource.MaterialFromLayer;
+        public int MaterialIndex { get; set; } = -1;
+        /// <summary>Sets the object's material to the document material this render material stands for.</summary>
+        public Render.RenderMaterial RenderMaterial { set { MaterialIndex = value?.MaterialIndex ?? -1; } }
 
         public ObjectAttributes Duplicate()
         {
@@ -84,6 +89,8 @@ namespace Rhino.DocObjects
         public Color DrawColor(RhinoDoc document, Guid viewportId)
         {
             if (ColorSource == ObjectColorSource.ColorFromObject) return ObjectColor;
+            if (ColorSource == ObjectColorSource.ColorFromMaterial && MaterialSource == ObjectMaterialSource.MaterialFromObject
+                && document?.Materials.FindIndex(MaterialIndex) is Material material) return material.DiffuseColor;
             var layer = document?.Layers.FindIndex(LayerIndex);
             return layer?.Color ?? Color.Black;
         }

@@ -146,6 +146,12 @@ namespace Rhino.FileIO
             (doc, a) => a.Mode == ObjectMode.Normal ? new string[0] : new[] { "mode=" + a.Mode.ToString().ToLowerInvariant() },
             (doc, a) => a.GroupCount == 0 ? new string[0] : new[] { "groups=" + string.Join(",", a.GetGroupList()) },
             (doc, a) => a.GetUserStrings().AllKeys.Select(k => Pair("user." + k, a.GetUserString(k))),
+            (doc, a) => a.ColorSource == ObjectColorSource.ColorFromMaterial || a.ColorSource == ObjectColorSource.ColorFromParent
+                ? new[] { "colorsource=" + (a.ColorSource == ObjectColorSource.ColorFromMaterial ? "material" : "parent") } : new string[0],
+            (doc, a) => a.MaterialIndex < 0 ? new string[0] : new[] { "material=" + a.MaterialIndex },
+            (doc, a) => a.MaterialSource == ObjectMaterialSource.MaterialFromLayer ? new string[0]
+                : new[] { "materialsource=" + (a.MaterialSource == ObjectMaterialSource.MaterialFromObject ? "object" : "parent") },
+            (doc, a) => a.WireDensity == 1 ? new string[0] : new[] { "wiredensity=" + a.WireDensity },
         };
         internal static readonly Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>> AttributeReaders = new Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>>(StringComparer.OrdinalIgnoreCase)
         {
@@ -157,6 +163,10 @@ namespace Rhino.FileIO
             ["mode"] = (doc, a, v) => a.Mode = (ObjectMode)Enum.Parse(typeof(ObjectMode), v, true),
             ["groups"] = (doc, a, v) => { foreach (var g in v.Split(',')) { var i = int.Parse(g); while (doc.Groups.Count <= i) doc.Groups.Add(); a.AddToGroup(i); } },
             ["block"] = (doc, a, v) => { },
+            ["colorsource"] = (doc, a, v) => a.ColorSource = (ObjectColorSource)Enum.Parse(typeof(ObjectColorSource), "ColorFrom" + v, true),
+            ["material"] = (doc, a, v) => a.MaterialIndex = int.Parse(v, CultureInfo.InvariantCulture),
+            ["materialsource"] = (doc, a, v) => a.MaterialSource = (ObjectMaterialSource)Enum.Parse(typeof(ObjectMaterialSource), "MaterialFrom" + v, true),
+            ["wiredensity"] = (doc, a, v) => a.WireDensity = int.Parse(v, CultureInfo.InvariantCulture),
         };
         internal static string AttributesText(RhinoDoc doc, ObjectAttributes a) => string.Join(" ", AttributeWriters.SelectMany(w => w(doc, a)));
         internal static ObjectAttributes ReadAttributes(RhinoDoc doc, RecordArgs args)
@@ -180,6 +190,10 @@ namespace Rhino.FileIO
             ["string"] = (doc, a) => doc.Strings.SetString(a.Next(), a.Next()),
             ["group"] = (doc, a) => doc.Groups.Add(a.Next()),
             ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
+            ["material"] = (doc, a) => doc.Materials.Add(new Material
+            {
+                Name = a.Next(), DiffuseColor = a.Get("diffuse") == null ? Color.White : ParseColor(a.Get("diffuse")), BitmapTexturePath = a.Get("texture"),
+            }),
             ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))),
             ["layer"] = (doc, a) =>
             {
@@ -213,6 +227,8 @@ namespace Rhino.FileIO
                 Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.SelectMany(d =>
                 new[] { "block " + Quote(d.Name) + " id=" + d.Id }.Concat(d.GetObjects().Select(o => ObjectText(o) + " " + Pair("block", d.Name))))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.MaterialTable, doc => Enumerable.Range(0, doc.Materials.Count).Select(i => doc.Materials[i]).Select(m =>
+                "material " + Quote(m.Name) + " diffuse=" + ColorText(m.DiffuseColor) + (m.BitmapTexturePath == null ? "" : " " + Pair("texture", m.BitmapTexturePath)))),
         };
 
         internal static string ObjectText(RhinoObject o) => GeometryText(o.Geometry) + " " + AttributesText(o.Document, o.CommittedAttributes);

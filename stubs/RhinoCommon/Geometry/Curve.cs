@@ -200,6 +200,23 @@ namespace Rhino.Geometry
             return true;
         }
 
+        /// <summary>True when the curve lies on the circle through three of its points, within tolerance.</summary>
+        public bool IsArc() => IsArc(RhinoMath.ZeroTolerance);
+        public virtual bool IsArc(double tolerance)
+        {
+            var d = Domain;
+            var arc = new Arc(PointAt(d.T0), PointAt(d.ParameterAt(1.0 / 3)), PointAt(d.ParameterAt(2.0 / 3)));
+            if (!arc.IsValid) return false;
+            var breaks = SpanBreaks();
+            for (int i = 0; i + 1 < breaks.Length; i++)
+                for (int k = 0; k <= 8; k++)
+                {
+                    var p = PointAt(breaks[i] + (breaks[i + 1] - breaks[i]) * k / 8);
+                    if (Math.Abs(p.DistanceTo(arc.Center) - arc.Radius) > tolerance || Math.Abs(arc.Plane.DistanceTo(p)) > tolerance) return false;
+                }
+            return true;
+        }
+
         public override bool IsValid => Domain.IsIncreasing && GetLength() > 0;
         public override BoundingBox GetBoundingBox(bool accurate)
         {
@@ -291,6 +308,7 @@ namespace Rhino.Geometry
         }
         internal override double SpanLength(double a, double b) => _arc.Radius * _arc.Angle * (b - a) / Domain.Length;
         public override bool IsClosed => _arc.IsCircle;
+        public override bool IsArc(double tolerance) => true;
         public override bool Transform(Transform xform) { _arc.Transform(xform); return true; }
         public override GeometryBase Duplicate() => new ArcCurve(_arc) { Domain = Domain };
         public override bool Reverse()

@@ -50,6 +50,10 @@ namespace Rhino
         public GroupTable Groups { get; }
         public InstanceDefinitionTable InstanceDefinitions { get; }
         public HatchPatternTable HatchPatterns { get; } = new HatchPatternTable();
+        MaterialTable _materials;
+        public MaterialTable Materials => _materials ?? (_materials = new MaterialTable(this));
+        Render.RenderMaterialTable _renderMaterials;
+        public Render.RenderMaterialTable RenderMaterials => _renderMaterials ?? (_renderMaterials = new Render.RenderMaterialTable(this));
         public Worksession Worksession { get; } = new Worksession();
         public string Path { get; internal set; }
         public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);

@@ -66,6 +66,15 @@ namespace Rhino.DocObjects
         public string Description { get; set; } = "";
         public bool IsDeleted { get; internal set; }
         public RhinoObject[] GetObjects() => Objects.ToArray();
+        internal RhinoDoc Document;
+        /// <summary>The instances of this definition: 0 the document's own, 1 (or 2) also those nested in definitions.</summary>
+        public InstanceObject[] GetReferences(int wheretoLook)
+        {
+            if (Document == null) return new InstanceObject[0];
+            var objects = Document.Objects.All;
+            if (wheretoLook > 0) objects = objects.Concat(Document.InstanceDefinitions.SelectMany(d => d.Objects));
+            return objects.OfType<InstanceObject>().Where(o => ((InstanceReferenceGeometry)o.Geometry).ParentIdefId == Id).ToArray();
+        }
     }
 }
 
@@ -87,6 +96,7 @@ namespace Rhino.DocObjects.Tables
         internal InstanceDefinition Add(string name, Guid id)
         {
             var def = new InstanceDefinition(_definitions.Count, name, id == Guid.Empty ? Guid.NewGuid() : id);
+            def.Document = _doc;
             _definitions.Add(def);
             return def;
         }

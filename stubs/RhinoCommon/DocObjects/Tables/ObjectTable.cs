@@ -19,6 +19,8 @@ namespace Rhino.DocObjects
         public bool SelectedObjectsFilter { get; set; }
         public int LayerIndexFilter { get; set; } = -1;
         public string NameFilter { get; set; }
+        /// <summary>Only objects that are visible: not hidden, and on a visible layer.</summary>
+        public bool VisibleFilter { get; set; }
 
         internal bool Accepts(RhinoObject o)
         {
@@ -30,6 +32,7 @@ namespace Rhino.DocObjects
             if (o.IsReference && !ReferenceObjects) return false;
             if (SelectedObjectsFilter && o.IsSelected(false) == 0) return false;
             if (LayerIndexFilter >= 0 && o.CommittedAttributes.LayerIndex != LayerIndexFilter) return false;
+            if (VisibleFilter && (!o.Visible || !(o.Document?.Layers.FindIndex(o.CommittedAttributes.LayerIndex)?.IsVisible ?? true))) return false;
             if (NameFilter != null && !string.Equals(o.CommittedAttributes.Name, NameFilter, StringComparison.OrdinalIgnoreCase)) return false;
             return true;
         }
@@ -101,6 +104,10 @@ namespace Rhino.DocObjects.Tables
         public RhinoObject[] FindByLayer(Layer layer) =>
             layer == null ? new RhinoObject[0] : _objects.Where(o => !o.IsDeleted && o.CommittedAttributes.LayerIndex == layer.Index).ToArray();
         public RhinoObject[] FindByLayer(string layerName) => FindByLayer(_doc.Layers.FindName(layerName));
+        public RhinoObject[] FindByFilter(ObjectEnumeratorSettings filter) => _objects.Where(filter.Accepts).ToArray();
+        /// <summary>The objects whose user text has the key (ignoring case) with that value (matched with case or not).</summary>
+        public RhinoObject[] FindByUserString(string key, string value, bool caseSensitive) =>
+            All.Where(o => string.Equals(o.CommittedAttributes.GetUserString(key), value, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase)).ToArray();
         public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter) => GetObjectList(new ObjectEnumeratorSettings { ObjectTypeFilter = typeFilter });
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) => _objects.Where(settings.Accepts).ToList();
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => !o.IsDeleted && o.IsSelected(false) != 0).ToList();
