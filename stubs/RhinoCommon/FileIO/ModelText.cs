@@ -117,6 +117,12 @@ namespace Rhino.FileIO
                 }
                 return new NurbsCurve(degree, cps, knots);
             },
+            ["polycurve"] = a =>
+            {
+                var polycurve = new PolyCurve();
+                while (a.HasMore) { var segment = Parse(a.Next()); polycurve.Append((Curve)GeometryParsers[segment.Kind](segment)); }
+                return polycurve;
+            },
             ["planesurface"] = a =>
             {
                 var plane = new Plane(a.Point(), a.Vector(), a.Vector());
