@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Eto.Forms;
@@ -50,7 +51,8 @@ namespace Corgi.Tests
         [Fact]
         public void AnalyzeFileSizeFillsThePanelFromTheSavedFile()
         {
-            Save(Model, "model.3dm");
+            File.WriteAllBytes(PathIn("brick.png"), new byte[2048]);
+            Save(Model + "material Brick \"texture=" + PathIn("brick.png") + "\"\n", "model.3dm");
             var output = RunAnalysis("AnalyzeFileSize");
 
             Assert.Contains("AnalyzeFileSize: model.3dm is ", output);
@@ -64,7 +66,8 @@ namespace Corgi.Tests
             Assert.Equal(new[] { "Chair" }, Column("Blocks", 0));
             Assert.Equal(new[] { "2 definition members, 2 instances" }, Column("Blocks", 3));
             Assert.Equal(new[] { "Chairs", "Walls" }, Column("Groups", 0).OrderBy(n => n));
-            Assert.Empty(Grid("Textures").DataStore);
+            Assert.Equal(new[] { "brick.png" }, Column("Textures", 0));
+            Assert.Equal(new[] { "2 KB" }, Column("Textures", 1));
             Assert.Equal(new[] { "Corgi" }, Column("Plug-in Data", 0));
             Assert.Contains("Objects", AnalyzeFileSizePanel.Instance.Children.OfType<Drawable>().Single().Painted.Texts);
         }

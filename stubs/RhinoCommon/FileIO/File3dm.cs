@@ -3,7 +3,7 @@
 // reading as a document (ModelFile, ModelText), into a headless model that is no open document and raises no
 // document events; its objects are the object table's records in file order (the document's objects, then
 // the block definitions' objects); each plug-in's user table is kept by its id, not handed to the plug-in.
-// The host embeds no files and saves no textures, so a model read here has none.
+// Its textures are its materials' bitmap textures; the host embeds no files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +27,8 @@ namespace Rhino.FileIO
             AllInstanceDefinitions = new File3dmInstanceDefinitionTable(model.InstanceDefinitions.Select(d =>
                 new InstanceDefinitionGeometry(d.Name, d.Id, d.GetObjects().Select(o => o.Id))));
             PlugInData = plugIns.Select(id => new File3dmPlugInData(id)).ToList();
+            RenderTextures = Enumerable.Range(0, model.Materials.Count).Select(i => model.Materials[i])
+                .Where(m => !m.IsDeleted && m.BitmapTexturePath != null).Select(m => new RenderTexture(m.BitmapTexturePath)).ToList();
         }
 
         /// <summary>The file read, or null when it is no readable .3dm file.</summary>
@@ -47,7 +49,7 @@ namespace Rhino.FileIO
         public GroupTable AllGroups => _model.Groups;
         public File3dmInstanceDefinitionTable AllInstanceDefinitions { get; }
         public IEnumerable<File3dmEmbeddedFile> EmbeddedFiles => Enumerable.Empty<File3dmEmbeddedFile>();
-        public IEnumerable<RenderTexture> RenderTextures => Enumerable.Empty<RenderTexture>();
+        public IEnumerable<RenderTexture> RenderTextures { get; }
         public IEnumerable<File3dmPlugInData> PlugInData { get; }
         public void Dispose() { }
     }

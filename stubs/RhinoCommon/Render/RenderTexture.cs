@@ -1,12 +1,13 @@
-// Stand-in for RhinoCommon's RenderTexture (Rhino.Render): a texture's id and the image file it reads. The
-// host saves no textures, so none is made yet.
+// Stand-in for RhinoCommon's RenderTexture (Rhino.Render): a texture's id and the image file it reads. So far
+// only a File3dm makes them, one for each of its materials' bitmap textures.
 using System;
 
 namespace Rhino.Render
 {
-    public abstract class RenderTexture
+    public class RenderTexture
     {
-        public Guid Id { get; protected set; }
-        public string Filename { get; protected set; }
+        internal RenderTexture(string filename) { Filename = filename; }
+        public Guid Id { get; } = Guid.NewGuid();
+        public string Filename { get; }
     }
 }
