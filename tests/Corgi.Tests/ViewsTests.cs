@@ -148,12 +148,17 @@ namespace Corgi.Tests
             Assert.Equal(new Point3d(0, 0, 6), ((Point)Obj(A + "2").Geometry).Location);
         }
 
-        static void SaveZBuffer(Action<Control[]> edit) => Window.ModalShown = w =>
+        // the capture is blank: the view's background, here 190 gray
+        static void SaveZBuffer(Action<Control[]> edit)
         {
-            var controls = w.Children.ToArray();
-            edit(controls);
-            controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
-        };
+            Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor = System.Drawing.Color.FromArgb(190, 190, 190);
+            Window.ModalShown = w =>
+            {
+                var controls = w.Children.ToArray();
+                edit(controls);
+                controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+            };
+        }
 
         [Fact]
         public void ZBufferSavesTheEditedCaptureAsAnImage()
@@ -164,14 +169,14 @@ namespace Corgi.Tests
             using (var image = new System.Drawing.Bitmap(path))
             {
                 Assert.Equal(new System.Drawing.Size(800, 600), image.Size);
-                Assert.Equal(255 - 190, image.GetPixel(400, 300).R); // the blank capture's background, inverted
+                Assert.Equal(255 - 190, image.GetPixel(400, 300).R);
             }
         }
 
         [Fact]
         public void ZBufferSlidersClipDarkAndBrightValues()
         {
-            // the blank capture's brightness is 190/255 = 0.75: under a 0.8 minimum it turns black, over a 0.5 maximum white
+            // a brightness of 190/255 = 0.75 is under a 0.8 minimum (black) and over a 0.5 maximum (white)
             foreach (var (slider, value, expected) in new[] { (0, 80, 0), (1, 50, 255) })
             {
                 var path = PathIn("z" + slider + ".bmp");

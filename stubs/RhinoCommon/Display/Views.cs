@@ -134,6 +134,9 @@ namespace Rhino.Display
             worldLine = new Line(toWorld * new Point3d(screenX, screenY, 0), toWorld * new Point3d(screenX, screenY, 1));
             return true;
         }
+
+        /// <summary>Display is plain: the camera stays where it is.</summary>
+        public bool ZoomExtentsSelected() => true;
     }
 
     public class RhinoView

@@ -27,22 +27,25 @@ namespace Rhino
         public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
         public static event EventHandler<RhinoTransformObjectsEventArgs> BeforeTransformObjects;
 
-        internal RhinoDoc(bool headless)
+        /// <summary>A model (a File3dm's records) is no open document and raises no document events.</summary>
+        internal RhinoDoc(bool headless, bool model = false)
         {
             RuntimeSerialNumber = _nextSerial++;
             IsHeadless = headless;
+            IsModel = model;
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
             Views = new ViewTable(this);
             Groups = new GroupTable(this);
             InstanceDefinitions = new InstanceDefinitionTable(this);
             Layers.Add(new Layer { Name = "Default" });
-            Documents.Add(this);
+            if (!model) Documents.Add(this);
             Modified = false;
         }
 
         public uint RuntimeSerialNumber { get; }
         public bool IsHeadless { get; }
+        internal bool IsModel { get; }
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
         public StringTable Strings { get; } = new StringTable();
@@ -51,6 +54,10 @@ namespace Rhino
         public GroupTable Groups { get; }
         public InstanceDefinitionTable InstanceDefinitions { get; }
         public HatchPatternTable HatchPatterns { get; } = new HatchPatternTable();
+        MaterialTable _materials;
+        public MaterialTable Materials => _materials ?? (_materials = new MaterialTable(this));
+        Render.RenderMaterialTable _renderMaterials;
+        public Render.RenderMaterialTable RenderMaterials => _renderMaterials ?? (_renderMaterials = new Render.RenderMaterialTable(this));
         public Worksession Worksession { get; } = new Worksession();
         public string Path { get; internal set; }
         public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);
@@ -133,7 +140,7 @@ namespace Rhino
             return true;
         }
 
-        internal static void RaiseAddRhinoObject(RhinoObject o) => AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o));
+        internal static void RaiseAddRhinoObject(RhinoObject o) { if (o.Document?.IsModel != true) AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o)); }
         internal static void RaiseDeleteRhinoObject(RhinoObject o) => DeleteRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o));
         internal static void RaiseReplaceRhinoObject(RhinoObject oldObject, RhinoObject newObject) =>
             ReplaceRhinoObject?.Invoke(null, new RhinoReplaceObjectEventArgs(oldObject, newObject));

@@ -30,8 +30,11 @@ namespace Rhino.UI
         public static void OpenPanel(Guid panelId)
         {
             if (!Registered.TryGetValue(panelId, out var type)) return;
-            if (!Open.TryGetValue(panelId, out var panel)) Open[panelId] = panel = Activator.CreateInstance(type);
-            (panel as IPanel)?.PanelShown(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0, ShowPanelReason.Show);
+            var serial = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0;
+            // Rhino hands the document's serial number to a panel constructor that takes one.
+            if (!Open.TryGetValue(panelId, out var panel))
+                Open[panelId] = panel = type.GetConstructor(new[] { typeof(uint) }) != null ? Activator.CreateInstance(type, serial) : Activator.CreateInstance(type);
+            (panel as IPanel)?.PanelShown(serial, ShowPanelReason.Show);
         }
     }
 
