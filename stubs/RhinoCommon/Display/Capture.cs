@@ -8,7 +8,6 @@ namespace Rhino.Display
 
     public class ZBufferCapture
     {
-        public ZBufferCapture(RhinoViewport viewport) { Viewport = viewport; }
-        internal RhinoViewport Viewport { get; }
+        public ZBufferCapture(RhinoViewport viewport) { }
     }
 }
