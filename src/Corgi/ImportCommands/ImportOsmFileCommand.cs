@@ -61,8 +61,10 @@ namespace Corgi
             Result numberResult2 = RhinoGet.GetNumber("longitude", true, ref lon);
             if (numberResult2 != Result.Success) return numberResult2;
 
-            doc.EarthAnchorPoint.EarthBasepointLatitude = lat;
-            doc.EarthAnchorPoint.EarthBasepointLongitude = lon;
+            EarthAnchorPoint earthAnchorPoint = doc.EarthAnchorPoint;
+            earthAnchorPoint.EarthBasepointLatitude = lat;
+            earthAnchorPoint.EarthBasepointLongitude = lon;
+            doc.EarthAnchorPoint = earthAnchorPoint;
             // import OSMs
             RhinoApp.WriteLine(" ");
             RhinoApp.WriteLine("loading OSM data");

@@ -86,5 +86,6 @@ namespace Rhino.Display
         internal void Clear() { DrawnObjects.Clear(); DrawnCurves.Clear(); }
         public void DrawCurve(Curve curve, Color color, int thickness) => DrawnCurves.Add(curve);
         public void DrawCurve(Curve curve, Color color) => DrawnCurves.Add(curve);
+        public void DrawLine(Point3d from, Point3d to, Color color) => DrawnCurves.Add(new LineCurve(from, to));
     }
 }

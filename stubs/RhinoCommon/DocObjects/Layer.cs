@@ -15,6 +15,7 @@ namespace Rhino.DocObjects
         public Guid Id { get; set; } = Guid.NewGuid();
         public Guid ParentLayerId { get; set; }
         public Color Color { get; set; } = Color.Black;
+        public double PlotWeight { get; set; }
         public bool IsVisible { get; set; } = true;
         public bool IsLocked { get; set; }
         public bool IsDeleted { get; internal set; }

@@ -23,6 +23,8 @@ namespace Rhino.DocObjects
     public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
     public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1, MaterialFromParent = 3 }
     public enum ActiveSpace { None = 0, ModelSpace = 1, PageSpace = 2 }
+    public enum ObjectPlotColorSource { PlotColorFromLayer = 0, PlotColorFromObject = 1, PlotColorFromDisplay = 2, PlotColorFromParent = 3 }
+    public enum ObjectPlotWeightSource { PlotWeightFromLayer = 0, PlotWeightFromObject = 1, PlotWeightFromParent = 3 }
 
     public class ObjectAttributes
     {
@@ -39,6 +41,10 @@ namespace Rhino.DocObjects
         public Color ObjectColor { get; set; } = Color.Black;
         public ActiveSpace Space { get; set; } = ActiveSpace.ModelSpace;
         public Guid ViewportId { get; set; }
+        public int DisplayOrder { get; set; }
+        public ObjectPlotColorSource PlotColorSource { get; set; } = ObjectPlotColorSource.PlotColorFromLayer;
+        public ObjectPlotWeightSource PlotWeightSource { get; set; } = ObjectPlotWeightSource.PlotWeightFromLayer;
+        public double PlotWeight { get; set; }
 
         public ObjectAttributes Duplicate()
         {

@@ -123,6 +123,7 @@ namespace Rhino.FileIO
                 var u = a.Next().Split(',').Select(ParseDouble).ToArray(); var v = a.Next().Split(',').Select(ParseDouble).ToArray();
                 return new PlaneSurface(plane, new Interval(u[0], u[1]), new Interval(v[0], v[1]));
             },
+            ["polycurve"] = PolyCurve.Parse,
             ["brep"] = Brep.Parse,
             ["mesh"] = Mesh.Parse,
             ["hatch"] = Hatch.Parse,
@@ -180,6 +181,7 @@ namespace Rhino.FileIO
             ["string"] = (doc, a) => doc.Strings.SetString(a.Next(), a.Next()),
             ["group"] = (doc, a) => doc.Groups.Add(a.Next()),
             ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
+            ["earthanchor"] = (doc, a) => doc.EarthAnchorPoint = EarthAnchorPoint.Parse(a),
             ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))),
             ["layer"] = (doc, a) =>
             {
@@ -204,6 +206,7 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => new[]
                 { "units " + doc.ModelUnitSystem, "tolerance " + Num(doc.ModelAbsoluteTolerance) }
                 .Concat(Enumerable.Range(0, doc.Strings.Count).Select(i => "string " + Quote(doc.Strings.GetKey(i)) + " " + Quote(doc.Strings.GetValue(i))))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.EarthAnchorPoint.Record()),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Where(l => !l.IsReference).Select(l =>
                 "layer " + Quote(l.FullPath) + " id=" + l.Id + " color=" + ColorText(l.Color)
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),

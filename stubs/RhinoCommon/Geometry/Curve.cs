@@ -212,6 +212,53 @@ namespace Rhino.Geometry
         public abstract bool Reverse();
         public abstract NurbsCurve ToNurbsCurve();
         public Curve DuplicateCurve() => (Curve)Duplicate();
+        /// <summary>The piece over a sub-domain (increasing, inside the domain), or null.</summary>
+        public virtual Curve Trim(Interval domain) => ToNurbsCurve()?.Trim(domain);
+
+        /// <summary>The plane of a planar curve: fitted to its samples, all within the tolerance of it.</summary>
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            var pts = Brep.SamplePoints(this);
+            if (!Plane.FitPlaneToPoints(pts, out plane)) return false;
+            var fitted = plane;
+            if (pts.All(p => Math.Abs(fitted.DistanceTo(p)) <= tolerance)) return true;
+            plane = Plane.Unset;
+            return false;
+        }
+
+        /// <summary>Joins curves whose ends meet within the tolerance (reversing pieces as needed) into polycurves; the rest come back as they are.</summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
+        {
+            var pool = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            var joined = new List<Curve>();
+            while (pool.Count > 0)
+            {
+                var chain = new List<Curve> { pool[0] };
+                pool.RemoveAt(0);
+                for (bool grew = true; grew;)
+                {
+                    grew = false;
+                    Point3d start = chain[0].PointAtStart, end = chain[chain.Count - 1].PointAtEnd;
+                    if ((chain.Count > 1 || chain[0].IsClosed) && start.DistanceTo(end) <= joinTolerance) break;
+                    for (int i = 0; i < pool.Count && !grew; i++)
+                    {
+                        var c = pool[i];
+                        grew = true;
+                        if (c.PointAtStart.DistanceTo(end) <= joinTolerance) chain.Add(c);
+                        else if (c.PointAtEnd.DistanceTo(end) <= joinTolerance) { c.Reverse(); chain.Add(c); }
+                        else if (c.PointAtEnd.DistanceTo(start) <= joinTolerance) chain.Insert(0, c);
+                        else if (c.PointAtStart.DistanceTo(start) <= joinTolerance) { c.Reverse(); chain.Insert(0, c); }
+                        else grew = false;
+                        if (grew) pool.RemoveAt(i);
+                    }
+                }
+                if (chain.Count == 1) { joined.Add(chain[0]); continue; }
+                var poly = new PolyCurve();
+                foreach (var c in chain) poly.Append(c);
+                joined.Add(poly);
+            }
+            return joined.ToArray();
+        }
 
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) =>
             NurbsCurve.Interpolate(points.ToArray(), degree, knots);
@@ -304,5 +351,76 @@ namespace Rhino.Geometry
         internal override IEnumerable<string> TextArgs() => _arc.IsCircle
             ? new[] { _arc.Center.ToString(), ModelText.Num(_arc.Radius), _arc.Plane.ZAxis.ToString(), _arc.Plane.XAxis.ToString() }
             : new[] { _arc.StartPoint.ToString(), _arc.MidPoint.ToString(), _arc.EndPoint.ToString() };
+    }
+
+    /// <summary>Curves joined end to end; segment i runs over its own piece of the domain, laid one after another.</summary>
+    public class PolyCurve : Curve
+    {
+        readonly List<Curve> _segments = new List<Curve>();
+        public int SegmentCount => _segments.Count;
+        public Curve SegmentCurve(int index) => _segments[index];
+        public bool Append(Curve curve)
+        {
+            if (curve == null) return false;
+            if (curve is PolyCurve poly) { foreach (var s in poly._segments) Append(s); return true; }
+            var c = curve.DuplicateCurve();
+            if (_segments.Count > 0) { var t = Domain.T1; c.Domain = new Interval(t, t + c.Domain.Length); }
+            _segments.Add(c);
+            return true;
+        }
+        public override Interval Domain
+        {
+            get { return _segments.Count == 0 ? new Interval(0, 0) : new Interval(_segments[0].Domain.T0, _segments[_segments.Count - 1].Domain.T1); }
+            set
+            {
+                var d = Domain;
+                foreach (var s in _segments) s.Domain = new Interval(value.ParameterAt(d.NormalizedParameterAt(s.Domain.T0)), value.ParameterAt(d.NormalizedParameterAt(s.Domain.T1)));
+            }
+        }
+        Curve SegmentAt(double t) => _segments.FirstOrDefault(s => t < s.Domain.T1) ?? _segments[_segments.Count - 1];
+        internal override double[] SpanBreaks() => _segments.SelectMany(s => s.SpanBreaks()).Distinct().ToArray();
+        public override Point3d PointAt(double t) => SegmentAt(t).PointAt(t);
+        public override Vector3d DerivativeAt(double t) => SegmentAt(t).DerivativeAt(t);
+        internal override double SpanLength(double a, double b) => SegmentAt(0.5 * (a + b)).SpanLength(a, b);
+        public override bool Transform(Transform xform) { foreach (var s in _segments) s.Transform(xform); return true; }
+        public override GeometryBase Duplicate() { var p = new PolyCurve(); foreach (var s in _segments) p._segments.Add(s.DuplicateCurve()); return p; }
+        public override bool Reverse()
+        {
+            var t = Domain.T0;
+            _segments.Reverse();
+            foreach (var s in _segments) { var length = s.Domain.Length; s.Reverse(); s.Domain = new Interval(t, t + length); t += length; }
+            return true;
+        }
+        /// <summary>One NURBS curve when the segments' NURBS forms share a degree; null otherwise (no degree elevation here).</summary>
+        public override NurbsCurve ToNurbsCurve()
+        {
+            var parts = _segments.Select(s => s.ToNurbsCurve()).ToList();
+            if (parts.Count == 0 || parts.Any(n => n == null || n.Degree != parts[0].Degree)) return null;
+            int p = parts[0].Degree;
+            var cps = parts[0].Points.ToList(); var knots = parts[0].Knots.ToList();
+            foreach (var n in parts.Skip(1))
+            {
+                var w = cps[cps.Count - 1].Weight / n.Points[0].Weight;
+                cps.AddRange(n.Points.Skip(1).Select(cp => new ControlPoint(cp.Location, cp.Weight * w)));
+                knots.AddRange(n.Knots.Skip(p));
+            }
+            return new NurbsCurve(p, cps, knots);
+        }
+        /// <summary>Text form: "seg" and each segment's text form, in order.</summary>
+        internal override string TextKind => "polycurve";
+        internal override IEnumerable<string> TextArgs() => _segments.SelectMany(s => new[] { "seg", s.TextKind }.Concat(s.TextArgs()));
+        internal static PolyCurve Parse(RecordArgs a)
+        {
+            var poly = new PolyCurve();
+            var tokens = a.Positional;
+            for (int i = 0; i < tokens.Count;)
+            {
+                var kind = tokens[i + 1]; int end = i + 2;
+                while (end < tokens.Count && tokens[end] != "seg") end++;
+                poly.Append((Curve)ModelText.GeometryParsers[kind](new RecordArgs(kind, tokens.GetRange(i + 2, end - i - 2), new List<KeyValuePair<string, string>>())));
+                i = end;
+            }
+            return poly;
+        }
     }
 }

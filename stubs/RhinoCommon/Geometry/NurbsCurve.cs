@@ -123,6 +123,35 @@ namespace Rhino.Geometry
         }
         public override NurbsCurve ToNurbsCurve() => (NurbsCurve)Duplicate();
 
+        /// <summary>The exact piece over a sub-domain: both ends are inserted as knots of full multiplicity (Boehm).</summary>
+        public override Curve Trim(Interval domain)
+        {
+            var d = Domain; int p = Degree;
+            double t0 = domain.T0, t1 = domain.T1, eps = 1e-9 * Math.Max(1, d.Length);
+            if (!(t0 < t1) || t0 < d.T0 - eps || t1 > d.T1 + eps) return null;
+            var u = FullKnots().ToList();
+            var h = Points.Select(cp => new[] { cp.Location.X * cp.Weight, cp.Location.Y * cp.Weight, cp.Location.Z * cp.Weight, cp.Weight }).ToList();
+            double Snap(double t) { foreach (var k in u) if (Math.Abs(k - t) <= eps) return k; return t; }
+            t0 = Snap(Math.Max(d.T0, t0)); t1 = Snap(Math.Min(d.T1, t1));
+            foreach (var t in new[] { t0, t1 })
+                while (u.Count(k => k == t) < p)
+                {
+                    int span = u.FindLastIndex(k => k <= t);
+                    var q = new List<double[]>();
+                    for (int i = 0; i <= h.Count; i++)
+                    {
+                        if (i <= span - p) q.Add(h[i]);
+                        else if (i > span) q.Add(h[i - 1]);
+                        else { double a = (t - u[i]) / (u[i + p] - u[i]); q.Add(Enumerable.Range(0, 4).Select(j => a * h[i][j] + (1 - a) * h[i - 1][j]).ToArray()); }
+                    }
+                    h = q; u.Insert(span + 1, t);
+                }
+            int s0 = u.LastIndexOf(t0) - p + 1, s1 = u.IndexOf(t1);
+            var cps = h.GetRange(s0 - 1, s1 - s0 + 1).Select(v => new ControlPoint(new Point3d(v[0] / v[3], v[1] / v[3], v[2] / v[3]), v[3]));
+            var knots = Enumerable.Repeat(t0, p).Concat(u.GetRange(s0 + p, s1 - s0 - p)).Concat(Enumerable.Repeat(t1, p));
+            return new NurbsCurve(p, cps, knots);
+        }
+
         internal static NurbsCurve FromArc(Arc arc, Interval domain)
         {
             // rational quadratic with up to four 90-degree pieces
@@ -206,5 +235,13 @@ namespace Rhino.Geometry
         internal override IEnumerable<string> TextArgs() =>
             new[] { Degree.ToString(), string.Join(",", Knots.Select(ModelText.Num)) }
             .Concat(Points.Select(cp => cp.Weight == 1 ? cp.Location.ToString() : cp.Location + "," + ModelText.Num(cp.Weight)));
+    }
+
+    /// <summary>A Bezier curve: its control points, as a clamped NURBS of one span (domain 0 to 1).</summary>
+    public class BezierCurve
+    {
+        readonly Point3d[] _points;
+        public BezierCurve(IEnumerable<Point3d> controlPoints) { _points = controlPoints.ToArray(); }
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, _points.Length - 1, _points);
     }
 }

@@ -98,6 +98,10 @@ namespace Rhino.Geometry
         public double M21 { get => this[2, 1]; set => this[2, 1] = value; }
         public double M22 { get => this[2, 2]; set => this[2, 2] = value; }
         public double M23 { get => this[2, 3]; set => this[2, 3] = value; }
+        public double M30 { get => this[3, 0]; set => this[3, 0] = value; }
+        public double M31 { get => this[3, 1]; set => this[3, 1] = value; }
+        public double M32 { get => this[3, 2]; set => this[3, 2] = value; }
+        public double M33 { get => this[3, 3]; set => this[3, 3] = value; }
         public static Transform Identity => new Transform(1);
         public bool IsIdentity { get { for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) if (this[i, j] != (i == j ? 1 : 0)) return false; return true; } }
         public bool IsValid => _m != null;

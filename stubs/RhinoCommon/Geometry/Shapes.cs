@@ -145,4 +145,27 @@ namespace Rhino.Geometry
         public BoundingBox BoundingBox() => new ArcCurve(this).GetBoundingBox(true);
         public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
     }
+
+    public struct Ellipse
+    {
+        readonly Plane _plane; readonly double _r1, _r2;
+        public Ellipse(Plane plane, double radius1, double radius2) { _plane = plane; _r1 = radius1; _r2 = radius2; }
+        public bool IsValid => _plane.IsValid && _r1 > 0 && _r2 > 0;
+        /// <summary>The unit circle's rational quadratic NURBS in the plane, scaled along the plane's axes (domain 0 to 2 pi).</summary>
+        public NurbsCurve ToNurbsCurve()
+        {
+            if (!IsValid) return null;
+            var n = new Circle(_plane, 1).ToNurbsCurve();
+            n.Transform(Transform.Scale(_plane, _r1, _r2, 1));
+            return n;
+        }
+    }
+
+    public struct Rectangle3d
+    {
+        readonly Plane _plane; readonly Interval _x, _y;
+        public Rectangle3d(Plane plane, Interval x, Interval y) { _plane = plane; _x = x; _y = y; }
+        public NurbsCurve ToNurbsCurve() => new Polyline(new[] { _plane.PointAt(_x.T0, _y.T0), _plane.PointAt(_x.T1, _y.T0),
+            _plane.PointAt(_x.T1, _y.T1), _plane.PointAt(_x.T0, _y.T1), _plane.PointAt(_x.T0, _y.T0) }).ToNurbsCurve();
+    }
 }

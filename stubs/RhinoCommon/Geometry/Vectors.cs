@@ -82,6 +82,7 @@ namespace Rhino.Geometry
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static Vector3d Multiply(Vector3d v, double s) => v * s;
+        public static double Multiply(Vector3d a, Vector3d b) => a * b;
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
@@ -92,6 +93,7 @@ namespace Rhino.Geometry
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public static implicit operator Vector3d(Vector3f v) => new Vector3d(v);
+        public static explicit operator Vector3d(Point3d p) => new Vector3d(p);
         public bool Equals(Vector3d other) => this == other;
         public override bool Equals(object obj) => obj is Vector3d v && this == v;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);

@@ -62,6 +62,18 @@ namespace Rhino.Input
 
         public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
             GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
+
+        /// <summary>The off or on option name sets the value; Enter (when accepted) keeps it.</summary>
+        public static Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool boolValue)
+        {
+            var go = new GetOption();
+            go.SetCommandPrompt(prompt);
+            go.AcceptNothing(acceptNothing);
+            go.AddOption(offPrompt);
+            var on = go.AddOption(onPrompt);
+            if (go.Get() == GetResult.Option) boolValue = go.OptionIndex() == on;
+            return go.CommandResult() == Result.Nothing ? Result.Success : go.CommandResult();
+        }
     }
 }
 
@@ -94,7 +106,7 @@ namespace Rhino.Input.Custom
     }
 
     /// <summary>The prompt machinery all gets share: the prompt, its options, and its result.</summary>
-    public abstract class GetBaseClass
+    public abstract class GetBaseClass : IDisposable
     {
         readonly List<CommandLineOption> _options = new List<CommandLineOption>();
         readonly List<Action<string, Func<string>>> _setters = new List<Action<string, Func<string>>>();
@@ -159,6 +171,8 @@ namespace Rhino.Input.Custom
             }
             return token;
         }
+
+        public void Dispose() { }
 
         public Commands.Result CommandResult()
         {
@@ -269,6 +283,51 @@ namespace Rhino.Input.Custom
                 if (handled != GetResult.NoResult) return Result = handled;
                 RhinoApp.WriteLine("Not an option here: " + token);
             }
+        }
+    }
+
+    /// <summary>A point typed as "x,y,z" (or "x,y"). Nothing is drawn while picking, so DynamicDraw is not raised.</summary>
+    public class GetPoint : GetBaseClass
+    {
+        Point3d _point;
+        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
+        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
+        public Point3d Point() => _point;
+        public GetResult Get()
+        {
+            while (true)
+            {
+                var token = NextAnswer(out var handled);
+                if (handled == GetResult.Option || (handled == GetResult.Cancel && token == null) || Is(token, "Enter")) return Result = handled;
+                var parts = token.Split(',');
+                var xyz = new double[3];
+                if (parts.Length >= 2 && parts.Length <= 3 && parts.Select((p, i) => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out xyz[i])).All(ok => ok))
+                {
+                    _point = new Point3d(xyz[0], xyz[1], xyz[2]);
+                    return Result = GetResult.Point;
+                }
+                RhinoApp.WriteLine("Not a point: " + token);
+            }
+        }
+    }
+
+    public class GetPointDrawEventArgs : Display.DrawEventArgs
+    {
+        internal GetPointDrawEventArgs(RhinoDoc doc, Point3d currentPoint) : base(doc, null, new Display.DisplayPipeline()) { CurrentPoint = currentPoint; }
+        public Point3d CurrentPoint { get; }
+    }
+
+    /// <summary>A string: the next token as typed.</summary>
+    public class GetString : GetBaseClass
+    {
+        string _string;
+        public string StringResult() => _string;
+        public GetResult Get()
+        {
+            var token = NextAnswer(out var handled);
+            if (handled == GetResult.Option || (handled == GetResult.Cancel && token == null) || Is(token, "Enter")) return Result = handled;
+            _string = token;
+            return Result = GetResult.String;
         }
     }
 }

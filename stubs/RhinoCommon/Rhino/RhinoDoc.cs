@@ -57,6 +57,9 @@ namespace Rhino
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1);
+        EarthAnchorPoint _earthAnchorPoint = new EarthAnchorPoint();
+        /// <summary>A copy of the document's earth anchor point; assigning one keeps a copy of it.</summary>
+        public EarthAnchorPoint EarthAnchorPoint { get { return _earthAnchorPoint.Copy(); } set { _earthAnchorPoint = value.Copy(); } }
 
         public static RhinoDoc[] OpenDocuments() => Documents.ToArray();
         public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => Documents.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);

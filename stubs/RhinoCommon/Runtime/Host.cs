@@ -117,6 +117,9 @@ namespace Rhino.Runtime
             return true;
         }
 
+        /// <summary>True while the macro being run has tokens left (no more input is read).</summary>
+        internal static bool HasToken => _tokens.Count > 0;
+
         /// <summary>The next token that answers a prompt, or null when there is none.</summary>
         internal static string NextToken()
         {

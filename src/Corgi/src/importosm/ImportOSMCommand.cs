@@ -22,7 +22,7 @@ namespace Corgi
 {
     public class ImportOSMCommand : Command
     {
-        private static readonly string[] overpassEndpoints = new string[]
+        private static string[] overpassEndpoints => Environment.GetEnvironmentVariable("CORGI_OVERPASS_ENDPOINTS")?.Split(' ') ?? new string[]
         {
             "https://overpass-api.de/api/interpreter?data=",
             "https://overpass.kumi.systems/api/interpreter?data=",

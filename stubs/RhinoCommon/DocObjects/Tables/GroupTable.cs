@@ -24,6 +24,7 @@ namespace Rhino.DocObjects.Tables
         internal GroupTable(RhinoDoc doc) { _doc = doc; }
 
         public int Count => _groups.Count;
+        public Group this[int groupIndex] => FindIndex(groupIndex);
         public Group FindIndex(int groupIndex) => groupIndex >= 0 && groupIndex < _groups.Count ? _groups[groupIndex] : null;
         public Group FindName(string name) => _groups.FirstOrDefault(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase));
 

@@ -124,6 +124,7 @@ namespace Rhino.DocObjects.Tables
         internal HatchPatternTable() { Add("Solid"); }
         public int Count => _patterns.Count;
         public HatchPattern this[int index] => _patterns[index];
+        public int Find(string name, bool ignoreDeleted) => FindName(name)?.Index ?? -1;
         public HatchPattern FindName(string name) => _patterns.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         internal int Add(string name)
         {

@@ -68,6 +68,8 @@ namespace Rhino.DocObjects.Tables
         public Guid AddPoint(Point3d point, ObjectAttributes attributes) => Add(new Point(point), attributes);
         public Guid AddPolyline(IEnumerable<Point3d> points) => Add(new PolylineCurve(points), null);
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes) => Add(new PolylineCurve(points), attributes);
+        public Guid AddCircle(Circle circle, ObjectAttributes attributes) => Add(new ArcCurve(circle), attributes);
+        public Guid AddEllipse(Ellipse ellipse, ObjectAttributes attributes) => Add(ellipse.ToNurbsCurve(), attributes);
         public Guid AddBrep(Brep brep) => Add(brep, null);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => Add(brep, attributes);
         public Guid AddSurface(Surface surface) => Add(surface?.ToBrep(), null);
