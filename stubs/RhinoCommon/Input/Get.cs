@@ -63,7 +63,7 @@ namespace Rhino.Input
         public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
             GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
 
-        /// <summary>The off or on option name sets the value; Enter (when accepted) keeps it.</summary>
+        /// <summary>Answered by the off or the on word; Enter keeps the value.</summary>
         public static Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool boolValue)
         {
             var go = new GetOption();
@@ -71,8 +71,9 @@ namespace Rhino.Input
             go.AcceptNothing(acceptNothing);
             go.AddOption(offPrompt);
             var on = go.AddOption(onPrompt);
-            if (go.Get() == GetResult.Option) boolValue = go.OptionIndex() == on;
-            return go.CommandResult() == Result.Nothing ? Result.Success : go.CommandResult();
+            if (go.Get() != GetResult.Option) return go.CommandResult();
+            boolValue = go.OptionIndex() == on;
+            return Result.Success;
         }
     }
 }
@@ -286,10 +287,11 @@ namespace Rhino.Input.Custom
         }
     }
 
-    /// <summary>A point typed as "x,y,z" (or "x,y"). Nothing is drawn while picking, so DynamicDraw is not raised.</summary>
+    /// <summary>A point prompt: "x,y,z" (or "x,y").</summary>
     public class GetPoint : GetBaseClass
     {
         Point3d _point;
+        /// <summary>Not raised: nothing is drawn while a point is typed.</summary>
         public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
         public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
         public Point3d Point() => _point;
@@ -298,15 +300,38 @@ namespace Rhino.Input.Custom
             while (true)
             {
                 var token = NextAnswer(out var handled);
-                if (handled == GetResult.Option || (handled == GetResult.Cancel && token == null) || Is(token, "Enter")) return Result = handled;
+                if (handled != GetResult.NoResult) return Result = handled;
                 var parts = token.Split(',');
-                var xyz = new double[3];
-                if (parts.Length >= 2 && parts.Length <= 3 && parts.Select((p, i) => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out xyz[i])).All(ok => ok))
+                var values = parts.Select(p => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN).ToArray();
+                if ((parts.Length == 2 || parts.Length == 3) && !values.Any(double.IsNaN))
                 {
-                    _point = new Point3d(xyz[0], xyz[1], xyz[2]);
+                    _point = new Point3d(values[0], values[1], parts.Length == 3 ? values[2] : 0);
                     return Result = GetResult.Point;
                 }
                 RhinoApp.WriteLine("Not a point: " + token);
+            }
+        }
+    }
+
+    /// <summary>A line from two point prompts; a zero-length line only when accepted.</summary>
+    public class GetLine
+    {
+        public bool AcceptZeroLengthLine { get; set; }
+        public string FirstPointPrompt { get; set; }
+        public Commands.Result Get(out Line line)
+        {
+            line = new Line(Point3d.Unset, Point3d.Unset);
+            var first = new GetPoint();
+            first.SetCommandPrompt(FirstPointPrompt ?? "Start of line");
+            if (first.Get() != GetResult.Point) return first.CommandResult();
+            while (true)
+            {
+                var second = new GetPoint();
+                second.SetCommandPrompt("End of line");
+                if (second.Get() != GetResult.Point) return second.CommandResult();
+                line = new Line(first.Point(), second.Point());
+                if (AcceptZeroLengthLine || line.Length > 0) return Commands.Result.Success;
+                RhinoApp.WriteLine("The line has no length.");
             }
         }
     }
@@ -325,7 +350,7 @@ namespace Rhino.Input.Custom
         public GetResult Get()
         {
             var token = NextAnswer(out var handled);
-            if (handled == GetResult.Option || (handled == GetResult.Cancel && token == null) || Is(token, "Enter")) return Result = handled;
+            if (handled != GetResult.NoResult) return Result = handled;
             _string = token;
             return Result = GetResult.String;
         }
