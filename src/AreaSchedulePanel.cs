@@ -6,6 +6,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using Rhino;
 using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
 using System.Collections.Generic;
 using Rhino.Geometry;
 using Rhino.UI;

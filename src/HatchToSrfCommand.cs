@@ -26,10 +26,10 @@ namespace Corgi
             go.SetCommandPrompt("Select hatches to explode");
             go.GeometryFilter = ObjectType.Hatch;
             go.GroupSelect = true;
-            go.GetMultiple(1, 0);
             go.SubObjectSelect = false;
             go.EnableClearObjectsOnEntry(false);
             go.DeselectAllBeforePostSelect = false;
+            go.GetMultiple(1, 0);
             if (go.CommandResult() != Rhino.Commands.Result.Success)
                 return go.CommandResult();
 

@@ -36,12 +36,12 @@ namespace Corgi
       go.SetCommandPrompt("select planar surfaces to hatch");
       go.GeometryFilter = ObjectType.Brep;
       go.GroupSelect = true;
-      go.GetMultiple(1, 0);
       go.SubObjectSelect = false;
       go.EnableClearObjectsOnEntry(false);
       go.DeselectAllBeforePostSelect = false;
       go.AddOptionToggle("Delete Input Surfaces", ref opt);
       go.SetCommandPrompt("Select Surfaces");
+      go.GetMultiple(1, 0);
       var rc = go.CommandResult();
       if (rc != Rhino.Commands.Result.Success)
         return rc;

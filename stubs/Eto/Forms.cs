@@ -85,6 +85,7 @@ namespace Eto.Forms
     {
         bool? _checked = false;
         public string Text { get; set; }
+        public bool ThreeState { get; set; }
         public bool? Checked
         {
             get { return _checked; }
@@ -141,6 +142,8 @@ namespace Eto.Forms
         public Size DefaultSpacing { get; set; }
         public void AddRow(params Control[] controls) { if (controls != null) _items.AddRange(controls); }
         public void Add(Control control, bool? xscale = null, bool? yscale = null) { _items.Add(control); }
+        public void BeginVertical() { }
+        public void EndVertical() { }
         protected override IEnumerable<Control> Controls => _items;
     }
 }

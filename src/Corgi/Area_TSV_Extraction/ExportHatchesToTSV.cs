@@ -72,7 +72,7 @@ namespace Corgi
 			}
 			else
 			{
-                directoryPath = doc.Path.Remove(doc.Path.Length - doc.Name.Length) + "tsv\\";
+                directoryPath = doc.Path.Remove(doc.Path.Length - doc.Name.Length) + "tsv" + Path.DirectorySeparatorChar;
             }
 
 			

@@ -143,6 +143,7 @@ namespace Rhino.DocObjects
         public Surface Surface() => _object?.Geometry is Brep b && b.Faces.Count == 1 ? b.Faces[0] : null;
         public Mesh Mesh() => _object?.Geometry as Mesh;
         public Hatch Hatch() => _object?.Geometry as Hatch;
+        public SubD SubD() => _object?.Geometry as SubD;
         public PointCloud PointCloud() => _object?.Geometry as PointCloud;
         public TextEntity TextEntity() => _object?.Geometry as TextEntity;
     }

@@ -52,10 +52,10 @@ namespace Rhino.FileIO
         internal static string Quote(string token)
         {
             if (token.Length > 0 && !token.Any(c => char.IsWhiteSpace(c) || c == '"' || c == '\\')) return token;
-            return "\"" + token.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            return "\"" + token.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
         }
         internal static string Pair(string name, string value) => Quote(name + "=" + value);
-        /// <summary>Splits on white space; a quoted part keeps its spaces and loses its quotes.</summary>
+        /// <summary>Splits on white space; a quoted part keeps its spaces and loses its quotes (\n and \r in it are line breaks).</summary>
         internal static List<string> Tokenize(string line)
         {
             var tokens = new List<string>();
@@ -66,7 +66,7 @@ namespace Rhino.FileIO
                 var c = line[i];
                 if (inQuotes)
                 {
-                    if (c == '\\' && i + 1 < line.Length) sb.Append(line[++i]);
+                    if (c == '\\' && i + 1 < line.Length) { c = line[++i]; sb.Append(c == 'n' ? '\n' : c == 'r' ? '\r' : c); }
                     else if (c == '"') inQuotes = false;
                     else sb.Append(c);
                 }

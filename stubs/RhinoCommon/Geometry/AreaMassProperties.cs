@@ -2,6 +2,7 @@
 // curves (Green's theorem), hatches and planar faces (outer loop less holes), Breps (sum of faces) and meshes
 // (sum of triangles). A non-planar face answers null, as Rhino does when it cannot compute.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace Rhino.Geometry
@@ -46,6 +47,14 @@ namespace Rhino.Geometry
                 var area = Vector3d.CrossProduct(t[1] - t[0], t[2] - t[0]).Length / 2;
                 return new AreaMassProperties(area, new Point3d((t[0].X + t[1].X + t[2].X) / 3, (t[0].Y + t[1].Y + t[2].Y) / 3, (t[0].Z + t[1].Z + t[2].Z) / 3));
             }).ToArray());
+        }
+
+        /// <summary>The sum over curves, hatches, surfaces, Breps and meshes; null when any of them fails.</summary>
+        public static AreaMassProperties Compute(IEnumerable<GeometryBase> geometry)
+        {
+            var parts = geometry.Select(g =>
+                g is Curve c ? Compute(c) : g is Hatch h ? Compute(h) : g is Surface s ? Compute(s) : g is Brep b ? Compute(b) : g is Mesh m ? Compute(m) : null).ToArray();
+            return parts.Length == 0 || parts.Any(p => p == null) ? null : Sum(parts);
         }
 
         static AreaMassProperties Sum(AreaMassProperties[] parts)

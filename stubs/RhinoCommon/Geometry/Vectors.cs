@@ -92,6 +92,7 @@ namespace Rhino.Geometry
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public static implicit operator Vector3d(Vector3f v) => new Vector3d(v);
+        public static explicit operator Vector3d(Point3d p) => new Vector3d(p);
         public bool Equals(Vector3d other) => this == other;
         public override bool Equals(object obj) => obj is Vector3d v && this == v;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);

@@ -62,6 +62,16 @@ namespace Rhino.Input
 
         public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
             GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
+
+        public static Result GetPoint(string prompt, bool acceptNothing, out Point3d point)
+        {
+            var gp = new GetPoint();
+            gp.SetCommandPrompt(prompt);
+            gp.AcceptNothing(acceptNothing);
+            gp.Get();
+            point = gp.CommandResult() == Result.Success ? gp.Point() : Point3d.Unset;
+            return gp.CommandResult();
+        }
     }
 }
 
@@ -268,6 +278,29 @@ namespace Rhino.Input.Custom
                 var token = NextAnswer(out var handled);
                 if (handled != GetResult.NoResult) return Result = handled;
                 RhinoApp.WriteLine("Not an option here: " + token);
+            }
+        }
+    }
+
+    /// <summary>A point prompt: "x,y,z" (or "x,y").</summary>
+    public class GetPoint : GetBaseClass
+    {
+        Point3d _point;
+        public Point3d Point() => _point;
+        public GetResult Get()
+        {
+            while (true)
+            {
+                var token = NextAnswer(out var handled);
+                if (handled != GetResult.NoResult) return Result = handled;
+                var parts = token.Split(',');
+                var values = parts.Select(p => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN).ToArray();
+                if ((parts.Length == 2 || parts.Length == 3) && !values.Any(double.IsNaN))
+                {
+                    _point = new Point3d(values[0], values[1], parts.Length == 3 ? values[2] : 0);
+                    return Result = GetResult.Point;
+                }
+                RhinoApp.WriteLine("Not a point: " + token);
             }
         }
     }

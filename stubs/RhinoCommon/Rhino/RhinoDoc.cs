@@ -54,6 +54,11 @@ namespace Rhino
         public string Path { get; internal set; }
         public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);
         public bool Modified { get; set; }
+        uint _undoRecords;
+        /// <summary>Undo is not kept: a record is only numbered.</summary>
+        public bool UndoRecordingEnabled { get; set; } = true;
+        public uint BeginUndoRecord(string description) => ++_undoRecords;
+        public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= _undoRecords;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1);

@@ -103,7 +103,12 @@ namespace Rhino.Runtime
             var doc = RhinoDoc.ActiveDoc;
             if (echo) RhinoApp.WriteLine("Command: " + token);
             var command = PlugIn.Loaded.SelectMany(p => p.Commands).FirstOrDefault(c => string.Equals(c.EnglishName, name, StringComparison.OrdinalIgnoreCase));
-            if (command != null) return command.Run(doc, mode);
+            if (command != null)
+            {
+                // As RhinoCommon does, an exception a command throws is reported and the command fails.
+                try { return command.Run(doc, mode); }
+                catch (Exception ex) { RhinoApp.WriteLine("Exception in " + command.EnglishName + ": " + ex.GetType().FullName + ": " + ex.Message); return Result.Failure; }
+            }
             if (BuiltIns.TryGetValue(name, out var builtIn)) return builtIn(doc, mode);
             RhinoApp.WriteLine("Unknown command: " + token);
             return Result.UnknownCommand;

@@ -1,5 +1,6 @@
 // Stand-in for RhinoCommon's Rhino.UI panels and Eto glue: registered panels are created once when first
-// opened and told they are shown; the main window is a plain Eto window.
+// opened (given the active document's serial number when their constructor takes one) and told they are
+// shown; the main window is a plain Eto window.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,9 +31,14 @@ namespace Rhino.UI
         public static void OpenPanel(Guid panelId)
         {
             if (!Registered.TryGetValue(panelId, out var type)) return;
-            if (!Open.TryGetValue(panelId, out var panel)) Open[panelId] = panel = Activator.CreateInstance(type);
-            (panel as IPanel)?.PanelShown(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0, ShowPanelReason.Show);
+            var serial = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0;
+            if (!Open.TryGetValue(panelId, out var panel))
+                Open[panelId] = panel = type.GetConstructor(new[] { typeof(uint) }) != null ? Activator.CreateInstance(type, serial) : Activator.CreateInstance(type);
+            (panel as IPanel)?.PanelShown(serial, ShowPanelReason.Show);
         }
+
+        /// <summary>The open panel of that class, or null.</summary>
+        public static T GetPanel<T>(RhinoDoc rhinoDoc) where T : class => Open.Values.OfType<T>().FirstOrDefault();
     }
 
     public static class RhinoEtoApp

@@ -16,6 +16,8 @@ namespace Rhino.DocObjects
         public bool HiddenObjects { get; set; }
         public bool DeletedObjects { get; set; }
         public bool ReferenceObjects { get; set; } = true;
+        /// <summary>When true, only visible objects.</summary>
+        public bool VisibleFilter { get; set; }
         public bool SelectedObjectsFilter { get; set; }
         public int LayerIndexFilter { get; set; } = -1;
         public string NameFilter { get; set; }
@@ -28,6 +30,7 @@ namespace Rhino.DocObjects
             else if (o.IsLocked) { if (!LockedObjects) return false; }
             else if (!NormalObjects) return false;
             if (o.IsReference && !ReferenceObjects) return false;
+            if (VisibleFilter && !o.Visible) return false;
             if (SelectedObjectsFilter && o.IsSelected(false) == 0) return false;
             if (LayerIndexFilter >= 0 && o.CommittedAttributes.LayerIndex != LayerIndexFilter) return false;
             if (NameFilter != null && !string.Equals(o.CommittedAttributes.Name, NameFilter, StringComparison.OrdinalIgnoreCase)) return false;
@@ -103,6 +106,7 @@ namespace Rhino.DocObjects.Tables
         public RhinoObject[] FindByLayer(string layerName) => FindByLayer(_doc.Layers.FindName(layerName));
         public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter) => GetObjectList(new ObjectEnumeratorSettings { ObjectTypeFilter = typeFilter });
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) => _objects.Where(settings.Accepts).ToList();
+        public RhinoObject[] FindByFilter(ObjectEnumeratorSettings filter) => _objects.Where(filter.Accepts).ToArray();
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => !o.IsDeleted && o.IsSelected(false) != 0).ToList();
         public IEnumerator<RhinoObject> GetEnumerator() => GetObjectList(new ObjectEnumeratorSettings()).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
