@@ -1,5 +1,7 @@
-// Stand-in for RhinoCommon's SubD and Extrusion (Rhino.Geometry): free-form kernel types that the host's
-// models never hold, so nothing creates them; they exist for the casts Corgi's area code makes.
+// Stand-in for RhinoCommon's SubDs and extrusions (Rhino.Geometry): so far only the counts Corgi reads from
+// them, and the casts its area code makes. The host's models hold neither yet, so both are abstract here; a
+// SubD's conversion to a Brep is free-form kernel work and fails, as in Rhino, with null.
+using System.Collections.Generic;
 using Rhino.DocObjects;
 
 namespace Rhino.Geometry
@@ -7,12 +9,14 @@ namespace Rhino.Geometry
     public abstract class SubD : GeometryBase
     {
         public override ObjectType ObjectType => ObjectType.SubD;
-        /// <summary>Converting a free-form SubD is kernel work: it fails, as Rhino does, with null.</summary>
+        public List<Point3d> Vertices { get; } = new List<Point3d>();
+        public List<int[]> Faces { get; } = new List<int[]>();
         public Brep ToBrep() => null;
     }
 
     public abstract class Extrusion : Surface
     {
         public override ObjectType ObjectType => ObjectType.Extrusion;
+        public abstract int ProfileCount { get; }
     }
 }

@@ -72,6 +72,19 @@ namespace Rhino.Input
             point = gp.CommandResult() == Result.Success ? gp.Point() : Point3d.Unset;
             return gp.CommandResult();
         }
+
+        /// <summary>Answered by the off or the on word; Enter keeps the value.</summary>
+        public static Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool boolValue)
+        {
+            var go = new GetOption();
+            go.SetCommandPrompt(prompt);
+            go.AcceptNothing(acceptNothing);
+            go.AddOption(offPrompt);
+            var on = go.AddOption(onPrompt);
+            if (go.Get() != GetResult.Option) return go.CommandResult();
+            boolValue = go.OptionIndex() == on;
+            return Result.Success;
+        }
     }
 }
 
@@ -301,6 +314,29 @@ namespace Rhino.Input.Custom
                     return Result = GetResult.Point;
                 }
                 RhinoApp.WriteLine("Not a point: " + token);
+            }
+        }
+    }
+
+    /// <summary>A line from two point prompts; a zero-length line only when accepted.</summary>
+    public class GetLine
+    {
+        public bool AcceptZeroLengthLine { get; set; }
+        public string FirstPointPrompt { get; set; }
+        public Commands.Result Get(out Line line)
+        {
+            line = new Line(Point3d.Unset, Point3d.Unset);
+            var first = new GetPoint();
+            first.SetCommandPrompt(FirstPointPrompt ?? "Start of line");
+            if (first.Get() != GetResult.Point) return first.CommandResult();
+            while (true)
+            {
+                var second = new GetPoint();
+                second.SetCommandPrompt("End of line");
+                if (second.Get() != GetResult.Point) return second.CommandResult();
+                line = new Line(first.Point(), second.Point());
+                if (AcceptZeroLengthLine || line.Length > 0) return Commands.Result.Success;
+                RhinoApp.WriteLine("The line has no length.");
             }
         }
     }

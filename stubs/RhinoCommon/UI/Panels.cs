@@ -32,6 +32,7 @@ namespace Rhino.UI
         {
             if (!Registered.TryGetValue(panelId, out var type)) return;
             var serial = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0;
+            // Rhino hands the document's serial number to a panel constructor that takes one.
             if (!Open.TryGetValue(panelId, out var panel))
                 Open[panelId] = panel = type.GetConstructor(new[] { typeof(uint) }) != null ? Activator.CreateInstance(type, serial) : Activator.CreateInstance(type);
             (panel as IPanel)?.PanelShown(serial, ShowPanelReason.Show);
