@@ -31,9 +31,17 @@ namespace Eto.Forms
 
     public class GridColumn
     {
+        public string ID { get; set; }
         public string HeaderText { get; set; }
         public int Width { get; set; }
+        public bool Sortable { get; set; }
         public Cell DataCell { get; set; }
+    }
+
+    public class GridColumnEventArgs : EventArgs
+    {
+        public GridColumnEventArgs(GridColumn column) { Column = column; }
+        public GridColumn Column { get; }
     }
 
     public class GridView : Control
@@ -44,6 +52,8 @@ namespace Eto.Forms
         public IEnumerable<object> DataStore { get { return _dataStore; } set { _dataStore = value ?? new object[0]; SelectedRow = -1; } }
         public int SelectedRow { get; set; } = -1;
         public object SelectedItem => SelectedRow >= 0 ? _dataStore.ElementAtOrDefault(SelectedRow) : null;
+        /// <summary>Raised when the user clicks a column's header.</summary>
+        public event EventHandler<GridColumnEventArgs> ColumnHeaderClick;
     }
 
     public class TabPage : Panel { public string Text { get; set; } }

@@ -63,6 +63,16 @@ namespace Rhino.Input
         public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
             GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
 
+        public static Result GetPoint(string prompt, bool acceptNothing, out Point3d point)
+        {
+            var gp = new GetPoint();
+            gp.SetCommandPrompt(prompt);
+            gp.AcceptNothing(acceptNothing);
+            gp.Get();
+            point = gp.CommandResult() == Result.Success ? gp.Point() : Point3d.Unset;
+            return gp.CommandResult();
+        }
+
         /// <summary>Answered by the off or the on word; Enter keeps the value.</summary>
         public static Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool boolValue)
         {

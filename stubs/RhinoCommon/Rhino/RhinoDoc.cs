@@ -63,6 +63,7 @@ namespace Rhino
         public bool Modified { get; set; }
         uint _undoRecords;
         /// <summary>Undo is not kept: a record is only numbered.</summary>
+        public bool UndoRecordingEnabled { get; set; } = true;
         public uint BeginUndoRecord(string description) => ++_undoRecords;
         public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= _undoRecords;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;

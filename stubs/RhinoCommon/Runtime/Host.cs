@@ -106,7 +106,12 @@ namespace Rhino.Runtime
             var doc = RhinoDoc.ActiveDoc;
             if (echo) RhinoApp.WriteLine("Command: " + token);
             var command = PlugIn.Loaded.SelectMany(p => p.Commands).FirstOrDefault(c => string.Equals(c.EnglishName, name, StringComparison.OrdinalIgnoreCase));
-            if (command != null) return command.Run(doc, mode);
+            if (command != null)
+            {
+                // As RhinoCommon does, an exception a command throws is reported and the command fails.
+                try { return command.Run(doc, mode); }
+                catch (Exception ex) { RhinoApp.WriteLine("Exception in " + command.EnglishName + ": " + ex.GetType().FullName + ": " + ex.Message); return Result.Failure; }
+            }
             if (BuiltIns.TryGetValue(name, out var builtIn)) return builtIn(doc, mode);
             RhinoApp.WriteLine("Unknown command: " + token);
             return Result.UnknownCommand;
@@ -119,9 +124,6 @@ namespace Rhino.Runtime
             _tokens.Dequeue();
             return true;
         }
-
-        /// <summary>True while the macro being run has tokens left (no more input is read).</summary>
-        internal static bool HasToken => _tokens.Count > 0;
 
         /// <summary>The next token that answers a prompt, or null when there is none.</summary>
         internal static string NextToken()

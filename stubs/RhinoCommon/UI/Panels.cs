@@ -1,5 +1,6 @@
 // Stand-in for RhinoCommon's Rhino.UI panels and Eto glue: registered panels are created once when first
-// opened and told they are shown; the main window is a plain Eto window.
+// opened (given the active document's serial number when their constructor takes one) and told they are
+// shown; the main window is a plain Eto window.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,6 +37,9 @@ namespace Rhino.UI
                 Open[panelId] = panel = type.GetConstructor(new[] { typeof(uint) }) != null ? Activator.CreateInstance(type, serial) : Activator.CreateInstance(type);
             (panel as IPanel)?.PanelShown(serial, ShowPanelReason.Show);
         }
+
+        /// <summary>The open panel of that class, or null.</summary>
+        public static T GetPanel<T>(RhinoDoc rhinoDoc) where T : class => Open.Values.OfType<T>().FirstOrDefault();
     }
 
     public static class RhinoEtoApp
