@@ -120,6 +120,7 @@ namespace Eto.Forms
     {
         bool? _checked = false;
         public string Text { get; set; }
+        public bool ThreeState { get; set; }
         public bool? Checked
         {
             get { return _checked; }

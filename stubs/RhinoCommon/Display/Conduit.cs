@@ -89,5 +89,6 @@ namespace Rhino.Display
         public void DrawObject(RhinoObject rhinoObject, Transform xform) => DrawnObjects.Add(rhinoObject.Id);
         public void DrawCurve(Curve curve, Color color, int thickness) => DrawnCurves.Add(curve);
         public void DrawCurve(Curve curve, Color color) => DrawnCurves.Add(curve);
+        public void DrawLine(Point3d from, Point3d to, Color color) => DrawnCurves.Add(new LineCurve(from, to));
     }
 }

@@ -52,10 +52,10 @@ namespace Rhino.FileIO
         internal static string Quote(string token)
         {
             if (token.Length > 0 && !token.Any(c => char.IsWhiteSpace(c) || c == '"' || c == '\\')) return token;
-            return "\"" + token.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            return "\"" + token.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
         }
         internal static string Pair(string name, string value) => Quote(name + "=" + value);
-        /// <summary>Splits on white space; a quoted part keeps its spaces and loses its quotes.</summary>
+        /// <summary>Splits on white space; a quoted part keeps its spaces and loses its quotes (\n and \r in it are line breaks).</summary>
         internal static List<string> Tokenize(string line)
         {
             var tokens = new List<string>();
@@ -66,7 +66,7 @@ namespace Rhino.FileIO
                 var c = line[i];
                 if (inQuotes)
                 {
-                    if (c == '\\' && i + 1 < line.Length) sb.Append(line[++i]);
+                    if (c == '\\' && i + 1 < line.Length) { c = line[++i]; sb.Append(c == 'n' ? '\n' : c == 'r' ? '\r' : c); }
                     else if (c == '"') inQuotes = false;
                     else sb.Append(c);
                 }
@@ -219,6 +219,7 @@ namespace Rhino.FileIO
                 if (a.Get("active") == "true") doc.Views.ActiveView = view;
             },
             ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
+            ["earthanchor"] = (doc, a) => doc.EarthAnchorPoint = EarthAnchorPoint.Parse(a),
             ["material"] = (doc, a) => doc.Materials.Add(new Material
             {
                 Name = a.Next(), DiffuseColor = a.Get("diffuse") == null ? Color.White : ParseColor(a.Get("diffuse")), BitmapTexturePath = a.Get("texture"),
@@ -247,6 +248,7 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => new[]
                 { "units " + doc.ModelUnitSystem, "tolerance " + Num(doc.ModelAbsoluteTolerance) }
                 .Concat(Enumerable.Range(0, doc.Strings.Count).Select(i => "string " + Quote(doc.Strings.GetKey(i)) + " " + Quote(doc.Strings.GetValue(i))))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.EarthAnchorPoint.Record()),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Where(l => !l.IsReference).Select(l =>
                 "layer " + Quote(l.FullPath) + " id=" + l.Id + " color=" + ColorText(l.Color)
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),

@@ -63,6 +63,16 @@ namespace Rhino.Input
         public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
             GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
 
+        public static Result GetPoint(string prompt, bool acceptNothing, out Point3d point)
+        {
+            var gp = new GetPoint();
+            gp.SetCommandPrompt(prompt);
+            gp.AcceptNothing(acceptNothing);
+            gp.Get();
+            point = gp.CommandResult() == Result.Success ? gp.Point() : Point3d.Unset;
+            return gp.CommandResult();
+        }
+
         /// <summary>Answered by the off or the on word; Enter keeps the value.</summary>
         public static Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool boolValue)
         {
@@ -107,7 +117,7 @@ namespace Rhino.Input.Custom
     }
 
     /// <summary>The prompt machinery all gets share: the prompt, its options, and its result.</summary>
-    public abstract class GetBaseClass
+    public abstract class GetBaseClass : IDisposable
     {
         readonly List<CommandLineOption> _options = new List<CommandLineOption>();
         readonly List<Action<string, Func<string>>> _setters = new List<Action<string, Func<string>>>();
@@ -172,6 +182,8 @@ namespace Rhino.Input.Custom
             }
             return token;
         }
+
+        public void Dispose() { }
 
         public Commands.Result CommandResult()
         {
@@ -289,6 +301,9 @@ namespace Rhino.Input.Custom
     public class GetPoint : GetBaseClass
     {
         Point3d _point;
+        /// <summary>Not raised: nothing is drawn while a point is typed.</summary>
+        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
+        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
         public Point3d Point() => _point;
         public GetResult Get()
         {
@@ -328,6 +343,26 @@ namespace Rhino.Input.Custom
                 if (AcceptZeroLengthLine || line.Length > 0) return Commands.Result.Success;
                 RhinoApp.WriteLine("The line has no length.");
             }
+        }
+    }
+
+    public class GetPointDrawEventArgs : Display.DrawEventArgs
+    {
+        internal GetPointDrawEventArgs(RhinoDoc doc, Point3d currentPoint) : base(doc, null, new Display.DisplayPipeline()) { CurrentPoint = currentPoint; }
+        public Point3d CurrentPoint { get; }
+    }
+
+    /// <summary>A string: the next token as typed.</summary>
+    public class GetString : GetBaseClass
+    {
+        string _string;
+        public string StringResult() => _string;
+        public GetResult Get()
+        {
+            var token = NextAnswer(out var handled);
+            if (handled != GetResult.NoResult) return Result = handled;
+            _string = token;
+            return Result = GetResult.String;
         }
     }
 }

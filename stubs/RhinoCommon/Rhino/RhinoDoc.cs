@@ -64,11 +64,15 @@ namespace Rhino
         public bool Modified { get; set; }
         uint _undoRecords;
         /// <summary>Undo is not kept: a record is only numbered.</summary>
+        public bool UndoRecordingEnabled { get; set; } = true;
         public uint BeginUndoRecord(string description) => ++_undoRecords;
         public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= _undoRecords;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1);
+        EarthAnchorPoint _earthAnchorPoint = new EarthAnchorPoint();
+        /// <summary>A copy of the document's earth anchor point; assigning one keeps a copy of it.</summary>
+        public EarthAnchorPoint EarthAnchorPoint { get { return _earthAnchorPoint.Copy(); } set { _earthAnchorPoint = value.Copy(); } }
 
         public static RhinoDoc[] OpenDocuments() => Documents.ToArray();
         public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => Documents.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
