@@ -95,7 +95,7 @@ namespace Corgi
                         {
                             laz.read_point();
                             laszip_point a = laz.point;
-                            double[] xyz = new double[3]; laz.get_coordinates(xyz); verts[i] = new Point3d(xyz[0], xyz[1], xyz[2]);
+                            verts[i] = new Point3d(laz.point.X, laz.point.Y, laz.point.Z);
                             int col = (int)((double)a.intensity / 65536.0 * 255.0);
                             col = Math.Max(col, 0);
                             col = Math.Min(col, 255);

@@ -58,7 +58,7 @@ namespace Rhino.FileIO
 
         /// <summary>The document's objects, then the block definitions' objects (in the object table, as Rhino writes them).</summary>
         internal static IEnumerable<RhinoObject> ObjectsToWrite(RhinoDoc doc, FileWriteOptions options) =>
-            doc.Objects.All.Where(o => !o.IsReference && !options.WriteSelectedObjectsOnly || o.IsSelected(false) != 0)
+            doc.Objects.All.Where(o => !o.IsReference && (!options.WriteSelectedObjectsOnly || o.IsSelected(false) != 0))
                 .Concat(doc.InstanceDefinitions.SelectMany(d => d.GetObjects()));
 
         static IEnumerable<PlugIn> PlugInsWriting(FileWriteOptions options) => PlugIn.Loaded.Where(p => p.CallShouldWriteDocument(options));
