@@ -140,7 +140,8 @@ namespace Rhino.FileIO
         /// <summary>The document a record is being read into.</summary>
         internal static RhinoDoc ReadingDoc;
 
-        internal static string GeometryText(GeometryBase g) => string.Join(" ", new[] { g.TextKind }.Concat(g.TextArgs().Select(Quote)));
+        internal static string GeometryText(GeometryBase g) => string.Join(" ", new[] { g.TextKind }.Concat(g.TextArgs().Select(Quote))
+            .Concat(g.UserStrings.Select(kv => Pair("geometry." + kv.Key, kv.Value))));
 
         // ---- object attributes
         internal static readonly List<Func<RhinoDoc, ObjectAttributes, IEnumerable<string>>> AttributeWriters = new List<Func<RhinoDoc, ObjectAttributes, IEnumerable<string>>>
@@ -181,6 +182,7 @@ namespace Rhino.FileIO
             foreach (var n in args.Named)
             {
                 if (n.Key.StartsWith("user.", StringComparison.OrdinalIgnoreCase)) a.SetUserString(n.Key.Substring(5), n.Value);
+                else if (n.Key.StartsWith("geometry.", StringComparison.OrdinalIgnoreCase)) continue;
                 else if (AttributeReaders.TryGetValue(n.Key, out var read)) read(doc, a, n.Value);
                 else throw new FormatException("Unknown attribute '" + n.Key + "'");
             }
@@ -200,7 +202,7 @@ namespace Rhino.FileIO
             {
                 Name = a.Next(), DiffuseColor = a.Get("diffuse") == null ? Color.White : ParseColor(a.Get("diffuse")), BitmapTexturePath = a.Get("texture"),
             }),
-            ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))),
+            ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))).ReadLink(a.Get("source"), a.Get("time")),
             ["layer"] = (doc, a) =>
             {
                 var layer = doc.Layers[doc.Layers.EnsureFullPath(a.Next())];
@@ -232,7 +234,7 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
                 Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.SelectMany(d =>
-                new[] { "block " + Quote(d.Name) + " id=" + d.Id }.Concat(d.GetObjects().Select(o => ObjectText(o) + " " + Pair("block", d.Name))))),
+                new[] { "block " + Quote(d.Name) + " id=" + d.Id + d.LinkText() }.Concat(d.GetObjects().Select(o => ObjectText(o) + " " + Pair("block", d.Name))))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.MaterialTable, doc => Enumerable.Range(0, doc.Materials.Count).Select(i => doc.Materials[i]).Select(m =>
                 "material " + Quote(m.Name) + " diffuse=" + ColorText(m.DiffuseColor) + (m.BitmapTexturePath == null ? "" : " " + Pair("texture", m.BitmapTexturePath)))),
         };
@@ -249,7 +251,9 @@ namespace Rhino.FileIO
             if (RecordReaders.TryGetValue(args.Kind, out var reader)) { reader(doc, args); return; }
             if (!GeometryParsers.TryGetValue(args.Kind, out var parse)) throw new FormatException("Unknown record kind '" + args.Kind + "'");
             var attributes = ReadAttributes(doc, args);
-            var obj = RhinoObject.Create(parse(args), attributes);
+            var geometry = parse(args);
+            foreach (var n in args.Named.Where(n => n.Key.StartsWith("geometry.", StringComparison.OrdinalIgnoreCase))) geometry.SetUserString(n.Key.Substring(9), n.Value);
+            var obj = RhinoObject.Create(geometry, attributes);
             if (attributes.ObjectId == Guid.Empty) attributes.ObjectId = Guid.NewGuid();
             var block = args.Get("block");
             if (block != null) doc.InstanceDefinitions.AddMember(doc.InstanceDefinitions.Find(block) ?? throw new FormatException("No block definition " + block), obj);

@@ -24,6 +24,22 @@ namespace Rhino.Geometry
             Transform(Geometry.Transform.Rotation(angleRadians, rotationAxis, rotationCenter));
         public bool Scale(double scaleFactor) => Transform(Geometry.Transform.Scale(Point3d.Origin, scaleFactor));
 
+        Dictionary<string, string> _userStrings;
+        /// <summary>User text kept on the geometry itself (keys ignoring case); written with it in model files.</summary>
+        public bool SetUserString(string key, string value)
+        {
+            if (string.IsNullOrEmpty(key)) return false;
+            if (_userStrings == null) _userStrings = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            if (value == null) return _userStrings.Remove(key);
+            _userStrings[key] = value;
+            return true;
+        }
+        internal IEnumerable<KeyValuePair<string, string>> UserStrings => _userStrings ?? new Dictionary<string, string>();
+        internal void CopyUserStrings(GeometryBase from)
+        {
+            foreach (var kv in from.UserStrings) SetUserString(kv.Key, kv.Value);
+        }
+
         /// <summary>The first word of this geometry's text form in a host model file.</summary>
         internal abstract string TextKind { get; }
         /// <summary>The tokens after the kind in this geometry's text form.</summary>

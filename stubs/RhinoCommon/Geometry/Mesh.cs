@@ -1,4 +1,6 @@
-// Stand-in for RhinoCommon's Mesh (Rhino.Geometry): vertices, triangle and quad faces, vertex colours.
+// Stand-in for RhinoCommon's Mesh (Rhino.Geometry): vertices, triangle and quad faces, vertex colours; meshes of
+// planar Brep faces (MeshingParameters are taken and not used).
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
@@ -54,6 +56,11 @@ namespace Rhino.Geometry
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    public class MeshingParameters
+    {
+        public static MeshingParameters FastRenderMesh => new MeshingParameters();
+    }
+
     public class Mesh : GeometryBase
     {
         public override ObjectType ObjectType => ObjectType.Mesh;
@@ -90,6 +97,78 @@ namespace Rhino.Geometry
             var m = new Mesh();
             m.Append(this);
             return m;
+        }
+
+        /// <summary>A mesh a face, for Breps of planar faces: each face's loops (sampled as polygons) are triangulated
+        /// by ear clipping, holes bridged to the outer loop. Null when a face is not planar, as when Rhino fails.</summary>
+        public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
+        {
+            if (brep == null) return null;
+            var meshes = new List<Mesh>();
+            foreach (var face in brep.Faces)
+            {
+                if (!(face.UnderlyingSurface() is PlaneSurface) || !face.TryGetPlane(out var plane)) return null;
+                var mesh = TriangulatePlanar(plane, face.LoopCurves.Select(Brep.SamplePoints).ToList());
+                if (mesh == null) return null;
+                meshes.Add(mesh);
+            }
+            return meshes.ToArray();
+        }
+
+        static Mesh TriangulatePlanar(Plane plane, List<List<Point3d>> loops)
+        {
+            var mesh = new Mesh();
+            var uv = new List<Point3d>();
+            List<int> Ring(List<Point3d> loop, bool counterClockwise)
+            {
+                var ring = new List<int>();
+                foreach (var p in loop)
+                {
+                    plane.ClosestParameter(p, out var u, out var v);
+                    uv.Add(new Point3d(u, v, 0)); mesh.Vertices.Add(p); ring.Add(uv.Count - 1);
+                }
+                double area = 0;
+                for (int i = 0; i < ring.Count; i++) { var a = uv[ring[i]]; var b = uv[ring[(i + 1) % ring.Count]]; area += a.X * b.Y - b.X * a.Y; }
+                if (area > 0 != counterClockwise) ring.Reverse();
+                return ring;
+            }
+            double Cross(int a, int b, int c) => (uv[b].X - uv[a].X) * (uv[c].Y - uv[a].Y) - (uv[b].Y - uv[a].Y) * (uv[c].X - uv[a].X);
+            bool Same(int a, int b) => uv[a].DistanceTo(uv[b]) < 1e-12;
+            bool OnSegment(int p, int a, int b) => !Same(p, a) && !Same(p, b) && Math.Abs(Cross(a, b, p)) <= 1e-14
+                && (uv[p].X - uv[a].X) * (uv[p].X - uv[b].X) + (uv[p].Y - uv[a].Y) * (uv[p].Y - uv[b].Y) <= 0;
+            bool Crosses(int a, int b, int c, int d) => !Same(a, c) && !Same(a, d) && !Same(b, c) && !Same(b, d)
+                && Cross(a, b, c) * Cross(a, b, d) < 0 && Cross(c, d, a) * Cross(c, d, b) < 0;
+
+            var outer = Ring(loops[0], true);
+            var holes = loops.Skip(1).Select(l => Ring(l, false)).OrderByDescending(h => h.Max(i => uv[i].X)).ToList();
+            for (int k = 0; k < holes.Count; k++)
+            {
+                var hole = holes[k];
+                int hi = hole.IndexOf(hole.OrderByDescending(i => uv[i].X).First());
+                bool Clear(int r) => outer.Select((_, i) => (outer[i], outer[(i + 1) % outer.Count]))
+                    .Concat(holes.Skip(k).SelectMany(h => h.Select((_, i) => (h[i], h[(i + 1) % h.Count]))))
+                    .All(e => !Crosses(hole[hi], r, e.Item1, e.Item2) && !OnSegment(e.Item1, hole[hi], r));
+                var bridge = outer.Select((r, i) => i).OrderBy(i => uv[outer[i]].DistanceTo(uv[hole[hi]])).FirstOrDefault(i => Clear(outer[i]));
+                var spliced = hole.Skip(hi).Concat(hole.Take(hi)).Concat(new[] { hole[hi], outer[bridge] });
+                outer.InsertRange(bridge + 1, spliced);
+            }
+
+            // clip an ear (a convex corner with no other vertex in it), else drop a flat corner
+            while (outer.Count >= 3)
+            {
+                int n = outer.Count, ear = -1, flat = -1;
+                for (int i = 0; i < n && ear < 0; i++)
+                {
+                    int a = outer[(i + n - 1) % n], b = outer[i], c = outer[(i + 1) % n];
+                    var turn = Cross(a, b, c);
+                    if (Math.Abs(turn) <= 1e-14) { if (flat < 0) flat = i; continue; }
+                    if (turn > 0 && outer.All(p => Same(p, a) || Same(p, b) || Same(p, c) || Cross(a, b, p) < 0 || Cross(b, c, p) < 0 || Cross(c, a, p) < 0)) ear = i;
+                }
+                if (ear < 0 && flat < 0) return null;
+                if (ear >= 0) mesh.Faces.AddFace(outer[(ear + n - 1) % n], outer[ear], outer[(ear + 1) % n]);
+                outer.RemoveAt(ear >= 0 ? ear : flat);
+            }
+            return mesh;
         }
 
         /// <summary>Text form: the vertex count, the vertices, the face count, the faces "a,b,c[,d]", then a colour "r,g,b" a vertex if any.</summary>

@@ -4,6 +4,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using Rhino.FileIO;
 using Rhino.Geometry;
@@ -56,6 +58,8 @@ namespace Rhino.DocObjects
         public Transform InstanceXform => ((InstanceReferenceGeometry)Geometry).Xform;
     }
 
+    public enum ArchiveFileStatus { NotAnArchive, NotFound, NotReadable, Newer, Older, Identical }
+
     public class InstanceDefinition
     {
         internal readonly List<RhinoObject> Objects = new List<RhinoObject>();
@@ -67,6 +71,30 @@ namespace Rhino.DocObjects
         public bool IsDeleted { get; internal set; }
         public RhinoObject[] GetObjects() => Objects.ToArray();
         internal RhinoDoc Document;
+
+        /// <summary>The file a linked definition reads its objects from, and that file's time when it last did.</summary>
+        internal string SourceArchive;
+        internal DateTime SourceTime;
+        internal void ReadLink(string source, string time)
+        {
+            SourceArchive = source;
+            if (time != null) SourceTime = DateTime.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+        }
+        internal string LinkText() => (SourceArchive == null ? "" : " " + ModelText.Pair("source", SourceArchive))
+            + (SourceTime == default(DateTime) ? "" : " time=" + SourceTime.ToString("o", CultureInfo.InvariantCulture));
+
+        /// <summary>How the linked file stands against the document's copy: missing, unreadable as a model, newer, older or the same.</summary>
+        public ArchiveFileStatus ArchiveFileStatus
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(SourceArchive)) return ArchiveFileStatus.NotAnArchive;
+                if (!File.Exists(SourceArchive)) return ArchiveFileStatus.NotFound;
+                using (var model = RhinoDoc.OpenHeadless(SourceArchive)) if (model == null) return ArchiveFileStatus.NotReadable;
+                var time = File.GetLastWriteTimeUtc(SourceArchive);
+                return time > SourceTime ? ArchiveFileStatus.Newer : time < SourceTime ? ArchiveFileStatus.Older : ArchiveFileStatus.Identical;
+            }
+        }
         /// <summary>The instances of this definition: 0 the document's own, 1 (or 2) also those nested in definitions.</summary>
         public InstanceObject[] GetReferences(int wheretoLook)
         {
@@ -118,9 +146,30 @@ namespace Rhino.DocObjects.Tables
             {
                 var a = (i < attributes.Count && attributes[i] != null ? attributes[i] : new ObjectAttributes()).Duplicate();
                 a.ObjectId = Guid.NewGuid();
-                AddMember(def, RhinoObject.Create(geometry[i].Duplicate(), a));
+                var g = geometry[i].Duplicate();
+                g.CopyUserStrings(geometry[i]);
+                AddMember(def, RhinoObject.Create(g, a));
             }
             _doc.Modified = true;
+            return true;
+        }
+
+        /// <summary>Reads a linked definition's file as the host opens a model and makes its objects the definition's.</summary>
+        public bool RefreshLinkedBlock(InstanceDefinition definition)
+        {
+            if (definition?.SourceArchive == null) return false;
+            using (var model = RhinoDoc.OpenHeadless(definition.SourceArchive))
+            {
+                if (model == null) return false;
+                var objects = model.Objects.All.ToList();
+                ModifyGeometry(definition.Index, objects.Select(o => o.Geometry), objects.Select(o =>
+                {
+                    var a = o.CommittedAttributes.Duplicate();
+                    a.LayerIndex = _doc.Layers.EnsureFullPath(model.Layers[a.LayerIndex].FullPath);
+                    return a;
+                }));
+            }
+            definition.SourceTime = File.GetLastWriteTimeUtc(definition.SourceArchive);
             return true;
         }
 

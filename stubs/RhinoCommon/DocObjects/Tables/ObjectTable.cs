@@ -125,7 +125,7 @@ namespace Rhino.DocObjects.Tables
         // ---- deleting
         public bool Delete(RhinoObject obj, bool quiet)
         {
-            if (obj == null || obj.IsDeleted || obj.Document != _doc) return false;
+            if (obj == null || obj.IsDeleted || obj.Document != _doc || !_objects.Contains(obj)) return false;
             obj.SelectionState = 0;
             obj.IsDeleted = true;
             _objects.Remove(obj);
