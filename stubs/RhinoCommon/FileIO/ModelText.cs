@@ -52,10 +52,10 @@ namespace Rhino.FileIO
         internal static string Quote(string token)
         {
             if (token.Length > 0 && !token.Any(c => char.IsWhiteSpace(c) || c == '"' || c == '\\')) return token;
-            return "\"" + token.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            return "\"" + token.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
         }
         internal static string Pair(string name, string value) => Quote(name + "=" + value);
-        /// <summary>Splits on white space; a quoted part keeps its spaces and loses its quotes.</summary>
+        /// <summary>Splits on white space; a quoted part keeps its spaces and loses its quotes (\n and \r in it are line breaks).</summary>
         internal static List<string> Tokenize(string line)
         {
             var tokens = new List<string>();
@@ -66,7 +66,7 @@ namespace Rhino.FileIO
                 var c = line[i];
                 if (inQuotes)
                 {
-                    if (c == '\\' && i + 1 < line.Length) sb.Append(line[++i]);
+                    if (c == '\\' && i + 1 < line.Length) { c = line[++i]; sb.Append(c == 'n' ? '\n' : c == 'r' ? '\r' : c); }
                     else if (c == '"') inQuotes = false;
                     else sb.Append(c);
                 }
@@ -152,6 +152,7 @@ namespace Rhino.FileIO
             (doc, a) => a.Visible ? new string[0] : new[] { "visible=false" },
             (doc, a) => a.Mode == ObjectMode.Normal ? new string[0] : new[] { "mode=" + a.Mode.ToString().ToLowerInvariant() },
             (doc, a) => a.GroupCount == 0 ? new string[0] : new[] { "groups=" + string.Join(",", a.GetGroupList()) },
+            (doc, a) => doc.InstanceDefinitions.Where(d => d.GetObjects().Any(o => o.Id == a.ObjectId)).Take(1).Select(d => Pair("block", d.Name)),
             (doc, a) => a.GetUserStrings().AllKeys.Select(k => Pair("user." + k, a.GetUserString(k))),
             (doc, a) => a.ColorSource == ObjectColorSource.ColorFromMaterial || a.ColorSource == ObjectColorSource.ColorFromParent
                 ? new[] { "colorsource=" + (a.ColorSource == ObjectColorSource.ColorFromMaterial ? "material" : "parent") } : new string[0],
@@ -198,6 +199,7 @@ namespace Rhino.FileIO
             ["string"] = (doc, a) => doc.Strings.SetString(a.Next(), a.Next()),
             ["group"] = (doc, a) => doc.Groups.Add(a.Next()),
             ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
+            ["earthanchor"] = (doc, a) => doc.EarthAnchorPoint = EarthAnchorPoint.Parse(a),
             ["material"] = (doc, a) => doc.Materials.Add(new Material
             {
                 Name = a.Next(), DiffuseColor = a.Get("diffuse") == null ? Color.White : ParseColor(a.Get("diffuse")), BitmapTexturePath = a.Get("texture"),
@@ -226,6 +228,7 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => new[]
                 { "units " + doc.ModelUnitSystem, "tolerance " + Num(doc.ModelAbsoluteTolerance) }
                 .Concat(Enumerable.Range(0, doc.Strings.Count).Select(i => "string " + Quote(doc.Strings.GetKey(i)) + " " + Quote(doc.Strings.GetValue(i))))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.EarthAnchorPoint.Record()),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Where(l => !l.IsReference).Select(l =>
                 "layer " + Quote(l.FullPath) + " id=" + l.Id + " color=" + ColorText(l.Color)
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),
@@ -233,8 +236,9 @@ namespace Rhino.FileIO
                 Enumerable.Range(1, doc.HatchPatterns.Count - 1).Select(i => "hatchpattern " + Quote(doc.HatchPatterns[i].Name))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
                 Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
-            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.SelectMany(d =>
-                new[] { "block " + Quote(d.Name) + " id=" + d.Id + d.LinkText() }.Concat(d.GetObjects().Select(o => ObjectText(o) + " " + Pair("block", d.Name))))),
+            // A definition's objects follow the document's objects (ModelFile.ObjectsToWrite), each with block=<name>.
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.Select(d =>
+                "block " + Quote(d.Name) + " id=" + d.Id + d.LinkText())),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.MaterialTable, doc => Enumerable.Range(0, doc.Materials.Count).Select(i => doc.Materials[i]).Select(m =>
                 "material " + Quote(m.Name) + " diffuse=" + ColorText(m.DiffuseColor) + (m.BitmapTexturePath == null ? "" : " " + Pair("texture", m.BitmapTexturePath)))),
         };

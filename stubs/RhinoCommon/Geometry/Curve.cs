@@ -232,6 +232,19 @@ namespace Rhino.Geometry
         public virtual bool SetStartPoint(Point3d point) => false;
         public virtual bool SetEndPoint(Point3d point) => false;
         public Curve DuplicateCurve() => (Curve)Duplicate();
+        /// <summary>The piece over a sub-domain (increasing, inside the domain), or null.</summary>
+        public virtual Curve Trim(Interval domain) => ToNurbsCurve()?.Trim(domain);
+
+        /// <summary>The plane of a planar curve: fitted to its samples, all within the tolerance of it.</summary>
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            var pts = Brep.SamplePoints(this);
+            if (!Plane.FitPlaneToPoints(pts, out plane)) return false;
+            var fitted = plane;
+            if (pts.All(p => Math.Abs(fitted.DistanceTo(p)) <= tolerance)) return true;
+            plane = Plane.Unset;
+            return false;
+        }
 
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) =>
             NurbsCurve.Interpolate(points.ToArray(), degree, knots);

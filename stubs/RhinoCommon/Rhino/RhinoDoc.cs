@@ -27,22 +27,25 @@ namespace Rhino
         public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
         public static event EventHandler<RhinoTransformObjectsEventArgs> BeforeTransformObjects;
 
-        internal RhinoDoc(bool headless)
+        /// <summary>A model (a File3dm's records) is no open document and raises no document events.</summary>
+        internal RhinoDoc(bool headless, bool model = false)
         {
             RuntimeSerialNumber = _nextSerial++;
             IsHeadless = headless;
+            IsModel = model;
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
             Views = new ViewTable(this);
             Groups = new GroupTable(this);
             InstanceDefinitions = new InstanceDefinitionTable(this);
             Layers.Add(new Layer { Name = "Default" });
-            Documents.Add(this);
+            if (!model) Documents.Add(this);
             Modified = false;
         }
 
         public uint RuntimeSerialNumber { get; }
         public bool IsHeadless { get; }
+        internal bool IsModel { get; }
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
         public StringTable Strings { get; } = new StringTable();
@@ -60,11 +63,15 @@ namespace Rhino
         public bool Modified { get; set; }
         uint _undoRecords;
         /// <summary>Undo is not kept: a record is only numbered.</summary>
+        public bool UndoRecordingEnabled { get; set; } = true;
         public uint BeginUndoRecord(string description) => ++_undoRecords;
         public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= _undoRecords;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1);
+        EarthAnchorPoint _earthAnchorPoint = new EarthAnchorPoint();
+        /// <summary>A copy of the document's earth anchor point; assigning one keeps a copy of it.</summary>
+        public EarthAnchorPoint EarthAnchorPoint { get { return _earthAnchorPoint.Copy(); } set { _earthAnchorPoint = value.Copy(); } }
 
         public static RhinoDoc[] OpenDocuments() => Documents.ToArray();
         public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => Documents.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
@@ -136,7 +143,7 @@ namespace Rhino
             return true;
         }
 
-        internal static void RaiseAddRhinoObject(RhinoObject o) => AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o));
+        internal static void RaiseAddRhinoObject(RhinoObject o) { if (o.Document?.IsModel != true) AddRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o)); }
         internal static void RaiseDeleteRhinoObject(RhinoObject o) => DeleteRhinoObject?.Invoke(null, new RhinoObjectEventArgs(o));
         internal static void RaiseReplaceRhinoObject(RhinoObject oldObject, RhinoObject newObject) =>
             ReplaceRhinoObject?.Invoke(null, new RhinoReplaceObjectEventArgs(oldObject, newObject));

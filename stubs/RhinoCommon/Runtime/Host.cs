@@ -66,15 +66,18 @@ namespace Rhino.Runtime
             PlugIn.Loaded.Clear();
         }
 
-        /// <summary>Runs the idle handlers and queued UI work, as Rhino's idle loop does.</summary>
-        public static void Pump()
+        /// <summary>Runs the idle handlers and queued UI work, as Rhino's idle loop does; true when queued work ran.</summary>
+        public static bool Pump()
         {
+            bool ran = false;
             for (int round = 0; round < 100; round++)
             {
                 bool any = Eto.Forms.Application.Instance.RunPending();
                 RhinoApp.RaiseIdle();
+                ran |= any;
                 if (!any) break;
             }
+            return ran;
         }
 
         internal static bool RunMacro(string macro, bool echo)
@@ -103,7 +106,12 @@ namespace Rhino.Runtime
             var doc = RhinoDoc.ActiveDoc;
             if (echo) RhinoApp.WriteLine("Command: " + token);
             var command = PlugIn.Loaded.SelectMany(p => p.Commands).FirstOrDefault(c => string.Equals(c.EnglishName, name, StringComparison.OrdinalIgnoreCase));
-            if (command != null) return command.Run(doc, mode);
+            if (command != null)
+            {
+                // As RhinoCommon does, an exception a command throws is reported and the command fails.
+                try { return command.Run(doc, mode); }
+                catch (Exception ex) { RhinoApp.WriteLine("Exception in " + command.EnglishName + ": " + ex.GetType().FullName + ": " + ex.Message); return Result.Failure; }
+            }
             if (BuiltIns.TryGetValue(name, out var builtIn)) return builtIn(doc, mode);
             RhinoApp.WriteLine("Unknown command: " + token);
             return Result.UnknownCommand;

@@ -5,3 +5,4 @@ namespace Rhino.UI.Controls { internal static class NamespaceMarker { } }
 namespace Rhino.Render.ChangeQueue { internal static class NamespaceMarker { } }
 namespace Rhino.Render.Fields { internal static class NamespaceMarker { } }
 namespace Rhino.Render.Utilities { internal static class NamespaceMarker { } }
+namespace Rhino.Geometry.Collections { internal static class NamespaceMarker { } }
