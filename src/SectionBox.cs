@@ -31,7 +31,7 @@ namespace Corgi
                 return Result.Cancel;
             doc.Views.RedrawEnabled = false;
 
-            double r = 2.0 * RhinoMath.UnitScale(RhinoDoc.ActiveDoc.ModelUnitSystem, UnitSystem.Meters);
+            double r = 2.0 * RhinoMath.UnitScale(UnitSystem.Meters, RhinoDoc.ActiveDoc.ModelUnitSystem);
 
             var bbox = rhObjects[0].Geometry().GetBoundingBox(cPlane);
 

@@ -31,10 +31,10 @@ namespace Corgi
             go.SetCommandPrompt("select lines in plan to generate section perspective layout");
             go.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
             go.GroupSelect = true;
-            go.GetMultiple(1, 0);
             go.SubObjectSelect = false;
             go.EnableClearObjectsOnEntry(false);
             go.DeselectAllBeforePostSelect = false;
+            go.GetMultiple(1, 0);
             if (go.CommandResult() != Rhino.Commands.Result.Success)
             {
                 return go.CommandResult();
@@ -140,7 +140,7 @@ namespace Corgi
                 Rhino.Geometry.Point2d p1 = new Rhino.Geometry.Point2d(0, PORTRAIT_HEIGHT_INCH);
                 Rhino.Geometry.Point2d p2 = new Rhino.Geometry.Point2d(PORTRAIT_WIDTH_INCH, 0);
 
-                DetailViewObject detail = page.AddDetailView(sectionName, p1, p2, DefinedViewportProjection.Perspective);
+                DetailViewObject detail = page.AddDetailView(sectionName, p1, p2, Rhino.Display.DefinedViewportProjection.Perspective);
                 if (detail != null)
                 {
                     page.SetActiveDetail(detail.Id);

@@ -36,10 +36,10 @@ namespace Corgi
             selectCurves.SetCommandPrompt("select curves");
             selectCurves.GeometryFilter = ObjectType.Curve;
             selectCurves.GroupSelect = true;
-            selectCurves.GetMultiple(1, 0);
             selectCurves.SubObjectSelect = false;
             selectCurves.EnableClearObjectsOnEntry(false);
             selectCurves.DeselectAllBeforePostSelect = false;
+            selectCurves.GetMultiple(1, 0);
 
             if (selectCurves.CommandResult() != Result.Success)
             {

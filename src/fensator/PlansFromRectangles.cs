@@ -31,11 +31,11 @@ namespace Corgi
             go.SetCommandPrompt("select Rectangles");
             go.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
             go.GroupSelect = true;
-            go.GetMultiple(1, 0);
             go.SubObjectSelect = true;
             go.EnableClearObjectsOnEntry(false);
             go.DeselectAllBeforePostSelect = false;
             go.EnableHighlight(true);
+            go.GetMultiple(1, 0);
             // options menus
             OptionDouble oScale = new OptionDouble(0);
             OptionDouble oFarClipping = new OptionDouble(4, 0, Double.MaxValue);
@@ -232,13 +232,13 @@ namespace Corgi
                     farParams.Name = name;
                     Guid farCutPlaneId = doc.Objects.AddClippingPlane(farCutPlane, farOffset * .5, farOffset * .5, clippedObjects, farParams);
 
-                    if (cutLineIndex > 0)
+                    if (cutLineIndex >= 0)
                     {
                         Layer secLine = doc.Layers.FindIndex(cutLineIndex);
                         // set the cut plane visibility off for this viewport
                         secLine.SetPerViewportVisible(detail1.Id, false);
                     }
-                    if (farClippingIndex > 0)
+                    if (farClippingIndex >= 0)
                     {
                         Layer secEmu = doc.Layers.FindIndex(farClippingIndex);
                         // set the far clipping plane visibility off for this viewport

@@ -30,10 +30,10 @@ namespace Corgi
             go.SetCommandPrompt("select curves");
             go.GeometryFilter = ObjectType.Curve;
             go.GroupSelect = true;
-            go.GetMultiple(1, 0);
             go.SubObjectSelect = false;
             go.EnableClearObjectsOnEntry(false);
             go.DeselectAllBeforePostSelect = false;
+            go.GetMultiple(1, 0);
             if (go.CommandResult() != Result.Success)
                 return go.CommandResult();
 

@@ -33,6 +33,11 @@ namespace Rhino.Display
         public bool IsParallelProjection { get; private set; }
         public bool IsPerspectiveProjection => !IsParallelProjection;
         public Rectangle Bounds => new Rectangle(0, 0, 800, 600);
+        public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.FindByName("Wireframe");
+        public bool ConstructionGridVisible { get; set; } = true;
+        public bool ConstructionAxesVisible { get; set; } = true;
+        public bool WorldAxesVisible { get; set; } = true;
+        internal RhinoViewport Copy() => (RhinoViewport)MemberwiseClone();
 
         static Vector3d Unit(Vector3d v) { v.Unitize(); return v; }
         Vector3d Right
@@ -149,6 +154,7 @@ namespace Rhino.Display
         public RhinoDoc Document { get; }
         public RhinoViewport MainViewport { get; }
         public virtual RhinoViewport ActiveViewport => MainViewport;
+        public Guid ActiveViewportID => ActiveViewport.Id;
         public Size Size { get; } = new Size(800, 600);
         /// <summary>The view's client area sits at the screen's top left corner.</summary>
         public Point2d ScreenToClient(Point2d screenPoint) => screenPoint;
@@ -190,5 +196,20 @@ namespace Rhino.DocObjects.Tables
             foreach (var v in _views) v.Redraw();
         }
         public RhinoView[] GetStandardRhinoViews() => _views.ToArray();
+
+        // ---- page views (layouts)
+        readonly List<RhinoPageView> _pages = new List<RhinoPageView>();
+        /// <summary>A new layout of the page size (in the document's page units); it becomes the active view, as in Rhino.</summary>
+        public RhinoPageView AddPageView(string title, double pageWidth, double pageHeight)
+        {
+            if (!(pageWidth > 0 && pageHeight > 0)) return null;
+            var doc = _views[0].Document;
+            var page = new RhinoPageView(doc, string.IsNullOrEmpty(title) ? "Page " + (_pages.Count + 1) : title, pageWidth, pageHeight);
+            _pages.Add(page);
+            doc.Modified = true;
+            ActiveView = page;
+            return page;
+        }
+        public RhinoPageView[] GetPageViews() => _pages.ToArray();
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for RhinoCommon's Layer (Rhino.DocObjects). Layers got from a document's table are its own,
 // so a change to one applies at once.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 
 namespace Rhino.DocObjects
@@ -15,6 +16,7 @@ namespace Rhino.DocObjects
         public Guid Id { get; set; } = Guid.NewGuid();
         public Guid ParentLayerId { get; set; }
         public Color Color { get; set; } = Color.Black;
+        public Color PlotColor { get; set; } = Color.Black;
         public double PlotWeight { get; set; }
         public bool IsVisible { get; set; } = true;
         public bool IsLocked { get; set; }
@@ -32,11 +34,19 @@ namespace Rhino.DocObjects
             }
         }
 
-        public bool HasPerViewportSettings(Guid viewportId) => false;
-        public bool PerViewportIsVisible(Guid viewportId) => IsVisible;
+        /// <summary>Visibility set for single viewports (a detail's), by viewport id.</summary>
+        internal Dictionary<Guid, bool> PerViewportVisible = new Dictionary<Guid, bool>();
+        public bool HasPerViewportSettings(Guid viewportId) => PerViewportVisible.ContainsKey(viewportId);
+        public bool PerViewportIsVisible(Guid viewportId) => PerViewportVisible.TryGetValue(viewportId, out var visible) ? visible : IsVisible;
+        public void SetPerViewportVisible(Guid viewportId, bool visible) => PerViewportVisible[viewportId] = visible;
 
         public bool CommitChanges() => Document != null;
 
-        internal Layer Copy() => (Layer)MemberwiseClone();
+        internal Layer Copy()
+        {
+            var copy = (Layer)MemberwiseClone();
+            copy.PerViewportVisible = new Dictionary<Guid, bool>(PerViewportVisible);
+            return copy;
+        }
     }
 }

@@ -25,6 +25,7 @@ namespace Rhino.DocObjects
                 case Curve _: return new CurveObject(geometry, attributes);
                 case Point _: return new PointObject(geometry, attributes);
                 case ClippingPlaneSurface _: return new ClippingPlaneObject(geometry, attributes);
+                case DetailView _: return new DetailViewObject(geometry, attributes);
                 case Brep _: return new BrepObject(geometry, attributes);
                 case Mesh _: return new MeshObject(geometry, attributes);
                 case Hatch _: return new HatchObject(geometry, attributes);

@@ -144,6 +144,7 @@ namespace Rhino.FileIO
             ["textdot"] = a => new TextDot(a.Next(), a.Point()),
             ["pointcloud"] = PointCloud.Parse,
             ["insert"] = InstanceReferenceGeometry.Parse,
+            ["detail"] = DetailView.Parse,
         };
         /// <summary>The document a record is being read into.</summary>
         internal static RhinoDoc ReadingDoc;
@@ -168,6 +169,7 @@ namespace Rhino.FileIO
             (doc, a) => a.MaterialSource == ObjectMaterialSource.MaterialFromLayer ? new string[0]
                 : new[] { "materialsource=" + (a.MaterialSource == ObjectMaterialSource.MaterialFromObject ? "object" : "parent") },
             (doc, a) => a.WireDensity == 1 ? new string[0] : new[] { "wiredensity=" + a.WireDensity },
+            (doc, a) => a.Space == ActiveSpace.PageSpace ? new[] { "page=" + a.ViewportId } : new string[0],
         };
         internal static readonly Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>> AttributeReaders = new Dictionary<string, Action<RhinoDoc, ObjectAttributes, string>>(StringComparer.OrdinalIgnoreCase)
         {
@@ -183,6 +185,7 @@ namespace Rhino.FileIO
             ["material"] = (doc, a, v) => a.MaterialIndex = int.Parse(v, CultureInfo.InvariantCulture),
             ["materialsource"] = (doc, a, v) => a.MaterialSource = (ObjectMaterialSource)Enum.Parse(typeof(ObjectMaterialSource), "MaterialFrom" + v, true),
             ["wiredensity"] = (doc, a, v) => a.WireDensity = int.Parse(v, CultureInfo.InvariantCulture),
+            ["page"] = (doc, a, v) => { a.Space = ActiveSpace.PageSpace; a.ViewportId = Guid.Parse(v); },
         };
         internal static string AttributesText(RhinoDoc doc, ObjectAttributes a) => string.Join(" ", AttributeWriters.SelectMany(w => w(doc, a)));
         internal static ObjectAttributes ReadAttributes(RhinoDoc doc, RecordArgs args)
@@ -221,6 +224,14 @@ namespace Rhino.FileIO
                 if (a.Get("active") == "true") doc.Views.ActiveView = view;
             },
             ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
+            ["pageunits"] = (doc, a) => doc.PageUnitSystem = (Rhino.UnitSystem)Enum.Parse(typeof(Rhino.UnitSystem), a.Next(), true),
+            ["page"] = (doc, a) =>
+            {
+                var active = doc.Views.ActiveView;
+                var page = doc.Views.AddPageView(a.Next(), a.Double(), a.Double());
+                if (a.Get("id") != null) page.MainViewport.Id = Guid.Parse(a.Get("id"));
+                if (a.Get("active") != "true") doc.Views.ActiveView = active;
+            },
             ["earthanchor"] = (doc, a) => doc.EarthAnchorPoint = EarthAnchorPoint.Parse(a),
             ["material"] = (doc, a) => doc.Materials.Add(new Material
             {
@@ -239,6 +250,7 @@ namespace Rhino.FileIO
                         case "visible": layer.IsVisible = bool.Parse(n.Value); break;
                         case "locked": layer.IsLocked = bool.Parse(n.Value); break;
                         case "current": if (bool.Parse(n.Value)) doc.Layers.CurrentLayerIndex = layer.Index; break;
+                        case var k when k.StartsWith("viewport."): layer.SetPerViewportVisible(Guid.Parse(k.Substring(9)), bool.Parse(n.Value)); break;
                         default: throw new FormatException("Unknown layer field '" + n.Key + "'");
                     }
                 }
@@ -253,12 +265,15 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.EarthAnchorPoint.Record()),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.LayerTable, doc => doc.Layers.Where(l => !l.IsReference).Select(l =>
                 "layer " + Quote(l.FullPath) + " id=" + l.Id + " color=" + ColorText(l.Color)
-                + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),
+                + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : "")
+                + string.Concat(l.PerViewportVisible.Select(v => " viewport." + v.Key + "=" + (v.Value ? "true" : "false"))))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc =>
                 Enumerable.Range(1, doc.HatchPatterns.Count - 1).Select(i => "hatchpattern " + Quote(doc.HatchPatterns[i].Name))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.Views.GetStandardRhinoViews().Select(v =>
                 "view " + Quote(v.MainViewport.Name) + " " + ViewText(v.MainViewport) + " id=" + v.MainViewport.Id + (v == doc.Views.ActiveView ? " active=true" : ""))
                 .Concat(doc.NamedConstructionPlanes.Select(c => "cplane " + Quote(c.Name) + " " + PlaneText(c.Plane)))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => new[] { "pageunits " + doc.PageUnitSystem }.Concat(doc.Views.GetPageViews().Select(p =>
+                "page " + Quote(p.PageName) + " " + Num(p.PageWidth) + " " + Num(p.PageHeight) + " id=" + p.MainViewport.Id + (p == doc.Views.ActiveView ? " active=true" : "")))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
                 Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
             // A definition's objects follow the document's objects (ModelFile.ObjectsToWrite), each with block=<name>.

@@ -235,6 +235,7 @@ namespace Rhino.Geometry
         /// <summary>The piece over a sub-domain (increasing, inside the domain), or null.</summary>
         public virtual Curve Trim(Interval domain) => ToNurbsCurve()?.Trim(domain);
 
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
         /// <summary>The plane of a planar curve: fitted to its samples, all within the tolerance of it.</summary>
         public bool TryGetPlane(out Plane plane, double tolerance)
         {

@@ -18,6 +18,13 @@ namespace Rhino.Geometry
             return dup.GetBoundingBox(true);
         }
         public BoundingBox GetBoundingBox(Plane plane) => GetBoundingBox(Geometry.Transform.ChangeBasis(Plane.WorldXY, plane));
+        /// <summary>The box in plane coordinates, and as a box on the plane in world coordinates.</summary>
+        public BoundingBox GetBoundingBox(Plane plane, out Box worldBox)
+        {
+            var box = GetBoundingBox(plane);
+            worldBox = new Box(plane, box);
+            return box;
+        }
         public abstract GeometryBase Duplicate();
         public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
         public bool Rotate(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter) =>

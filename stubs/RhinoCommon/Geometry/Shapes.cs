@@ -12,6 +12,7 @@ namespace Rhino.Geometry
         public Line(Point3d start, Vector3d span) : this(start, start + span) { }
         public Point3d From { get; set; }
         public Point3d To { get; set; }
+        public double FromZ => From.Z;
         public double Length => From.DistanceTo(To);
         public Vector3d Direction => To - From;
         public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
@@ -165,6 +166,8 @@ namespace Rhino.Geometry
     {
         readonly Plane _plane; readonly Interval _x, _y;
         public Rectangle3d(Plane plane, Interval x, Interval y) { _plane = plane; _x = x; _y = y; }
+        public double Height => _y.Length;
+        public Point3d Center => _plane.PointAt(_x.Mid, _y.Mid);
         public NurbsCurve ToNurbsCurve() => new Polyline(new[] { _plane.PointAt(_x.T0, _y.T0), _plane.PointAt(_x.T1, _y.T0),
             _plane.PointAt(_x.T1, _y.T1), _plane.PointAt(_x.T0, _y.T1), _plane.PointAt(_x.T0, _y.T0) }).ToNurbsCurve();
     }

@@ -68,6 +68,7 @@ namespace Rhino
         public uint BeginUndoRecord(string description) => ++_undoRecords;
         public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= _undoRecords;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Meters;
+        public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1);
         EarthAnchorPoint _earthAnchorPoint = new EarthAnchorPoint();

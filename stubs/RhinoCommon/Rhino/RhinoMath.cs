@@ -7,7 +7,7 @@ namespace Rhino
     {
         None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Microinches = 6,
         Mils = 7, Inches = 8, Feet = 9, Miles = 10, CustomUnits = 11, Angstroms = 12, Nanometers = 13,
-        Decimeters = 14, Dekameters = 15, Hectometers = 16, Yards = 19, Unset = 255
+        Decimeters = 14, Dekameters = 15, Hectometers = 16, Megameters = 17, Gigameters = 18, Yards = 19, Unset = 255
     }
 
     public static class RhinoMath
@@ -37,6 +37,8 @@ namespace Rhino
                 case UnitSystem.Dekameters: return 10;
                 case UnitSystem.Hectometers: return 100;
                 case UnitSystem.Kilometers: return 1000;
+                case UnitSystem.Megameters: return 1e6;
+                case UnitSystem.Gigameters: return 1e9;
                 case UnitSystem.Microinches: return 2.54e-8;
                 case UnitSystem.Mils: return 2.54e-5;
                 case UnitSystem.Inches: return 0.0254;

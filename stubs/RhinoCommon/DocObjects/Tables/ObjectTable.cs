@@ -128,6 +128,8 @@ namespace Rhino.DocObjects.Tables
             layer == null ? new RhinoObject[0] : _objects.Where(o => !o.IsDeleted && o.CommittedAttributes.LayerIndex == layer.Index).ToArray();
         public RhinoObject[] FindByLayer(string layerName) => FindByLayer(_doc.Layers.FindName(layerName));
         public RhinoObject[] FindByFilter(ObjectEnumeratorSettings filter) => _objects.Where(filter.Accepts).ToArray();
+        public ClippingPlaneObject[] FindClippingPlanesForViewport(Display.RhinoViewport viewport) =>
+            All.OfType<ClippingPlaneObject>().Where(c => c.ClippingPlaneGeometry.Viewports.Contains(viewport.Id)).ToArray();
         /// <summary>The objects whose user text has the key (ignoring case) with that value (matched with case or not).</summary>
         public RhinoObject[] FindByUserString(string key, string value, bool caseSensitive) =>
             All.Where(o => string.Equals(o.CommittedAttributes.GetUserString(key), value, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase)).ToArray();
