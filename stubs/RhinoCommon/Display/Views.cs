@@ -137,6 +137,29 @@ namespace Rhino.Display
 
         /// <summary>Display is plain: the camera stays where it is.</summary>
         public bool ZoomExtentsSelected() => true;
+
+        // ---- the display mode, and cameras kept and set back (named views, pushed projections)
+        public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.FindByName("Wireframe");
+        readonly Stack<RhinoViewport> _pushed = new Stack<RhinoViewport>();
+        /// <summary>Takes another viewport's camera: location, target, direction, up, projection and lens.</summary>
+        internal void CopyCamera(RhinoViewport from)
+        {
+            SetCamera(from.CameraLocation, from.CameraTarget, from.CameraDirection, from._up, from.IsParallelProjection);
+            Camera35mmLensLength = from.Camera35mmLensLength;
+        }
+        internal RhinoViewport CameraCopy()
+        {
+            var copy = new RhinoViewport(Name);
+            copy.CopyCamera(this);
+            return copy;
+        }
+        public void PushViewProjection() => _pushed.Push(CameraCopy());
+        public bool PopViewProjection()
+        {
+            if (_pushed.Count == 0) return false;
+            CopyCamera(_pushed.Pop());
+            return true;
+        }
     }
 
     public class RhinoView
@@ -153,6 +176,7 @@ namespace Rhino.Display
         /// <summary>The view's client area sits at the screen's top left corner.</summary>
         public Point2d ScreenToClient(Point2d screenPoint) => screenPoint;
         /// <summary>A blank capture: the view's size in its background color.</summary>
+        public Bitmap CaptureToBitmap(DisplayModeDescription mode) => CaptureToBitmap();
         public Bitmap CaptureToBitmap()
         {
             var bitmap = new Bitmap(Size.Width, Size.Height);

@@ -221,6 +221,24 @@ namespace Rhino.FileIO
                 if (a.Get("active") == "true") doc.Views.ActiveView = view;
             },
             ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
+            ["layerstate"] = (doc, a) =>
+            {
+                var state = doc.NamedLayerStates.Add(a.Next());
+                foreach (var n in a.Named)
+                {
+                    var flags = n.Value.ToLowerInvariant().Split(',');
+                    state.Layers[doc.Layers[doc.Layers.EnsureFullPath(n.Key)]] = (flags[0] != "hidden", flags.Contains("locked"));
+                }
+            },
+            ["namedview"] = (doc, a) =>
+            {
+                var name = a.Next();
+                var vp = new Display.RhinoViewport(name);
+                Point3d location = a.Point(), target = a.Point();
+                vp.SetCamera(location, target, target - location, a.Vector(), a.Next() == "parallel");
+                vp.Camera35mmLensLength = a.Double();
+                doc.NamedViews.Add(name, vp);
+            },
             ["earthanchor"] = (doc, a) => doc.EarthAnchorPoint = EarthAnchorPoint.Parse(a),
             ["material"] = (doc, a) => doc.Materials.Add(new Material
             {
@@ -259,6 +277,12 @@ namespace Rhino.FileIO
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.Views.GetStandardRhinoViews().Select(v =>
                 "view " + Quote(v.MainViewport.Name) + " " + ViewText(v.MainViewport) + " id=" + v.MainViewport.Id + (v == doc.Views.ActiveView ? " active=true" : ""))
                 .Concat(doc.NamedConstructionPlanes.Select(c => "cplane " + Quote(c.Name) + " " + PlaneText(c.Plane)))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.NamedViews.Views.Select(v =>
+                "namedview " + Quote(v.Name) + " " + v.Camera.CameraLocation + " " + v.Camera.CameraTarget + " " + v.Camera.CameraUp + " "
+                + (v.Camera.IsParallelProjection ? "parallel " : "perspective ") + Num(v.Camera.Camera35mmLensLength))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.NamedLayerStates.States.Select(s =>
+                "layerstate " + Quote(s.Name) + string.Concat(s.Layers.Where(l => !l.Key.IsDeleted && !l.Key.IsReference).Select(l =>
+                    " " + Pair(l.Key.FullPath, (l.Value.Visible ? "visible" : "hidden") + (l.Value.Locked ? ",locked" : "")))))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
                 Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
             // A definition's objects follow the document's objects (ModelFile.ObjectsToWrite), each with block=<name>.

@@ -64,5 +64,7 @@ namespace Rhino
         public void SetDouble(string key, double value) => _values[key] = value;
         public bool GetBool(string key, bool defaultValue) => Get(key, defaultValue);
         public void SetBool(string key, bool value) => _values[key] = value;
+        public string GetString(string key, string defaultValue) => Get(key, defaultValue);
+        public void SetString(string key, string value) => _values[key] = value;
     }
 }

@@ -51,6 +51,10 @@ namespace Rhino
         public StringTable Strings { get; } = new StringTable();
         public ViewTable Views { get; }
         public NamedConstructionPlaneTable NamedConstructionPlanes { get; } = new NamedConstructionPlaneTable();
+        NamedLayerStateTable _namedLayerStates;
+        public NamedLayerStateTable NamedLayerStates => _namedLayerStates ?? (_namedLayerStates = new NamedLayerStateTable(this));
+        public NamedViewTable NamedViews { get; } = new NamedViewTable();
+        public Render.RenderSettings RenderSettings { get; } = new Render.RenderSettings();
         public GroupTable Groups { get; }
         public InstanceDefinitionTable InstanceDefinitions { get; }
         public HatchPatternTable HatchPatterns { get; } = new HatchPatternTable();

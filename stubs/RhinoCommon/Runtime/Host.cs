@@ -63,7 +63,23 @@ namespace Rhino.Runtime
                 var path = NextToken();
                 return path != null && doc.Worksession.Open(doc, path) ? Result.Success : Result.Failure;
             },
+            // Render, -SaveRenderWindowAs <path>, CloseRenderWindow: rendering is plain; the render window holds a blank
+            // image of the active view's size, saved as a PNG (a JPEG or BMP by the path's extension).
+            ["Render"] = (doc, mode) => { RenderWindow?.Dispose(); RenderWindow = doc.Views.ActiveView.CaptureToBitmap(); return Result.Success; },
+            ["SaveRenderWindowAs"] = (doc, mode) =>
+            {
+                var path = NextToken();
+                if (RenderWindow == null) { RhinoApp.WriteLine("No render window is open."); return Result.Failure; }
+                if (path == null || path.TrimStart('_').Equals("Cancel", StringComparison.OrdinalIgnoreCase)) return Result.Cancel;
+                var extension = Path.GetExtension(path).ToLowerInvariant();
+                RenderWindow.Save(path, extension == ".jpg" || extension == ".jpeg" ? System.Drawing.Imaging.ImageFormat.Jpeg
+                    : extension == ".bmp" ? System.Drawing.Imaging.ImageFormat.Bmp : System.Drawing.Imaging.ImageFormat.Png);
+                return Result.Success;
+            },
+            ["CloseRenderWindow"] = (doc, mode) => { RenderWindow?.Dispose(); RenderWindow = null; return Result.Success; },
         };
+
+        static System.Drawing.Bitmap RenderWindow;
 
         /// <summary>The host's clipboard: the text records of the objects copied to it.</summary>
         static readonly List<string> Clipboard = new List<string>();
@@ -108,6 +124,7 @@ namespace Rhino.Runtime
         public static PlugIn LoadPlugIn(Assembly assembly)
         {
             if (RhinoDoc.ActiveDoc == null) RhinoDoc.NewActive();
+            Eto.Forms.SelectFolderDialog.Answer = () => { var token = NextToken(); return token == null || token.TrimStart('_').Equals("Cancel", StringComparison.OrdinalIgnoreCase) ? null : token; };
             var type = assembly.GetTypes().Single(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
             var plugin = (PlugIn)Activator.CreateInstance(type);
             foreach (var t in assembly.GetTypes().Where(t => t.IsPublic && !t.IsAbstract && typeof(Command).IsAssignableFrom(t)))

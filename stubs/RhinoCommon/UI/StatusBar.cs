@@ -5,6 +5,7 @@ namespace Rhino.UI
     {
         public static int ShowProgressMeter(int lowerLimit, int upperLimit, string label, bool embedLabel, bool showPercentComplete) => 1;
         public static int UpdateProgressMeter(string label, int position, bool absolute) => 1;
+        public static int UpdateProgressMeter(int position, bool absolute) => 1;
         public static void HideProgressMeter() { }
     }
 }
