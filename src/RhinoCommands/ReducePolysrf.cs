@@ -31,12 +31,12 @@ namespace RhinoCommands
             go.SetCommandPrompt("reduce brep to single face");
             go.GeometryFilter = ObjectType.Brep;
             go.GroupSelect = true;
-            go.GetMultiple(1, 0);
             go.SubObjectSelect = false;
             go.EnableClearObjectsOnEntry(false);
             go.DeselectAllBeforePostSelect = false;
             go.AddOptionToggle("Delete Input Surfaces", ref keepOption);
             go.SetCommandPrompt("Select Surfaces");
+            go.GetMultiple(1, 0);
             if (go.CommandResult() != Result.Success)
             {
                 return go.CommandResult();

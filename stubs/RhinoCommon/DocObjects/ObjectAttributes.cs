@@ -39,6 +39,7 @@ namespace Rhino.DocObjects
         public Color ObjectColor { get; set; } = Color.Black;
         public ActiveSpace Space { get; set; } = ActiveSpace.ModelSpace;
         public Guid ViewportId { get; set; }
+        public int WireDensity { get; set; } = 1;
 
         public ObjectAttributes Duplicate()
         {

@@ -25,6 +25,7 @@ namespace Rhino.DocObjects
                 case Curve _: return new CurveObject(geometry, attributes);
                 case Point _: return new PointObject(geometry, attributes);
                 case Brep _: return new BrepObject(geometry, attributes);
+                case Extrusion _: return new ExtrusionObject(geometry, attributes);
                 case Mesh _: return new MeshObject(geometry, attributes);
                 case Hatch _: return new HatchObject(geometry, attributes);
                 case TextEntity _: return new TextObject(geometry, attributes);
@@ -98,6 +99,12 @@ namespace Rhino.DocObjects
         public Brep BrepGeometry => (Brep)Geometry;
     }
 
+    public class ExtrusionObject : RhinoObject
+    {
+        internal ExtrusionObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
+        public Extrusion ExtrusionGeometry => (Extrusion)Geometry;
+    }
+
     public class MeshObject : RhinoObject
     {
         internal MeshObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
@@ -139,7 +146,7 @@ namespace Rhino.DocObjects
         public GeometryBase Geometry() => _object?.Geometry;
         public Curve Curve() => _object?.Geometry as Curve;
         public Point Point() => _object?.Geometry as Point;
-        public Brep Brep() => _object?.Geometry as Brep;
+        public Brep Brep() => _object?.Geometry as Brep ?? (_object?.Geometry as Extrusion)?.ToBrep();
         public Surface Surface() => _object?.Geometry is Brep b && b.Faces.Count == 1 ? b.Faces[0] : null;
         public Mesh Mesh() => _object?.Geometry as Mesh;
         public Hatch Hatch() => _object?.Geometry as Hatch;

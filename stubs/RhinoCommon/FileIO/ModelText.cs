@@ -117,6 +117,9 @@ namespace Rhino.FileIO
                 }
                 return new NurbsCurve(degree, cps, knots);
             },
+            ["polycurve"] = PolyCurve.Parse,
+            ["extrusion"] = Extrusion.Parse,
+            ["nurbssurface"] = NurbsSurface.Parse,
             ["planesurface"] = a =>
             {
                 var plane = new Plane(a.Point(), a.Vector(), a.Vector());

@@ -9,6 +9,7 @@ using Rhino.FileIO;
 
 namespace Rhino.Geometry
 {
+    public enum CurveOffsetCornerStyle { None = 0, Sharp = 1, Round = 2, Smooth = 3, Chamfer = 4 }
     public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot, UniformPeriodic, ChordPeriodic, ChordSquareRootPeriodic }
 
     public abstract class Curve : GeometryBase
@@ -224,6 +225,130 @@ namespace Rhino.Geometry
             if (degree == 1 || pts.Length == 2) return new PolylineCurve(pts);
             return NurbsCurve.Create(false, Math.Min(degree, pts.Length - 1), pts);
         }
+
+        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points) => CreateControlPointCurve(points, 3);
+
+        public Point3d PointAtNormalizedLength(double length) => NormalizedLengthParameter(length, out var t) ? PointAt(t) : Point3d.Unset;
+        /// <summary>A frame with Z the tangent: X and Y are FrameAt's Y and Z.</summary>
+        public bool PerpendicularFrameAt(double t, out Plane plane)
+        {
+            if (!FrameAt(t, out var f)) { plane = Plane.Unset; return false; }
+            plane = new Plane(f.Origin, f.YAxis, f.ZAxis);
+            return true;
+        }
+        /// <summary>The curve's plane; for a closed curve its normal follows the curve's turn (right-hand rule).</summary>
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            var pts = Brep.SamplePoints(this);
+            if (!IsClosed) pts.Add(PointAtEnd);
+            if (!Plane.FitPlaneToPoints(pts, out plane)) return false;
+            var scale = Math.Max(1, GetBoundingBox(true).Diagonal.Length);
+            var p = plane;
+            if (pts.Any(q => Math.Abs(p.DistanceTo(q)) > Math.Max(tolerance, 1e-9 * scale))) { plane = Plane.Unset; return false; }
+            return true;
+        }
+        public bool TryGetCircle(out Circle circle) => TryGetCircle(out circle, RhinoMath.ZeroTolerance);
+        public bool TryGetCircle(out Circle circle, double tolerance)
+        {
+            circle = new Circle();
+            if (!(this is ArcCurve a) || !a.IsCompleteCircle) return false;
+            circle = new Circle(a.Arc.Plane, a.Arc.Radius);
+            return true;
+        }
+        /// <summary>Closest points between this curve and another (closed form for two straight curves).</summary>
+        public bool ClosestPoints(Curve otherCurve, out Point3d pointOnThisCurve, out Point3d pointOnOtherCurve)
+        {
+            if (IsLinear() && otherCurve.IsLinear())
+            {
+                var l0 = new Line(PointAtStart, PointAtEnd); var l1 = new Line(otherCurve.PointAtStart, otherCurve.PointAtEnd);
+                Vector3d d0 = l0.Direction, d1 = l1.Direction, r = l0.From - l1.From;
+                double a = d0 * d0, b = d0 * d1, c = d1 * d1, d = d0 * r, e = d1 * r, den = a * c - b * b;
+                double s = den > 1e-14 * a * c ? Math.Max(0, Math.Min(1, (b * e - c * d) / den)) : 0;
+                double u = Math.Max(0, Math.Min(1, (b * s + e) / c));
+                s = Math.Max(0, Math.Min(1, (b * u - d) / a));
+                pointOnThisCurve = l0.PointAt(s); pointOnOtherCurve = l1.PointAt(u);
+                return true;
+            }
+            var t0 = Domain.T0; double best = double.MaxValue;
+            for (int k = 0; k <= 64; k++)
+            {
+                var t = Domain.ParameterAt(k / 64.0);
+                otherCurve.ClosestPoint(PointAt(t), out var u);
+                var dd = PointAt(t).DistanceTo(otherCurve.PointAt(u));
+                if (dd < best) { best = dd; t0 = t; }
+            }
+            double tu = 0;
+            for (int k = 0; k < 50; k++) { otherCurve.ClosestPoint(PointAt(t0), out tu); ClosestPoint(otherCurve.PointAt(tu), out t0); }
+            pointOnThisCurve = PointAt(t0); pointOnOtherCurve = otherCurve.PointAt(tu);
+            return true;
+        }
+
+        /// <summary>The corner points of a curve made of straight pieces, or null.</summary>
+        internal virtual Point3d[] StraightPoints() => IsLinear() ? new[] { PointAtStart, PointAtEnd } : null;
+
+        /// <summary>Offset in a plane, positive to the right of the tangent (a straight-piece curve with sharp corners, or an arc); else null.</summary>
+        public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
+        {
+            var n = plane.ZAxis;
+            if (this is ArcCurve arc)
+            {
+                var side = Vector3d.CrossProduct(arc.TangentAtStart, n) * (arc.PointAtStart - arc.Arc.Center) > 0 ? 1 : -1;
+                var r = arc.Radius + side * distance;
+                if (r <= tolerance) return null;
+                var c = arc.Arc; c.Radius = r;
+                return new Curve[] { new ArcCurve(c) };
+            }
+            var pts = StraightPoints();
+            if (pts == null || cornerStyle != CurveOffsetCornerStyle.Sharp) return null;
+            pts = pts.Where((p, i) => i == 0 || p.DistanceTo(pts[i - 1]) > tolerance).ToArray();
+            bool closed = IsClosed;
+            int segs = pts.Length - 1;
+            Vector3d Shift(int i) { var v = Vector3d.CrossProduct(pts[i + 1] - pts[i], n); v.Unitize(); return v * distance; }
+            Point3d Corner(int i, int j)
+            {
+                Point3d a = pts[i] + Shift(i), b = pts[j] + Shift(j);
+                Vector3d da = pts[i + 1] - pts[i], db = pts[j + 1] - pts[j];
+                var cr = Vector3d.CrossProduct(da, db) * n;
+                if (Math.Abs(cr) < 1e-12 * da.Length * db.Length) return b;
+                return a + da * (Vector3d.CrossProduct(b - a, db) * n / cr);
+            }
+            var result = new List<Point3d>();
+            for (int i = 0; i <= segs; i++)
+            {
+                if (i == 0 || i == segs) result.Add(closed && segs > 1 ? Corner(segs - 1, 0) : i == 0 ? pts[0] + Shift(0) : pts[segs] + Shift(segs - 1));
+                else result.Add(Corner(i - 1, i));
+            }
+            return new Curve[] { segs == 1 ? (Curve)new LineCurve(result[0], result[1]) : new PolylineCurve(result) };
+        }
+
+        /// <summary>Joins curves that meet end to end: straight pieces into polylines, others into polycurves.</summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, 0);
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
+        {
+            var left = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            var tol = Math.Max(joinTolerance, 1e-9 * Math.Max(1, left.Select(c => c.GetBoundingBox(true).Diagonal.Length).DefaultIfEmpty(1).Max()));
+            var result = new List<Curve>();
+            while (left.Count > 0)
+            {
+                var chain = new List<Curve> { left[0] };
+                left.RemoveAt(0);
+                for (bool grown = true; grown && !(chain.Count > 1 && chain[0].PointAtStart.DistanceTo(chain.Last().PointAtEnd) <= tol);)
+                {
+                    grown = false;
+                    for (int i = 0; i < left.Count && !grown; i++)
+                    {
+                        var c = left[i];
+                        if (c.PointAtEnd.DistanceTo(chain.Last().PointAtEnd) <= tol || c.PointAtStart.DistanceTo(chain[0].PointAtStart) <= tol) c.Reverse();
+                        if (c.PointAtStart.DistanceTo(chain.Last().PointAtEnd) <= tol) { chain.Add(c); grown = true; }
+                        else if (c.PointAtEnd.DistanceTo(chain[0].PointAtStart) <= tol) { chain.Insert(0, c); grown = true; }
+                        if (grown) left.RemoveAt(i);
+                    }
+                }
+                result.Add(PolyCurve.Join(chain));
+            }
+            return result.ToArray();
+        }
     }
 
     public class LineCurve : Curve
@@ -248,6 +373,8 @@ namespace Rhino.Geometry
     {
         Point3d[] _points;
         public PolylineCurve(IEnumerable<Point3d> points) { _points = points.ToArray(); Domain = new Interval(0, Math.Max(1, _points.Length - 1)); }
+        public PolylineCurve(PolylineCurve other) : this(other._points) { Domain = other.Domain; }
+        internal override Point3d[] StraightPoints() => (Point3d[])_points.Clone();
         public override Interval Domain { get; set; }
         public int PointCount => _points.Length;
         public Point3d Point(int index) => _points[index];
@@ -304,5 +431,63 @@ namespace Rhino.Geometry
         internal override IEnumerable<string> TextArgs() => _arc.IsCircle
             ? new[] { _arc.Center.ToString(), ModelText.Num(_arc.Radius), _arc.Plane.ZAxis.ToString(), _arc.Plane.XAxis.ToString() }
             : new[] { _arc.StartPoint.ToString(), _arc.MidPoint.ToString(), _arc.EndPoint.ToString() };
+    }
+}
+
+namespace Rhino.Geometry
+{
+    /// <summary>Curves joined end to end; segment i runs over [i, i+1] of the domain.</summary>
+    public class PolyCurve : Curve
+    {
+        readonly List<Curve> _segments;
+        public PolyCurve() { _segments = new List<Curve>(); Domain = new Interval(0, 0); }
+        internal PolyCurve(IEnumerable<Curve> segments) { _segments = segments.ToList(); Domain = new Interval(0, _segments.Count); }
+        /// <summary>A polyline when every piece is straight, the one curve if alone, else a polycurve.</summary>
+        internal static Curve Join(List<Curve> chain)
+        {
+            if (chain.Count == 1) return chain[0];
+            var straight = chain.Select(c => c.StraightPoints()).ToList();
+            if (straight.Any(p => p == null)) return new PolyCurve(chain);
+            return new PolylineCurve(straight.SelectMany((p, i) => i == 0 ? p : p.Skip(1)));
+        }
+        public int SegmentCount => _segments.Count;
+        public Curve SegmentCurve(int index) => _segments[index];
+        public Curve[] Explode() => _segments.Select(c => c.DuplicateCurve()).ToArray();
+        public bool Append(Curve curve) { _segments.Add(curve.DuplicateCurve()); Domain = new Interval(0, _segments.Count); return true; }
+        public override Interval Domain { get; set; }
+        double Local(double t, out int i)
+        {
+            var s = Domain.NormalizedParameterAt(t) * _segments.Count;
+            i = Math.Max(0, Math.Min(_segments.Count - 1, (int)Math.Floor(s)));
+            return _segments[i].Domain.ParameterAt(s - i);
+        }
+        internal override double[] SpanBreaks() => _segments.SelectMany((c, i) => c.SpanBreaks().Select(b => Domain.ParameterAt((i + c.Domain.NormalizedParameterAt(b)) / _segments.Count))).Distinct().ToArray();
+        public override Point3d PointAt(double t) { var u = Local(t, out var i); return _segments[i].PointAt(u); }
+        public override Vector3d DerivativeAt(double t)
+        {
+            var u = Local(t, out var i);
+            return _segments[i].DerivativeAt(u) * (_segments[i].Domain.Length * _segments.Count / Domain.Length);
+        }
+        internal override Point3d[] StraightPoints() { var j = Join(_segments); return j is PolyCurve ? null : j.StraightPoints(); }
+        public override bool Transform(Transform xform) { foreach (var c in _segments) c.Transform(xform); return true; }
+        public override GeometryBase Duplicate() => new PolyCurve(_segments.Select(c => c.DuplicateCurve())) { Domain = Domain };
+        public override bool Reverse() { _segments.Reverse(); foreach (var c in _segments) c.Reverse(); return true; }
+        public override NurbsCurve ToNurbsCurve() { var j = Join(_segments); return j is PolyCurve ? null : j.ToNurbsCurve(); }
+        /// <summary>Text form: each segment's kind and tokens, one after another.</summary>
+        internal override string TextKind => "polycurve";
+        internal override IEnumerable<string> TextArgs() => _segments.SelectMany(c => new[] { c.TextKind }.Concat(c.TextArgs()));
+        internal static PolyCurve Parse(RecordArgs a)
+        {
+            var segments = new List<Curve>();
+            var tokens = a.Positional;
+            for (int i = 0; i < tokens.Count;)
+            {
+                int end = i + 1;
+                while (end < tokens.Count && !char.IsLetter(tokens[end][0])) end++;
+                segments.Add((Curve)ModelText.GeometryParsers[tokens[i]](new RecordArgs(tokens[i], tokens.GetRange(i + 1, end - i - 1), new List<KeyValuePair<string, string>>())));
+                i = end;
+            }
+            return new PolyCurve(segments);
+        }
     }
 }

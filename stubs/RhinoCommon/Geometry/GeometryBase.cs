@@ -18,8 +18,16 @@ namespace Rhino.Geometry
             return dup.GetBoundingBox(true);
         }
         public BoundingBox GetBoundingBox(Plane plane) => GetBoundingBox(Geometry.Transform.ChangeBasis(Plane.WorldXY, plane));
+        /// <summary>The box in the plane's coordinates, and the same box placed in the world.</summary>
+        public BoundingBox GetBoundingBox(Plane plane, out Box worldBox)
+        {
+            var box = GetBoundingBox(plane);
+            worldBox = new Box(plane, new Interval(box.Min.X, box.Max.X), new Interval(box.Min.Y, box.Max.Y), new Interval(box.Min.Z, box.Max.Z));
+            return box;
+        }
         public abstract GeometryBase Duplicate();
         public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
+        public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
         public bool Rotate(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter) =>
             Transform(Geometry.Transform.Rotation(angleRadians, rotationAxis, rotationCenter));
         public bool Scale(double scaleFactor) => Transform(Geometry.Transform.Scale(Point3d.Origin, scaleFactor));

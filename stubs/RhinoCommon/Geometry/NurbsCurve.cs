@@ -122,6 +122,7 @@ namespace Rhino.Geometry
             return true;
         }
         public override NurbsCurve ToNurbsCurve() => (NurbsCurve)Duplicate();
+        internal override Point3d[] StraightPoints() => Degree == 1 ? Points.Select(p => p.Location).ToArray() : base.StraightPoints();
 
         internal static NurbsCurve FromArc(Arc arc, Interval domain)
         {

@@ -26,6 +26,7 @@ namespace Rhino.Geometry
         }
         public Plane(Point3d origin, Point3d xPoint, Point3d planePoint) : this(origin, xPoint - origin, planePoint - origin) { }
         public Point3d Origin { get; set; }
+        public double OriginZ => Origin.Z;
         public Vector3d XAxis { get; set; }
         public Vector3d YAxis { get; set; }
         public Vector3d ZAxis { get; set; }

@@ -43,6 +43,7 @@ namespace Rhino.Geometry
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(Point3d p) : this(p.X, p.Y, p.Z) { }
+        public Vector3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
         public Vector3d(Vector3f v) : this(v.X, v.Y, v.Z) { }
         public double X { get; set; }
         public double Y { get; set; }

@@ -60,6 +60,19 @@ namespace Rhino.Input
             return Result.Success;
         }
 
+        /// <summary>Offers the two answers as options; Enter keeps the value when nothing is accepted.</summary>
+        public static Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool boolValue)
+        {
+            var go = new GetOption();
+            go.SetCommandPrompt(prompt);
+            go.AcceptNothing(acceptNothing);
+            go.AddOption(offPrompt);
+            var on = go.AddOption(onPrompt);
+            if (go.Get() != GetResult.Option) return go.CommandResult();
+            boolValue = go.OptionIndex() == on;
+            return Result.Success;
+        }
+
         public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
             GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
     }
@@ -108,6 +121,10 @@ namespace Rhino.Input.Custom
         public void ClearCommandOptions() { _options.Clear(); _setters.Clear(); }
 
         public int AddOption(string englishOption) => AddOption(englishOption, (v, next) => { });
+        /// <summary>An option shown with its current value; choosing it is all it does.</summary>
+        public int AddOption(string englishOption, string englishOptionValue) => AddOption(englishOption);
+        internal string DefaultString { get; private set; }
+        public void SetDefaultString(string defaultValue) => DefaultString = defaultValue;
         public int AddOptionToggle(string englishName, ref OptionToggle toggleValue)
         {
             var toggle = toggleValue;

@@ -55,5 +55,14 @@ namespace Rhino
         public void SetDouble(string key, double value) => _values[key] = value;
         public bool GetBool(string key, bool defaultValue) => Get(key, defaultValue);
         public void SetBool(string key, bool value) => _values[key] = value;
+        public string GetString(string key, string defaultValue) => Get(key, defaultValue);
+        public void SetString(string key, string value) => _values[key] = value;
+        public bool TryGetDouble(string key, out double value) { value = Get(key, 0.0); return _values.TryGetValue(key, out var v) && v is double; }
+        public void SetEnumValue<T>(string key, T enumValue) where T : struct, IConvertible => _values[key] = enumValue.ToString();
+        public bool TryGetEnumValue<T>(string key, out T enumValue) where T : struct, IConvertible
+        {
+            enumValue = default(T);
+            return _values.TryGetValue(key, out var v) && v is string s && Enum.TryParse(s, out enumValue);
+        }
     }
 }

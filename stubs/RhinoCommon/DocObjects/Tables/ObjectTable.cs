@@ -19,6 +19,8 @@ namespace Rhino.DocObjects
         public bool SelectedObjectsFilter { get; set; }
         public int LayerIndexFilter { get; set; } = -1;
         public string NameFilter { get; set; }
+        /// <summary>When set, only visible objects.</summary>
+        public bool VisibleFilter { get; set; }
 
         internal bool Accepts(RhinoObject o)
         {
@@ -28,6 +30,7 @@ namespace Rhino.DocObjects
             else if (o.IsLocked) { if (!LockedObjects) return false; }
             else if (!NormalObjects) return false;
             if (o.IsReference && !ReferenceObjects) return false;
+            if (VisibleFilter && !o.Visible) return false;
             if (SelectedObjectsFilter && o.IsSelected(false) == 0) return false;
             if (LayerIndexFilter >= 0 && o.CommittedAttributes.LayerIndex != LayerIndexFilter) return false;
             if (NameFilter != null && !string.Equals(o.CommittedAttributes.Name, NameFilter, StringComparison.OrdinalIgnoreCase)) return false;
@@ -70,6 +73,8 @@ namespace Rhino.DocObjects.Tables
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes) => Add(new PolylineCurve(points), attributes);
         public Guid AddBrep(Brep brep) => Add(brep, null);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => Add(brep, attributes);
+        public Guid AddExtrusion(Extrusion extrusion) => Add(extrusion, null);
+        public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes) => Add(extrusion, attributes);
         public Guid AddSurface(Surface surface) => Add(surface?.ToBrep(), null);
         public Guid AddHatch(Hatch hatch, ObjectAttributes attributes) => Add(hatch, attributes);
         public Guid AddText(TextEntity text) => Add(text, null);
@@ -103,6 +108,7 @@ namespace Rhino.DocObjects.Tables
         public RhinoObject[] FindByLayer(string layerName) => FindByLayer(_doc.Layers.FindName(layerName));
         public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter) => GetObjectList(new ObjectEnumeratorSettings { ObjectTypeFilter = typeFilter });
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) => _objects.Where(settings.Accepts).ToList();
+        public RhinoObject[] FindByFilter(ObjectEnumeratorSettings filter) => _objects.Where(filter.Accepts).ToArray();
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => !o.IsDeleted && o.IsSelected(false) != 0).ToList();
         public IEnumerator<RhinoObject> GetEnumerator() => GetObjectList(new ObjectEnumeratorSettings()).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -120,6 +126,7 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
         public bool Delete(Guid objectId, bool quiet) => Delete(FindId(objectId), quiet);
+        public bool Delete(RhinoObject obj) => Delete(obj, true);
         public bool Delete(ObjRef objref, bool quiet) => Delete(objref?.Object(), quiet);
         public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(id, quiet));
 
