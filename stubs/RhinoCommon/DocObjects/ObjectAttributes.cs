@@ -23,6 +23,8 @@ namespace Rhino.DocObjects
     public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
     public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1, MaterialFromParent = 3 }
     public enum ActiveSpace { None = 0, ModelSpace = 1, PageSpace = 2 }
+    public enum ObjectPlotColorSource { PlotColorFromLayer = 0, PlotColorFromObject = 1, PlotColorFromDisplay = 2, PlotColorFromParent = 3 }
+    public enum ObjectPlotWeightSource { PlotWeightFromLayer = 0, PlotWeightFromObject = 1, PlotWeightFromParent = 3 }
 
     public class ObjectAttributes
     {
@@ -39,7 +41,15 @@ namespace Rhino.DocObjects
         public Color ObjectColor { get; set; } = Color.Black;
         public ActiveSpace Space { get; set; } = ActiveSpace.ModelSpace;
         public Guid ViewportId { get; set; }
+        public int DisplayOrder { get; set; }
+        public ObjectPlotColorSource PlotColorSource { get; set; } = ObjectPlotColorSource.PlotColorFromLayer;
+        public ObjectPlotWeightSource PlotWeightSource { get; set; } = ObjectPlotWeightSource.PlotWeightFromLayer;
+        public double PlotWeight { get; set; }
         public int WireDensity { get; set; } = 1;
+        public ObjectMaterialSource MaterialSource { get; set; } = ObjectMaterialSource.MaterialFromLayer;
+        public int MaterialIndex { get; set; } = -1;
+        /// <summary>Sets the object's material to the document material this render material stands for.</summary>
+        public Render.RenderMaterial RenderMaterial { set { MaterialIndex = value?.MaterialIndex ?? -1; } }
 
         public ObjectAttributes Duplicate()
         {
@@ -85,6 +95,8 @@ namespace Rhino.DocObjects
         public Color DrawColor(RhinoDoc document, Guid viewportId)
         {
             if (ColorSource == ObjectColorSource.ColorFromObject) return ObjectColor;
+            if (ColorSource == ObjectColorSource.ColorFromMaterial && MaterialSource == ObjectMaterialSource.MaterialFromObject
+                && document?.Materials.FindIndex(MaterialIndex) is Material material) return material.DiffuseColor;
             var layer = document?.Layers.FindIndex(LayerIndex);
             return layer?.Color ?? Color.Black;
         }

@@ -144,12 +144,13 @@ namespace Rhino.DocObjects
         public Guid ObjectId => _object?.Id ?? Guid.Empty;
         public RhinoDoc Document => _object?.Document;
         public GeometryBase Geometry() => _object?.Geometry;
-        public Curve Curve() => _object?.Geometry as Curve;
+        public Curve Curve() => _object?.Geometry.Duplicate() as Curve; // a copy: changing it leaves the document's curve alone, as in Rhino
         public Point Point() => _object?.Geometry as Point;
         public Brep Brep() => _object?.Geometry as Brep ?? (_object?.Geometry as Extrusion)?.ToBrep();
         public Surface Surface() => _object?.Geometry is Brep b && b.Faces.Count == 1 ? b.Faces[0] : null;
         public Mesh Mesh() => _object?.Geometry as Mesh;
         public Hatch Hatch() => _object?.Geometry as Hatch;
+        public SubD SubD() => _object?.Geometry as SubD;
         public PointCloud PointCloud() => _object?.Geometry as PointCloud;
         public TextEntity TextEntity() => _object?.Geometry as TextEntity;
     }

@@ -201,6 +201,23 @@ namespace Rhino.Geometry
             return true;
         }
 
+        /// <summary>True when the curve lies on the circle through three of its points, within tolerance.</summary>
+        public bool IsArc() => IsArc(RhinoMath.ZeroTolerance);
+        public virtual bool IsArc(double tolerance)
+        {
+            var d = Domain;
+            var arc = new Arc(PointAt(d.T0), PointAt(d.ParameterAt(1.0 / 3)), PointAt(d.ParameterAt(2.0 / 3)));
+            if (!arc.IsValid) return false;
+            var breaks = SpanBreaks();
+            for (int i = 0; i + 1 < breaks.Length; i++)
+                for (int k = 0; k <= 8; k++)
+                {
+                    var p = PointAt(breaks[i] + (breaks[i + 1] - breaks[i]) * k / 8);
+                    if (Math.Abs(p.DistanceTo(arc.Center) - arc.Radius) > tolerance || Math.Abs(arc.Plane.DistanceTo(p)) > tolerance) return false;
+                }
+            return true;
+        }
+
         public override bool IsValid => Domain.IsIncreasing && GetLength() > 0;
         public override BoundingBox GetBoundingBox(bool accurate)
         {
@@ -212,12 +229,110 @@ namespace Rhino.Geometry
         }
         public abstract bool Reverse();
         public abstract NurbsCurve ToNurbsCurve();
+        /// <summary>Moves the curve's start (end) to the point; false where the curve's kind cannot do that.</summary>
+        public virtual bool SetStartPoint(Point3d point) => false;
+        public virtual bool SetEndPoint(Point3d point) => false;
         public Curve DuplicateCurve() => (Curve)Duplicate();
+        /// <summary>The piece over a sub-domain (increasing, inside the domain), or null.</summary>
+        public virtual Curve Trim(Interval domain) => ToNurbsCurve()?.Trim(domain);
+
+        /// <summary>The plane of a planar curve: fitted to its samples, all within the tolerance of it.</summary>
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            var pts = Brep.SamplePoints(this);
+            if (!IsClosed) pts.Add(PointAtEnd);
+            if (!Plane.FitPlaneToPoints(pts, out plane)) return false;
+            var fitted = plane;
+            if (pts.All(p => Math.Abs(fitted.DistanceTo(p)) <= tolerance)) return true;
+            plane = Plane.Unset;
+            return false;
+        }
 
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) =>
             NurbsCurve.Interpolate(points.ToArray(), degree, knots);
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) =>
             CreateInterpolatedCurve(points, degree, CurveKnotStyle.Chord);
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, 2 * RhinoMath.ZeroTolerance);
+        /// <summary>Chains copies of the curves whose ends meet within the tolerance (reversing where needed): lines and
+        /// polylines into one polyline, other chains into a polycurve; a curve that meets none comes back alone.</summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
+        {
+            var left = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            var joined = new List<Curve>();
+            while (left.Count > 0)
+            {
+                var chain = new List<Curve> { left[0] };
+                left.RemoveAt(0);
+                for (bool grown = true; grown;)
+                {
+                    grown = false;
+                    Point3d head = chain[0].PointAtStart, tail = chain[chain.Count - 1].PointAtEnd;
+                    if (head.DistanceTo(tail) <= joinTolerance) break;
+                    for (int i = 0; i < left.Count && !grown; i++)
+                    {
+                        var c = left[i];
+                        grown = true;
+                        if (tail.DistanceTo(c.PointAtStart) <= joinTolerance) chain.Add(c);
+                        else if (tail.DistanceTo(c.PointAtEnd) <= joinTolerance) { c.Reverse(); chain.Add(c); }
+                        else if (head.DistanceTo(c.PointAtEnd) <= joinTolerance) chain.Insert(0, c);
+                        else if (head.DistanceTo(c.PointAtStart) <= joinTolerance) { c.Reverse(); chain.Insert(0, c); }
+                        else grown = false;
+                        if (grown) left.RemoveAt(i);
+                    }
+                }
+                if (chain.Count == 1) joined.Add(chain[0]);
+                else if (chain.All(c => c is LineCurve || c is PolylineCurve))
+                {
+                    var points = new List<Point3d> { chain[0].PointAtStart };
+                    foreach (var c in chain) points.AddRange((c as PolylineCurve)?.ToPolyline().Skip(1) ?? new[] { c.PointAtEnd });
+                    joined.Add(new PolylineCurve(points));
+                }
+                else
+                {
+                    var polycurve = new PolyCurve();
+                    foreach (var c in chain) polycurve.Append(c);
+                    joined.Add(polycurve);
+                }
+            }
+            return joined.ToArray();
+        }
+
+        /// <summary>Rounds each corner of a polyline (or line) with a tangent arc of the radius, as a polycurve of lines
+        /// and arcs; null (Rhino's failure answer) for other curves or when the arcs do not fit on the segments.</summary>
+        public static Curve CreateFilletCornersCurve(Curve curve, double radius, double tolerance, double angleTolerance)
+        {
+            var pl = curve is PolylineCurve pc ? pc.ToPolyline() : curve is LineCurve lc ? new Polyline(new[] { lc.Line.From, lc.Line.To }) : null;
+            if (pl == null || pl.Count < 2 || radius < 0) return null;
+            bool closed = pl.IsClosed;
+            int n = pl.Count, corners = closed ? n - 1 : n;
+            var cut = new double[n];
+            var arcs = new Arc?[n];
+            for (int i = closed ? 0 : 1; i < n - 1; i++)
+            {
+                Vector3d u1 = pl[i == 0 ? n - 2 : i - 1] - pl[i], u2 = pl[i + 1] - pl[i];
+                if (!u1.Unitize() || !u2.Unitize()) return null;
+                double angle = Vector3d.VectorAngle(u1, u2);
+                if (radius == 0 || Math.PI - angle <= angleTolerance) continue;
+                var bisector = u1 + u2; bisector.Unitize();
+                cut[i] = radius / Math.Tan(angle / 2);
+                var center = pl[i] + bisector * (radius / Math.Sin(angle / 2));
+                arcs[i] = new Arc(pl[i] + u1 * cut[i], center - bisector * radius, pl[i] + u2 * cut[i]);
+            }
+            var result = new PolyCurve();
+            for (int i = 0; i < n - 1; i++)
+            {
+                int j = (i + 1) % corners;
+                var span = pl[i + 1] - pl[i];
+                double length = span.Length;
+                if (cut[i] + cut[j] > length + tolerance) return null;
+                span.Unitize();
+                Point3d a = pl[i] + span * cut[i], b = pl[i + 1] - span * cut[j];
+                if (a.DistanceTo(b) > tolerance) result.Append(new LineCurve(a, b));
+                if (arcs[j].HasValue) result.Append(new ArcCurve(arcs[j].Value));
+            }
+            return result;
+        }
+
         public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree)
         {
             var pts = points.ToArray();
@@ -238,16 +353,6 @@ namespace Rhino.Geometry
         }
         /// <summary>The curve's plane; for a closed curve its normal follows the curve's turn (right-hand rule).</summary>
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
-        public bool TryGetPlane(out Plane plane, double tolerance)
-        {
-            var pts = Brep.SamplePoints(this);
-            if (!IsClosed) pts.Add(PointAtEnd);
-            if (!Plane.FitPlaneToPoints(pts, out plane)) return false;
-            var scale = Math.Max(1, GetBoundingBox(true).Diagonal.Length);
-            var p = plane;
-            if (pts.Any(q => Math.Abs(p.DistanceTo(q)) > Math.Max(tolerance, 1e-9 * scale))) { plane = Plane.Unset; return false; }
-            return true;
-        }
         public bool TryGetCircle(out Circle circle) => TryGetCircle(out circle, RhinoMath.ZeroTolerance);
         public bool TryGetCircle(out Circle circle, double tolerance)
         {
@@ -322,33 +427,6 @@ namespace Rhino.Geometry
             return new Curve[] { segs == 1 ? (Curve)new LineCurve(result[0], result[1]) : new PolylineCurve(result) };
         }
 
-        /// <summary>Joins curves that meet end to end: straight pieces into polylines, others into polycurves.</summary>
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, 0);
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
-        {
-            var left = inputCurves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
-            var tol = Math.Max(joinTolerance, 1e-9 * Math.Max(1, left.Select(c => c.GetBoundingBox(true).Diagonal.Length).DefaultIfEmpty(1).Max()));
-            var result = new List<Curve>();
-            while (left.Count > 0)
-            {
-                var chain = new List<Curve> { left[0] };
-                left.RemoveAt(0);
-                for (bool grown = true; grown && !(chain.Count > 1 && chain[0].PointAtStart.DistanceTo(chain.Last().PointAtEnd) <= tol);)
-                {
-                    grown = false;
-                    for (int i = 0; i < left.Count && !grown; i++)
-                    {
-                        var c = left[i];
-                        if (c.PointAtEnd.DistanceTo(chain.Last().PointAtEnd) <= tol || c.PointAtStart.DistanceTo(chain[0].PointAtStart) <= tol) c.Reverse();
-                        if (c.PointAtStart.DistanceTo(chain.Last().PointAtEnd) <= tol) { chain.Add(c); grown = true; }
-                        else if (c.PointAtEnd.DistanceTo(chain[0].PointAtStart) <= tol) { chain.Insert(0, c); grown = true; }
-                        if (grown) left.RemoveAt(i);
-                    }
-                }
-                result.Add(PolyCurve.Join(chain));
-            }
-            return result.ToArray();
-        }
     }
 
     public class LineCurve : Curve
@@ -365,6 +443,8 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => new LineCurve(_line) { Domain = _domain };
         public override bool Reverse() { _line.Flip(); return true; }
         public override NurbsCurve ToNurbsCurve() { var n = NurbsCurve.Create(false, 1, new[] { _line.From, _line.To }); n.Domain = _domain; return n; }
+        public override bool SetStartPoint(Point3d point) { _line.From = point; return true; }
+        public override bool SetEndPoint(Point3d point) { _line.To = point; return true; }
         internal override string TextKind => "line";
         internal override IEnumerable<string> TextArgs() => new[] { _line.From.ToString(), _line.To.ToString() };
     }
@@ -396,6 +476,8 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => new PolylineCurve(_points) { Domain = Domain };
         public override bool Reverse() { Array.Reverse(_points); return true; }
         public override NurbsCurve ToNurbsCurve() { var n = NurbsCurve.Create(false, 1, _points); n.Domain = Domain; return n; }
+        public override bool SetStartPoint(Point3d point) { _points[0] = point; return true; }
+        public override bool SetEndPoint(Point3d point) { _points[_points.Length - 1] = point; return true; }
         internal override string TextKind => "polyline";
         internal override IEnumerable<string> TextArgs() => _points.Select(p => p.ToString());
     }
@@ -418,6 +500,7 @@ namespace Rhino.Geometry
         }
         internal override double SpanLength(double a, double b) => _arc.Radius * _arc.Angle * (b - a) / Domain.Length;
         public override bool IsClosed => _arc.IsCircle;
+        public override bool IsArc(double tolerance) => true;
         public override bool Transform(Transform xform) { _arc.Transform(xform); return true; }
         public override GeometryBase Duplicate() => new ArcCurve(_arc) { Domain = Domain };
         public override bool Reverse()
@@ -434,60 +517,3 @@ namespace Rhino.Geometry
     }
 }
 
-namespace Rhino.Geometry
-{
-    /// <summary>Curves joined end to end; segment i runs over [i, i+1] of the domain.</summary>
-    public class PolyCurve : Curve
-    {
-        readonly List<Curve> _segments;
-        public PolyCurve() { _segments = new List<Curve>(); Domain = new Interval(0, 0); }
-        internal PolyCurve(IEnumerable<Curve> segments) { _segments = segments.ToList(); Domain = new Interval(0, _segments.Count); }
-        /// <summary>A polyline when every piece is straight, the one curve if alone, else a polycurve.</summary>
-        internal static Curve Join(List<Curve> chain)
-        {
-            if (chain.Count == 1) return chain[0];
-            var straight = chain.Select(c => c.StraightPoints()).ToList();
-            if (straight.Any(p => p == null)) return new PolyCurve(chain);
-            return new PolylineCurve(straight.SelectMany((p, i) => i == 0 ? p : p.Skip(1)));
-        }
-        public int SegmentCount => _segments.Count;
-        public Curve SegmentCurve(int index) => _segments[index];
-        public Curve[] Explode() => _segments.Select(c => c.DuplicateCurve()).ToArray();
-        public bool Append(Curve curve) { _segments.Add(curve.DuplicateCurve()); Domain = new Interval(0, _segments.Count); return true; }
-        public override Interval Domain { get; set; }
-        double Local(double t, out int i)
-        {
-            var s = Domain.NormalizedParameterAt(t) * _segments.Count;
-            i = Math.Max(0, Math.Min(_segments.Count - 1, (int)Math.Floor(s)));
-            return _segments[i].Domain.ParameterAt(s - i);
-        }
-        internal override double[] SpanBreaks() => _segments.SelectMany((c, i) => c.SpanBreaks().Select(b => Domain.ParameterAt((i + c.Domain.NormalizedParameterAt(b)) / _segments.Count))).Distinct().ToArray();
-        public override Point3d PointAt(double t) { var u = Local(t, out var i); return _segments[i].PointAt(u); }
-        public override Vector3d DerivativeAt(double t)
-        {
-            var u = Local(t, out var i);
-            return _segments[i].DerivativeAt(u) * (_segments[i].Domain.Length * _segments.Count / Domain.Length);
-        }
-        internal override Point3d[] StraightPoints() { var j = Join(_segments); return j is PolyCurve ? null : j.StraightPoints(); }
-        public override bool Transform(Transform xform) { foreach (var c in _segments) c.Transform(xform); return true; }
-        public override GeometryBase Duplicate() => new PolyCurve(_segments.Select(c => c.DuplicateCurve())) { Domain = Domain };
-        public override bool Reverse() { _segments.Reverse(); foreach (var c in _segments) c.Reverse(); return true; }
-        public override NurbsCurve ToNurbsCurve() { var j = Join(_segments); return j is PolyCurve ? null : j.ToNurbsCurve(); }
-        /// <summary>Text form: each segment's kind and tokens, one after another.</summary>
-        internal override string TextKind => "polycurve";
-        internal override IEnumerable<string> TextArgs() => _segments.SelectMany(c => new[] { c.TextKind }.Concat(c.TextArgs()));
-        internal static PolyCurve Parse(RecordArgs a)
-        {
-            var segments = new List<Curve>();
-            var tokens = a.Positional;
-            for (int i = 0; i < tokens.Count;)
-            {
-                int end = i + 1;
-                while (end < tokens.Count && !char.IsLetter(tokens[end][0])) end++;
-                segments.Add((Curve)ModelText.GeometryParsers[tokens[i]](new RecordArgs(tokens[i], tokens.GetRange(i + 1, end - i - 1), new List<KeyValuePair<string, string>>())));
-                i = end;
-            }
-            return new PolyCurve(segments);
-        }
-    }
-}

@@ -1,5 +1,6 @@
-// Stand-in for RhinoCommon's Rhino.Geometry.Intersect.Intersection: planes, lines and rays against Breps of
-// planar faces and mesh triangles, done for real; a free-form face in the way answers as Rhino does on failure.
+// Stand-in for RhinoCommon's intersections (Rhino.Geometry.Intersect): real math for lines and planes, and for
+// planes, lines and rays against Breps of planar faces and mesh triangles; a free-form face in the way answers
+// as Rhino does on failure.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,6 +9,16 @@ namespace Rhino.Geometry.Intersect
 {
     public static class Intersection
     {
+        /// <summary>The parameter on the (unbounded) line where it meets the plane; false when they are parallel.</summary>
+        public static bool LinePlane(Line line, Plane plane, out double lineParameter)
+        {
+            lineParameter = 0;
+            var along = line.Direction * plane.ZAxis;
+            if (Math.Abs(along) <= RhinoMath.ZeroTolerance) return false;
+            lineParameter = ((plane.Origin - line.From) * plane.ZAxis) / along;
+            return true;
+        }
+
         /// <summary>Section of a Brep by a plane: per planar face, its loops' crossings paired along the face's line in the plane
         /// (a point on the plane counts as above it, so faces lying in the plane add nothing); false when a free-form face crosses it.</summary>
         public static bool BrepPlane(Brep brep, Plane plane, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)

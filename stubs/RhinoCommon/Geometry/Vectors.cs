@@ -9,6 +9,7 @@ namespace Rhino.Geometry
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
         public Point3d(Point3f p) : this(p.X, p.Y, p.Z) { }
+        public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
@@ -83,6 +84,7 @@ namespace Rhino.Geometry
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static Vector3d Multiply(Vector3d v, double s) => v * s;
+        public static double Multiply(Vector3d a, Vector3d b) => a * b;
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
@@ -93,6 +95,7 @@ namespace Rhino.Geometry
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public static implicit operator Vector3d(Vector3f v) => new Vector3d(v);
+        public static explicit operator Vector3d(Point3d p) => new Vector3d(p);
         public bool Equals(Vector3d other) => this == other;
         public override bool Equals(object obj) => obj is Vector3d v && this == v;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);

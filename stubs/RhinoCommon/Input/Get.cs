@@ -60,7 +60,20 @@ namespace Rhino.Input
             return Result.Success;
         }
 
-        /// <summary>Offers the two answers as options; Enter keeps the value when nothing is accepted.</summary>
+        public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
+            GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
+
+        public static Result GetPoint(string prompt, bool acceptNothing, out Point3d point)
+        {
+            var gp = new GetPoint();
+            gp.SetCommandPrompt(prompt);
+            gp.AcceptNothing(acceptNothing);
+            gp.Get();
+            point = gp.CommandResult() == Result.Success ? gp.Point() : Point3d.Unset;
+            return gp.CommandResult();
+        }
+
+        /// <summary>Answered by the off or the on word; Enter keeps the value.</summary>
         public static Result GetBool(string prompt, bool acceptNothing, string offPrompt, string onPrompt, ref bool boolValue)
         {
             var go = new GetOption();
@@ -72,9 +85,6 @@ namespace Rhino.Input
             boolValue = go.OptionIndex() == on;
             return Result.Success;
         }
-
-        public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
-            GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
     }
 }
 
@@ -107,7 +117,7 @@ namespace Rhino.Input.Custom
     }
 
     /// <summary>The prompt machinery all gets share: the prompt, its options, and its result.</summary>
-    public abstract class GetBaseClass
+    public abstract class GetBaseClass : IDisposable
     {
         readonly List<CommandLineOption> _options = new List<CommandLineOption>();
         readonly List<Action<string, Func<string>>> _setters = new List<Action<string, Func<string>>>();
@@ -176,6 +186,8 @@ namespace Rhino.Input.Custom
             }
             return token;
         }
+
+        public void Dispose() { }
 
         public Commands.Result CommandResult()
         {
@@ -286,6 +298,75 @@ namespace Rhino.Input.Custom
                 if (handled != GetResult.NoResult) return Result = handled;
                 RhinoApp.WriteLine("Not an option here: " + token);
             }
+        }
+    }
+
+    /// <summary>A point prompt: "x,y,z" (or "x,y").</summary>
+    public class GetPoint : GetBaseClass
+    {
+        Point3d _point;
+        /// <summary>Not raised: nothing is drawn while a point is typed.</summary>
+        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
+        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
+        public Point3d Point() => _point;
+        public GetResult Get()
+        {
+            while (true)
+            {
+                var token = NextAnswer(out var handled);
+                if (handled != GetResult.NoResult) return Result = handled;
+                var parts = token.Split(',');
+                var values = parts.Select(p => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN).ToArray();
+                if ((parts.Length == 2 || parts.Length == 3) && !values.Any(double.IsNaN))
+                {
+                    _point = new Point3d(values[0], values[1], parts.Length == 3 ? values[2] : 0);
+                    return Result = GetResult.Point;
+                }
+                RhinoApp.WriteLine("Not a point: " + token);
+            }
+        }
+    }
+
+    /// <summary>A line from two point prompts; a zero-length line only when accepted.</summary>
+    public class GetLine
+    {
+        public bool AcceptZeroLengthLine { get; set; }
+        public string FirstPointPrompt { get; set; }
+        public Commands.Result Get(out Line line)
+        {
+            line = new Line(Point3d.Unset, Point3d.Unset);
+            var first = new GetPoint();
+            first.SetCommandPrompt(FirstPointPrompt ?? "Start of line");
+            if (first.Get() != GetResult.Point) return first.CommandResult();
+            while (true)
+            {
+                var second = new GetPoint();
+                second.SetCommandPrompt("End of line");
+                if (second.Get() != GetResult.Point) return second.CommandResult();
+                line = new Line(first.Point(), second.Point());
+                if (AcceptZeroLengthLine || line.Length > 0) return Commands.Result.Success;
+                RhinoApp.WriteLine("The line has no length.");
+            }
+        }
+    }
+
+    public class GetPointDrawEventArgs : Display.DrawEventArgs
+    {
+        internal GetPointDrawEventArgs(RhinoDoc doc, Point3d currentPoint) : base(doc, null, new Display.DisplayPipeline()) { CurrentPoint = currentPoint; }
+        public Point3d CurrentPoint { get; }
+    }
+
+    /// <summary>A string: the next token as typed.</summary>
+    public class GetString : GetBaseClass
+    {
+        string _string;
+        public string StringResult() => _string;
+        public GetResult Get()
+        {
+            var token = NextAnswer(out var handled);
+            if (handled != GetResult.NoResult) return Result = handled;
+            _string = token;
+            return Result = GetResult.String;
         }
     }
 }
