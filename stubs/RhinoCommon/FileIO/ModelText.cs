@@ -131,6 +131,14 @@ namespace Rhino.FileIO
                 var u = a.Next().Split(',').Select(ParseDouble).ToArray(); var v = a.Next().Split(',').Select(ParseDouble).ToArray();
                 return new PlaneSurface(plane, new Interval(u[0], u[1]), new Interval(v[0], v[1]));
             },
+            ["clippingplane"] = a =>
+            {
+                var plane = new Plane(a.Point(), a.Vector(), a.Vector());
+                var u = a.Next().Split(',').Select(ParseDouble).ToArray(); var v = a.Next().Split(',').Select(ParseDouble).ToArray();
+                var surface = new ClippingPlaneSurface(plane, new Interval(u[0], u[1]), new Interval(v[0], v[1]));
+                while (a.HasMore) surface.Viewports.Add(Guid.Parse(a.Next()));
+                return surface;
+            },
             ["brep"] = Brep.Parse,
             ["mesh"] = Mesh.Parse,
             ["hatch"] = Hatch.Parse,
@@ -142,7 +150,8 @@ namespace Rhino.FileIO
         /// <summary>The document a record is being read into.</summary>
         internal static RhinoDoc ReadingDoc;
 
-        internal static string GeometryText(GeometryBase g) => string.Join(" ", new[] { g.TextKind }.Concat(g.TextArgs().Select(Quote)));
+        internal static string GeometryText(GeometryBase g) => string.Join(" ", new[] { g.TextKind }.Concat(g.TextArgs().Select(Quote))
+            .Concat(g.UserStrings.Select(kv => Pair("geometry." + kv.Key, kv.Value))));
 
         // ---- object attributes
         internal static readonly List<Func<RhinoDoc, ObjectAttributes, IEnumerable<string>>> AttributeWriters = new List<Func<RhinoDoc, ObjectAttributes, IEnumerable<string>>>
@@ -184,6 +193,7 @@ namespace Rhino.FileIO
             foreach (var n in args.Named)
             {
                 if (n.Key.StartsWith("user.", StringComparison.OrdinalIgnoreCase)) a.SetUserString(n.Key.Substring(5), n.Value);
+                else if (n.Key.StartsWith("geometry.", StringComparison.OrdinalIgnoreCase)) continue;
                 else if (AttributeReaders.TryGetValue(n.Key, out var read)) read(doc, a, n.Value);
                 else throw new FormatException("Unknown attribute '" + n.Key + "'");
             }
@@ -198,13 +208,27 @@ namespace Rhino.FileIO
             ["tolerance"] = (doc, a) => doc.ModelAbsoluteTolerance = a.Double(),
             ["string"] = (doc, a) => doc.Strings.SetString(a.Next(), a.Next()),
             ["group"] = (doc, a) => doc.Groups.Add(a.Next()),
+            ["cplane"] = (doc, a) => doc.NamedConstructionPlanes.Add(a.Next(), new Plane(a.Point(), a.Vector(), a.Vector())),
+            ["view"] = (doc, a) =>
+            {
+                var name = a.Next();
+                var view = doc.Views.GetStandardRhinoViews().FirstOrDefault(v => string.Equals(v.MainViewport.Name, name, StringComparison.OrdinalIgnoreCase))
+                    ?? throw new FormatException("No view " + name);
+                var vp = view.MainViewport;
+                Point3d location = a.Point(), target = a.Point();
+                vp.SetCamera(location, target, target - location, a.Vector(), a.Next() == "parallel");
+                vp.Camera35mmLensLength = a.Double();
+                vp.SetConstructionPlane(new Plane(a.Point(), a.Vector(), a.Vector()));
+                if (a.Get("id") != null) vp.Id = Guid.Parse(a.Get("id"));
+                if (a.Get("active") == "true") doc.Views.ActiveView = view;
+            },
             ["hatchpattern"] = (doc, a) => doc.HatchPatterns.Add(a.Next()),
             ["earthanchor"] = (doc, a) => doc.EarthAnchorPoint = EarthAnchorPoint.Parse(a),
             ["material"] = (doc, a) => doc.Materials.Add(new Material
             {
                 Name = a.Next(), DiffuseColor = a.Get("diffuse") == null ? Color.White : ParseColor(a.Get("diffuse")), BitmapTexturePath = a.Get("texture"),
             }),
-            ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))),
+            ["block"] = (doc, a) => doc.InstanceDefinitions.Add(a.Next(), a.Get("id") == null ? Guid.Empty : Guid.Parse(a.Get("id"))).ReadLink(a.Get("source"), a.Get("time")),
             ["layer"] = (doc, a) =>
             {
                 var layer = doc.Layers[doc.Layers.EnsureFullPath(a.Next())];
@@ -234,14 +258,21 @@ namespace Rhino.FileIO
                 + (l.IsVisible ? "" : " visible=false") + (l.IsLocked ? " locked=true" : "") + (l.Index == doc.Layers.CurrentLayerIndex ? " current=true" : ""))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc =>
                 Enumerable.Range(1, doc.HatchPatterns.Count - 1).Select(i => "hatchpattern " + Quote(doc.HatchPatterns[i].Name))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.Views.GetStandardRhinoViews().Select(v =>
+                "view " + Quote(v.MainViewport.Name) + " " + ViewText(v.MainViewport) + " id=" + v.MainViewport.Id + (v == doc.Views.ActiveView ? " active=true" : ""))
+                .Concat(doc.NamedConstructionPlanes.Select(c => "cplane " + Quote(c.Name) + " " + PlaneText(c.Plane)))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
                 Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
             // A definition's objects follow the document's objects (ModelFile.ObjectsToWrite), each with block=<name>.
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.InstanceDefinitionTable, doc => doc.InstanceDefinitions.Select(d =>
-                "block " + Quote(d.Name) + " id=" + d.Id)),
+                "block " + Quote(d.Name) + " id=" + d.Id + d.LinkText())),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.MaterialTable, doc => Enumerable.Range(0, doc.Materials.Count).Select(i => doc.Materials[i]).Select(m =>
                 "material " + Quote(m.Name) + " diffuse=" + ColorText(m.DiffuseColor) + (m.BitmapTexturePath == null ? "" : " " + Pair("texture", m.BitmapTexturePath)))),
         };
+
+        static string PlaneText(Plane p) => p.Origin + " " + p.XAxis + " " + p.YAxis;
+        static string ViewText(Display.RhinoViewport vp) => vp.CameraLocation + " " + vp.CameraTarget + " " + vp.CameraUp + " "
+            + (vp.IsParallelProjection ? "parallel " : "perspective ") + Num(vp.Camera35mmLensLength) + " " + PlaneText(vp.ConstructionPlane());
 
         internal static string ObjectText(RhinoObject o) => GeometryText(o.Geometry) + " " + AttributesText(o.Document, o.CommittedAttributes);
 
@@ -255,7 +286,9 @@ namespace Rhino.FileIO
             if (RecordReaders.TryGetValue(args.Kind, out var reader)) { reader(doc, args); return; }
             if (!GeometryParsers.TryGetValue(args.Kind, out var parse)) throw new FormatException("Unknown record kind '" + args.Kind + "'");
             var attributes = ReadAttributes(doc, args);
-            var obj = RhinoObject.Create(parse(args), attributes);
+            var geometry = parse(args);
+            foreach (var n in args.Named.Where(n => n.Key.StartsWith("geometry.", StringComparison.OrdinalIgnoreCase))) geometry.SetUserString(n.Key.Substring(9), n.Value);
+            var obj = RhinoObject.Create(geometry, attributes);
             if (attributes.ObjectId == Guid.Empty) attributes.ObjectId = Guid.NewGuid();
             var block = args.Get("block");
             if (block != null) doc.InstanceDefinitions.AddMember(doc.InstanceDefinitions.Find(block) ?? throw new FormatException("No block definition " + block), obj);

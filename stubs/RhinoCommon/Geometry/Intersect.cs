@@ -65,5 +65,24 @@ namespace Rhino.Geometry.Intersect
                 yield return c.PointAt(0.5 * (lo + hi));
             }
         }
+
+        /// <summary>The parameters of the closest points of two lines (limited to the segments when asked); with a
+        /// tolerance above zero, true only when those points are within it. False for parallel lines.</summary>
+        public static bool LineLine(Line lineA, Line lineB, out double a, out double b, double tolerance, bool finiteSegments)
+        {
+            a = b = 0;
+            Vector3d u = lineA.Direction, v = lineB.Direction, w = lineA.From - lineB.From;
+            double uu = u * u, uv = u * v, vv = v * v, uw = u * w, vw = v * w, d = uu * vv - uv * uv;
+            if (uu == 0 || vv == 0 || d <= 1e-12 * uu * vv) return false;
+            a = (uv * vw - vv * uw) / d;
+            b = (uu * vw - uv * uw) / d;
+            if (finiteSegments)
+            {
+                a = Math.Max(0, Math.Min(1, a));
+                b = Math.Max(0, Math.Min(1, lineB.ClosestParameter(lineA.PointAt(a))));
+                a = Math.Max(0, Math.Min(1, lineA.ClosestParameter(lineB.PointAt(b))));
+            }
+            return tolerance <= 0 || lineA.PointAt(a).DistanceTo(lineB.PointAt(b)) <= tolerance;
+        }
     }
 }

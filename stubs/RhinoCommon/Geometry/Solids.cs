@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon's Extrusion, Box, Cylinder, NurbsSurface and SweepOneRail (Rhino.Geometry).
+// Stand-in for RhinoCommon's Extrusion, Cylinder, NurbsSurface and SweepOneRail (Rhino.Geometry).
 // An extrusion is profile curves in a profile plane (outer first, plane coordinates) moved along a straight
 // path that is the plane's Z axis; ToBrep gives planar strips for straight profile pieces and ruled NURBS
 // surfaces for the others. A sweep is done for real on a straight rail, or on a polyline rail in a plane with
@@ -12,16 +12,6 @@ using Rhino.FileIO;
 namespace Rhino.Geometry
 {
     public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
-
-    public struct Box
-    {
-        public Box(Plane basePlane, Interval xSize, Interval ySize, Interval zSize) { Plane = basePlane; X = xSize; Y = ySize; Z = zSize; }
-        public Plane Plane { get; set; }
-        public Interval X { get; set; }
-        public Interval Y { get; set; }
-        public Interval Z { get; set; }
-        public double Volume => Math.Abs(X.Length * Y.Length * Z.Length);
-    }
 
     public struct Cylinder
     {
