@@ -121,6 +121,18 @@ namespace Corgi.Tests
         }
 
         [Fact]
+        public void TagAddsLayerAreaTagsAtTheCentroids()
+        {
+            Open(Model);
+            Run("Tag " + Stair + " _Enter 250");
+            var tag = Doc.Objects.OfType<TextObject>().Single();
+            Assert.Equal("Core\r\n3,000,000 mm2", tag.TextGeometry.PlainText);
+            Assert.True(tag.TextGeometry.Plane.Origin.DistanceTo(new Point3d(1000, 1000, 3000)) < 1e-6);
+            Assert.Equal(250, tag.TextGeometry.TextHeight);
+            Assert.Equal(Stair, tag.Attributes.GetUserString("hatchID"));
+        }
+
+        [Fact]
         public void TagNameAddsNamedAreaTagsAndTagUpdateRewritesThemFromTheirHatches()
         {
             Open(Model);

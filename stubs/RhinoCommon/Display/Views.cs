@@ -137,6 +137,16 @@ namespace Rhino.Display
 
         /// <summary>Display is plain: the camera stays where it is.</summary>
         public bool ZoomExtentsSelected() => true;
+
+        /// <summary>The pixels a unit length square to the camera covers at a point in the view.</summary>
+        public bool GetWorldToScreenScale(Point3d pointInFrustum, out double pixelsPerUnit)
+        {
+            pixelsPerUnit = 0;
+            var a = WorldToClient(pointInFrustum); var b = WorldToClient(pointInFrustum + CameraUp);
+            if (a == null || b == null) return false;
+            pixelsPerUnit = a.Value.DistanceTo(b.Value);
+            return pixelsPerUnit > 0;
+        }
     }
 
     public class RhinoView
@@ -152,6 +162,7 @@ namespace Rhino.Display
         public Size Size { get; } = new Size(800, 600);
         /// <summary>The view's client area sits at the screen's top left corner.</summary>
         public Point2d ScreenToClient(Point2d screenPoint) => screenPoint;
+        public Rectangle ScreenRectangle => new Rectangle(0, 0, Size.Width, Size.Height);
         /// <summary>A blank capture: the view's size in its background color.</summary>
         public Bitmap CaptureToBitmap()
         {
