@@ -117,6 +117,8 @@ namespace Rhino.FileIO
                 }
                 return new NurbsCurve(degree, cps, knots);
             },
+            ["extrusion"] = Extrusion.Parse,
+            ["nurbssurface"] = NurbsSurface.Parse,
             ["polycurve"] = a =>
             {
                 var polycurve = new PolyCurve();

@@ -51,6 +51,8 @@ namespace Rhino.Geometry
             Domain = d;
             return true;
         }
+        public Curve[] Explode() => _segments.Select(c => c.DuplicateCurve()).ToArray();
+        internal override Point3d[] StraightPoints() => _segments.All(c => c.StraightPoints() != null) ? _segments.SelectMany((c, i) => c.StraightPoints().Skip(i == 0 ? 0 : 1)).ToArray() : null;
         public override NurbsCurve ToNurbsCurve() => _segments.Count == 0 ? null : NurbsCurve.Concatenate(_segments.Select(s => s.ToNurbsCurve()));
         public override bool SetStartPoint(Point3d point) => _segments.Count > 0 && _segments[0].SetStartPoint(point);
         public override bool SetEndPoint(Point3d point) => _segments.Count > 0 && _segments[_segments.Count - 1].SetEndPoint(point);

@@ -131,6 +131,10 @@ namespace Rhino.Input.Custom
         public void ClearCommandOptions() { _options.Clear(); _setters.Clear(); }
 
         public int AddOption(string englishOption) => AddOption(englishOption, (v, next) => { });
+        /// <summary>An option shown with its current value; choosing it is all it does.</summary>
+        public int AddOption(string englishOption, string englishOptionValue) => AddOption(englishOption);
+        internal string DefaultString { get; private set; }
+        public void SetDefaultString(string defaultValue) => DefaultString = defaultValue;
         public int AddOptionToggle(string englishName, ref OptionToggle toggleValue)
         {
             var toggle = toggleValue;

@@ -83,6 +83,8 @@ namespace Rhino.DocObjects.Tables
         public Guid AddEllipse(Ellipse ellipse, ObjectAttributes attributes) => Add(ellipse.ToNurbsCurve(), attributes);
         public Guid AddBrep(Brep brep) => Add(brep, null);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => Add(brep, attributes);
+        public Guid AddExtrusion(Extrusion extrusion) => Add(extrusion, null);
+        public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes) => Add(extrusion, attributes);
         public Guid AddSurface(Surface surface) => Add(surface?.ToBrep(), null);
         public Guid AddHatch(Hatch hatch, ObjectAttributes attributes) => Add(hatch, attributes);
         public Guid AddText(TextEntity text) => Add(text, null);
