@@ -1,7 +1,7 @@
-// Stand-in for RhinoCommon's page views (layouts) and details: Rhino.Display.RhinoPageView, DefinedViewportProjection
-// and DisplayModeDescription, Rhino.Geometry.DetailView and Rhino.DocObjects.DetailViewObject. A detail is a
+// Stand-in for RhinoCommon's page views (layouts) and details: Rhino.Display.RhinoPageView and
+// DefinedViewportProjection, Rhino.Geometry.DetailView and Rhino.DocObjects.DetailViewObject. A detail is a
 // page-space document object (its attributes name the page's viewport) whose geometry holds its rectangle on
-// the page and its own viewport; that viewport has the detail's id. Display modes are a fixed list of names.
+// the page and its own viewport; that viewport has the detail's id.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,24 +11,6 @@ using Rhino.Geometry;
 namespace Rhino.Display
 {
     public enum DefinedViewportProjection { None = 0, Top = 1, Bottom = 2, Left = 3, Right = 4, Front = 5, Back = 6, Perspective = 7 }
-
-    public class DisplayModeDescription
-    {
-        static readonly DisplayModeDescription[] Modes = new[] { "Wireframe", "Shaded", "Rendered", "Ghosted", "X-Ray", "Technical", "Arctic", "Ambient Occlusion" }
-            .Select(n => new DisplayModeDescription(n)).ToArray();
-        /// <summary>A mode's id is made from its name.</summary>
-        DisplayModeDescription(string name)
-        {
-            EnglishName = name;
-            using (var md5 = System.Security.Cryptography.MD5.Create()) Id = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(name)));
-        }
-        public Guid Id { get; }
-        public string EnglishName { get; }
-        public static Guid AmbientOcclusionId => FindByName("Ambient Occlusion").Id;
-        public static DisplayModeDescription GetDisplayMode(Guid id) => Modes.FirstOrDefault(m => m.Id == id);
-        public static DisplayModeDescription FindByName(string englishName) =>
-            Modes.FirstOrDefault(m => string.Equals(m.EnglishName, englishName, StringComparison.OrdinalIgnoreCase));
-    }
 
     public class RhinoPageView : RhinoView
     {

@@ -117,6 +117,8 @@ namespace Rhino.FileIO
                 }
                 return new NurbsCurve(degree, cps, knots);
             },
+            ["extrusion"] = Extrusion.Parse,
+            ["nurbssurface"] = NurbsSurface.Parse,
             ["polycurve"] = a =>
             {
                 var polycurve = new PolyCurve();
@@ -232,6 +234,24 @@ namespace Rhino.FileIO
                 if (a.Get("id") != null) page.MainViewport.Id = Guid.Parse(a.Get("id"));
                 if (a.Get("active") != "true") doc.Views.ActiveView = active;
             },
+            ["layerstate"] = (doc, a) =>
+            {
+                var state = doc.NamedLayerStates.Add(a.Next());
+                foreach (var n in a.Named)
+                {
+                    var flags = n.Value.ToLowerInvariant().Split(',');
+                    state.Layers[doc.Layers[doc.Layers.EnsureFullPath(n.Key)]] = (flags[0] != "hidden", flags.Contains("locked"));
+                }
+            },
+            ["namedview"] = (doc, a) =>
+            {
+                var name = a.Next();
+                var vp = new Display.RhinoViewport(name);
+                Point3d location = a.Point(), target = a.Point();
+                vp.SetCamera(location, target, target - location, a.Vector(), a.Next() == "parallel");
+                vp.Camera35mmLensLength = a.Double();
+                doc.NamedViews.Add(name, vp);
+            },
             ["earthanchor"] = (doc, a) => doc.EarthAnchorPoint = EarthAnchorPoint.Parse(a),
             ["material"] = (doc, a) => doc.Materials.Add(new Material
             {
@@ -274,6 +294,12 @@ namespace Rhino.FileIO
                 .Concat(doc.NamedConstructionPlanes.Select(c => "cplane " + Quote(c.Name) + " " + PlaneText(c.Plane)))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => new[] { "pageunits " + doc.PageUnitSystem }.Concat(doc.Views.GetPageViews().Select(p =>
                 "page " + Quote(p.PageName) + " " + Num(p.PageWidth) + " " + Num(p.PageHeight) + " id=" + p.MainViewport.Id + (p == doc.Views.ActiveView ? " active=true" : "")))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.NamedViews.Views.Select(v =>
+                "namedview " + Quote(v.Name) + " " + v.Camera.CameraLocation + " " + v.Camera.CameraTarget + " " + v.Camera.CameraUp + " "
+                + (v.Camera.IsParallelProjection ? "parallel " : "perspective ") + Num(v.Camera.Camera35mmLensLength))),
+            new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.SettingsTable, doc => doc.NamedLayerStates.States.Select(s =>
+                "layerstate " + Quote(s.Name) + string.Concat(s.Layers.Where(l => !l.Key.IsDeleted && !l.Key.IsReference).Select(l =>
+                    " " + Pair(l.Key.FullPath, (l.Value.Visible ? "visible" : "hidden") + (l.Value.Locked ? ",locked" : "")))))),
             new KeyValuePair<uint, Func<RhinoDoc, IEnumerable<string>>>(TypeCode.GroupTable, doc =>
                 Enumerable.Range(0, doc.Groups.Count).Select(i => "group " + Quote(doc.Groups.FindIndex(i).Name))),
             // A definition's objects follow the document's objects (ModelFile.ObjectsToWrite), each with block=<name>.

@@ -124,6 +124,7 @@ namespace Rhino.Geometry
             return true;
         }
         public override NurbsCurve ToNurbsCurve() => (NurbsCurve)Duplicate();
+        internal override Point3d[] StraightPoints() => Degree == 1 ? Points.Select(p => p.Location).ToArray() : base.StraightPoints();
         public override bool SetStartPoint(Point3d point) => Points.SetPoint(0, point);
         public override bool SetEndPoint(Point3d point) => Points.SetPoint(Points.Count - 1, point);
 

@@ -1,6 +1,6 @@
-// Stand-in for RhinoCommon's SubDs and extrusions (Rhino.Geometry): so far only the counts Corgi reads from
-// them, and the casts its area code makes. The host's models hold neither yet, so both are abstract here; a
-// SubD's conversion to a Brep is free-form kernel work and fails, as in Rhino, with null.
+// Stand-in for RhinoCommon's SubDs (Rhino.Geometry): so far only the counts Corgi reads from them, and the
+// casts its area code makes. The host's models hold none yet, so it is abstract here; a SubD's conversion to a
+// Brep is free-form kernel work and fails, as in Rhino, with null. (Extrusions are in Solids.cs.)
 using System.Collections.Generic;
 using Rhino.DocObjects;
 
@@ -14,9 +14,4 @@ namespace Rhino.Geometry
         public Brep ToBrep() => null;
     }
 
-    public abstract class Extrusion : Surface
-    {
-        public override ObjectType ObjectType => ObjectType.Extrusion;
-        public abstract int ProfileCount { get; }
-    }
 }
