@@ -3,7 +3,7 @@
 // model), passes each line of standard input to RhinoApp.RunScript (a prompt that runs out of tokens reads
 // the next line), lets idle work run after each, and at the end of input lets background work land, then
 // shuts the plug-in down. A dialog a command opens lists its controls by number and takes the user's next
-// lines (ActOnDialog).
+// lines (ActOnDialog); so does a panel a line opens, and what its grids show and its clipboard copies is printed.
 using System;
 using System.Globalization;
 using System.IO;
@@ -28,8 +28,12 @@ namespace RhinoHost
             while ((line = Console.In.ReadLine()) != null)
             {
                 if (line.Trim().Length == 0) continue;
+                var panels = Rhino.UI.Panels.GetOpenPanelIds();
                 RhinoApp.RunScript(line, true);
                 Host.Pump();
+                foreach (var id in Rhino.UI.Panels.GetOpenPanelIds().Except(panels))
+                    if (Rhino.UI.Panels.GetPanel(id, RhinoDoc.ActiveDoc.RuntimeSerialNumber) is Eto.Forms.Container panel)
+                        ActOn(panel, "Panel " + panel.GetType().Name, () => true);
             }
             // Work a command left running in the background (Task.Run) lands through queued UI invokes: keep the
             // idle loop going until none has come for half a second.
@@ -41,23 +45,53 @@ namespace RhinoHost
 
         /// <summary>The user at an open dialog: each line "n" clicks button n or checks box n, "n=value" sets control
         /// n's value; "_Enter" (or the end of input) leaves the dialog as it is.</summary>
-        static void ActOnDialog(Eto.Forms.Window dialog)
+        static void ActOnDialog(Eto.Forms.Window dialog) => ActOn(dialog, "Dialog " + dialog.Title, () => dialog.IsOpen);
+
+        /// <summary>As ActOnDialog; "n=id" on a grid clicks the header of its column of that id. After each line a grid's
+        /// rows and new clipboard text are printed.</summary>
+        static void ActOn(Eto.Forms.Container container, string heading, Func<bool> isOpen)
         {
-            var controls = dialog.Children.ToArray();
-            Console.WriteLine("Dialog " + dialog.Title + ":");
+            var controls = container.Children.ToArray();
+            var clipboard = new Eto.Forms.Clipboard().Text;
+            Console.WriteLine(heading + ":");
             for (int i = 0; i < controls.Length; i++)
                 Console.WriteLine("  " + (i + 1) + " " + controls[i].GetType().Name + " " + controls[i].GetType().GetProperty("Text")?.GetValue(controls[i]));
+            ShowGrids(controls);
             string line;
-            while (dialog.IsOpen && (line = Console.In.ReadLine()) != null && line.Trim() != "_Enter")
+            while (isOpen() && (line = Console.In.ReadLine()) != null && line.Trim() != "_Enter")
             {
                 var parts = line.Trim().Split(new[] { '=' }, 2);
                 if (!int.TryParse(parts[0], out var n) || n < 1 || n > controls.Length) { Console.WriteLine("No control " + parts[0]); continue; }
-                if (controls[n - 1] is Eto.Forms.Button button) { button.PerformClick(); continue; }
-                var property = new[] { "Checked", "Value", "SelectedIndex", "Text" }.Select(controls[n - 1].GetType().GetProperty).FirstOrDefault(p => p?.CanWrite == true);
-                var type = property == null ? null : Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-                try { property?.SetValue(controls[n - 1], Convert.ChangeType(parts.Length > 1 ? parts[1] : "true", type, CultureInfo.InvariantCulture)); }
-                catch (FormatException) { Console.WriteLine("Not a value for control " + n + ": " + parts[1]); }
+                if (controls[n - 1] is Eto.Forms.Button button) button.PerformClick();
+                else if (controls[n - 1] is Eto.Forms.GridView grid)
+                {
+                    var column = grid.Columns.FirstOrDefault(c => c.ID == (parts.Length > 1 ? parts[1] : null));
+                    var click = typeof(Eto.Forms.GridView).GetField("ColumnHeaderClick", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grid) as Delegate;
+                    if (column == null) Console.WriteLine("No column " + (parts.Length > 1 ? parts[1] : ""));
+                    else click?.DynamicInvoke(grid, new Eto.Forms.GridColumnEventArgs(column));
+                }
+                else SetValue(controls[n - 1], n, parts);
+                ShowGrids(controls);
+                if (new Eto.Forms.Clipboard().Text != clipboard) Console.Write("Clipboard:" + Environment.NewLine + (clipboard = new Eto.Forms.Clipboard().Text));
             }
+        }
+
+        static void ShowGrids(Eto.Forms.Control[] controls)
+        {
+            foreach (var grid in controls.OfType<Eto.Forms.GridView>())
+            {
+                Console.WriteLine("  " + (Array.IndexOf(controls, grid) + 1) + " | " + string.Join(" | ", grid.Columns.Select(c => c.HeaderText)));
+                foreach (var row in grid.DataStore)
+                    Console.WriteLine("    | " + string.Join(" | ", grid.Columns.Select(c => (c.DataCell as Eto.Forms.TextBoxCell)?.Binding?.GetValue(row))));
+            }
+        }
+
+        static void SetValue(Eto.Forms.Control control, int n, string[] parts)
+        {
+            var property = new[] { "Checked", "Value", "SelectedIndex", "Text" }.Select(control.GetType().GetProperty).FirstOrDefault(p => p?.CanWrite == true);
+            var type = property == null ? null : Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            try { property?.SetValue(control, Convert.ChangeType(parts.Length > 1 ? parts[1] : "true", type, CultureInfo.InvariantCulture)); }
+            catch (FormatException) { Console.WriteLine("Not a value for control " + n + ": " + parts[1]); }
         }
     }
 }

@@ -38,8 +38,10 @@ namespace Rhino.UI
             (panel as IPanel)?.PanelShown(serial, ShowPanelReason.Show);
         }
 
-        /// <summary>The open panel of that class, or null.</summary>
+        /// <summary>The open panel of that class, or null (one panel serves every document).</summary>
         public static T GetPanel<T>(RhinoDoc rhinoDoc) where T : class => Open.Values.OfType<T>().FirstOrDefault();
+        public static object GetPanel(Guid panelId, uint documentSerialNumber) => Open.TryGetValue(panelId, out var panel) ? panel : null;
+        public static Guid[] GetOpenPanelIds() => Open.Keys.ToArray();
     }
 
     public static class RhinoEtoApp
