@@ -92,6 +92,18 @@ namespace Corgi.Tests
         }
 
         [Fact]
+        public void ExportsNameTheReferenceModelOfReferenceObjects()
+        {
+            Open("units Millimeters\nhatch 0 outer polyline 0,0,0 1,0,0 0,1,0 0,0,0 layer=Flats\n", "ref.txt");
+            Run("-Save \"" + PathIn("ref.3dm") + "\"");
+            File.WriteAllText(PathIn("ws.rws"), "ref.3dm\n");
+            Open(Model);
+            Run("-Worksession _Open \"" + PathIn("ws.rws") + "\"");
+            Run("-ExportHatchesToTSV");
+            Assert.StartsWith("\t\t0.5\t0\t\t\tref\tFlats\t", Rows(PathIn(Path.Combine("tsv", "model.tsv")))[3]);
+        }
+
+        [Fact]
         public void ExportAreasToTsvWritesThePickedSurfacesToTheChosenFile()
         {
             Open(Model);
