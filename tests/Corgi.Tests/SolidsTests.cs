@@ -11,7 +11,7 @@ namespace Corgi.Tests
         const string A = "a1111111-1111-1111-1111-111111111111", B = "b2222222-2222-2222-2222-222222222222", C = "c3333333-3333-3333-3333-333333333333";
 
         /// <summary>A Brep record of six quad faces for the box between two corners.</summary>
-        static string BoxBrep(double x0, double y0, double z0, double x1, double y1, double z1)
+        internal static string BoxBrep(double x0, double y0, double z0, double x1, double y1, double z1)
         {
             string P(double x, double y, double z) => FormattableString.Invariant($"{x},{y},{z} ");
             var faces = new[]

@@ -76,6 +76,9 @@ namespace Rhino.DocObjects
         }
 
         public GeometryBase DuplicateGeometry() => Geometry.Duplicate();
+        /// <summary>The object's own material when its attributes say so, else the default (plain) material.</summary>
+        public Material GetMaterial(bool frontMaterial) =>
+            (_attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject ? Document?.Materials.FindIndex(_attributes.MaterialIndex) : null) ?? new Material();
 
         public int IsSelected(bool checkSubObjects) => SelectionState;
         public int Select(bool on) => Select(on, true);
@@ -153,7 +156,7 @@ namespace Rhino.DocObjects
         public GeometryBase Geometry() => _object?.Geometry;
         public Curve Curve() => _object?.Geometry.Duplicate() as Curve; // a copy: changing it leaves the document's curve alone, as in Rhino
         public Point Point() => _object?.Geometry as Point;
-        public Brep Brep() => _object?.Geometry as Brep ?? (_object?.Geometry as Extrusion)?.ToBrep();
+        public Brep Brep() => (_object?.Geometry as Brep)?.DuplicateBrep() ?? (_object?.Geometry as Extrusion)?.ToBrep(); // a copy, as Curve()
         public ClippingPlaneSurface ClippingPlaneSurface() => _object?.Geometry as ClippingPlaneSurface;
         public Surface Surface() => _object?.Geometry is Brep b && b.Faces.Count == 1 ? b.Faces[0] : null;
         public Mesh Mesh() => _object?.Geometry as Mesh;

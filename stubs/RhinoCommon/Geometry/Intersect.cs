@@ -41,6 +41,122 @@ namespace Rhino.Geometry.Intersect
             return true;
         }
 
+        /// <summary>The line's meetings with Breps of planar faces (extrusions and surfaces as Breps) and mesh triangles,
+        /// as (t, normal) with the point p + t d; null when a free-form face lies across the line.</summary>
+        internal static List<Tuple<double, Vector3d>> LineHits(GeometryBase geometry, Point3d p, Vector3d d)
+        {
+            var hits = new List<Tuple<double, Vector3d>>();
+            if (geometry is Mesh mesh)
+            {
+                foreach (var t in mesh.Triangles())
+                {
+                    Vector3d e1 = t[1] - t[0], e2 = t[2] - t[0], h = Vector3d.CrossProduct(d, e2), s = p - t[0];
+                    var a = e1 * h;
+                    if (Math.Abs(a) <= 1e-14 * e1.Length * h.Length) continue;
+                    double u = (s * h) / a, v = (d * Vector3d.CrossProduct(s, e1)) / a, eps = 1e-12;
+                    if (u >= -eps && v >= -eps && u + v <= 1 + eps) hits.Add(Tuple.Create((e2 * Vector3d.CrossProduct(s, e1)) / a, Vector3d.CrossProduct(e1, e2)));
+                }
+                return hits;
+            }
+            var brep = geometry as Brep ?? (geometry as Surface)?.ToBrep();
+            if (brep == null) return hits;
+            foreach (var face in brep.Faces)
+            {
+                if (!face.TryGetPlane(out var plane))
+                {
+                    if (Crosses(face.GetBoundingBox(true), p, d)) return null;
+                    continue;
+                }
+                var den = d * plane.ZAxis;
+                if (Math.Abs(den) <= 1e-12 * d.Length) continue;
+                var t = ((plane.Origin - p) * plane.ZAxis) / den;
+                if (Brep.Contains(face.LoopCurves.Select(Brep.LoopPolygon), plane, p + d * t)) hits.Add(Tuple.Create(t, plane.ZAxis));
+            }
+            return hits;
+        }
+        static bool Crosses(BoundingBox box, Point3d p, Vector3d d)
+        {
+            double lo = double.NegativeInfinity, hi = double.PositiveInfinity;
+            double[] o = { p.X, p.Y, p.Z }, v = { d.X, d.Y, d.Z }, min = { box.Min.X, box.Min.Y, box.Min.Z }, max = { box.Max.X, box.Max.Y, box.Max.Z };
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(v[i]) < 1e-300) { if (o[i] < min[i] || o[i] > max[i]) return false; continue; }
+                double a = (min[i] - o[i]) / v[i], b = (max[i] - o[i]) / v[i];
+                lo = Math.Max(lo, Math.Min(a, b)); hi = Math.Min(hi, Math.Max(a, b));
+            }
+            return lo <= hi;
+        }
+
+        /// <summary>The ray's first hit, then, reflected off each face it hits, the next, up to the count; the start point itself is no hit.</summary>
+        public static Point3d[] RayShoot(Ray3d ray, IEnumerable<GeometryBase> geometry, int maxReflections)
+        {
+            var points = new List<Point3d>();
+            Point3d p = ray.Position; Vector3d d = ray.Direction;
+            var targets = geometry.ToList();
+            for (int k = 0; k < maxReflections; k++)
+            {
+                Tuple<double, Vector3d> first = null;
+                foreach (var g in targets)
+                {
+                    var hits = LineHits(g, p, d);
+                    if (hits == null) return new Point3d[0];
+                    foreach (var h in hits) if (h.Item1 > RhinoMath.SqrtEpsilon && (first == null || h.Item1 < first.Item1)) first = h;
+                }
+                if (first == null) break;
+                p += d * first.Item1;
+                points.Add(p);
+                var n = first.Item2; n.Unitize();
+                d -= n * (2 * (d * n));
+            }
+            return points.ToArray();
+        }
+
+        /// <summary>The segment's meetings with the mesh's faces, in order along it, with the face of each.</summary>
+        public static Point3d[] MeshLine(Mesh mesh, Line line, out int[] faceIds)
+        {
+            var hits = new List<Tuple<double, int>>();
+            int f = 0;
+            foreach (var face in mesh.Faces)
+            {
+                var part = new Mesh();
+                foreach (var i in new[] { face.A, face.B, face.C, face.D }) part.Vertices.Items.Add(mesh.Vertices[i]);
+                part.Faces.AddFace(0, 1, 2, face.IsQuad ? 3 : 2);
+                foreach (var h in LineHits(part, line.From, line.Direction)) if (h.Item1 >= -1e-12 && h.Item1 <= 1 + 1e-12) hits.Add(Tuple.Create(h.Item1, f));
+                f++;
+            }
+            hits.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+            faceIds = hits.Select(h => h.Item2).ToArray();
+            return hits.Select(h => line.PointAt(h.Item1)).ToArray();
+        }
+
+        public static Point3d[] ProjectPointsToBreps(IEnumerable<Brep> breps, IEnumerable<Point3d> points, Vector3d direction, double tolerance) =>
+            ProjectPointsToBrepsEx(breps, points, direction, tolerance, out _);
+        /// <summary>Each point moved along the direction (either way) onto each Brep; the index of its point for each result.</summary>
+        public static Point3d[] ProjectPointsToBrepsEx(IEnumerable<Brep> breps, IEnumerable<Point3d> points, Vector3d direction, double tolerance, out int[] indices) =>
+            Project(breps, points, direction, tolerance, out indices);
+        public static Point3d[] ProjectPointsToMeshes(IEnumerable<Mesh> meshes, IEnumerable<Point3d> points, Vector3d direction, double tolerance) =>
+            Project(meshes, points, direction, tolerance, out _);
+        static Point3d[] Project(IEnumerable<GeometryBase> targets, IEnumerable<Point3d> points, Vector3d direction, double tolerance, out int[] indices)
+        {
+            var result = new List<Point3d>(); var index = new List<int>();
+            indices = new int[0];
+            int i = 0;
+            foreach (var p in points)
+            {
+                int first = result.Count;
+                foreach (var g in targets)
+                {
+                    var hits = LineHits(g, p, direction);
+                    if (hits == null) return new Point3d[0];
+                    foreach (var q in hits.Select(h => p + direction * h.Item1))
+                        if (!result.Skip(first).Any(r => r.DistanceTo(q) <= tolerance)) { result.Add(q); index.Add(i); }
+                }
+                i++;
+            }
+            indices = index.ToArray();
+            return result.ToArray();
+        }
+
         /// <summary>Where a closed curve passes from below the plane to on-or-above it, and back.</summary>
         static IEnumerable<Point3d> Crossings(Curve c, Plane plane)
         {

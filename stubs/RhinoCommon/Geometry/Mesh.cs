@@ -29,6 +29,7 @@ namespace Rhino.Geometry
         public Point3f this[int index] { get { return Items[index]; } set { Items[index] = value; } }
         public int Add(double x, double y, double z) { Items.Add(new Point3f((float)x, (float)y, (float)z)); return Items.Count - 1; }
         public int Add(Point3d vertex) => Add(vertex.X, vertex.Y, vertex.Z);
+        public Point3d[] ToPoint3dArray() => Items.Select(v => (Point3d)v).ToArray();
         public IEnumerator<Point3f> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -52,6 +53,15 @@ namespace Rhino.Geometry
         public Color this[int index] { get { return Items[index]; } set { Items[index] = value; } }
         public int Add(Color color) { Items.Add(color); return Items.Count - 1; }
         public void Clear() => Items.Clear();
+        internal Mesh Mesh;
+        /// <summary>Every vertex gets the colour.</summary>
+        public bool CreateMonotoneMesh(Color baseColor) { Items.Clear(); Items.AddRange(Enumerable.Repeat(baseColor, Mesh.Vertices.Count)); return true; }
+        /// <summary>A colour a vertex; false (nothing set) when the counts differ.</summary>
+        public bool SetColors(Color[] colors)
+        {
+            if (colors == null || colors.Length != Mesh.Vertices.Count) return false;
+            Items.Clear(); Items.AddRange(colors); return true;
+        }
         public IEnumerator<Color> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -67,6 +77,7 @@ namespace Rhino.Geometry
         public MeshVertexList Vertices { get; } = new MeshVertexList();
         public MeshFaceList Faces { get; } = new MeshFaceList();
         public MeshVertexColorList VertexColors { get; } = new MeshVertexColorList();
+        public Mesh() { VertexColors.Mesh = this; }
         public override bool IsValid => Vertices.Count > 0 && Faces.Count > 0 && Faces.All(f => new[] { f.A, f.B, f.C, f.D }.All(i => i >= 0 && i < Vertices.Count));
 
         public void Append(Mesh other)
@@ -92,6 +103,20 @@ namespace Rhino.Geometry
             return true;
         }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.Select(v => (Point3d)v));
+        /// <summary>The closest point on the faces: a point's foot on a triangle's plane when inside it, else on its nearest edge.</summary>
+        public Point3d ClosestPoint(Point3d testPoint)
+        {
+            var best = Point3d.Unset;
+            foreach (var t in Triangles())
+            {
+                var n = Vector3d.CrossProduct(t[1] - t[0], t[2] - t[0]);
+                var q = n.IsTiny(0) ? Point3d.Unset : testPoint - n * (((testPoint - t[0]) * n) / n.SquareLength);
+                bool inside = q.IsValid && Enumerable.Range(0, 3).All(i => Vector3d.CrossProduct(t[(i + 1) % 3] - t[i], q - t[i]) * n >= 0);
+                var candidates = inside ? new[] { q } : Enumerable.Range(0, 3).Select(i => new Line(t[i], t[(i + 1) % 3]).ClosestPoint(testPoint, true));
+                foreach (var c in candidates) if (!best.IsValid || c.DistanceTo(testPoint) < best.DistanceTo(testPoint)) best = c;
+            }
+            return best;
+        }
         public override GeometryBase Duplicate()
         {
             var m = new Mesh();

@@ -201,4 +201,11 @@ namespace Rhino.Geometry
             return true;
         }
     }
+
+    public struct Ray3d
+    {
+        public Ray3d(Point3d position, Vector3d direction) { Position = position; Direction = direction; }
+        public Point3d Position { get; }
+        public Vector3d Direction { get; }
+    }
 }

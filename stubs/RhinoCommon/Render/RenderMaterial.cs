@@ -16,6 +16,13 @@ namespace Rhino.Render
         /// <summary>The index of the document material it stands for, or -1 when not in a document.</summary>
         internal int MaterialIndex => Document == null ? -1 : Material.Index;
 
+        public enum StandardChildSlots { None = 0, Diffuse = 1, Transparency = 2, Bump = 3, Environment = 4 }
+        public string TextureChildSlotName(StandardChildSlots slot) =>
+            slot == StandardChildSlots.Diffuse ? "bitmap-texture" : slot == StandardChildSlots.None ? "" : slot.ToString().ToLowerInvariant() + "-texture";
+        /// <summary>The texture in the slot: a basic material's diffuse bitmap, if it has one.</summary>
+        public RenderTexture FindChild(string childSlotName) =>
+            childSlotName == "bitmap-texture" && Material.BitmapTexturePath != null ? new RenderTexture(Material.BitmapTexturePath) : null;
+
         /// <summary>A new basic render material of the material's settings, not yet in the document.</summary>
         public static RenderMaterial CreateBasicMaterial(Material material, RhinoDoc doc) =>
             material == null ? null : new RenderMaterial(material.Copy());
