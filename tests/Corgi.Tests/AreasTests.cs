@@ -92,6 +92,18 @@ namespace Corgi.Tests
         }
 
         [Fact]
+        public void ExportsNameTheReferenceModelOfReferenceObjects()
+        {
+            Open("units Millimeters\nhatch 0 outer polyline 0,0,0 1,0,0 0,1,0 0,0,0 layer=Flats\n", "ref.txt");
+            Run("-Save \"" + PathIn("ref.3dm") + "\"");
+            File.WriteAllText(PathIn("ws.rws"), "ref.3dm\n");
+            Open(Model);
+            Run("-Worksession _Open \"" + PathIn("ws.rws") + "\"");
+            Run("-ExportHatchesToTSV");
+            Assert.StartsWith("\t\t0.5\t0\t\t\tref\tFlats\t", Rows(PathIn(Path.Combine("tsv", "model.tsv")))[3]);
+        }
+
+        [Fact]
         public void ExportAreasToTsvWritesThePickedSurfacesToTheChosenFile()
         {
             Open(Model);
@@ -118,6 +130,18 @@ namespace Corgi.Tests
             Assert.Equal(new[] { 8000.0, 4000.0 }, curves.Select(c => Math.Round(((Curve)c.Geometry).GetLength(), 6)));
             Assert.All(curves, c => Assert.Equal("B", c.Attributes.GetUserString("Building")));
             Assert.All(curves, c => Assert.Equal("Core", Doc.Layers[c.Attributes.LayerIndex].Name));
+        }
+
+        [Fact]
+        public void TagAddsLayerAreaTagsAtTheCentroids()
+        {
+            Open(Model);
+            Run("Tag " + Stair + " _Enter 250");
+            var tag = Doc.Objects.OfType<TextObject>().Single();
+            Assert.Equal("Core\r\n3,000,000 mm2", tag.TextGeometry.PlainText);
+            Assert.True(tag.TextGeometry.Plane.Origin.DistanceTo(new Point3d(1000, 1000, 3000)) < 1e-6);
+            Assert.Equal(250, tag.TextGeometry.TextHeight);
+            Assert.Equal(Stair, tag.Attributes.GetUserString("hatchID"));
         }
 
         [Fact]
