@@ -1,6 +1,6 @@
 // Stand-in for Eto.Forms' folder dialog: nothing is shown. The host answers for the user through
-// SelectFolderDialog.Answer (Rhino's host stand-in sets it: its next command-line token is the folder; null
-// cancels), as its own file dialogs do.
+// SelectFolderDialog.Answer, given the folder the dialog starts in (Rhino's host stand-in sets it: its next
+// command-line token is the folder, _Enter keeps the one it starts in, null cancels).
 using System;
 
 namespace Eto.Forms
@@ -9,14 +9,14 @@ namespace Eto.Forms
 
     public class SelectFolderDialog
     {
-        /// <summary>The host's side: the folder the user chooses, or null when the user cancels.</summary>
-        public static Func<string> Answer;
+        /// <summary>The host's side: the folder the user chooses from the one the dialog starts in, or null to cancel.</summary>
+        public static Func<string, string> Answer;
         public string Title { get; set; }
         public string Directory { get; set; }
 
         public DialogResult ShowDialog(Control parent)
         {
-            var folder = Answer?.Invoke();
+            var folder = Answer?.Invoke(Directory);
             if (folder == null) return DialogResult.Cancel;
             Directory = folder;
             return DialogResult.Ok;

@@ -41,5 +41,13 @@ namespace Rhino.DocObjects
             if (commit && Document != null) Document.Modified = true;
             return true;
         }
+
+        /// <summary>Stops this plane clipping the viewport.</summary>
+        public bool RemoveClipViewport(RhinoViewport viewport, bool commit)
+        {
+            if (viewport == null || !ClippingPlaneGeometry.Viewports.Remove(viewport.Id)) return false;
+            if (commit && Document != null) Document.Modified = true;
+            return true;
+        }
     }
 }

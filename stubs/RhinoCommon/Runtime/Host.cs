@@ -124,7 +124,12 @@ namespace Rhino.Runtime
         public static PlugIn LoadPlugIn(Assembly assembly)
         {
             if (RhinoDoc.ActiveDoc == null) RhinoDoc.NewActive();
-            Eto.Forms.SelectFolderDialog.Answer = () => { var token = NextToken(); return token == null || token.TrimStart('_').Equals("Cancel", StringComparison.OrdinalIgnoreCase) ? null : token; };
+            Eto.Forms.SelectFolderDialog.Answer = folder =>
+            {
+                var token = NextToken();
+                return token == null || token.TrimStart('_').Equals("Cancel", StringComparison.OrdinalIgnoreCase) ? null
+                    : token.TrimStart('_').Equals("Enter", StringComparison.OrdinalIgnoreCase) ? folder : token;
+            };
             var type = assembly.GetTypes().Single(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
             var plugin = (PlugIn)Activator.CreateInstance(type);
             foreach (var t in assembly.GetTypes().Where(t => t.IsPublic && !t.IsAbstract && typeof(Command).IsAssignableFrom(t)))

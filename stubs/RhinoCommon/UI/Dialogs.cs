@@ -34,12 +34,15 @@ namespace Rhino.UI
         public string Filter { get; set; }
         public string InitialDirectory { get; set; }
         public string FileName { get; set; }
+        /// <summary>The extension a chosen name without one gets.</summary>
+        public string DefaultExt { get; set; }
 
         public bool ShowSaveDialog()
         {
             var token = Runtime.Host.NextToken();
             if (token == null || string.Equals(token.TrimStart('_'), "Cancel", StringComparison.OrdinalIgnoreCase)) return false;
             FileName = Path.GetFullPath(token);
+            if (!string.IsNullOrEmpty(DefaultExt) && !Path.HasExtension(FileName)) FileName += "." + DefaultExt.TrimStart('.');
             return true;
         }
     }
