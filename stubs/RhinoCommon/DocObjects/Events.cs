@@ -52,9 +52,8 @@ namespace Rhino.DocObjects
     public class RhinoTransformObjectsEventArgs : EventArgs
     {
         internal RhinoTransformObjectsEventArgs(RhinoObject[] objects, Geometry.Transform transform, bool objectsWillBeCopied)
-        { Objects = objects; Transform = transform; ObjectsWillBeCopied = objectsWillBeCopied; }
+        { Objects = objects; Transform = transform; }
         public RhinoObject[] Objects { get; }
         public Geometry.Transform Transform { get; }
-        public bool ObjectsWillBeCopied { get; }
     }
 }

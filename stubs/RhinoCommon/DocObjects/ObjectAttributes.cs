@@ -77,7 +77,6 @@ namespace Rhino.DocObjects
             _keyOrder.RemoveAll(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase));
             return true;
         }
-        public void DeleteAllUserStrings() { _userStrings.Clear(); _keyOrder.Clear(); }
         public NameValueCollection GetUserStrings()
         {
             var c = new NameValueCollection();
@@ -88,8 +87,6 @@ namespace Rhino.DocObjects
         public int GroupCount => _groups.Count;
         public int[] GetGroupList() => _groups.Count == 0 ? null : _groups.ToArray();
         public void AddToGroup(int groupIndex) { if (!_groups.Contains(groupIndex)) _groups.Add(groupIndex); }
-        public void RemoveFromGroup(int groupIndex) => _groups.Remove(groupIndex);
-        public void RemoveFromAllGroups() => _groups.Clear();
 
         /// <summary>The colour the object is drawn with in a viewport.</summary>
         public Color DrawColor(RhinoDoc document, Guid viewportId)

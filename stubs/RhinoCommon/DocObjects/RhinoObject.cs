@@ -52,7 +52,6 @@ namespace Rhino.DocObjects
         public bool IsLocked => _attributes.Mode == ObjectMode.Locked;
         public bool IsHidden => _attributes.Mode == ObjectMode.Hidden;
         public bool Visible => _attributes.Visible && !IsHidden;
-        public bool IsNormal => _attributes.Mode == ObjectMode.Normal;
         public bool IsReference => Document?.Layers.FindIndex(_attributes.LayerIndex)?.IsReference ?? false;
         public string Name => _attributes.Name;
 
@@ -95,31 +94,26 @@ namespace Rhino.DocObjects
     public class CurveObject : RhinoObject
     {
         internal CurveObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
-        public Curve CurveGeometry => (Curve)Geometry;
     }
 
     public class PointObject : RhinoObject
     {
         internal PointObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
-        public Point PointGeometry => (Point)Geometry;
     }
 
     public class BrepObject : RhinoObject
     {
         internal BrepObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
-        public Brep BrepGeometry => (Brep)Geometry;
     }
 
     public class ExtrusionObject : RhinoObject
     {
         internal ExtrusionObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
-        public Extrusion ExtrusionGeometry => (Extrusion)Geometry;
     }
 
     public class MeshObject : RhinoObject
     {
         internal MeshObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
-        public Mesh MeshGeometry => (Mesh)Geometry;
     }
 
     public class HatchObject : RhinoObject
@@ -142,7 +136,6 @@ namespace Rhino.DocObjects
     public class PointCloudObject : RhinoObject
     {
         internal PointCloudObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
-        public PointCloud PointCloudGeometry => (PointCloud)Geometry;
     }
 
     /// <summary>A reference to a document object, as a get returns it.</summary>

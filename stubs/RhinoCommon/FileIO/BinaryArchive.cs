@@ -17,8 +17,6 @@ namespace Rhino.FileIO
     {
         public bool WriteGeometryOnly { get; set; }
         public bool WriteSelectedObjectsOnly { get; set; }
-        public bool SuppressDialogBoxes { get; set; }
-        public bool WriteUserData { get; set; } = true;
         public int FileVersion { get; set; } = 8;
     }
 

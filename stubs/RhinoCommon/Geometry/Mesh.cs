@@ -18,7 +18,6 @@ namespace Rhino.Geometry
         public int B { get; set; }
         public int C { get; set; }
         public int D { get; set; }
-        public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
     }
 

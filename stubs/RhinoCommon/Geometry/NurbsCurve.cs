@@ -48,7 +48,6 @@ namespace Rhino.Geometry
             Knots = new NurbsCurveKnotList(knots);
         }
         public int Degree { get; private set; }
-        public int Order => Degree + 1;
         public NurbsCurvePointList Points { get; private set; }
         public NurbsCurveKnotList Knots { get; private set; }
         public bool IsRational => Points.Any(p => Math.Abs(p.Weight - 1) > 1e-12);

@@ -34,8 +34,6 @@ namespace Rhino.Geometry
         public static bool operator ==(Plane a, Plane b) => a.Origin == b.Origin && a.XAxis == b.XAxis && a.YAxis == b.YAxis && a.ZAxis == b.ZAxis;
         public static bool operator !=(Plane a, Plane b) => !(a == b);
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
-        public static Plane WorldYZ => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
-        public static Plane WorldZX => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public bool IsValid => Origin.IsValid && XAxis.IsValid && ZAxis.IsValid && Math.Abs(ZAxis.Length - 1) < 1e-6 && Math.Abs(XAxis * ZAxis) < 1e-6;
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
@@ -60,10 +58,6 @@ namespace Rhino.Geometry
         }
         public void Flip() { var x = XAxis; XAxis = YAxis; YAxis = x; ZAxis = -ZAxis; }
         public bool Rotate(double angle, Vector3d axis) => Transform(Geometry.Transform.Rotation(angle, axis, Origin));
-        public double[] GetPlaneEquation()
-        {
-            return new[] { ZAxis.X, ZAxis.Y, ZAxis.Z, -(ZAxis * new Vector3d(Origin)) };
-        }
         public static bool FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane)
         {
             var pts = points.ToArray();
@@ -106,7 +100,6 @@ namespace Rhino.Geometry
         public double M32 { get => this[3, 2]; set => this[3, 2] = value; }
         public double M33 { get => this[3, 3]; set => this[3, 3] = value; }
         public static Transform Identity => new Transform(1);
-        public bool IsIdentity { get { for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) if (this[i, j] != (i == j ? 1 : 0)) return false; return true; } }
         public bool IsValid => _m != null;
         public static bool operator ==(Transform a, Transform b)
         {

@@ -15,7 +15,6 @@ namespace Rhino.Geometry
         public double FromZ => From.Z;
         public double Length => From.DistanceTo(To);
         public Vector3d Direction => To - From;
-        public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public Point3d PointAt(double t) => From + (To - From) * t;
         public double ClosestParameter(Point3d p)
@@ -46,7 +45,6 @@ namespace Rhino.Geometry
         public int SegmentCount => Math.Max(0, Count - 1);
         public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
         public Line SegmentAt(int index) => new Line(this[index], this[index + 1]);
-        public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
         public Point3d First => this[0];
         public Point3d Last => this[Count - 1];
         public Point3d PointAt(double t)
@@ -58,15 +56,8 @@ namespace Rhino.Geometry
             if (Count == 1) return this[0];
             return SegmentAt(i).PointAt(t - i);
         }
-        public Point3d CenterPoint()
-        {
-            if (Count == 0) return Point3d.Unset;
-            var pts = IsClosed ? this.Take(Count - 1).ToList() : this.ToList();
-            return new Point3d(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
-        }
         public BoundingBox BoundingBox => new BoundingBox(this);
         public void Transform(Transform xform) { for (int i = 0; i < Count; i++) this[i] = xform * this[i]; }
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
         public Polyline Duplicate() => new Polyline(this);
     }
@@ -86,8 +77,6 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         public Point3d Center { get { return Plane.Origin; } set { var p = Plane; p.Origin = value; Plane = p; } }
         public Vector3d Normal => Plane.ZAxis;
-        public double Diameter => 2 * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
         public bool IsValid => Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public Vector3d TangentAt(double t) { var v = Plane.XAxis * -Math.Sin(t) + Plane.YAxis * Math.Cos(t); v.Unitize(); return v; }
@@ -128,7 +117,6 @@ namespace Rhino.Geometry
         public Interval AngleDomain { get; set; }
         public double Angle => AngleDomain.Length;
         public double StartAngle => AngleDomain.T0;
-        public double EndAngle => AngleDomain.T1;
         public Point3d Center => Plane.Origin;
         public Point3d StartPoint => PointAt(AngleDomain.T0);
         public Point3d EndPoint => PointAt(AngleDomain.T1);

@@ -41,8 +41,6 @@ namespace Rhino.Geometry
         public Point3d PathStart => _plane.Origin;
         public Point3d PathEnd => _plane.Origin + _plane.ZAxis * _length;
         public int ProfileCount => _profiles.Count;
-        public bool IsCappedAtBottom => _capBottom;
-        public bool IsCappedAtTop => _capTop;
         public Plane GetProfilePlane(double s) { var p = _plane; p.Origin = _plane.Origin + _plane.ZAxis * (_length * s); return p; }
 
         public static Extrusion Create(Curve planarCurve, double height, bool cap) =>

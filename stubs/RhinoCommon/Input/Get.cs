@@ -96,7 +96,6 @@ namespace Rhino.Input.Custom
         public int Index { get; }
         public string EnglishName { get; }
         public string LocalName => EnglishName;
-        public int CurrentListOptionIndex { get; internal set; } = -1;
     }
 
     public class OptionToggle
@@ -128,7 +127,6 @@ namespace Rhino.Input.Custom
         public string Prompt { get; private set; }
         public void SetCommandPrompt(string prompt) => Prompt = prompt;
         public void AcceptNothing(bool enable) => _acceptNothing = enable;
-        public void ClearCommandOptions() { _options.Clear(); _setters.Clear(); }
 
         public int AddOption(string englishOption) => AddOption(englishOption, (v, next) => { });
         /// <summary>An option shown with its current value; choosing it is all it does.</summary>

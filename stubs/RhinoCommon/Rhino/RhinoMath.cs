@@ -19,9 +19,6 @@ namespace Rhino
 
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsInfinity(x) && !double.IsNaN(x);
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
-        public static double Clamp(double value, double bound1, double bound2) =>
-            Math.Max(Math.Min(bound1, bound2), Math.Min(Math.Max(bound1, bound2), value));
         public static bool EpsilonEquals(double x, double y, double epsilon) => Math.Abs(x - y) <= epsilon;
 
         /// <summary>Length in metres of one unit.</summary>

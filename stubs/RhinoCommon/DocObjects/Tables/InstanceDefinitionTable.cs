@@ -67,7 +67,6 @@ namespace Rhino.DocObjects
         public int Index { get; }
         public Guid Id { get; }
         public string Name { get; set; }
-        public string Description { get; set; } = "";
         public bool IsDeleted { get; internal set; }
         public RhinoObject[] GetObjects() => Objects.ToArray();
         internal RhinoDoc Document;

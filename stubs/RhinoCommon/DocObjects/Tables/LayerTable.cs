@@ -17,13 +17,6 @@ namespace Rhino.DocObjects.Tables
         public int Count => _layers.Count;
         public Layer this[int index] => _layers[index];
         public int CurrentLayerIndex { get; set; }
-        public Layer CurrentLayer => FindIndex(CurrentLayerIndex);
-        public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
-        {
-            if (FindIndex(layerIndex) == null) return false;
-            CurrentLayerIndex = layerIndex;
-            return true;
-        }
 
         /// <summary>Adds a copy of the layer; -1 when a sibling already has its name.</summary>
         public int Add(Layer layer)
