@@ -25,8 +25,9 @@ namespace RhinoHost
             if (args.Length > 0 && !RhinoApp.RunScript("_-Open \"" + args[0] + "\"", false)) return 1;
             Host.Pump();
             string line;
-            while ((line = Console.In.ReadLine()) != null)
+            while ((line = Pending ?? Console.In.ReadLine()) != null)
             {
+                Pending = null;
                 if (line.Trim().Length == 0) continue;
                 var panels = Rhino.UI.Panels.GetOpenPanelIds();
                 RhinoApp.RunScript(line, true);
@@ -43,8 +44,12 @@ namespace RhinoHost
             return 0;
         }
 
-        /// <summary>The user at an open dialog: each line "n" clicks button n or checks box n, "n=value" sets control
-        /// n's value; "_Enter" (or the end of input) leaves the dialog as it is.</summary>
+        /// <summary>A line the user typed at a dialog that was not for it: it leaves the dialog and runs as the next command.</summary>
+        static string Pending;
+
+        /// <summary>The user at an open dialog: each line "n" clicks button n, checks box n or double-clicks list n,
+        /// "n=value" sets control n's value (a list's item by its text); "_Enter" (or the end of input, or a line that
+        /// is not for the dialog) leaves the dialog as it is.</summary>
         static void ActOnDialog(Eto.Forms.Window dialog) => ActOn(dialog, "Dialog " + dialog.Title, () => dialog.IsOpen);
 
         /// <summary>As ActOnDialog; "n=id" on a grid clicks the header of its column of that id. After each line a grid's
@@ -61,8 +66,13 @@ namespace RhinoHost
             while (isOpen() && (line = Console.In.ReadLine()) != null && line.Trim() != "_Enter")
             {
                 var parts = line.Trim().Split(new[] { '=' }, 2);
-                if (!int.TryParse(parts[0], out var n) || n < 1 || n > controls.Length) { Console.WriteLine("No control " + parts[0]); continue; }
+                if (!int.TryParse(parts[0], out var n) || n < 1 || n > controls.Length) { Pending = line; break; }
                 if (controls[n - 1] is Eto.Forms.Button button) button.PerformClick();
+                else if (controls[n - 1] is Eto.Forms.ListBox list)
+                {
+                    if (parts.Length > 1) list.SelectedIndex = list.DataStore.Select(item => item?.ToString()).ToList().IndexOf(parts[1]);
+                    else (typeof(Eto.Forms.Control).GetField("MouseDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list) as Delegate)?.DynamicInvoke(list, new Eto.Forms.MouseEventArgs());
+                }
                 else if (controls[n - 1] is Eto.Forms.GridView grid)
                 {
                     var column = grid.Columns.FirstOrDefault(c => c.ID == (parts.Length > 1 ? parts[1] : null));
