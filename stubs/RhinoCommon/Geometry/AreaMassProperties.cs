@@ -85,8 +85,7 @@ namespace Rhino.Geometry
         /// <summary>Signed area and centroid of a closed curve in a plane, by Green's theorem over its spans.</summary>
         static bool PlanarLoop(Curve curve, Plane plane, out double area, out Point3d centroid)
         {
-            double[] x = { -0.9602898564975363, -0.7966664774136267, -0.5255324099163290, -0.1834346424956498, 0.1834346424956498, 0.5255324099163290, 0.7966664774136267, 0.9602898564975363 };
-            double[] w = { 0.1012285362903763, 0.2223810344533745, 0.3137066458778873, 0.3626837833783620, 0.3626837833783620, 0.3137066458778873, 0.2223810344533745, 0.1012285362903763 };
+            var x = Curve.GaussNodes; var w = Curve.GaussWeights;
             double a = 0, mx = 0, my = 0, scale = Math.Max(1e-9, curve.GetBoundingBox(true).Diagonal.Length);
             var breaks = curve.SpanBreaks();
             for (int s = 0; s + 1 < breaks.Length; s++)

@@ -59,11 +59,14 @@ namespace Rhino.Geometry
             }
             return len;
         }
+        /// <summary>Eight-point Gauss-Legendre nodes and weights on [-1, 1].</summary>
+        internal static readonly double[] GaussNodes = { -0.9602898564975363, -0.7966664774136267, -0.5255324099163290, -0.1834346424956498, 0.1834346424956498, 0.5255324099163290, 0.7966664774136267, 0.9602898564975363 };
+        internal static readonly double[] GaussWeights = { 0.1012285362903763, 0.2223810344533745, 0.3137066458778873, 0.3626837833783620, 0.3626837833783620, 0.3137066458778873, 0.2223810344533745, 0.1012285362903763 };
+
         /// <summary>Arc length of a piece inside one span (Gauss-Legendre).</summary>
         internal virtual double SpanLength(double a, double b)
         {
-            double[] x = { -0.9602898564975363, -0.7966664774136267, -0.5255324099163290, -0.1834346424956498, 0.1834346424956498, 0.5255324099163290, 0.7966664774136267, 0.9602898564975363 };
-            double[] w = { 0.1012285362903763, 0.2223810344533745, 0.3137066458778873, 0.3626837833783620, 0.3626837833783620, 0.3137066458778873, 0.2223810344533745, 0.1012285362903763 };
+            var x = GaussNodes; var w = GaussWeights;
             const int pieces = 8;
             double sum = 0, step = (b - a) / pieces;
             for (int p = 0; p < pieces; p++)
