@@ -121,15 +121,10 @@ namespace Corgi
             var embeddedWorksessionStr = doc.Strings.GetValue("Corgi.HasEmbeddedWorksession");
             if (embeddedWorksessionStr == "true")
             {
-                var written = WorksessionEmbed.Embed(doc);
-                var hasEmbed = written
-                  || (WorksessionEmbed.EmbeddedDict.TryGetValue("Corgi.EmbeddedWorksession", out var w) && w is byte[]);
-                if (hasEmbed)
-                {
-                    archive.Write3dmChunkVersion(1, 0);
-                    // One dictionary for all embedded sidecars.
-                    archive.WriteDictionary(WorksessionEmbed.EmbeddedDict);
-                }
+                WorksessionEmbed.Embed(doc);
+                archive.Write3dmChunkVersion(1, 0);
+                // One dictionary for all embedded sidecars.
+                archive.WriteDictionary(WorksessionEmbed.EmbeddedDict);
             }
 
             base.WriteDocument(doc, archive, options);

@@ -66,7 +66,7 @@ namespace Corgi
                         continue;
                     }
 
-                    zDistance = (allBrepBB.Max.Z - allBrepBB.Min.Z) / divisions;
+                    double stepHeight = (allBrepBB.Max.Z - allBrepBB.Min.Z) / divisions;
 
                     double[] divPts = polyLine.DivideByCount(divisions, true);
                     Plane[] cutPlanes = new Plane[divPts.Length - 1];
@@ -96,7 +96,7 @@ namespace Corgi
                                 {
                                     allCurves[row].Reverse();                             
                                 }
-                                Extrusion extr = Extrusion.Create(allCurves[row], zDistance, true);
+                                Extrusion extr = Extrusion.Create(allCurves[row], stepHeight, true);
                                 extrusions.Add(extr);
                             }
                             

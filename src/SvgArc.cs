@@ -74,16 +74,14 @@ namespace Corgi
             if (!ell.IsValid)
                 return new LineCurve(state.MapPoint(p0), state.MapPoint(p1));
 
-            var nurbs = ell.ToNurbsCurve();
-            if (nurbs == null)
-                return new LineCurve(state.MapPoint(p0), state.MapPoint(p1));
-
-            nurbs.Domain = new Interval(0, TwoPi);
+            // Trimmed on the circle of the major radius, whose parameter is the angle, then scaled onto the ellipse.
+            var circle = new ArcCurve(new Circle(plane, aMajor));
             double sAng = NormalizeAngle(startAng);
             double eAng = sAng + deltaAng;
-            var trimmed = TrimByAngle(nurbs, sAng, eAng);
+            var trimmed = TrimByAngle(circle, sAng, eAng)?.ToNurbsCurve();
             if (trimmed == null)
                 return new LineCurve(state.MapPoint(p0), state.MapPoint(p1));
+            trimmed.Transform(Transform.Scale(plane, 1, aMinor / aMajor, 1));
             return trimmed;
         }
 

@@ -124,6 +124,15 @@ namespace Corgi.Tests
         }
 
         [Fact]
+        public void AModelFlaggedForAnEmbeddedWorksessionWithoutOneOpensAgain()
+        {
+            Open("string Corgi.HasEmbeddedWorksession true\npoint 1,2,3\n");
+            Run("_-Save \"" + PathIn("flagged.txt") + "\"");
+            Assert.DoesNotContain("Unable to open", Run("_-Open \"" + PathIn("flagged.txt") + "\""));
+            Assert.Equal(new Point3d(1, 2, 3), ((Point)Doc.Objects.Single().Geometry).Location);
+        }
+
+        [Fact]
         public void TheEmbeddedWorksessionSurvivesASaveAndIsWrittenBackAndOpenedOnIdle()
         {
             File.WriteAllText(PathIn("site.txt"), "layer Site\nline 0,0,0 5,5,0 layer=Site\n");

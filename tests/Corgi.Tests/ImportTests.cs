@@ -82,6 +82,15 @@ namespace Corgi.Tests
         }
 
         [Fact]
+        public void ImportSvgEndsAnArcBetweenQuarterPointsAtItsEndPoint()
+        {
+            var svg = Write("pie.svg", @"<svg xmlns=""http://www.w3.org/2000/svg"" viewBox=""0 0 200 100""><path d=""M130 40 A10 10 0 0 1 138.660254 45 L130 50 Z"" fill=""red""/></svg>");
+            Run("ImportSVG \"" + svg + "\"");
+            var pie = (Hatch)Doc.Objects.Single(o => o.Geometry is Hatch).Geometry;
+            Assert.Equal(Math.PI * 100 / 6, AreaMassProperties.Compute(pie).Area, 4); // a 60 degree sector
+        }
+
+        [Fact]
         public void ImportXyzAddsOneColouredPointCloudAndCountsSkippedLines()
         {
             var xyz = Write("pts.xyz", "1 2 3\n4 5 6 200\n7 8 9 255 0 0\nx y z\n1 2\n");

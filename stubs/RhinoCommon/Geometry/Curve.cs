@@ -513,6 +513,13 @@ namespace Rhino.Geometry
             return true;
         }
         public override NurbsCurve ToNurbsCurve() => NurbsCurve.FromArc(_arc, Domain);
+        /// <summary>The arc between the angles at the sub-domain's ends (increasing, inside the domain), or null.</summary>
+        public override Curve Trim(Interval domain)
+        {
+            double eps = 1e-9 * Math.Max(1, Domain.Length);
+            if (!(domain.T0 < domain.T1) || domain.T0 < Domain.T0 - eps || domain.T1 > Domain.T1 + eps) return null;
+            return new ArcCurve(new Arc(new Circle(_arc.Plane, _arc.Radius), new Interval(Angle(domain.T0), Angle(domain.T1)))) { Domain = domain };
+        }
         internal override string TextKind => _arc.IsCircle ? "circle" : "arc";
         internal override IEnumerable<string> TextArgs() => _arc.IsCircle
             ? new[] { _arc.Center.ToString(), ModelText.Num(_arc.Radius), _arc.Plane.ZAxis.ToString(), _arc.Plane.XAxis.ToString() }
