@@ -42,7 +42,7 @@ namespace Corgi
       bool endcornerbool = false;
       bool deleteinput = false;
       RhinoGet.GetBool("Keep Tangent Start", true, "Off", "On", ref startcornerbool);
-      RhinoGet.GetBool("Keep Tangent End", true, "Constant Slope", "Keep End Tangent", ref endcornerbool);
+      RhinoGet.GetBool("Keep Tangent End", true, "ConstantSlope", "KeepEndTangent", ref endcornerbool);
       RhinoGet.GetBool("delete input", true, "keep", "delete", ref deleteinput);
 
 

@@ -39,9 +39,9 @@ namespace Corgi
       go.SubObjectSelect = false;
       go.EnableClearObjectsOnEntry(false);
       go.DeselectAllBeforePostSelect = false;
-      go.AddOptionToggle("Delete Input Surfaces", ref opt);
+      go.AddOptionToggle("DeleteInputSurfaces", ref opt);
       go.SetCommandPrompt("Select Surfaces");
-      go.GetMultiple(1, 0);
+      while (go.GetMultiple(1, 0) == GetResult.Option) { }
       var rc = go.CommandResult();
       if (rc != Rhino.Commands.Result.Success)
         return rc;

@@ -34,9 +34,9 @@ namespace RhinoCommands
             go.SubObjectSelect = false;
             go.EnableClearObjectsOnEntry(false);
             go.DeselectAllBeforePostSelect = false;
-            go.AddOptionToggle("Delete Input Surfaces", ref keepOption);
+            go.AddOptionToggle("DeleteInputSurfaces", ref keepOption);
             go.SetCommandPrompt("Select Surfaces");
-            go.GetMultiple(1, 0);
+            while (go.GetMultiple(1, 0) == GetResult.Option) { }
             if (go.CommandResult() != Result.Success)
             {
                 return go.CommandResult();

@@ -198,16 +198,14 @@ namespace Corgi.Tests
         public void SrfToHatchHatchesFacesAndDeletesOrKeepsThemAsTheOptionSays()
         {
             Open(Model);
-            Run("SrfToHatch \"Delete Input Surfaces=Keep\"");
-            Run("SrfToHatch " + Roof + " _Enter");
+            Run("SrfToHatch DeleteInputSurfaces=Keep " + Roof + " _Enter");
             Assert.NotNull(Find(Roof));
             var hatch = Doc.Objects.OfType<HatchObject>().Last();
             Assert.Equal(Doc.HatchPatterns.FindName("SolidProfile").Index, hatch.HatchGeometry.PatternIndex);
             Assert.Equal("Roof", hatch.Attributes.Name);
             Assert.Equal(1000000, AreaMassProperties.Compute(hatch.HatchGeometry).Area, 6);
 
-            Run("SrfToHatch \"Delete Input Surfaces=Delete\"");
-            Run("SrfToHatch " + Roof + " _Enter");
+            Run("SrfToHatch DeleteInputSurfaces=Delete " + Roof + " _Enter");
             Assert.Null(Find(Roof));
             Assert.Equal(4, Doc.Objects.OfType<HatchObject>().Count());
         }

@@ -33,7 +33,7 @@ namespace Corgi.Tests
         {
             Open(Wavy);
             var start = ((Curve)Obj(1).Geometry).TangentAtStart;
-            var printed = Run("SlopeCrv On \"Constant Slope\" delete " + Id(1));
+            var printed = Run("SlopeCrv On ConstantSlope delete " + Id(1));
             Assert.Equal(0.5, Printed(printed, "Crv updated, slope = "), 6);
             var curve = (NurbsCurve)Obj(1).Geometry;
             Assert.Single(Doc.Objects);
@@ -133,7 +133,7 @@ namespace Corgi.Tests
             Assert.Single(lines.Select(o => o.Attributes.GetGroupList().Single()).Distinct());
 
             Open(Points);
-            Run("ConnectAll " + Id(1) + " " + Id(2) + " \"Connect Method=Nearest\" " + Id(4) + " " + Id(5) + " _Enter");
+            Run("ConnectAll ConnectMethod=Nearest " + Id(1) + " " + Id(2) + " _Enter " + Id(4) + " " + Id(5) + " _Enter");
             Assert.Equal(new[] { new Point3d(0, 30, 0), new Point3d(5, 30, 0) }, Added().Select(o => ((LineCurve)o.Geometry).Line.To));
         }
 

@@ -74,11 +74,12 @@ namespace Corgi.Tests
         [Fact]
         public void ProjectCornersToMeshAddsACopyWithItsCornersOnTheMesh()
         {
-            Open("brep face loop polyline 0,0,5 2,0,5 2,1,5 0,1,5 0,0,5 face loop polyline 2,0,5 4,0,5 4,1,5 2,1,5 2,0,5 id=" + A + " name=site\nmesh 4 0,-1,0 3,-1,0.75 3,2,0.75 0,2,0 1 0,1,2,3 id=" + B + "\n");
+            Open("brep face loop polyline 0,0,5 2,0,5 2,1,5 0,1,5 0,0,5 face loop polyline 2,0,5 4,0,5 4,1,5 2,1,5 2,0,5 id=" + A + " name=site\nmesh 4 0,-1,0 5,-1,0 5,2,1.5 0,2,0 1 0,1,2,3 id=" + B + "\n");
             Run("ProjectCornersToMesh " + A + " _Enter " + B + " _Enter");
             Assert.Equal(5, Bottom(A));
             var copy = (Brep)Doc.Objects.Single(o => o.Name == "site" && o.Id != Guid.Parse(A)).Geometry;
-            Assert.Equal(new[] { 0, 0.5, 0.5, 0, 0.75, 0.75 }, copy.Vertices.Select(v => Math.Round(v.Location.Z, 9)));
+            Assert.Equal(new[] { 0, 0.5, 0.6, 0, 0.5, 1 }, copy.Vertices.Select(v => Math.Round(v.Location.Z, 9))); // the mesh's two triangles leave each face twisted
+            Assert.Equal(1, copy.GetBoundingBox(true).Max.Z, 9);
         }
     }
 }

@@ -109,6 +109,13 @@ namespace Corgi.Tests
             Near(new BoundingBox(4.0 / 3, 0, 1.0 / 3, 2, 1, 2.0 / 3), steps[2]);
             Near(new BoundingBox(8.0 / 3, 0, 2.0 / 3, 4, 1, 1), steps[4]);
             Assert.Equal(5, Doc.Groups.GroupMembers(0).Length);
+
+            // each ramp is divided by the typed step: rises of 0.9 and 1.0 at 0.25 give 3 steps of 0.3 and 4 of 0.25
+            Open("brep face loop polyline 0,0,0 1.5,0,0.45 1.5,1,0.45 0,1,0 0,0,0 face loop polyline 1.5,0,0.45 3,0,0.9 3,1,0.9 1.5,1,0.45 1.5,0,0.45 id=" + A
+                + "\nbrep face loop polyline 0,5,0 2,5,0.5 2,6,0.5 0,6,0 0,5,0 face loop polyline 2,5,0.5 4,5,1 4,6,1 2,6,0.5 2,5,0.5 id=" + B + "\n");
+            Run("RampToStairs " + A + " " + B + " _Enter 0.25");
+            var heights = Doc.Objects.Where(o => o.Geometry is Extrusion).Select(o => o.Geometry.GetBoundingBox(true)).OrderBy(b => b.Min.Y).Select(b => Math.Round(b.Max.Z - b.Min.Z, 9));
+            Assert.Equal(new[] { 0.3, 0.25 }, heights.Distinct());
         }
 
         [Fact]
@@ -123,13 +130,14 @@ namespace Corgi.Tests
         }
 
         [Fact]
-        public void ReducePolysrfKeepsTheLargestFaceAndOffersItsOption()
+        public void ReducePolysrfKeepsTheLargestFaceAndDeletesOrKeepsTheInputAsTheOptionSays()
         {
             Open(BoxBrep(0, 0, 0, 2, 1, 3) + " id=" + A + " name=solid\n");
-            Run("ReducePolysrf \"Delete Input Surfaces=Keep\"");
-            Assert.Equal(A, Doc.Objects.Single().Id.ToString());
+            Run("-ReducePolysrf DeleteInputSurfaces=Keep " + A + " _Enter");
+            Assert.Equal(2, Doc.Objects.Count(o => o.Name == "solid"));
+            Assert.NotNull(Obj(A));
             Run("ReducePolysrf " + A + " _Enter");
-            var face = Assert.IsType<Brep>(Doc.Objects.Single(o => o.Name == "solid").Geometry);
+            var face = Assert.IsType<Brep>(Doc.Objects.First(o => o.Name == "solid").Geometry);
             Assert.Null(Obj(A));
             Assert.Equal(6, AreaMassProperties.Compute(face).Area, 9);
         }

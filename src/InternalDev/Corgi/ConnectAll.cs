@@ -26,14 +26,14 @@ namespace Corgi
         {
             RhinoApp.WriteLine("Select first group of points.");
 
-            OptionToggle connectMethod = new OptionToggle(true, "Nearest", "Connect All");
+            OptionToggle connectMethod = new OptionToggle(true, "Nearest", "ConnectAll");
 
             GetObject groupOnePoints = new GetObject();
             groupOnePoints.SetCommandPrompt("Select first points");
             groupOnePoints.GeometryFilter = ObjectType.Point;
             groupOnePoints.GroupSelect = true;
-            groupOnePoints.AddOptionToggle("Connect Method", ref connectMethod);
-            groupOnePoints.GetMultiple(1, 0);
+            groupOnePoints.AddOptionToggle("ConnectMethod", ref connectMethod);
+            while (groupOnePoints.GetMultiple(1, 0) == GetResult.Option) { }
 
             if (groupOnePoints.CommandResult() != Result.Success)
                 return groupOnePoints.CommandResult();

@@ -84,11 +84,17 @@ namespace Rhino.DocObjects
         public int Select(bool on) => Select(on, true);
         public int Select(bool on, bool syncHighlight)
         {
-            if (on && (IsHidden || IsLocked || !Visible)) return 0;
+            if (on && !IsSelectable()) return 0;
             SelectionState = on ? 2 : 0;
             return on ? 1 : 0;
         }
-        public bool IsSelectable() => Visible && !IsLocked;
+        /// <summary>Visible and not locked, nor on a hidden or locked layer (or one under a hidden or locked parent), as Rhino requires.</summary>
+        public bool IsSelectable()
+        {
+            for (var layer = Document?.Layers.FindIndex(_attributes.LayerIndex); layer != null; layer = layer.ParentLayerId == Guid.Empty ? null : Document.Layers.FindId(layer.ParentLayerId))
+                if (!layer.IsVisible || layer.IsLocked) return false;
+            return Visible && !IsLocked;
+        }
     }
 
     public class CurveObject : RhinoObject

@@ -207,10 +207,11 @@ namespace Rhino.Geometry
         readonly ControlPoint[,] _points;
         internal NurbsSurface(int degreeU, int degreeV, double[] knotsU, double[] knotsV, ControlPoint[,] points) { _degree = new[] { degreeU, degreeV }; _knots = new[] { knotsU, knotsV }; _points = points; }
 
-        /// <summary>The ruled surface between two curves of the same NURBS form (degree, knots); null otherwise.</summary>
+        /// <summary>The ruled surface between two curves of the same NURBS form (degree, knots once on one domain); null otherwise.</summary>
         public static NurbsSurface CreateRuledSurface(Curve curveA, Curve curveB)
         {
             var a = curveA?.ToNurbsCurve(); var b = curveB?.ToNurbsCurve();
+            if (a != null && b != null) b.Domain = a.Domain;
             if (a == null || b == null || a.Degree != b.Degree || a.Points.Count != b.Points.Count || a.Knots.Zip(b.Knots, (x, y) => Math.Abs(x - y)).Any(d => d > 1e-9 * Math.Max(1, a.Domain.Length))) return null;
             var pts = new ControlPoint[a.Points.Count, 2];
             for (int i = 0; i < a.Points.Count; i++) { pts[i, 0] = a.Points[i]; pts[i, 1] = b.Points[i]; }

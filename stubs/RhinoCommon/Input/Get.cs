@@ -136,6 +136,7 @@ namespace Rhino.Input.Custom
         public int AddOptionToggle(string englishName, ref OptionToggle toggleValue)
         {
             var toggle = toggleValue;
+            if (!IsOptionName(toggle.OffValue) || !IsOptionName(toggle.OnValue)) return 0;
             return AddOption(englishName, (v, next) =>
             {
                 if (v == null) toggle.CurrentValue = !toggle.CurrentValue;
@@ -152,8 +153,12 @@ namespace Rhino.Input.Custom
                     number.CurrentValue = Math.Max(number.LowerLimit, Math.Min(number.UpperLimit, d));
             });
         }
+        /// <summary>As in Rhino, an option name (or toggle value) is letters and numbers only: no spaces, periods or dashes.</summary>
+        static bool IsOptionName(string name) => !string.IsNullOrEmpty(name) && name.All(c => char.IsLetterOrDigit(c) || c == '_');
+        /// <summary>The option's index (from 1), or 0 when Rhino would refuse its name.</summary>
         int AddOption(string name, Action<string, Func<string>> setter)
         {
+            if (!IsOptionName(name)) return 0;
             var option = new CommandLineOption(_options.Count + 1, name);
             _options.Add(option);
             _setters.Add(setter);
