@@ -1,6 +1,8 @@
 // Stand-in for RhinoCommon's document objects (Rhino.DocObjects): an object is its geometry plus its
 // attributes, owned by a document. Edits to Attributes apply on CommitChanges, as in Rhino.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Rhino.Geometry;
 
 namespace Rhino.DocObjects
@@ -89,11 +91,13 @@ namespace Rhino.DocObjects
             return on ? 1 : 0;
         }
         /// <summary>Visible and not locked, nor on a hidden or locked layer (or one under a hidden or locked parent), as Rhino requires.</summary>
-        public bool IsSelectable()
+        public bool IsSelectable() => Visible && !IsLocked && LayerAndParents().All(l => l.IsVisible && !l.IsLocked);
+
+        /// <summary>The object's layer, then each of its parents.</summary>
+        internal IEnumerable<Layer> LayerAndParents()
         {
-            for (var layer = Document?.Layers.FindIndex(_attributes.LayerIndex); layer != null; layer = layer.ParentLayerId == Guid.Empty ? null : Document.Layers.FindId(layer.ParentLayerId))
-                if (!layer.IsVisible || layer.IsLocked) return false;
-            return Visible && !IsLocked;
+            for (var l = Document?.Layers.FindIndex(_attributes.LayerIndex); l != null; l = l.ParentLayerId == Guid.Empty ? null : Document.Layers.FindId(l.ParentLayerId))
+                yield return l;
         }
     }
 

@@ -32,16 +32,8 @@ namespace Rhino.DocObjects
             if (o.IsReference && !ReferenceObjects) return false;
             if (SelectedObjectsFilter && o.IsSelected(false) == 0) return false;
             if (LayerIndexFilter >= 0 && o.CommittedAttributes.LayerIndex != LayerIndexFilter) return false;
-            if (VisibleFilter && (!o.Visible || !LayerShown(o))) return false;
+            if (VisibleFilter && (!o.Visible || !o.LayerAndParents().All(l => l.IsVisible))) return false;
             if (NameFilter != null && !string.Equals(o.CommittedAttributes.Name, NameFilter, StringComparison.OrdinalIgnoreCase)) return false;
-            return true;
-        }
-
-        /// <summary>The object's layer and each of its parents are on.</summary>
-        static bool LayerShown(RhinoObject o)
-        {
-            for (var l = o.Document?.Layers.FindIndex(o.CommittedAttributes.LayerIndex); l != null; l = l.ParentLayerId == Guid.Empty ? null : o.Document.Layers.FindId(l.ParentLayerId))
-                if (!l.IsVisible) return false;
             return true;
         }
     }
