@@ -205,9 +205,9 @@ namespace Corgi
                     ToolTip = "Edit key=value pair (must contain '=')"
                 };
                 
-                // Store original value to detect changes
+                // Store original value to detect changes (the row's key as its last edit left it)
                 var originalKey = keyValuePair.Key;
-                keyValueTextBox.LostFocus += (sender, e) => OnKeyValueTextChanged(originalKey, keyValueTextBox.Text);
+                keyValueTextBox.LostFocus += (sender, e) => { OnKeyValueTextChanged(originalKey, keyValueTextBox.Text); originalKey = _selectionKeysByCheckBox[selectionCheckBox]; };
 
                 var countLabel = new Label
                 {
@@ -244,8 +244,8 @@ namespace Corgi
         {
             var data = new Dictionary<string, List<Guid>>();
 
-            // Get all objects from the document
-            var objects = doc.Objects.GetObjectList(Rhino.DocObjects.ObjectType.AnyObject);
+            // Get all objects from the document, hidden ones too
+            var objects = doc.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = true });
 
             foreach (var obj in objects)
             {

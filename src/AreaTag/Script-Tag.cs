@@ -56,7 +56,9 @@ namespace RhinoCommands
         return go.CommandResult();
 
       double text_height = (int)(30.0 / world_size_of_pixel);
-      RhinoGet.GetNumber("text height", true, ref text_height, doc.ModelAbsoluteTolerance, double.MaxValue);
+      Result rc = RhinoGet.GetNumber("text height", true, ref text_height, doc.ModelAbsoluteTolerance, double.MaxValue);
+      if (rc != Result.Success)
+        return rc;
 
       double conversion_factor = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Feet);
 
@@ -82,6 +84,10 @@ namespace RhinoCommands
         if(go.Object(i).Geometry().ObjectType == ObjectType.Hatch)
           mp = AreaMassProperties.Compute(go.Object(i).Hatch());
         
+        // no area for an open or non-planar curve
+        if (mp == null)
+          continue;
+
         Point3d centroid = mp.Centroid;
         double area = mp.Area;
         string layerName = doc.Layers[go.Object(i).Object().Attributes.LayerIndex].Name;
@@ -93,7 +99,7 @@ namespace RhinoCommands
         textEntity.Justification = TextJustification.Center;
         textEntity.TextHeight = text_height;
 
-        textEntity.Translate((Vector3d)centroid);
+        textEntity.Translate(centroid - textEntity.Plane.Origin);
 
         Guid textID = doc.Objects.AddText(textEntity);
 

@@ -42,7 +42,9 @@ namespace RhinoCommands
         return go.CommandResult();
 
       double text_height = base.Settings.GetDouble("TagNameTextHeight", 1.0);
-      RhinoGet.GetNumber("text height", true, ref text_height, doc.ModelAbsoluteTolerance, double.MaxValue);
+      Result rc = RhinoGet.GetNumber("text height", true, ref text_height, doc.ModelAbsoluteTolerance, double.MaxValue);
+      if (rc != Result.Success)
+        return rc;
       base.Settings.SetDouble("TagNameTextHeight", text_height);
 
       double conversion_factor = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Feet);
@@ -65,6 +67,10 @@ namespace RhinoCommands
         if(go.Object(i).Geometry().ObjectType == ObjectType.Hatch)
           mp = AreaMassProperties.Compute(go.Object(i).Hatch());
         
+        // no area for an open or non-planar curve
+        if (mp == null)
+          continue;
+
         Point3d centroid = mp.Centroid;
         double area = mp.Area * conversion_factor * conversion_factor;
         string objectName = go.Object(i).Object().Attributes.Name;

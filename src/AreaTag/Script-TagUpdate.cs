@@ -75,6 +75,9 @@ namespace RhinoCommands
             }
 
             string layerName = doc.Layers[hatchObject.Attributes.LayerIndex].Name;
+            // a tag TagName made keeps the object's name
+            if (tag.PlainText.Split('\r', '\n')[0] == (hatchObject.Attributes.Name ?? ""))
+                layerName = hatchObject.Attributes.Name;
 
             AreaMassProperties mp = AreaMassProperties.Compute(hatch);
             double area = mp.Area * conversion_factor * conversion_factor;

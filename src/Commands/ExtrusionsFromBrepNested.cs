@@ -65,13 +65,13 @@ namespace Corgi
                 foreach (var objRef in objs)
                 {
                     var obj = objRef.Object();
+                    if (escapeKey)
+                    {
+                        Rhino.UI.StatusBar.HideProgressMeter();
+                        break;
+                    }
                     if (display)
                     {
-                        if (escapeKey)
-                        {
-                            Rhino.UI.StatusBar.HideProgressMeter();
-                            break;
-                        }
                         doc.Objects.UnselectAll();
                         doc.Objects.Select(obj.Id);
                         doc.Views.Redraw();
@@ -130,32 +130,10 @@ namespace Corgi
                     List<Rhino.Geometry.GeometryBase> recursiveGeos;
                     List<Rhino.DocObjects.ObjectAttributes> recursiveAtts;
 
-                    Transform xold = Transform.Identity;
-                    if (blockObs[i].Geometry is InstanceReferenceGeometry ir)
-                    {
-                        xold = ir.Xform;
-                    }
-                    else if (blockObs[i] is InstanceObject ins)
-                    {
-                        xold = ins.InstanceXform;
-                    }
-
-                    if (!extrusionFromBlock(doc, blockObs[i], out recursiveGeos, out recursiveAtts))
-                    {
-                        geometries.Add(blockObs[i].Geometry);
-                        attributes.Add(blockObs[i].Attributes);
-                        continue;
-                    }
-
-
-                    for (int j = 0; j < recursiveGeos.Count; j++)
-                    {
-                        Rhino.Geometry.GeometryBase rgeo = recursiveGeos[j].Duplicate();
-                        rgeo.Transform(xold);
-                        geometries.Add(rgeo);
-                    }
-                    for (int j = 0; j < recursiveAtts.Count; j++)
-                        attributes.Add(recursiveAtts[j]);
+                    // converts the nested block's own definition (once); every parent keeps its reference to it
+                    extrusionFromBlock(doc, blockObs[i], out recursiveGeos, out recursiveAtts);
+                    geometries.Add(blockObs[i].Geometry);
+                    attributes.Add(blockObs[i].Attributes);
                 }
                 else if (blockObs[i].ObjectType == ObjectType.Brep)
                 {

@@ -76,7 +76,12 @@ using Rhino.Display;
                         for (int k = 0; k < inst.Length; k++)
                         {
                             Brep b = inst[k].Geometry as Brep;
-                            Mesh[] ms = Mesh.CreateFromBrep(b, mp);
+                            Mesh[] ms = b != null ? Mesh.CreateFromBrep(b, mp) : inst[k].Geometry is Mesh im ? new[] { im } : null;
+                            if (ms == null)
+                            {
+                                isConvertable = false; // a member that is neither a brep nor a mesh, or cannot be meshed
+                                break;
+                            }
                             foreach (Mesh part in ms)
                                 m.Append(part);
                         }
@@ -89,7 +94,14 @@ using Rhino.Display;
                         for (int k = 0; k < inst.Length; k++)
                         {
                             Mesh b = inst[k].Geometry as Mesh;
-                            m.Append(b);
+                            Mesh[] ms = b != null ? new[] { b } : inst[k].Geometry is Brep br ? Mesh.CreateFromBrep(br, mp) : null;
+                            if (ms == null)
+                            {
+                                isConvertable = false; // a member that is neither a brep nor a mesh, or cannot be meshed
+                                break;
+                            }
+                            foreach (Mesh part in ms)
+                                m.Append(part);
                         }
                     }
 

@@ -78,6 +78,11 @@ namespace Corgi
                 filePath = doc.Name.Remove(doc.Name.Length - 4);
                 RhinoApp.WriteLine("Directory path: " + directoryPath);
             }
+            else if (mode == RunMode.Scripted)
+            {
+                RhinoApp.WriteLine("Save the document before exporting.");
+                return Result.Cancel;
+            }
 
 
 
@@ -163,7 +168,7 @@ namespace Corgi
 
 
             var modelName = "Untitled.tsv";
-            if (doc.Path != null)
+            if (!string.IsNullOrEmpty(doc.Name))
             {
                 modelName = Path.GetFileName(doc.Name).Remove(doc.Name.Length - 4);
             }
@@ -215,16 +220,16 @@ namespace Corgi
                     var inBrep = rhobjs[i].Geometry as Brep;
 
                     var mp = AreaMassProperties.Compute(inBrep);
-                    areaZ = mp.Centroid.Z;
-                    areaM = mp.Area;
+                    areaZ = mp?.Centroid.Z ?? 0;
+                    areaM = mp?.Area ?? 0;
                 }
                 else if (rhobjs[i].ObjectType == ObjectType.Hatch)
                 {
                     var inHatch = (Hatch)rhobjs[i].Geometry;
 
                     var mp = AreaMassProperties.Compute(inHatch);
-                    areaZ = mp.Centroid.Z;
-                    areaM = mp.Area;
+                    areaZ = mp?.Centroid.Z ?? 0;
+                    areaM = mp?.Area ?? 0;
                 }
 
                 string categoryStr = rhobjs[i].Attributes.GetUserString("Program Category");

@@ -46,8 +46,8 @@ namespace Corgi
         {
             var userTextData = new Dictionary<string, List<Guid>>();
 
-            // Iterate through all objects in the document
-            var objects = doc.Objects.GetObjectList(ObjectType.AnyObject);
+            // Iterate through all objects in the document, hidden ones too
+            var objects = doc.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = true });
             foreach (var obj in objects)
             {
                 // Check if the object has any user text

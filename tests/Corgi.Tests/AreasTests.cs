@@ -12,6 +12,7 @@ namespace Corgi.Tests
     {
         const string Office = "11111111-1111-1111-1111-111111111111", Stair = "22222222-2222-2222-2222-222222222222";
         const string Roof = "33333333-3333-3333-3333-333333333333", Slab = "44444444-4444-4444-4444-444444444444";
+        const string Open1 = "55555555-5555-5555-5555-555555555555";
         // mm: Office 4000 x 3000 at z 0; Stair 2000 x 2000 less a 1000 x 1000 hole at z 3000; Roof 1000 x 1000 at z 6000; Slab a 2000 x 1000 mesh
         const string Model = "units Millimeters\nhatchpattern SolidProfile\n"
             + "hatch 0 outer polyline 0,0,0 4000,0,0 4000,3000,0 0,3000,0 0,0,0 id=" + Office + " \"layer=Bldg::L1::Rooms::Office\" name=Office1 user.Building=A user.Phase=New \"user.Room Name=Office 1\" \"user.Program Category=Work\"\n"
@@ -65,7 +66,8 @@ namespace Corgi.Tests
         [Fact]
         public void AreaScheduleFromFilesWritesTheChosenFilesRowsInTheActiveUnits()
         {
-            Open("units Meters\nhatch 0 outer polyline 0,0,3 2,0,3 2,5,3 0,5,3 0,0,3 layer=Tower::Flat name=Flat1 user.Building=T user.Phase=P1\n", "b.txt");
+            Open("units Meters\nhatch 0 outer polyline 0,0,3 2,0,3 2,5,3 0,5,3 0,0,3 layer=Tower::Flat name=Flat1 user.Building=T user.Phase=P1\n"
+                + "hatch 0 outer polyline 0,0,3 1,0,3 2,0,3 0,0,3 layer=Tower::Flat name=Flat2\n", "b.txt"); // no area to compute
             Run("-Save \"" + PathIn("b.3dm") + "\"");
             Open(Model);
             Run("-Save \"" + PathIn("a.3dm") + "\"");
@@ -75,20 +77,22 @@ namespace Corgi.Tests
             var date = DateTime.Now.ToString("yyyyMMdd");
             Assert.Equal("Area (mm)\tLayer Name\tLayer Parent 1\tLayer Parent 2\tLayer Parent 3\tRoom Name\tBuilding\tPhase\tElevation\tFilename\tDate Updated\tObject Type", rows[0]);
             Assert.Equal("10000000\tFlat\tTower\t\t\tFlat1\tT\tP1\t3000\tb\t" + date + "\tHatch", rows[1]);
-            Assert.Equal("3000000\tCore\tL1\tBldg\t\tStair\tB\t\t3000\ta\t" + date + "\tHatch", rows[3]);
-            Assert.Equal(6, rows.Length);
+            Assert.Equal("0\tFlat\tTower\t\t\tFlat2\t\t\t0\tb\t" + date + "\tHatch", rows[2]);
+            Assert.Equal("3000000\tCore\tL1\tBldg\t\tStair\tB\t\t3000\ta\t" + date + "\tHatch", rows[4]);
+            Assert.Equal(7, rows.Length);
         }
 
         [Fact]
         public void ExportHatchesToTsvWritesEveryHatchBesideTheDocumentWhenScripted()
         {
-            Open(Model);
+            Open(Model + "hatch 0 outer polyline 0,0,0 1,0,0 2,0,0 0,0,0 layer=Flat\n"); // no area to compute
             Assert.Contains("file saved at " + PathIn(Path.Combine("tsv", "model.tsv")), Run("-ExportHatchesToTSV"));
             var rows = Rows(PathIn(Path.Combine("tsv", "model.tsv")));
             Assert.Equal("Program Category\tRoom Name\tArea (mm)\tElevation\tBuilding\tPhase\tFilename\tLayer\tDate Updated", rows[0]);
             Assert.Equal("Work\tOffice 1\t12000000\t0\tA\tNew\tmodel\tOffice\t" + DateTime.UtcNow.ToString("yyyyMMdd"), rows[1]);
             Assert.StartsWith("\t\t3000000\t3000\tB\t\tmodel\tCore\t", rows[2]);
-            Assert.Equal(3, rows.Length);
+            Assert.StartsWith("\t\t0\t0\t\t\tmodel\tFlat\t", rows[3]);
+            Assert.Equal(4, rows.Length);
         }
 
         [Fact]
@@ -118,7 +122,7 @@ namespace Corgi.Tests
         {
             Assert.Contains("Save the document before exporting.", Run("-ExportHatchesToTSV"));
             Assert.Contains("AreaScheduleFromFiles: save the document before exporting.", Run("-AreaScheduleFromFiles"));
-            Assert.Contains("Exception in ExportAreasToTSV", Run("-ExportAreasToTSV"));
+            Assert.Contains("Save the document before exporting.", Run("-ExportAreasToTSV"));
         }
 
         [Fact]
@@ -135,8 +139,8 @@ namespace Corgi.Tests
         [Fact]
         public void TagAddsLayerAreaTagsAtTheCentroids()
         {
-            Open(Model);
-            Run("Tag " + Stair + " _Enter 250");
+            Open(Model + "line 0,0,0 1000,0,0 id=" + Open1 + "\n");
+            Run("Tag " + Open1 + " " + Stair + " _Enter 250"); // an open curve has no area: no tag
             var tag = Doc.Objects.OfType<TextObject>().Single();
             Assert.Equal("Core\r\n3,000,000 mm2", tag.TextGeometry.PlainText);
             Assert.True(tag.TextGeometry.Plane.Origin.DistanceTo(new Point3d(1000, 1000, 3000)) < 1e-6);
@@ -147,8 +151,8 @@ namespace Corgi.Tests
         [Fact]
         public void TagNameAddsNamedAreaTagsAndTagUpdateRewritesThemFromTheirHatches()
         {
-            Open(Model);
-            Run("TagName " + Office + " _Enter 100");
+            Open(Model + "line 0,0,0 1000,0,0 id=" + Open1 + "\n");
+            Run("TagName " + Open1 + " " + Office + " _Enter 100");
             var tag = Doc.Objects.OfType<TextObject>().Single();
             Assert.Equal("Office1\r\n129 SF", tag.TextGeometry.PlainText);
             Assert.True(tag.TextGeometry.Plane.Origin.DistanceTo(new Point3d(2000, 1500, 0)) < 1e-6);
@@ -157,7 +161,7 @@ namespace Corgi.Tests
 
             Doc.Objects.Transform(Find(Office), Transform.Scale(Point3d.Origin, 2), true);
             Run("TagUpdate " + tag.Id + " _Enter");
-            Assert.Equal("Office\r\n517 SF", ((TextObject)Doc.Objects.FindId(tag.Id)).TextGeometry.PlainText);
+            Assert.Equal("Office1\r\n517 SF", ((TextObject)Doc.Objects.FindId(tag.Id)).TextGeometry.PlainText);
         }
 
         [Fact]

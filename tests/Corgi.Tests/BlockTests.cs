@@ -49,12 +49,12 @@ namespace Corgi.Tests
         [Fact]
         public void EnscapeBlocksFromSketchupMergesTheBrepsIntoOneTaggedMesh()
         {
-            Open(Assets);
+            Open(Assets + "mesh 3 0,0,1 1,0,1 1,1,1 1 0,1,2 block=Enscape_Tree_Oak\n"); // breps, then a mesh
             var printed = Run("EnscapeBlocksFromSketchup");
             Assert.Contains("updated Enscape_Tree_Oak", printed);
             Assert.Contains("skipped Enscape_Person_Standing: definition is not brep or mesh based", printed);
             var member = Doc.InstanceDefinitions.Find("Enscape_Tree_Oak").GetObjects().Single();
-            Assert.Equal(15 + 4, AreaMassProperties.Compute((Mesh)member.Geometry).Area, 6);
+            Assert.Equal(15 + 4 + 0.5, AreaMassProperties.Compute((Mesh)member.Geometry).Area, 6);
             Assert.Equal("Trees", Doc.Layers[member.Attributes.LayerIndex].FullPath);
             var saved = SavedMesh("block=Enscape_Tree_Oak");
             Assert.Contains("geometry.Enscape.Asset.Id=00000000-0000-0000-0000-00000000a001 geometry.Enscape.Asset.Source=REMOTE geometry.Enscape.Asset.UnitScale=1000 ", saved);
@@ -63,10 +63,14 @@ namespace Corgi.Tests
         [Fact]
         public void EnscapeBlocksFromRevitTagsDefinitionsByTheEndOfTheirName()
         {
-            Open(Assets);
-            Assert.Contains("updated Enscape AssetDefinition 7 Person_Standing", Run("EnscapeBlocksFromRevit"));
+            Open(Assets + "brep face loop polyline 0,0,0 1,0,0 1,1,0 0,1,0 0,0,0 \"block=Enscape AssetDefinition 7 Person_Standing\"\n" // meshes, then a brep
+                + "block \"Enscape AssetDefinition 9 Tree_Oak\"\nbrep face loop polyline 0,0,0 1,0,0 1,1,0 0,1,0 0,0,0 \"block=Enscape AssetDefinition 9 Tree_Oak\"\n"
+                + "mesh 3 0,0,1 1,0,1 1,1,1 1 0,1,2 \"block=Enscape AssetDefinition 9 Tree_Oak\"\n"); // a brep, then a mesh
+            var printed = Run("EnscapeBlocksFromRevit");
+            Assert.Contains("updated Enscape AssetDefinition 7 Person_Standing", printed);
+            Assert.Contains("updated Enscape AssetDefinition 9 Tree_Oak", printed);
             var mesh = (Mesh)Doc.InstanceDefinitions.Find("Enscape AssetDefinition 7 Person_Standing").GetObjects().Single().Geometry;
-            Assert.Equal(7, mesh.Vertices.Count);
+            Assert.Equal(7 + 4, mesh.Vertices.Count);
             Assert.Contains("geometry.Enscape.Asset.Id=00000000-0000-0000-0000-00000000b002 geometry.Enscape.Asset.Source=REMOTE", SavedMesh("Person_Standing\""));
             Assert.Equal(2, Doc.InstanceDefinitions.Find("Enscape_Tree_Oak").GetObjects().Length);
         }

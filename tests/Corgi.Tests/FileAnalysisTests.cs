@@ -137,6 +137,18 @@ namespace Corgi.Tests
             Assert.Contains("Added " + Id(9), output);
             Assert.Contains("Changed " + Id(7), output);
             Assert.Contains("Deleted " + Id(8), output);
+
+            Doc.Objects.Delete(Id(6), true); // an edit not saved yet
+            Assert.Contains("SyncHash: 1 added, 1 changed, 2 deleted.", Run("SyncHash \"" + older + "\""));
+
+            // a version 4 archive: 4-byte chunk lengths
+            byte[] Chunk(uint code, params byte[][] data) => BitConverter.GetBytes(code).Concat(BitConverter.GetBytes(data.Sum(d => d.Length))).Concat(data.SelectMany(d => d)).ToArray();
+            File.WriteAllBytes(PathIn("v4.3dm"), System.Text.Encoding.ASCII.GetBytes("3D Geometry File Format        4").Concat(Chunk(1, new byte[4]))
+                .Concat(Chunk(0x10000013, Chunk(0x20008070, Chunk(0x02008072, new byte[4], Id(7).ToByteArray())), Chunk(0xFFFFFFFF))).Concat(Chunk(0x7FFF)).ToArray());
+            Assert.Contains("SyncHash: 5 added, 1 changed, 0 deleted.", Run("SyncHash \"" + PathIn("v4.3dm") + "\""));
+
+            Run("_-New");
+            Assert.Contains("SyncHash: 0 added, 0 changed, 7 deleted.", Run("SyncHash \"" + older + "\""));
         }
     }
 }

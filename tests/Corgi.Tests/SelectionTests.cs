@@ -92,6 +92,9 @@ namespace Corgi.Tests
             boxes[1].Text = "Phase=2";
             Raise(boxes[1], "LostFocus");
             Assert.Equal("2", Attributes(1).GetUserString("Phase"));
+            boxes[1].Text = "Phase=3"; // the same row again
+            Raise(boxes[1], "LostFocus");
+            Assert.Equal("3", Attributes(1).GetUserString("Phase"));
             boxes[0].Text = "Species=Oak";
             Raise(boxes[0], "LostFocus");
             Assert.Null(Attributes(2).GetUserString("Kind"));
@@ -99,8 +102,13 @@ namespace Corgi.Tests
             buttons["Select All"].PerformClick();
             Assert.Equal(new[] { 1, 2 }, Selected());
 
+            checks[0].Checked = false; // hidden from the panel, still listed after a refresh
             buttons["Refresh"].PerformClick();
-            Assert.Equal(new[] { "Phase=2", "Species=Oak" }, panel.Children.OfType<TextBox>().Select(b => b.Text));
+            Assert.Equal(new[] { "Phase=3", "Species=Oak" }, panel.Children.OfType<TextBox>().Select(b => b.Text));
+            var shown = panel.Children.OfType<CheckBox>().ToList()[2];
+            shown.Checked = false;
+            shown.Checked = true;
+            Assert.True(Attributes(2).Visible);
         }
 
         [Fact]

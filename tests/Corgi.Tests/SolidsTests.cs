@@ -9,6 +9,7 @@ namespace Corgi.Tests
     public class SolidsTests : HostTest
     {
         const string A = "a1111111-1111-1111-1111-111111111111", B = "b2222222-2222-2222-2222-222222222222", C = "c3333333-3333-3333-3333-333333333333";
+        const string D = "d4444444-4444-4444-4444-444444444444", E = "e5555555-5555-5555-5555-555555555555";
 
         /// <summary>A Brep record of six quad faces for the box between two corners.</summary>
         internal static string BoxBrep(double x0, double y0, double z0, double x1, double y1, double z1)
@@ -31,8 +32,9 @@ namespace Corgi.Tests
         public void ExtrusionsFromBrepNestedReplacesSolidsAlsoInBlocksAndRemembersDisplay()
         {
             Open(BoxBrep(0, 0, 0, 2, 1, 3) + " id=" + A + " name=solid user.k=v\nbrep face loop polyline 5,0,0 6,0,0 6,1,0 5,0,0 name=open id=" + B
-                + "\nblock Blk\n" + BoxBrep(0, 0, 0, 1, 1, 1) + " block=Blk\ninsert Blk 10,0,0 id=" + C + "\n");
-            Run("ExtrusionsFromBrepNested No " + A + " " + B + " " + C + " _Enter");
+                + "\nblock Blk\n" + BoxBrep(0, 0, 0, 1, 1, 1) + " block=Blk\ninsert Blk 10,0,0 id=" + C + "\n"
+                + "block P1\ninsert Blk 0,0,0 block=P1\nblock P2\ninsert Blk 5,0,0 block=P2\ninsert P1 0,9,0 id=" + D + "\ninsert P2 0,9,0 id=" + E + "\n");
+            Run("ExtrusionsFromBrepNested No " + A + " " + B + " " + D + " " + E + " " + C + " _Enter");
             var solid = Doc.Objects.Single(o => o.Name == "solid");
             Assert.IsType<Extrusion>(solid.Geometry);
             Assert.Equal("v", solid.Attributes.GetUserString("k"));
@@ -40,6 +42,7 @@ namespace Corgi.Tests
             Near(new BoundingBox(0, 0, 0, 2, 1, 3), solid.Geometry.GetBoundingBox(true));
             Assert.IsType<Brep>(Doc.Objects.Single(o => o.Name == "open").Geometry);
             Assert.IsType<Extrusion>(Doc.InstanceDefinitions.Find("Blk").GetObjects().Single().Geometry);
+            Assert.All(new[] { "P1", "P2" }, p => Assert.IsType<InstanceReferenceGeometry>(Doc.InstanceDefinitions.Find(p).GetObjects().Single().Geometry)); // both keep the nested block
             Assert.False(ExtrusionsFromBrepNested.Instance.Settings.GetBool("ExtrusionsFromBrepNestedDisplay", true));
         }
 

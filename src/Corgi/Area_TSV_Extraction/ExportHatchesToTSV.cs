@@ -156,7 +156,7 @@ namespace Corgi
 			}
 			
 			var modelName = "Untitled.tsv";
-			if(doc.Path != null)
+			if(!string.IsNullOrEmpty(doc.Name))
 			{
 				modelName = Path.GetFileName(doc.Name).Remove(doc.Name.Length - 4);
 			}
@@ -207,16 +207,16 @@ namespace Corgi
 					var inBrep = rhobjs[i].Geometry as Brep;
 
 					var mp = AreaMassProperties.Compute(inBrep);
-					areaZ = mp.Centroid.Z;
-					areaM = mp.Area;
+					areaZ = mp?.Centroid.Z ?? 0;
+					areaM = mp?.Area ?? 0;
 				}
 				else if (rhobjs[i].ObjectType == ObjectType.Hatch)
 				{
 					var inHatch = (Hatch)rhobjs[i].Geometry;
 
 					var mp = AreaMassProperties.Compute(inHatch);
-					areaZ = mp.Centroid.Z;
-					areaM = mp.Area;
+					areaZ = mp?.Centroid.Z ?? 0;
+					areaM = mp?.Area ?? 0;
 				}
 
 				string categoryStr = rhobjs[i].Attributes.GetUserString("Program Category");

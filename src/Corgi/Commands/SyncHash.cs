@@ -28,7 +28,12 @@ namespace Corgi
       var older = new Rhino.UI.OpenFileDialog { Title = "Older .3dm to compare", Filter = "Rhino 3D Models (*.3dm)|*.3dm" };
       if (!older.ShowOpenDialog())
         return Result.Cancel;
-      CompareDictionaries(Get3dmChunkHashes(older.FileName), Get3dmChunkHashes(doc.Path));
+      // the document as it is now, saved or not
+      var current = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".3dm");
+      if (!doc.Write3dmFile(current, new FileWriteOptions()))
+        return Result.Failure;
+      CompareDictionaries(Get3dmChunkHashes(older.FileName), Get3dmChunkHashes(current));
+      System.IO.File.Delete(current);
       return Result.Success;
     }
 
@@ -328,7 +333,7 @@ namespace Corgi
             byte[] chunkData = ReadChunkData(archive.Reader, tcode, IsShortChunk(tcode) ? 0 : chunkValue);
             archive.Reader.EndRead3dmChunk(false);
             if (tcode == TCODE_OBJECT_RECORD)
-              chunkHashes[ObjectRecordId(chunkData)] = chunkData;
+              chunkHashes[ObjectRecordId(chunkData, NUM_BYTES_IN_LENGTH)] = chunkData;
             if (tcode == TCODE_ENDOFTABLE)
               archive.Reader.EndRead3dmChunk(false); // end of the object table
             chunkPosition = archive.Reader.CurrentPosition;
@@ -908,13 +913,13 @@ namespace Corgi
       return result;
     }
 
-    // The object id: the Guid after the int that starts the record's attributes chunk (chunk headers: TCODE + 8-byte length).
-    private static Guid ObjectRecordId(byte[] record)
+    // The object id: the Guid after the int that starts the record's attributes chunk (chunk headers: TCODE + a 4- or 8-byte length, as the archive's version has it).
+    private static Guid ObjectRecordId(byte[] record, int lengthBytes)
     {
-      for (int at = 4; at + 12 <= record.Length; at += 12 + (IsShortChunk(BitConverter.ToUInt32(record, at)) ? 0 : (int)BitConverter.ToInt64(record, at + 4)))
+      for (int at = 4; at + 4 + lengthBytes <= record.Length; at += 4 + lengthBytes + (IsShortChunk(BitConverter.ToUInt32(record, at)) ? 0 : (int)(lengthBytes == 4 ? BitConverter.ToInt32(record, at + 4) : BitConverter.ToInt64(record, at + 4))))
       {
         if (BitConverter.ToUInt32(record, at) == TCODE_OBJECT_RECORD_ATTRIBUTES)
-          return new Guid(record.Skip(at + 16).Take(16).ToArray());
+          return new Guid(record.Skip(at + 4 + lengthBytes + 4).Take(16).ToArray());
       }
       return Guid.Empty;
     }

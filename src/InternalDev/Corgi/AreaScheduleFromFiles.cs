@@ -159,7 +159,7 @@ namespace Corgi
             string tsv = "";
 
             string fileName = "Untitled.tsv";
-            if (doc.Path != null)
+            if (!string.IsNullOrEmpty(doc.Name))
             {
                 fileName = System.IO.Path.GetFileName(doc.Name).Remove(doc.Name.Length - 4);
             }
@@ -221,35 +221,41 @@ namespace Corgi
 
                         case ObjectType.Hatch:
                             var hatchMP = AreaMassProperties.Compute((Hatch)rhobjs[i].Geometry);
+                            if (hatchMP == null) break; // no area to compute
                             hatchArea = hatchMP.Area * scale * scale;
                             objCen = hatchMP.Centroid.Z * scale;
                             break;
 
                         case ObjectType.Brep: //16 brep w/trims
                             var brepMP = AreaMassProperties.Compute((Brep)rhobjs[i].Geometry);
+                            if (brepMP == null) break;
                             hatchArea = brepMP.Area * scale * scale;
                             objCen = brepMP.Centroid.Z * scale;
                             break;
 
                         case ObjectType.SubD: //262144
                             var subdMP = AreaMassProperties.Compute(((SubD)rhobjs[i].Geometry).ToBrep());
+                            if (subdMP == null) break;
                             hatchArea = subdMP.Area * scale * scale;
                             objCen = subdMP.Centroid.Z * scale;
                             break;
 
                         case ObjectType.Extrusion: //1073741824
                             var extruMP = AreaMassProperties.Compute((Surface)(Extrusion)rhobjs[i].Geometry);
+                            if (extruMP == null) break;
                             hatchArea = extruMP.Area * scale * scale;
                             objCen = extruMP.Centroid.Z * scale;
                             break;
 
                         case ObjectType.Surface: //8
                             var surfaceMP = AreaMassProperties.Compute((Rhino.Geometry.Surface)rhobjs[i].Geometry);
+                            if (surfaceMP == null) break;
                             hatchArea = surfaceMP.Area*scale*scale;
                             objCen = surfaceMP.Centroid.Z*scale;
                             break;
                         case ObjectType.Mesh: //32
                             var meshMP = AreaMassProperties.Compute((Mesh)rhobjs[i].Geometry);
+                            if (meshMP == null) break;
                             hatchArea = meshMP.Area * scale * scale;
                             objCen = meshMP.Centroid.Z * scale;
                             break;

@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon's binary archives (Rhino.FileIO): the real 3dm chunk framing (a 4-byte type code,
-// then an 8-byte length and the data, or for a short chunk an 8-byte value and no data), strings, ids and
-// ArchivableDictionary values.
+// then an 8-byte length and the data, or for a short chunk an 8-byte value and no data; 4 bytes in a 3dm
+// archive of a version below 50), strings, ids and ArchivableDictionary values.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -102,6 +102,7 @@ namespace Rhino.FileIO
         readonly Stream _stream;
         readonly BinaryReader _r;
         readonly Stack<long> _ends = new Stack<long>();
+        int _lengthBytes = 8;
         internal BinaryArchiveReader(Stream stream) { _stream = stream; _r = new BinaryReader(stream, Encoding.UTF8); }
 
         public ulong CurrentPosition => (ulong)_stream.Position;
@@ -115,6 +116,7 @@ namespace Rhino.FileIO
             if (_stream.Length < 32) return false;
             var header = Encoding.ASCII.GetString(_r.ReadBytes(32));
             if (!header.StartsWith("3D Geometry File Format ") || !int.TryParse(header.Substring(24).Trim(), out version)) return false;
+            _lengthBytes = version < 50 ? 4 : 8;
             if (!BeginRead3dmChunk(out var typecode, out _) || typecode != TypeCode.Comment) return false;
             comment = ReadString();
             return EndRead3dmChunk(true);
@@ -123,9 +125,9 @@ namespace Rhino.FileIO
         public bool BeginRead3dmChunk(out uint typecode, out long value)
         {
             typecode = 0; value = 0;
-            if (_stream.Length - _stream.Position < 12) return false;
+            if (_stream.Length - _stream.Position < 4 + _lengthBytes) return false;
             typecode = _r.ReadUInt32();
-            value = _r.ReadInt64();
+            value = _lengthBytes == 4 ? _r.ReadInt32() : _r.ReadInt64();
             bool isShort = (typecode & TypeCode.Short) != 0;
             if (!isShort && (value < 0 || _stream.Position + value > _stream.Length)) return false;
             _ends.Push(isShort ? _stream.Position : _stream.Position + value);

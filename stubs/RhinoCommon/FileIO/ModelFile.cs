@@ -104,7 +104,7 @@ namespace Rhino.FileIO
             using (var fs = File.Create(path))
             {
                 var w = new BinaryArchiveWriter(fs);
-                w.WriteBytes(Encoding.ASCII.GetBytes(Header + options.FileVersion.ToString().PadLeft(8)));
+                w.WriteBytes(Encoding.ASCII.GetBytes(Header + (options.FileVersion * 10).ToString().PadLeft(8)));
                 w.BeginChunk(TypeCode.Comment); w.WriteString("Written by the Rhino host stand-in."); w.EndChunk();
                 w.BeginChunk(TypeCode.PropertiesTable);
                 w.BeginChunk(TypeCode.PropertiesApplication); w.WriteString("RhinoHost"); w.EndChunk();

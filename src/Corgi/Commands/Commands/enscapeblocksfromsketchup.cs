@@ -67,7 +67,12 @@ namespace RhinoCommands
 							for (int k = 0; k < objs.Length; k++)
 							{
 								var brep = objs[k].Geometry as Brep;
-								Mesh[] breps = Rhino.Geometry.Mesh.CreateFromBrep(brep, meshingParams);
+								Mesh[] breps = brep != null ? Rhino.Geometry.Mesh.CreateFromBrep(brep, meshingParams) : objs[k].Geometry is Mesh om ? new[] { om } : null;
+								if (breps == null)
+								{
+									success = false; // a member that is neither a brep nor a mesh, or cannot be meshed
+									break;
+								}
 								foreach (Mesh m in breps)
 									mesh.Append(m);
 							}
@@ -79,7 +84,14 @@ namespace RhinoCommands
 							for (int k = 0; k < objs.Length; k++)
 							{
 								var m = objs[k].Geometry as Mesh;
-								mesh.Append(m);
+								Mesh[] meshes = m != null ? new[] { m } : objs[k].Geometry is Brep ob ? Rhino.Geometry.Mesh.CreateFromBrep(ob, meshingParams) : null;
+								if (meshes == null)
+								{
+									success = false; // a member that is neither a brep nor a mesh, or cannot be meshed
+									break;
+								}
+								foreach (Mesh part in meshes)
+									mesh.Append(part);
 							}
 						}		
 
