@@ -86,6 +86,13 @@ namespace Corgi
             for (int z = 0; z < analysisobjectmeshes.Length; z++)
             {
                 Mesh h = analysisobjects[z].Mesh();
+                Mesh[] faces = h == null ? Mesh.CreateFromBrep(analysisobjects[z].Brep(), MeshingParameters.FastRenderMesh) : null;
+                if (faces != null)
+                {
+                    h = new Mesh();
+                    foreach (Mesh face in faces)
+                        h.Append(face);
+                }
                 if (h != null)
                     analysisobjectmeshes[z] = h;
             }
@@ -109,7 +116,7 @@ namespace Corgi
                     else
                     {
                         Mesh[] subobjs = Mesh.CreateFromBrep(mysh, MeshingParameters.FastRenderMesh);
-                        for (int hh = 0; hh < subobjs.Length; hh++)
+                        for (int hh = 0; subobjs != null && hh < subobjs.Length; hh++)
                         {
                             everythinggenus.Append(subobjs[hh]);
                         }

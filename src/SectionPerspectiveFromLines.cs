@@ -37,11 +37,16 @@ namespace Corgi
             go.GetMultiple(1, 0);
             if (go.CommandResult() != Rhino.Commands.Result.Success)
             {
+                doc.EndUndoRecord(undoRecordSerialNumber);
                 return go.CommandResult();
             }
 
             double farOffset = 100.0;
-            RhinoGet.GetNumber("Clipping Offset", true, ref farOffset);
+            if (RhinoGet.GetNumber("Clipping Offset", true, ref farOffset) != Rhino.Commands.Result.Success)
+            {
+                doc.EndUndoRecord(undoRecordSerialNumber);
+                return Rhino.Commands.Result.Cancel;
+            }
 
             // Define layer structure
            int parentLayer = doc.Layers.CurrentLayerIndex;
@@ -194,6 +199,7 @@ namespace Corgi
                     detail.DetailGeometry.SetUserString("nearClip offset", CLIP_LENGTH.ToString());
                     detail.DetailGeometry.SetUserString("farClipID", ids_farClip.ToString());
                     detail.DetailGeometry.SetUserString("farClip offset", farOffset.ToString());
+                    detail.CommitChanges();
                 }
                 return Result.Success;
             }

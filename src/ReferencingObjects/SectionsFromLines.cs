@@ -43,14 +43,23 @@ namespace Corgi
 
             if (selectCurves.CommandResult() != Result.Success)
             {
+                doc.EndUndoRecord(undoRecordSerialNumber);
                 return selectCurves.CommandResult();
             }
 
             double scale = 1200;
-            RhinoGet.GetNumber("Scale 1:x", true, ref scale);
+            if (RhinoGet.GetNumber("Scale 1:x", true, ref scale) != Result.Success)
+            {
+                doc.EndUndoRecord(undoRecordSerialNumber);
+                return Result.Cancel;
+            }
 
             double farOffset = 100;
-            RhinoGet.GetNumber("Clipping Offset", true, ref farOffset);
+            if (RhinoGet.GetNumber("Clipping Offset", true, ref farOffset) != Result.Success)
+            {
+                doc.EndUndoRecord(undoRecordSerialNumber);
+                return Result.Cancel;
+            }
 
 
             //***** Corgi Layer Setup
@@ -211,7 +220,7 @@ namespace Corgi
                     detail.Viewport.WorldAxesVisible = false;
                     detail.CommitViewportChanges();
 
-                    detail.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1.0, UnitSystem.Inches);
+                    detail.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1.0, doc.ModelUnitSystem);
                     detail.DetailGeometry.IsProjectionLocked = true;
                     detail.CommitChanges();
 
@@ -244,6 +253,7 @@ namespace Corgi
 
                     detail.DetailGeometry.SetUserString("farClipID", farClipLineId.ToString());
                     detail.DetailGeometry.SetUserString("farClip offset", farOffset.ToString());
+                    detail.CommitChanges();
 
                     return Result.Success;
                 }

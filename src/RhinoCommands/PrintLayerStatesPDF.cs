@@ -95,6 +95,10 @@ namespace RhinoCommands
 
             foreach (var layerState in namedLayerStateTable.Names)
             {
+                if (escapeKey)
+                {
+                    break;
+                }
                 namedLayerStateTable.Restore(layerState, restoreLayerProps);
                 doc.Views.Redraw();
                 RhinoApp.Wait();
@@ -117,6 +121,13 @@ namespace RhinoCommands
                     temp++;
                     StatusBar.UpdateProgressMeter(temp, true);
                 }
+            }
+
+            if (escapeKey)
+            {
+                StatusBar.HideProgressMeter();
+                RhinoApp.EscapeKeyPressed -= RhinoApp_EscapeKeyPressed;
+                return Result.Cancel;
             }
 
             filePdf.Write(Path.Combine(saveDir, dlg.FileName) + ".pdf");

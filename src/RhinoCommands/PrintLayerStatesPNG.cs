@@ -97,6 +97,10 @@ namespace RhinoCommands
 
             foreach (var layerState in namedLayerStateTable.Names)
             {
+                if (escapeKey)
+                {
+                    break;
+                }
                 namedLayerStateTable.Restore(layerState, restoreLayerProps);
 
                 foreach (RhinoPageView pageView in pageViews)
@@ -134,6 +138,12 @@ namespace RhinoCommands
                     temp++;
                     StatusBar.UpdateProgressMeter(temp, true);
                 }
+            }
+            if (escapeKey)
+            {
+                StatusBar.HideProgressMeter();
+                RhinoApp.EscapeKeyPressed -= RhinoApp_EscapeKeyPressed;
+                return Result.Cancel;
             }
             StatusBar.HideProgressMeter();
             RhinoApp.WriteLine("file saved as " + Path.Combine(saveDir, dlg.FileName));

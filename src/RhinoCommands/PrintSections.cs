@@ -96,6 +96,11 @@ namespace RhinoCommands
                 Rhino.DocObjects.Layer layerToRemove = doc.Layers.FindName("Section Far Clipping");
                 if (layerToRemove == null)
                 {
+                    for (int i = 0; i < detailViews.Length; i++)
+                    {
+                        pageView.SetActiveDetail(detailViews[i].Id);
+                        pageView.ActiveViewport.DisplayMode = DisplayModeDescription.FindByName(prevDisplayModes[i]);
+                    }
                     StatusBar.HideProgressMeter();
                     RhinoApp.WriteLine("layer \"Section Far Clipping\" not found");
                     return Result.Failure;

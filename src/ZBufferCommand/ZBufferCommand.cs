@@ -60,6 +60,10 @@ namespace ZBuffer
             // But this may not be optimal for performance
 
             var bitmap = RhinoDoc.ActiveDoc.Views.ActiveView.CaptureToBitmap();
+            using (var zBitmap = capture.GrayscaleDib())
+            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+                graphics.DrawImage(zBitmap, 0, 0, bitmap.Width, bitmap.Height);
+            capture.Dispose();
 
             originalBitmap = bitmap.ToEto();
             bitmap.Dispose();

@@ -179,7 +179,7 @@ namespace Corgi
                     detail1.Viewport.ConstructionAxesVisible = false; // disables construction axis lines
                     detail1.Viewport.WorldAxesVisible = false; // disables world axis lines
                     detail1.CommitViewportChanges();
-                    detail1.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, UnitSystem.Inches);
+                    detail1.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, doc.ModelUnitSystem);
                     detail1.DetailGeometry.IsProjectionLocked = true;
                     detail1.CommitChanges();
                     // add cut planes
@@ -201,6 +201,7 @@ namespace Corgi
                     detail1.DetailGeometry.SetUserString("nearClip offset", nearOffset.ToString());
                     detail1.DetailGeometry.SetUserString("farClipID", farCutPlaneId.ToString());
                     detail1.DetailGeometry.SetUserString("farClip offset", farOffset.ToString());
+                    detail1.CommitChanges();
                 }
                 return Result.Success;
             }

@@ -35,7 +35,6 @@ namespace Corgi
             go.EnableClearObjectsOnEntry(false);
             go.DeselectAllBeforePostSelect = false;
             go.EnableHighlight(true);
-            go.GetMultiple(1, 0);
             // options menus
             OptionDouble oScale = new OptionDouble(0);
             OptionDouble oFarClipping = new OptionDouble(4, 0, Double.MaxValue);
@@ -45,7 +44,8 @@ namespace Corgi
             GetResult selectResult;
             do
             {
-                selectResult = go.Get();
+                selectResult = go.GetMultiple(1, 0);
+                if (selectResult == GetResult.Option) continue;
                 Result commandResult = go.CommandResult();
                 if (commandResult != Result.Success) return commandResult;
                 break;
@@ -62,7 +62,7 @@ namespace Corgi
             List<int> count = new List<int>();
             for (int i = 0; i < curves.Length; i++)
             {
-                curves[i] = (Curve)go.Object(i).Object().Geometry;
+                curves[i] = go.Object(i).Curve();
 
                 if (!curves[i].TryGetPlane(out planes[i]))
                 {
@@ -212,7 +212,7 @@ namespace Corgi
 
                     // scales the detail accordingly: scale/userInput or height of rect/page size
                     if (scale <= 0) detail1.DetailGeometry.SetScale(rect.Height, doc.ModelUnitSystem, ANSIc2, doc.PageUnitSystem);
-                    else detail1.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, UnitSystem.Inches);
+                    else detail1.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, doc.ModelUnitSystem);
                     detail1.DetailGeometry.IsProjectionLocked = true;
                     detail1.CommitChanges();
                     // adds far and near clipping planes to the detail
@@ -250,6 +250,7 @@ namespace Corgi
                     detail1.DetailGeometry.SetUserString("nearClip offset", nearOffset.ToString());
                     detail1.DetailGeometry.SetUserString("farClipID", farCutPlaneId.ToString());
                     detail1.DetailGeometry.SetUserString("farClip offset", farOffset.ToString());
+                    detail1.CommitChanges();
                 }
                 return Result.Success;
             }

@@ -47,10 +47,13 @@ namespace Corgi.Tests
         public void LineOfSightColoursEachVertexByTheViewPointsItsLineIsBlockedFrom()
         {
             Open("point 0,0,5 id=" + A + "\npoint 10,10,5 id=" + B + "\n" + SolidsTests.BoxBrep(4, 4, 0.5, 6, 6, 3) + " id=" + C
-                + "\nmesh 4 0,0,0 10,0,0 10,10,0 0,10,0 1 0,1,2,3 id=d4444444-4444-4444-4444-444444444444\n");
-            Run("LineOfSight " + A + " " + B + " _Enter " + C + " _Enter d4444444-4444-4444-4444-444444444444 _Enter");
+                + "\nmesh 4 0,0,0 10,0,0 10,10,0 0,10,0 1 0,1,2,3 id=d4444444-4444-4444-4444-444444444444\nbrep face loop polyline 0,0,0 10,0,0 10,10,0 0,10,0 0,0,0 id=e5555555-5555-5555-5555-555555555555\n");
+            Run("LineOfSight " + A + " " + B + " _Enter " + C + " _Enter d4444444-4444-4444-4444-444444444444 e5555555-5555-5555-5555-555555555555 _Enter");
             var colors = ((Mesh)Geo("d4444444-4444-4444-4444-444444444444")).VertexColors.Select(c => c.ToArgb());
             Assert.Equal(new[] { Color.FromArgb(127, 193, 226), Color.FromArgb(0, 131, 197), Color.FromArgb(127, 193, 226), Color.FromArgb(0, 131, 197) }.Select(c => c.ToArgb()), colors);
+            // a surface is meshed and coloured alike: the corners on the diagonal through the box are hidden from one view point
+            var surface = Assert.IsType<Mesh>(Geo("e5555555-5555-5555-5555-555555555555"));
+            Assert.Equal(surface.Vertices.Select(v => (v.X == v.Y ? Color.FromArgb(127, 193, 226) : Color.FromArgb(0, 131, 197)).ToArgb()), surface.VertexColors.Select(c => c.ToArgb()));
         }
 
         [Fact]

@@ -87,7 +87,7 @@ namespace Corgi.Tests
             Assert.True(detail.DetailGeometry.IsProjectionLocked);
             Assert.Equal("Ambient Occlusion", vp.DisplayMode.EnglishName);
             var record = SavedDetails(out var ratios).Single();
-            Assert.Equal(25.4 / 100, ratios[0], 9); // 1:100 at an inch
+            Assert.Equal(1 / 100.0, ratios[0], 9); // 1:100 in any units
             var clips = Clips(record, detail);
             Assert.Equal("Section 1 nearClip", clips.near.Name);
             Near(new Point3d(5000, -50, 0), clips.far.ClippingPlaneGeometry.Plane.Origin);
@@ -127,7 +127,7 @@ namespace Corgi.Tests
             Near(Vector3d.ZAxis, cplane.ZAxis);
             Near(-Vector3d.ZAxis, detail.Viewport.CameraDirection);
             var records = SavedDetails(out var ratios);
-            Assert.Equal(25.4 / 50, ratios[1], 9);
+            Assert.Equal(1 / 50.0, ratios[1], 9);
             var clips = Clips(records[1], detail);
             Assert.Equal(4200, clips.near.ClippingPlaneGeometry.Plane.Origin.Z, 9); // 1.2 m above the plan
             Assert.Equal(2800, clips.far.ClippingPlaneGeometry.Plane.Origin.Z, 9);
@@ -142,7 +142,7 @@ namespace Corgi.Tests
             var detail = Detail(Pages[0]);
             Near(new Vector3d(0, 1, 0), detail.Viewport.ConstructionPlane().XAxis);
             var records = SavedDetails(out var ratios);
-            Assert.Equal(25.4 / 200, ratios[0], 9);
+            Assert.Equal(1 / 200.0, ratios[0], 9);
             Assert.Equal(-4, Clips(records[0], detail).far.ClippingPlaneGeometry.Plane.Origin.Z, 9);
 
             Open("units Millimeters\n");
@@ -154,7 +154,7 @@ namespace Corgi.Tests
         public void PlansFromRectanglesCentresAPlanOnEachPlanarCurveAndHidesTheClippingLayersInIt()
         {
             Open(Model);
-            Run("PlansFromRectangles " + A + "3 _Enter Far_Clipping=10");
+            Run("PlansFromRectangles Far_Clipping=10 " + A + "3 _Enter");
             var detail = Detail(Pages.Single());
             Near(new Point3d(2000, 1000, 0), detail.Viewport.CameraTarget);
             foreach (var path in new[] { Cut, Far })
@@ -167,12 +167,12 @@ namespace Corgi.Tests
             Assert.Equal(297 / 2000.0, ratios[0], 9); // without a scale the rectangle's height fills the page
             Assert.Equal(-10, Clips(records[0], detail).far.ClippingPlaneGeometry.Plane.Origin.Z, 9);
 
-            // a curve that is not planar is skipped; the Scale option sets the scale
-            Open(Model + "polyline 0,0,0 1,0,0 1,1,1 0,1,0 id=" + A + "5\n");
-            Assert.Contains("skipped non-planar curve", Run("PlansFromRectangles " + A + "5 " + A + "3 _Enter Scale=100"));
-            Detail(Pages.Single());
+            // a curve that is not planar is skipped; the Scale option, chosen amid the picks, sets the scale of each plan
+            Open(Model + "polyline 0,0,0 1,0,0 1,1,1 0,1,0 id=" + A + "5\npolyline 0,0,3000 2000,0,3000 2000,1000,3000 0,1000,3000 0,0,3000 id=" + A + "6\n");
+            Assert.Contains("skipped non-planar curve", Run("PlansFromRectangles " + A + "5 " + A + "3 Scale=100 " + A + "6 _Enter"));
+            Assert.Equal(new[] { "Plan 0.000", "Plan 3000.000" }, Pages.Select(p => p.PageName));
             SavedDetails(out ratios);
-            Assert.Equal(25.4 / 100, ratios.Single(), 9);
+            Assert.Equal(new[] { 0.01, 0.01 }, ratios.Select(r => Math.Round(r, 9)));
         }
     }
 }

@@ -148,7 +148,7 @@ namespace Corgi.Tests
             Assert.Equal(new Point3d(0, 0, 6), ((Point)Obj(A + "2").Geometry).Location);
         }
 
-        // the capture is blank: the view's background, here 190 gray
+        // the view's capture is blank (its background, here 190 gray); its depth is all at the far plane, white
         static void SaveZBuffer(Action<Control[]> edit)
         {
             Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor = System.Drawing.Color.FromArgb(190, 190, 190);
@@ -161,7 +161,7 @@ namespace Corgi.Tests
         }
 
         [Fact]
-        public void ZBufferSavesTheEditedCaptureAsAnImage()
+        public void ZBufferSavesTheEditedDepthCaptureAsAnImage()
         {
             var path = PathIn("z.png");
             SaveZBuffer(c => c.OfType<CheckBox>().Single().Checked = true);
@@ -169,15 +169,15 @@ namespace Corgi.Tests
             using (var image = new System.Drawing.Bitmap(path))
             {
                 Assert.Equal(new System.Drawing.Size(800, 600), image.Size);
-                Assert.Equal(255 - 190, image.GetPixel(400, 300).R);
+                Assert.Equal(0, image.GetPixel(400, 300).R); // the far plane inverted, not the shaded view
             }
         }
 
         [Fact]
         public void ZBufferSlidersClipDarkAndBrightValues()
         {
-            // a brightness of 190/255 = 0.75 is under a 0.8 minimum (black) and over a 0.5 maximum (white)
-            foreach (var (slider, value, expected) in new[] { (0, 80, 0), (1, 50, 255) })
+            // the far plane's brightness of 1 is over a 0.8 minimum (kept white) and over a 0.5 maximum (white)
+            foreach (var (slider, value, expected) in new[] { (0, 80, 255), (1, 50, 255) })
             {
                 var path = PathIn("z" + slider + ".bmp");
                 SaveZBuffer(c => c.OfType<Slider>().ElementAt(slider).Value = value);

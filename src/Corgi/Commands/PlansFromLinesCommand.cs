@@ -35,14 +35,25 @@ namespace Corgi
             go.DeselectAllBeforePostSelect = false;
             go.GetMultiple(1, 0);
             if (go.CommandResult() != Result.Success)
+            {
+                doc.EndUndoRecord(sn0);
                 return go.CommandResult();
+            }
 
             //scale
             double scale = 1200;
-            RhinoGet.GetNumber("Scale 1:x", true, ref scale);
+            if (RhinoGet.GetNumber("Scale 1:x", true, ref scale) != Result.Success)
+            {
+                doc.EndUndoRecord(sn0);
+                return Result.Cancel;
+            }
 
             double offset = 200;
-            RhinoGet.GetNumber("Clipping Offset", true, ref offset);
+            if (RhinoGet.GetNumber("Clipping Offset", true, ref offset) != Result.Success)
+            {
+                doc.EndUndoRecord(sn0);
+                return Result.Cancel;
+            }
 
             int currentLayerIndex = doc.Layers.CurrentLayerIndex;
             int toDraw = doc.Layers.FindByFullPath("02 GEOMETRY CTRL", -1);
@@ -182,7 +193,7 @@ namespace Corgi
                     detail.Viewport.WorldAxesVisible = false;
                     detail.CommitViewportChanges();
 
-                    detail.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, UnitSystem.Inches);
+                    detail.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, doc.ModelUnitSystem);
                     detail.DetailGeometry.IsProjectionLocked = true;
                     detail.CommitChanges();
 
@@ -209,6 +220,7 @@ namespace Corgi
                     detail.DetailGeometry.SetUserString("nearClip offset", offset.ToString());
                     detail.DetailGeometry.SetUserString("farClipID", farClipping.ToString());
                     detail.DetailGeometry.SetUserString("farClip offset", farOffset.ToString());
+                    detail.CommitChanges();
                 }
                 return Result.Success;
             }

@@ -1,5 +1,6 @@
 // Stand-in for RhinoCommon's view captures (Rhino.Display.ViewCapture, ViewCaptureSettings, ZBufferCapture).
-// Captures are plain: a view captures to a blank bitmap of its size (RhinoView.CaptureToBitmap); a capture of
+// Captures are plain: a view captures to a blank bitmap of its size (RhinoView.CaptureToBitmap), its depth to a
+// white one (ZBufferCapture: all at the far plane); a capture of
 // a layout is a blank bitmap of its paper at the settings' resolution, white, or clear without a background,
 // with the settings' footer text at its foot (8 pt, a quarter inch in), as a print of it shows.
 using System.Drawing;
@@ -45,8 +46,17 @@ namespace Rhino.Display
         public string FooterText { get; set; }
     }
 
-    public class ZBufferCapture
+    /// <summary>The viewport's depth in gray; nothing is drawn here, so every pixel is at the far plane (white).</summary>
+    public class ZBufferCapture : System.IDisposable
     {
-        public ZBufferCapture(RhinoViewport viewport) { }
+        readonly RhinoViewport _viewport;
+        public ZBufferCapture(RhinoViewport viewport) { _viewport = viewport; }
+        public Bitmap GrayscaleDib()
+        {
+            var bitmap = new Bitmap(_viewport.Bounds.Width, _viewport.Bounds.Height);
+            using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.White);
+            return bitmap;
+        }
+        public void Dispose() { }
     }
 }

@@ -127,9 +127,20 @@ namespace Rhino.DocObjects
     public class DetailViewObject : RhinoObject
     {
         internal DetailViewObject(GeometryBase geometry, ObjectAttributes attributes) : base(geometry, attributes) { }
-        public DetailView DetailGeometry => (DetailView)Geometry;
+        DetailView _edited;
+        /// <summary>A copy of the detail's geometry; edits to it (scale, projection lock, user text) apply on CommitChanges, as in Rhino.</summary>
+        public DetailView DetailGeometry => _edited ?? (_edited = (DetailView)Geometry.Duplicate());
+        internal override bool CommitGeometry()
+        {
+            if (_edited == null) return false;
+            _edited.Viewport = ((DetailView)Geometry).Viewport;
+            Geometry = _edited;
+            _edited = null;
+            Document.Modified = true;
+            return true;
+        }
         /// <summary>The detail's viewport; it has the detail's id.</summary>
-        public RhinoViewport Viewport { get { DetailGeometry.Viewport.Id = Id; return DetailGeometry.Viewport; } }
+        public RhinoViewport Viewport { get { var viewport = ((DetailView)Geometry).Viewport; viewport.Id = Id; return viewport; } }
         /// <summary>The viewport is the document's own: changes to it hold at once.</summary>
         public bool CommitViewportChanges()
         {

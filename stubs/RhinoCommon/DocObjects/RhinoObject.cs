@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon's document objects (Rhino.DocObjects): an object is its geometry plus its
-// attributes, owned by a document. Edits to Attributes apply on CommitChanges, as in Rhino.
+// attributes, owned by a document. Edits to Attributes (and to a detail's DetailGeometry) apply on CommitChanges, as in Rhino.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,9 +69,13 @@ namespace Rhino.DocObjects
             set { _attributes = value; _edited = null; }
         }
 
+        /// <summary>Puts the object's edited geometry in the document, where its class keeps one (a detail).</summary>
+        internal virtual bool CommitGeometry() => false;
         public bool CommitChanges()
         {
-            if (Document == null || _edited == null) return false;
+            if (Document == null) return false;
+            if (_edited == null) return CommitGeometry();
+            CommitGeometry();
             var edited = _edited;
             _edited = null;
             return Document.Objects.ModifyAttributes(this, edited, true);
