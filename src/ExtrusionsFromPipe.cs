@@ -45,7 +45,8 @@ namespace Corgi
                         var curve = b.Faces[1].OuterLoop.To3dCurve();
                         Rhino.Geometry.Circle c;
 
-                        curve.TryGetCircle(out c);
+                        if (!curve.TryGetCircle(out c))
+                            continue;
 
                         double height = b.Vertices[0].Location.DistanceTo(b.Vertices[1].Location);
 

@@ -63,7 +63,7 @@ namespace Corgi
         RhinoObject rhObj = go.Object(i).Object();
         ObjectAttributes attr = new ObjectAttributes();
         attr = rhObj.Attributes;
-        Brep srf = (Brep)(rhObj.Geometry);
+        Brep srf = go.Object(i).Brep();
 
         for (int j = 0; j < srf.Faces.Count; j++)
         {

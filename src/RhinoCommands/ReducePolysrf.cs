@@ -47,7 +47,7 @@ namespace RhinoCommands
                 var rh_object = go.Object(i).Object();
                 var attibs = new ObjectAttributes();
                 attibs = rh_object.Attributes;
-                var brep = (Brep)rh_object.Geometry;
+                var brep = go.Object(i).Brep();
 
                 var arealist = 0.0;
                 BrepFace bface = null;

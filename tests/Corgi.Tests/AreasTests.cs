@@ -197,7 +197,7 @@ namespace Corgi.Tests
         [Fact]
         public void SrfToHatchHatchesFacesAndDeletesOrKeepsThemAsTheOptionSays()
         {
-            Open(Model);
+            Open(Model + "extrusion 0,0,0 1,0,0 0,0,1000 none 0,0,1 0,0,1 profile line 0,0,0 1000,0,0 name=Wall\n");
             Run("SrfToHatch DeleteInputSurfaces=Keep " + Roof + " _Enter");
             Assert.NotNull(Find(Roof));
             var hatch = Doc.Objects.OfType<HatchObject>().Last();
@@ -205,9 +205,11 @@ namespace Corgi.Tests
             Assert.Equal("Roof", hatch.Attributes.Name);
             Assert.Equal(1000000, AreaMassProperties.Compute(hatch.HatchGeometry).Area, 6);
 
-            Run("SrfToHatch DeleteInputSurfaces=Delete " + Roof + " _Enter");
+            // an extrusion (a wall surface) is hatched as its Brep
+            Run("SrfToHatch DeleteInputSurfaces=Delete " + Roof + " " + Doc.Objects.Single(o => o.Name == "Wall").Id + " _Enter");
             Assert.Null(Find(Roof));
-            Assert.Equal(4, Doc.Objects.OfType<HatchObject>().Count());
+            Assert.Equal(5, Doc.Objects.OfType<HatchObject>().Count());
+            Assert.Equal(1000000, AreaMassProperties.Compute(Doc.Objects.OfType<HatchObject>().Last().HatchGeometry).Area, 6);
         }
 
         [Fact]

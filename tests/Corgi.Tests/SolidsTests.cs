@@ -55,9 +55,12 @@ namespace Corgi.Tests
         [Fact]
         public void ExtrusionsFromPipeMakesACappedCylinderOnlyOfATwoVertexPipe()
         {
+            // C's end loop is no circle: it is skipped, and the pipe after it is still made
             Open("brep face surface extrusion 0,0,0 1,0,0 0,0,3 none 0,0,1 0,0,1 profile circle 0,0,0 1 face loop circle 0,0,3 1 face loop circle 0,0,0 1 0,0,-1 1,0,0 id=" + A
-                + "\nbrep face loop polyline 5,0,0 6,0,0 6,1,0 5,0,0 face loop polyline 5,0,0 6,1,0 5,0,1 5,0,0 face loop polyline 5,0,0 5,0,1 6,0,0 5,0,0 id=" + B + "\n");
-            Run("ExtrusionsFromPipe " + A + " " + B + " _Enter");
+                + "\nbrep face loop polyline 5,0,0 6,0,0 6,1,0 5,0,0 face loop polyline 5,0,0 6,1,0 5,0,1 5,0,0 face loop polyline 5,0,0 5,0,1 6,0,0 5,0,0 id=" + B
+                + "\nbrep face surface extrusion 9,0,0 1,0,0 9,0,3 none 0,0,1 0,0,1 profile circle 0,0,0 1 face loop nurbs 2 0,0,1,2,2 10,0,3 9,3,3 8,0,3 10,0,3 face loop circle 9,0,0 1 0,0,-1 1,0,0 id=" + C + "\n");
+            Run("ExtrusionsFromPipe " + C + " " + A + " " + B + " _Enter");
+            Assert.IsType<Brep>(Obj(C).Geometry);
             var pipe = Assert.IsType<Extrusion>(Obj(A).Geometry);
             Assert.Equal(3 * Math.PI, Volume(pipe), 6);
             Near(new BoundingBox(-1, -1, 0, 1, 1, 3), pipe.GetBoundingBox(true));
@@ -67,10 +70,11 @@ namespace Corgi.Tests
         [Fact]
         public void ExtrusionsFromBoxFitsTheBoxInThePlaneOfTheFirstFace()
         {
-            Open(BoxBrep(0, 0, 0, 2, 1, 1) + " id=" + A + "\nline 0,0,0 1,1,1 id=" + B + "\n");
+            Open(BoxBrep(0, 0, 0, 2, 1, 1) + " id=" + A + "\nline 0,0,0 1,1,1 id=" + B + "\nbrep face loop polyline 5,0,0 6,0,0 6,1,0 5,1,0 5,0,0 id=" + C + "\n");
             Doc.Objects.Transform(Guid.Parse(A), Transform.Rotation(Math.PI / 6, Point3d.Origin), true);
-            Assert.Contains("skipped object that is not a brep", Run("ExtrusionsFromBox " + A + " " + B + " _Enter"));
+            Assert.Contains("skipped object that is not a brep", Run("ExtrusionsFromBox " + C + " " + A + " " + B + " _Enter"));
             Assert.Equal(2, Volume(Assert.IsType<Extrusion>(Obj(A).Geometry)), 6);
+            Assert.IsType<Brep>(Obj(C).Geometry); // a flat surface has no box
         }
 
         [Fact]
@@ -132,14 +136,16 @@ namespace Corgi.Tests
         [Fact]
         public void ReducePolysrfKeepsTheLargestFaceAndDeletesOrKeepsTheInputAsTheOptionSays()
         {
-            Open(BoxBrep(0, 0, 0, 2, 1, 3) + " id=" + A + " name=solid\n");
+            Open(BoxBrep(0, 0, 0, 2, 1, 3) + " id=" + A + " name=solid\nextrusion 10,0,0 1,0,0 10,0,3 both 0,0,1 0,0,1 profile polyline 0,0,0 2,0,0 2,1,0 0,1,0 0,0,0 name=box id=" + B + "\n");
             Run("-ReducePolysrf DeleteInputSurfaces=Keep " + A + " _Enter");
             Assert.Equal(2, Doc.Objects.Count(o => o.Name == "solid"));
             Assert.NotNull(Obj(A));
-            Run("ReducePolysrf " + A + " _Enter");
+            Run("ReducePolysrf " + B + " " + A + " _Enter");
             var face = Assert.IsType<Brep>(Doc.Objects.First(o => o.Name == "solid").Geometry);
             Assert.Null(Obj(A));
             Assert.Equal(6, AreaMassProperties.Compute(face).Area, 9);
+            Assert.Null(Obj(B)); // an extrusion is reduced as its Brep
+            Assert.Equal(6, AreaMassProperties.Compute(Assert.IsType<Brep>(Doc.Objects.Single(o => o.Name == "box").Geometry)).Area, 9);
         }
 
         [Fact]

@@ -48,7 +48,14 @@ namespace Corgi
                         brep.GetBoundingBox(basePlane, out Box box);
 
                         var extr = Extrusion.CreateBoxExtrusion(box, true);
-                        doc.Objects.Replace(objrefs[i].ObjectId, extr);
+                        if (extr == null)
+                        {
+                            RhinoApp.WriteLine("skipped brep; could not make a box");
+                        }
+                        else
+                        {
+                            doc.Objects.Replace(objrefs[i].ObjectId, extr);
+                        }
                     }
                 }
             }

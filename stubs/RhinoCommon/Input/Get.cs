@@ -221,12 +221,13 @@ namespace Rhino.Input.Custom
         public ObjRef[] Objects() => _picked.ToArray();
 
         /// <summary>True when the object may be picked here: selectable, and of the filtered kind (a one-face Brep
-        /// passes a Surface filter, a Brep of more faces a polysurface filter).</summary>
+        /// passes a Surface filter, a Brep of more faces a polysurface filter; an extrusion passes as its Brep, as in Rhino).</summary>
         protected virtual bool Accepts(RhinoObject obj)
         {
             if (obj == null || !obj.IsSelectable() || (!ReferenceObjectSelect && obj.IsReference)) return false;
             if ((obj.ObjectType & GeometryFilter) != 0) return true;
-            return obj.Geometry is Brep b && (GeometryFilter & (b.Faces.Count == 1 ? ObjectType.Surface : ObjectType.PolysrfFilter)) != 0;
+            var b = obj.Geometry as Brep ?? (obj.Geometry as Extrusion)?.ToBrep();
+            return b != null && (GeometryFilter & (b.ObjectType | (b.Faces.Count == 1 ? ObjectType.Surface : ObjectType.PolysrfFilter))) != 0;
         }
 
         public GetResult Get() => GetMultiple(1, 1);
