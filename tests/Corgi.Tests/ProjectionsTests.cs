@@ -60,6 +60,11 @@ namespace Corgi.Tests
                 + " id=" + A + "\nline 10.5,0.5,4 11.5,0.5,4 id=" + B + "\npoint 50,50,3 id=" + C + "\n");
             Run("Drop " + A + " " + B + " " + C + " _Enter");
             Assert.Equal(new[] { 0.0, 2, 3 }, new[] { Bottom(A), Bottom(B), Bottom(C) });
+
+            // a round object's own face does not stop its ray
+            Open("brep face loop polyline -5,-5,0 5,-5,0 5,5,0 -5,5,0 -5,-5,0\nextrusion 0,0,4 1,0,0 0,0,6 both 0,0,1 0,0,1 profile circle 0,0,0 1 id=" + A + "\n");
+            Run("Drop " + A + " _Enter");
+            Assert.Equal(0, Bottom(A), 9);
         }
 
         [Fact]

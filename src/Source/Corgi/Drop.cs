@@ -8,6 +8,7 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Corgi
 {
@@ -42,12 +43,12 @@ namespace Corgi
             enumSettings.NormalObjects = true;
             enumSettings.ObjectTypeFilter = ObjectType.AnyObject;
             var docObjects = doc.Objects.FindByFilter(enumSettings);
-            var tgts = new List<GeometryBase>();
+            var tgts = new List<RhinoObject>();
             for (int i = 0; i < docObjects.Length; i++)
             {
                 if (docObjects[i].Geometry != null)
                 {
-                    tgts.Add(docObjects[i].Geometry);
+                    tgts.Add(docObjects[i]);
                 }
             }
 
@@ -59,7 +60,7 @@ namespace Corgi
                 var center = tgt_bb.Center;
                 center.Z = tgt_bb.Min.Z;
                 var ray = new Ray3d(center, -Vector3d.ZAxis);
-                var points = Intersection.RayShoot(ray, tgts, 1);
+                var points = Intersection.RayShoot(ray, tgts.Where(o => o.Id != rhinoObjects[i].ObjectId).Select(o => o.Geometry), 1);
                 if (points.Length > 0)
                 {
                     var trans = Rhino.Geometry.Transform.Translation(0, 0, (center.Z - points[0].Z) * -1.0);
