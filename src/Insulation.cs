@@ -162,10 +162,15 @@ namespace Corgi
                 }
                 else
                 {
-                    Plane frame;
-                    if (!source.FrameAt(parameters[index], out frame) || !frame.IsValid)
-                        return null;
-                    side = frame.YAxis;
+                    side = Vector3d.CrossProduct(constructionNormal,
+                        source.TangentAt(parameters[index]));
+                    if (!side.Unitize())
+                    {
+                        Plane frame;
+                        if (!source.FrameAt(parameters[index], out frame) || !frame.IsValid)
+                            return null;
+                        side = frame.YAxis;
+                    }
                 }
                 Point3d left = divisionPoints[index]
                     + side * settings.Width * 0.5;

@@ -40,6 +40,11 @@ namespace Corgi.Tests
 
             Open(Model);
             Assert.Contains("Width: 0.2", Run("Insulation " + Id + " _Enter _Enter"));
+
+            // a bent curve drawn on the Front plane keeps its zig-zag on that plane
+            Open(Insulated.Replace("line 0,0,0 2,0,0", "polyline 0,0,0 2,0,0 2,0,2").Replace("\n", " user.Corgi.Display.Insulation.CPlaneNormal=0,-1,0\n"));
+            var bent = Redraw().DrawnCurves.Single().GetBoundingBox(true);
+            Assert.Equal(0, bent.Max.Y - bent.Min.Y, 9);
         }
 
         [Fact]
