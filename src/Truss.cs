@@ -88,6 +88,8 @@ namespace RhinoCommands
         protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             TrussSettings settings = GetTrussSettingsFromUser(Settings, doc.ModelUnitSystem);
+            if (settings == null)
+                return Rhino.Commands.Result.Cancel;
             Rhino.RhinoApp.WriteLine("Creating truss with settings:");
             Rhino.RhinoApp.WriteLine($"  Truss Type: {settings.TrussType}");
             Rhino.RhinoApp.WriteLine($"  Profile: {settings.Profile}");
@@ -203,7 +205,7 @@ namespace RhinoCommands
 
                 if (settings.TrussType == TrussType.PrattTruss)
                 {
-                    if (pairs % 2 == 1.0)
+                    if ((int)pairs % 2 == 1 && (int)pairs > 1)
                         pairs--;
                     top_chord.DivideByCount(((int)pairs), true, out topPoints);
                     bottom_chord.DivideByCount(((int)pairs), true, out bottomPoints);
@@ -303,7 +305,9 @@ namespace RhinoCommands
                 go.AcceptNothing(true);
                 GetResult res = go.Get();
 
-                if (res == GetResult.Cancel || res == GetResult.Nothing)
+                if (res == GetResult.Cancel)
+                    return null;
+                if (res == GetResult.Nothing)
                 {
                     settings.SaveToSettings(commandSettings, modelUnits);
                     return settings;
@@ -313,11 +317,11 @@ namespace RhinoCommands
                     var opt = go.Option();
                     if (opt.Index == trussTypeIdx)
                     {
-                        settings.TrussType = GetTrussType();
+                        settings.TrussType = GetTrussType(settings.TrussType);
                     }
                     else if (opt.Index == profileIdx)
                     {
-                        settings.Profile = GetProfileType();
+                        settings.Profile = GetProfileType(settings.Profile);
                     }
                     else if (opt.Index == modeIdx)
                     {
@@ -325,7 +329,7 @@ namespace RhinoCommands
                     }
                     else if (opt.Index == spanIdx)
                     {
-                        settings.SpanRatio = GetSpanRatio();
+                        settings.SpanRatio = GetSpanRatio(settings.SpanRatio);
                     }
                     else if (opt.Index == fixedIdx)
                     {
@@ -334,7 +338,7 @@ namespace RhinoCommands
                 }
             }
         }
-        private static TrussType GetTrussType()
+        private static TrussType GetTrussType(TrussType current)
         {
             GetOption go = new GetOption();
             go.SetCommandPrompt("Select truss type");
@@ -342,7 +346,7 @@ namespace RhinoCommands
             int pratt = go.AddOption("PrattTruss");
             int arch = go.AddOption("ArchTruss");
             int circ = go.AddOption("LensTruss");
-            go.SetDefaultString("WarrenTruss");
+            go.SetDefaultString(current.ToString());
             var res = go.Get();
             if (res == GetResult.Option)
             {
@@ -352,9 +356,9 @@ namespace RhinoCommands
                 if (opt.Index == arch) return TrussType.ArchTruss;
                 if (opt.Index == circ) return TrussType.LensTruss;
             }
-            return TrussType.WarrenTruss;
+            return current;
         }
-        private static ProfileType GetProfileType()
+        private static ProfileType GetProfileType(ProfileType current)
         {
             GetOption go = new GetOption();
             go.SetCommandPrompt("Select profile type");
@@ -362,7 +366,7 @@ namespace RhinoCommands
             int wide = go.AddOption("WideFlangeProfile");
             int tube = go.AddOption("TubeProfile");
             int angle = go.AddOption("AngleProfile");
-            go.SetDefaultString("WideFlangeProfile");
+            go.SetDefaultString(current.ToString());
             var res = go.Get();
             if (res == GetResult.Option)
             {
@@ -372,20 +376,20 @@ namespace RhinoCommands
                 if (opt.Index == tube) return ProfileType.TubeProfile;
                 if (opt.Index == angle) return ProfileType.AngleProfile;
             }
-            return ProfileType.SolidProfile;
+            return current;
         }
-        private static double GetSpanRatio()
+        private static double GetSpanRatio(double current)
         {
             GetNumber gn = new GetNumber();
             gn.SetCommandPrompt("Enter span ratio");
-            gn.SetDefaultNumber(19.0);
+            gn.SetDefaultNumber(current);
             gn.SetLowerLimit(1.0, false);
             var res = gn.Get();
             if (res == GetResult.Number)
             {
                 return gn.Number();
             }
-            return 19.0;
+            return current;
         }
         private static DepthMode GetDepthMode(DepthMode current)
         {

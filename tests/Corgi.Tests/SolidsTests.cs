@@ -163,15 +163,21 @@ namespace Corgi.Tests
         public void TrussBuildsGroupedMembersAndRemembersItsSettings()
         {
             Open("line 0,0,0 19,0,0 id=" + A + "\narc 30,0,0 39.5,2,0 49,0,0 id=" + B + "\n");
-            var printed = Run("Truss TrussType PrattTruss Profile SolidProfile DepthMode FixedDepth FixedDepth 2 _Enter " + A + " " + B + " _Enter");
+            var printed = Run("Truss TrussType PrattTruss Profile TubeProfile DepthMode FixedDepth FixedDepth 2 _Enter " + A + " " + B + " _Enter");
             Assert.Contains("Depth: 2 m (fixed)", printed);
             var straight = Doc.Groups.GroupMembers(0);
             Assert.Equal(3, straight.Count(o => o.Geometry is Curve));
             Assert.Equal(2, straight.Count(o => o.Geometry is Extrusion e && e.GetBoundingBox(true).Diagonal.X > 18));
             Assert.Equal(0, straight.Max(o => o.Geometry.GetBoundingBox(true).Max.Z), 6);
             Assert.Equal(-2, straight.Min(o => o.Geometry.GetBoundingBox(true).Min.Z), 6);
+            // 19 / 2 gives 9.5 panels: the Pratt web takes an even 8, so its middle web stands at midspan
+            var web = straight.Select(o => o.Geometry).OfType<PolylineCurve>().Single();
+            Assert.Contains(Enumerable.Range(0, web.PointCount), k => Math.Abs(web.Point(k).X - 9.5) < 1e-9);
             Assert.DoesNotContain(Doc.Groups.GroupMembers(1), o => o.Geometry is Extrusion e && e.GetBoundingBox(true).Diagonal.X > 18);
-            Assert.Contains("Truss Type: PrattTruss", Run("Truss _Enter _Cancel"));
+            // cancelled choices keep the earlier ones
+            printed = Run("Truss TrussType _Cancel Profile _Cancel _Enter _Cancel");
+            Assert.Contains("Truss Type: PrattTruss", printed);
+            Assert.Contains("Profile: TubeProfile", printed);
         }
     }
 }
