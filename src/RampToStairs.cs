@@ -32,7 +32,9 @@ namespace Corgi
                 return Result.Nothing;
 
             double zDistance = Settings.GetDouble("RampToStairsZ", 0.178 * scale);
-            RhinoGet.GetNumber("Height of Step", true, ref zDistance, doc.ModelAbsoluteTolerance, double.MaxValue);
+            Result rc = RhinoGet.GetNumber("Height of Step", true, ref zDistance, doc.ModelAbsoluteTolerance, double.MaxValue);
+            if (rc != Result.Success)
+                return rc;
             Settings.SetDouble("RampToStairsZ", zDistance);
 
             doc.Views.RedrawEnabled = false;

@@ -107,7 +107,7 @@ namespace Corgi
 
             double dot = curve_normalized_vector * doc.Views.ActiveView.ActiveViewport.ConstructionPlane().ZAxis;
 
-            bool condition = System.Math.Abs(dot) == 1;
+            bool condition = 1 - System.Math.Abs(dot) < RhinoMath.ZeroTolerance;
             if (!condition)
             {
               var x_axis = Vector3d.CrossProduct(nrbCurves[i].TangentAtStart, doc.Views.ActiveView.ActiveViewport.ConstructionPlane().ZAxis);

@@ -75,7 +75,7 @@ namespace Corgi
             boundaryCurves.Add(loopcurve);
           }
 
-          Hatch[] h = Hatch.Create(boundaryCurves, hatchPatternIndex, 0.0, 1.0, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+          Hatch[] h = Hatch.Create(boundaryCurves, hatchPatternIndex, 0.0, 1.0, doc.ModelAbsoluteTolerance);
           for (int k = 0; k < h.Length; k++)
           {
             doc.Objects.AddHatch(h[k], attr);

@@ -33,7 +33,7 @@ namespace Corgi
       ObjRef[] rhObjsCurves;
         Result rc = Rhino.Input.RhinoGet.GetMultipleObjects("select edge curves", false, Rhino.DocObjects.ObjectType.Curve, out rhObjsCurves);
         if (rc != Result.Success)
-          return Result.Failure;
+          return rc;
 
       string path = base.Settings.GetString("SweepProfileDocString", doc.Path);
 
