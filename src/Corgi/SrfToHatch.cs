@@ -63,7 +63,7 @@ namespace Corgi
         RhinoObject rhObj = go.Object(i).Object();
         ObjectAttributes attr = new ObjectAttributes();
         attr = rhObj.Attributes;
-        Brep srf = (Brep)(rhObj.Geometry);
+        Brep srf = go.Object(i).Brep();
 
         for (int j = 0; j < srf.Faces.Count; j++)
         {
@@ -75,7 +75,7 @@ namespace Corgi
             boundaryCurves.Add(loopcurve);
           }
 
-          Hatch[] h = Hatch.Create(boundaryCurves, hatchPatternIndex, 0.0, 1.0, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+          Hatch[] h = Hatch.Create(boundaryCurves, hatchPatternIndex, 0.0, 1.0, doc.ModelAbsoluteTolerance);
           for (int k = 0; k < h.Length; k++)
           {
             doc.Objects.AddHatch(h[k], attr);
