@@ -41,18 +41,24 @@ namespace Corgi
             GetPoint a = new GetPoint();
             a.SetCommandPrompt("click the start of the curve");
             a.AcceptNothing(true);
-            a.Get();
+            if (a.Get() != GetResult.Point)
+            {
+                return a.CommandResult();
+            }
 
             GetPoint b = new GetPoint();
             b.SetCommandPrompt("click anywhere to set the end elevation");
             b.AcceptNothing(true);
-            b.Get();
+            if (b.Get() != GetResult.Point)
+            {
+                return b.CommandResult();
+            }
 
 
             Rhino.Geometry.Arc arc = new Arc(Plane.WorldXY, 1.0, Math.PI);
 
 
-            var nc = rhCurve.Geometry as NurbsCurve;
+            var nc = (rhCurve.Geometry as Curve)?.ToNurbsCurve();
             if (nc == null)
             {
                 RhinoApp.WriteLine("failed to convert to nurbscurve");

@@ -52,7 +52,7 @@ namespace Corgi
         return Result.Cancel;
       RhinoObject cv = go.Object(0).Object();
 
-      NurbsCurve nurb = cv.Geometry as NurbsCurve;
+      NurbsCurve nurb = (cv.Geometry as Curve)?.ToNurbsCurve();
       if (nurb == null)
       {
         RhinoApp.WriteLine("failed to convert to nurbscurve");

@@ -46,8 +46,13 @@ namespace Corgi.Tests
             Run("SlopeCrv _Enter _Enter keep " + Id(1));
             Assert.Equal(2, Doc.Objects.Count());
 
-            Open("line 0,0,0 10,0,5 id=" + Id(1) + "\n");
-            Assert.Contains("failed to convert to nurbscurve", Run("SlopeCrv _Enter _Enter _Enter " + Id(1)));
+            // a polyline is regraded too: each corner rises with the length before it
+            Open("polyline 0,0,0 6,0,0 6,8,5 id=" + Id(1) + "\n");
+            Run("SlopeCrv _Enter _Enter delete " + Id(1));
+            var corners = ((NurbsCurve)Obj(1).Geometry).Points.Select(p => p.Location).ToArray();
+            Assert.Equal(3, corners.Length);
+            Near(new Point3d(6, 0, 5 * 6 / (6 + Math.Sqrt(89))), corners[1]);
+            Near(new Point3d(6, 8, 5), corners[2]);
         }
 
         [Fact]
@@ -62,6 +67,16 @@ namespace Corgi.Tests
             Near(new Point3d(10, 0, 3), ramp.PointAtStart);
             Near(new Point3d(0, 0, 1), ramp.PointAtEnd);
             Assert.Equal(2, ramp.PointAt(0.5).Z, 9);
+
+            // a line is converted and regraded; Enter at a point prompt leaves the curve as it is
+            Open("line 0,0,0 10,0,0 id=" + Id(1) + "\n");
+            Run("RoadwayRamp " + Id(1) + " 0,0,1 10,0,3");
+            ramp = (NurbsCurve)Doc.Objects.Single().Geometry;
+            Near(new Point3d(0, 0, 1), ramp.PointAtStart);
+            Near(new Point3d(10, 0, 3), ramp.PointAtEnd);
+            Open("line 0,0,0 10,0,0 id=" + Id(1) + "\n");
+            Run("RoadwayRamp " + Id(1) + " _Enter _Enter");
+            Assert.Equal(new Line(0, 0, 0, 10, 0, 0), ((LineCurve)Obj(1).Geometry).Line);
         }
 
         [Fact]
@@ -121,6 +136,8 @@ namespace Corgi.Tests
             Run("Arrow 1 " + Id(1) + " _Enter 0.5 20");
             Assert.IsType<PolylineCurve>(Obj(1).Geometry);
             Assert.Equal("Arrow", Obj(1).Attributes.Name);
+            // the corner that cannot be filleted keeps the curve, grouped with its arrowhead
+            Assert.Equal(new[] { Obj(1).Id, Added().Single().Id }, Doc.Groups.GroupMembers(Added().Single().Attributes.GetGroupList().Single()).Select(o => o.Id));
         }
 
         [Fact]
@@ -145,6 +162,10 @@ namespace Corgi.Tests
             var lines = Added().Select(o => ((LineCurve)o.Geometry).Line).ToArray();
             Assert.Equal(new[] { "0,35,0>0,30,0", "10,35,0>5,30,0", "1,36,0>0,30,0" }, lines.Select(l => l.From + ">" + l.To));
             Assert.Single(Added().Select(o => o.Attributes.GetGroupList().Single()).Distinct());
+
+            Open(Points);
+            Run("ConnectNearest ConnectMethod=ConnectAll " + Id(1) + " " + Id(2) + " _Enter " + Id(4) + " " + Id(5) + " _Enter");
+            Assert.Equal(4, Added().Length);
         }
     }
 }

@@ -94,6 +94,15 @@ namespace Corgi.Tests
             Assert.Equal(4, copies.Count);
             Assert.All(copies, o => Assert.Contains(0, o.Attributes.GetGroupList()));
             Assert.Equal(2, copies.Select(o => o.Attributes.GetGroupList().Single(g => g != 0)).Distinct().Count());
+
+            // a source or target curve without a start frame (a zero-length line) copies nothing and keeps the objects
+            foreach (var curves in new[] { B + "4 " + B + "1", B + "1 " + B + "4" })
+            {
+                Open("point 1,1,0 id=" + A + "1\nline 0,0,0 10,0,0 id=" + B + "1\nline 5,5,0 5,5,0 id=" + B + "4\n");
+                Run("OrientToObjects " + A + "1 _Enter " + curves + " _Enter");
+                Assert.Equal(3, Doc.Objects.Count());
+                Assert.Equal(new Point3d(1, 1, 0), ((Point)Obj(A + "1").Geometry).Location);
+            }
         }
 
         [Fact]

@@ -146,8 +146,8 @@ namespace Corgi
                 return Rhino.Commands.Result.Cancel;
 
             RhinoApp.WriteLine($"Selected FROM: {result.from}, TO: {result.to}");
-            var fromPlane = doc.NamedConstructionPlanes[doc.NamedConstructionPlanes.Find(result.from)].Plane;
-            var toPlane = doc.NamedConstructionPlanes[doc.NamedConstructionPlanes.Find(result.to)].Plane;
+            var fromPlane = doc.NamedConstructionPlanes[doc.NamedConstructionPlanes.Find(result.from)]?.Plane ?? Plane.Unset;
+            var toPlane = doc.NamedConstructionPlanes[doc.NamedConstructionPlanes.Find(result.to)]?.Plane ?? Plane.Unset;
 
             if (fromPlane != Plane.Unset && toPlane != Plane.Unset)
             {

@@ -48,7 +48,8 @@ namespace Corgi
                 return goB.CommandResult();
 
             var crv = goB.Object(0).Geometry() as Curve;
-            TryCreatePlaneFromCurveTangent(crv, out var fromPlane);
+            if (!TryCreatePlaneFromCurveTangent(crv, out var fromPlane))
+                return Rhino.Commands.Result.Failure;
 
             doc.Objects.UnselectAll();
 
@@ -70,7 +71,8 @@ namespace Corgi
             {
                 var tgtPlaneCurve = objRef.Geometry() as Curve;
 
-                TryCreatePlaneFromCurveTangent(tgtPlaneCurve, out var toPlane);     
+                if (!TryCreatePlaneFromCurveTangent(tgtPlaneCurve, out var toPlane))
+                    continue;
                 var transform1 = Transform.PlaneToPlane(fromPlane, toPlane);
 
                 var newSubGroupIndex = 0;
@@ -88,6 +90,9 @@ namespace Corgi
                     }
                 }
             }
+
+            if (newGeoIDs.Count == 0)
+                return Rhino.Commands.Result.Failure;
 
             foreach (var newGeoID in newGeoIDs)
             {

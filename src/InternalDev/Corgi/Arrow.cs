@@ -29,7 +29,8 @@ namespace Corgi
             double meterScale = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
 
             double ribbonTotalWidth = Settings.GetDouble("RibbonMultipleTotalWidth", 1.0);
-            RhinoGet.GetNumber("Total Width", true, ref ribbonTotalWidth, double.MinValue, double.MaxValue);
+            if (RhinoGet.GetNumber("Total Width", true, ref ribbonTotalWidth, double.MinValue, double.MaxValue) != Rhino.Commands.Result.Success)
+                return Rhino.Commands.Result.Cancel;
             Settings.SetDouble("RibbonMultipleTotalWidth", ribbonTotalWidth);
 
             double arrowheadtriangleSize = Settings.GetDouble("ArrowScale", 5 * meterScale);
@@ -102,7 +103,8 @@ namespace Corgi
                 {
                     doc.Objects.AddPolyline(arrowheadtriangle, attributes);
                 }
-                doc.Objects.Replace(inputCurves[i].ObjectId, path);
+                if (path != null)
+                    doc.Objects.Replace(inputCurves[i].ObjectId, path);
                 doc.Objects.ModifyAttributes(inputCurves[i].ObjectId, attributes, true);
                 doc.Groups.AddToGroup(groupIndex, inputCurves[i].ObjectId);
             }

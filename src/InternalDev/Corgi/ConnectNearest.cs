@@ -26,14 +26,14 @@ namespace Corgi
         {
             RhinoApp.WriteLine("Select first group of points.");
 
-            OptionToggle connectMethod = new OptionToggle(true, "Connect All", "Nearest");
+            OptionToggle connectMethod = new OptionToggle(true, "ConnectAll", "Nearest");
             
             GetObject groupOnePoints = new GetObject();
             groupOnePoints.SetCommandPrompt("Select first points");
             groupOnePoints.GeometryFilter = ObjectType.Point;
             groupOnePoints.GroupSelect = true;
-            groupOnePoints.AddOptionToggle("Connect Method", ref connectMethod);
-            groupOnePoints.GetMultiple(1, 0);
+            groupOnePoints.AddOptionToggle("ConnectMethod", ref connectMethod);
+            while (groupOnePoints.GetMultiple(1, 0) == GetResult.Option) { }
 
             if (groupOnePoints.CommandResult() != Result.Success)
                 return groupOnePoints.CommandResult();
@@ -65,7 +65,18 @@ namespace Corgi
 
             List<Line> allLines = new List<Line>();
 
-            if (groupOnePointsLoc.Length >= groupTwoPointsLoc.Length)
+            if (!connectMethod.CurrentValue)
+            {
+                for (int i = 0; i < groupOnePointsLoc.Length; i++)
+                {
+                    for (int j = 0; j < groupTwoPointsLoc.Length; j++)
+                    {
+                        Line line = new Line(groupOnePointsLoc[i], groupTwoPointsLoc[j]);
+                        allLines.Add(line);
+                    }
+                }
+            }
+            else if (groupOnePointsLoc.Length >= groupTwoPointsLoc.Length)
             {
                 for (int i = 0; i < groupOnePointsLoc.Length; i++)
                 {

@@ -155,8 +155,8 @@ namespace Rhino.DocObjects.Tables
         public bool Replace(Guid objectId, GeometryBase geometry)
         {
             var old = FindId(objectId);
-            if (old == null || geometry == null) return false;
-            var replacement = RhinoObject.Create(geometry.Duplicate(), old.CommittedAttributes.Duplicate());
+            if (old == null) return false;
+            var replacement = RhinoObject.Create(geometry.Duplicate(), old.CommittedAttributes.Duplicate()); // no geometry throws, as in Rhino
             replacement.Document = _doc;
             replacement.TakeRuntimeSerialNumber();
             replacement.SelectionState = old.SelectionState;
