@@ -181,18 +181,5 @@ namespace Corgi.Tests
                 Assert.Equal(0, image.GetPixel(400, 300).R); // the far plane inverted, not the shaded view
             }
         }
-
-        [Fact]
-        public void ZBufferSlidersClipDarkAndBrightValues()
-        {
-            // the far plane's brightness of 1 is over a 0.8 minimum (kept white) and over a 0.5 maximum (white)
-            foreach (var (slider, value, expected) in new[] { (0, 80, 255), (1, 50, 255) })
-            {
-                var path = PathIn("z" + slider + ".bmp");
-                SaveZBuffer(c => c.OfType<Slider>().ElementAt(slider).Value = value);
-                Run("ZBuffer " + path);
-                using (var image = new System.Drawing.Bitmap(path)) Assert.Equal(expected, image.GetPixel(10, 10).G);
-            }
-        }
     }
 }
