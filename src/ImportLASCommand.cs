@@ -38,6 +38,7 @@ namespace Corgi
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             escapeKey = false;
+            RhinoApp.EscapeKeyPressed -= new EventHandler(RhinoApp_EscapeKeyPressed); // left subscribed by a run that threw
             RhinoApp.EscapeKeyPressed += new EventHandler(RhinoApp_EscapeKeyPressed);
 
             if (!BitConverter.IsLittleEndian)
@@ -95,7 +96,9 @@ namespace Corgi
                         {
                             laz.read_point();
                             laszip_point a = laz.point;
-                            verts[i] = new Point3d(laz.point.X, laz.point.Y, laz.point.Z);
+                            double[] xyz = new double[3];
+                            laz.get_coordinates(xyz); // the stored integers with the header's scale and offset
+                            verts[i] = new Point3d(xyz[0], xyz[1], xyz[2]);
                             int col = (int)((double)a.intensity / 65536.0 * 255.0);
                             col = Math.Max(col, 0);
                             col = Math.Min(col, 255);
@@ -240,7 +243,7 @@ namespace Corgi
                         }
                         ObjectAttributes att = new();
                         att.Name = getClassification(arr[i]);
-                        RhinoDoc.ActiveDoc.Objects.AddPointCloud(pc, att);
+                        doc.Objects.AddPointCloud(pc, att);
                     }
                 }
             }

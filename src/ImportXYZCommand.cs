@@ -50,7 +50,7 @@ namespace Corgi
 
                     try
                     {
-                        string[] parts = lines[i].Split(' ');
+                        string[] parts = lines[i].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
                         if (parts.Length < 3)
                         {
@@ -110,7 +110,7 @@ namespace Corgi
                 pointCloud[q].Color = cols[q];
             }
 
-            Rhino.RhinoDoc.ActiveDoc.Objects.AddPointCloud(pointCloud);
+            doc.Objects.AddPointCloud(pointCloud);
 
             doc.Views.RedrawEnabled = true;
             doc.Views.Redraw();

@@ -245,6 +245,7 @@ namespace Corgi
                     cur = subStart;
                     prevCubicCtrl = prevQuadCtrl = null;
                     close();
+                    current = '\0'; // close takes no numbers: one after it ends the path data
                 }
                 else
                 {
@@ -274,6 +275,7 @@ namespace Corgi
         {
             var tokens = new List<SvgToken>();
             int i = 0;
+            int arcArg = -1; // index of the next number of an arc command, -1 outside one
             while (i < d.Length)
             {
                 char c = d[i];
@@ -285,6 +287,15 @@ namespace Corgi
                 if (IsCommand(c))
                 {
                     tokens.Add(SvgToken.Cmd(c));
+                    arcArg = c == 'A' || c == 'a' ? 0 : -1;
+                    i++;
+                    continue;
+                }
+                // an arc's two flags are single digits, which may be written without separators ("a5 5 0 0110 0")
+                if ((arcArg % 7 == 3 || arcArg % 7 == 4) && (c == '0' || c == '1'))
+                {
+                    tokens.Add(SvgToken.Num(c - '0'));
+                    arcArg++;
                     i++;
                     continue;
                 }
@@ -298,6 +309,7 @@ namespace Corgi
                     if (double.TryParse(m.Value, NumberStyles.Float, CI, out v))
                         tokens.Add(SvgToken.Num(v));
                     i += m.Length;
+                    if (arcArg >= 0) arcArg++;
                     continue;
                 }
                 i++;

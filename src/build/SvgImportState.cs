@@ -118,7 +118,7 @@ namespace Corgi
         attrs.ObjectColor = c.Value;
         attrs.ColorSource = ObjectColorSource.ColorFromObject;
         // Plot color follows the object color as well.
-        attrs.PlotColorSource = ObjectPlotColorSource.PlotColorFromObject;
+        attrs.PlotColorSource = ObjectPlotColorSource.PlotColorFromDisplay;
       }
       if (Style.StrokeWidth.HasValue && Style.StrokeWidth.Value > 0)
       {
@@ -248,7 +248,7 @@ namespace Corgi
       Color? c = sc ?? fc;
       if (!c.HasValue) return null;
 
-      double a = 1.0;
+      double a = c.Value.A / 255.0;
       if (Opacity.HasValue) a *= Clamp01(Opacity.Value);
       if (sc.HasValue && StrokeOpacity.HasValue) a *= Clamp01(StrokeOpacity.Value);
       else if (!sc.HasValue && fc.HasValue && FillOpacity.HasValue) a *= Clamp01(FillOpacity.Value);

@@ -163,10 +163,10 @@ namespace Corgi
         }
         if (hex.Length == 8)
         {
-          int a = Convert.ToInt32(hex.Substring(0, 2), 16);
-          int r = Convert.ToInt32(hex.Substring(2, 2), 16);
-          int g = Convert.ToInt32(hex.Substring(4, 2), 16);
-          int b = Convert.ToInt32(hex.Substring(6, 2), 16);
+          int r = Convert.ToInt32(hex.Substring(0, 2), 16);
+          int g = Convert.ToInt32(hex.Substring(2, 2), 16);
+          int b = Convert.ToInt32(hex.Substring(4, 2), 16);
+          int a = Convert.ToInt32(hex.Substring(6, 2), 16);
           return Color.FromArgb(a, r, g, b);
         }
       }

@@ -36,6 +36,7 @@ namespace Corgi
             pointCloudsGetSurf.EnableClearObjectsOnEntry(false);
             pointCloudsGetSurf.DeselectAllBeforePostSelect = true;
             GetResult pointCloudsResult = pointCloudsGetSurf.GetMultiple(1, 0);
+            if (pointCloudsResult != GetResult.Object) return pointCloudsGetSurf.CommandResult();
 
             GetObject imagesGetSurf = new GetObject();
             imagesGetSurf.SetCommandPrompt("select images");
@@ -44,6 +45,7 @@ namespace Corgi
             imagesGetSurf.SubObjectSelect = false;
             imagesGetSurf.DeselectAllBeforePostSelect = false;
             GetResult imagesResult = imagesGetSurf.GetMultiple(1, 0);
+            if (imagesResult != GetResult.Object) return imagesGetSurf.CommandResult();
             for (int j = 0; j < pointCloudsGetSurf.ObjectCount; j++)
             {
                 RhinoObject obj1 = pointCloudsGetSurf.Object(j).Object();
@@ -86,7 +88,7 @@ namespace Corgi
                         for (int k = 0; k < close.Length; k++)
                         {
 
-                            brep.Surfaces[0].ClosestPoint(pc[id[k]].Location, out double u, out double v);
+                            brep.Surfaces[0].ClosestPoint(close[k], out double u, out double v);
                             Point3d p = new Point3d((u - minU) / (double)(maxU - minU), (v - minV) / (double)(maxV - minV), 0.0);//mapped u lerp to 0-1
                             Color4f color = te.GetColor(p, normal, normal);
                             System.Drawing.Color c = color.AsSystemColor();

@@ -6,13 +6,12 @@ using System.IO;
 
 namespace LASzip.Net
 {
-    /// <summary>One point record: its coordinates (the stored integers with the header's scale and offset applied, as
-    /// Corgi reads them), its intensity and class.</summary>
+    /// <summary>One point record: X, Y, Z as stored (integers, before the header's scale and offset), its intensity and class.</summary>
     public class laszip_point
     {
-        public double X;
-        public double Y;
-        public double Z;
+        public int X;
+        public int Y;
+        public int Z;
         public ushort intensity;
         public byte classification;
     }
@@ -59,12 +58,21 @@ namespace LASzip.Net
             int at = _offset + (int)(_read++ * _recordLength);
             point = new laszip_point
             {
-                X = _scale[0] * BitConverter.ToInt32(_data, at) + _origin[0],
-                Y = _scale[1] * BitConverter.ToInt32(_data, at + 4) + _origin[1],
-                Z = _scale[2] * BitConverter.ToInt32(_data, at + 8) + _origin[2],
+                X = BitConverter.ToInt32(_data, at),
+                Y = BitConverter.ToInt32(_data, at + 4),
+                Z = BitConverter.ToInt32(_data, at + 8),
                 intensity = BitConverter.ToUInt16(_data, at + 12),
                 classification = _format >= 6 ? _data[at + 16] : (byte)(_data[at + 15] & 0x1F),
             };
+            return 0;
+        }
+
+        /// <summary>The current point's coordinates with the header's scale and offset applied.</summary>
+        public int get_coordinates(double[] coordinates)
+        {
+            coordinates[0] = _scale[0] * point.X + _origin[0];
+            coordinates[1] = _scale[1] * point.Y + _origin[1];
+            coordinates[2] = _scale[2] * point.Z + _origin[2];
             return 0;
         }
 

@@ -12,8 +12,8 @@ namespace Corgi.Tests
 {
     public class ImportTests : HostTest
     {
-        // Around the anchor ImportOSM defaults to (BNA, 36.13165 N 86.66866 W): a building, a road, a terminal, and a
-        // track 8 km away (another zoom-14 tile).
+        // Around the anchor ImportOSM defaults to (BNA, 36.13165 N 86.66866 W): a building, a road, a terminal, a way
+        // whose other node is not in the file, and a track 8 km away (another zoom-14 tile).
         const string Osm = @"<osm version=""0.6"">
   <node id=""1"" lat=""36.1310"" lon=""-86.6700""/><node id=""2"" lat=""36.1320"" lon=""-86.6700""/>
   <node id=""3"" lat=""36.1320"" lon=""-86.6690""/><node id=""4"" lat=""36.1310"" lon=""-86.6690""/>
@@ -23,6 +23,7 @@ namespace Corgi.Tests
   <way id=""100""><nd ref=""1""/><nd ref=""2""/><nd ref=""3""/><nd ref=""4""/><nd ref=""1""/><tag k=""building"" v=""yes""/></way>
   <way id=""101""><nd ref=""5""/><nd ref=""6""/><tag k=""highway"" v=""residential""/><tag k=""name"" v=""Main Street""/><tag k=""tiger:county"" v=""Davidson""/></way>
   <way id=""102""><nd ref=""7""/><nd ref=""8""/><nd ref=""9""/><nd ref=""7""/><tag k=""aeroway"" v=""terminal""/></way>
+  <way id=""104""><nd ref=""1""/><nd ref=""99""/><tag k=""highway"" v=""service""/></way>
   <way id=""103""><nd ref=""11""/><nd ref=""12""/><tag k=""highway"" v=""track""/></way>
 </osm>";
 
@@ -91,15 +92,33 @@ namespace Corgi.Tests
         }
 
         [Fact]
+        public void ImportSvgSkipsDefinitionsAndReadsPackedArcFlagsRgbaColoursAndOneCornerRadius()
+        {
+            var svg = Write("packed.svg", @"<svg xmlns=""http://www.w3.org/2000/svg"" viewBox=""0 0 200 100"">
+  <defs><clipPath id=""c""><rect width=""50"" height=""50""/></clipPath></defs>
+  <path d=""M130 40a10 10 0 0020 0Z 5 5"" fill=""#ff000080""/>
+  <rect x=""10"" y=""10"" width=""40"" height=""20"" rx=""5"" stroke=""blue""/>
+</svg>");
+            Assert.Contains("Imported 3 object(s) from SVG.", Run("ImportSVG \"" + svg + "\""));
+
+            var half = Doc.Objects.Single(o => o.Geometry is Hatch);
+            Assert.Equal(Math.PI * 50, AreaMassProperties.Compute((Hatch)half.Geometry).Area, 6); // a half disc, the path ends at the stray numbers
+            Assert.Equal(Color.FromArgb(128, 255, 0, 0), half.Attributes.ObjectColor);
+            var rect = (Curve)Doc.Objects.Single(o => o.Attributes.GetUserString("svg:tag") == "rect").Geometry;
+            rect.ClosestPoint(new Point3d(10, 90, 0), out double t);
+            Assert.Equal(5 * Math.Sqrt(2) - 5, rect.PointAt(t).DistanceTo(new Point3d(10, 90, 0)), 6); // ry is rx: the corner is rounded
+        }
+
+        [Fact]
         public void ImportXyzAddsOneColouredPointCloudAndCountsSkippedLines()
         {
-            var xyz = Write("pts.xyz", "1 2 3\n4 5 6 200\n7 8 9 255 0 0\nx y z\n1 2\n");
+            var xyz = Write("pts.xyz", "1 2 3\n4 5 6 200\n7 8 9 255 0 0\nx y z\n1 2\n10\t11  12\n");
             var printed = Run("ImportXYZ \"" + xyz + "\"");
 
             Assert.Contains("skipped 2 malformed line(s)", printed);
             var cloud = (PointCloud)Doc.Objects.Single().Geometry;
-            Assert.Equal(new[] { new Point3d(1, 2, 3), new Point3d(4, 5, 6), new Point3d(7, 8, 9) }, cloud.GetPoints());
-            Assert.Equal(new[] { Color.FromArgb(127, 127, 127), Color.FromArgb(200, 200, 200), Color.FromArgb(255, 0, 0) }, cloud.GetColors());
+            Assert.Equal(new[] { new Point3d(1, 2, 3), new Point3d(4, 5, 6), new Point3d(7, 8, 9), new Point3d(10, 11, 12) }, cloud.GetPoints());
+            Assert.Equal(new[] { Color.FromArgb(127, 127, 127), Color.FromArgb(200, 200, 200), Color.FromArgb(255, 0, 0), Color.FromArgb(127, 127, 127) }, cloud.GetColors());
         }
 
         [Fact]
@@ -148,13 +167,13 @@ namespace Corgi.Tests
         }
 
         /// <summary>Runs ImportOSM against the Overpass replacement serving the test's .osm file; the tile cache goes in the test folder.</summary>
-        string RunImportOsm(string macro)
+        string RunImportOsm(string macro, string endpoint = null)
         {
             var cwd = Environment.CurrentDirectory;
             using (var server = new Overpass.OverpassServer(Write("map.osm", Osm)))
                 try
                 {
-                    Environment.SetEnvironmentVariable("CORGI_OVERPASS_ENDPOINTS", server.Endpoint);
+                    Environment.SetEnvironmentVariable("CORGI_OVERPASS_ENDPOINTS", endpoint ?? server.Endpoint);
                     Environment.CurrentDirectory = Dir;
                     return Run(macro);
                 }
@@ -179,6 +198,27 @@ namespace Corgi.Tests
             Assert.Null(road.GetUserString("osm:tiger:county"));
             Assert.Equal("yes", OnLayer("01-heavy").Single().Attributes.GetUserString("osm:building"));
             Assert.Equal("terminal", OnLayer("00-x-heavy").Single().Attributes.GetUserString("osm:aeroway"));
+        }
+
+        [Fact]
+        public void ImportOsmCountsATileThatDoesNotParseAsFailedAndCachesNoBadPayload()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start(); var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            using (var cut = new System.Net.HttpListener())
+            {
+                cut.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                cut.Start();
+                cut.BeginGetContext(r => { var c = cut.EndGetContext(r); var body = Encoding.UTF8.GetBytes("<osm><node id=\"1\""); c.Response.OutputStream.Write(body, 0, body.Length); c.Response.Close(); }, null);
+                Assert.Contains("0 tiles complete, 1 failed", RunImportOsm("-ImportOSM -150,-150,150,150", "http://127.0.0.1:" + port + "/api/interpreter?data="));
+            }
+            var cache = Path.Combine(Dir, @"C:\temp\OSM");
+            Assert.False(Directory.Exists(cache) && Directory.GetFiles(cache, "*", SearchOption.AllDirectories).Any());
+
+            Assert.Contains("2 tiles complete, 0 failed, 3 curves added", RunImportOsm("-ImportOSM -150,-150,1000,150"));
+            var east = Directory.GetFiles(cache, "*.osm", SearchOption.AllDirectories).OrderBy(f => f).Last(); // the tile without ways, read first
+            File.WriteAllText(east, "<osm><node id=\"5\" lat=\"36.13\" lon=\"-86.671\"/><node id=\"6\" lat=\"36.133\" lon=\"-86.668\"/><way id=\"101\"><nd ref=\"5\"/><nd ref=\"6\"/></way><way");
+            Assert.Contains("1 tiles complete, 1 failed, 3 curves added", RunImportOsm("-ImportOSM -150,-150,1000,150"));
         }
 
         [Fact]

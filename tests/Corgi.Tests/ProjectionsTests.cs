@@ -25,6 +25,11 @@ namespace Corgi.Tests
             Assert.Contains("skipped surface without a diffuse texture", Run("PointCloudColor " + C + " _Enter " + A + " " + B + " _Enter"));
             var colors = ((PointCloud)Geo(C)).GetColors().Select(c => c.ToArgb()).ToArray();
             Assert.Equal(new[] { Color.Blue, Color.White, Color.Red, Color.Lime }.Select(c => c.ToArgb()), colors.Take(4));
+
+            Open("material Img texture=\"" + PathIn("img.png") + "\"\nbrep face loop polyline 0,0,0 2,0,0 2,2,1 0,2,1 0,0,0 material=0 materialsource=object id=" + A
+                + "\npointcloud 0.5,0.9,2 id=" + C + "\n");
+            Run("PointCloudColor " + C + " _Enter " + A + " _Enter");
+            Assert.Equal(Color.Blue.ToArgb(), ((PointCloud)Geo(C)).GetColors()[0].ToArgb()); // under the point on the tilted image, not nearest to it
         }
 
         [Fact]

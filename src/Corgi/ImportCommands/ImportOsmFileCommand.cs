@@ -69,7 +69,7 @@ namespace Corgi
             RhinoApp.WriteLine(" ");
             RhinoApp.WriteLine("loading OSM data");
             osmXmlDocument.Load(filepath);
-            Transform modeltoEarth = RhinoDoc.ActiveDoc.EarthAnchorPoint.GetModelToEarthTransform(doc.ModelUnitSystem);
+            Transform modeltoEarth = doc.EarthAnchorPoint.GetModelToEarthTransform(doc.ModelUnitSystem);
             modeltoEarth.TryGetInverse(out Transform earthToModel);
 
             //get all nodes, put in dictionary
@@ -114,6 +114,7 @@ namespace Corgi
                         }
                     }
                 }
+                if (roadPoints.Count < 2) continue; // fewer than two of its nodes are in the file
                 Curve tempCrv = new PolylineCurve(roadPoints).ToNurbsCurve();
                 roadsList.Add(tempCrv);
 

@@ -77,6 +77,10 @@ namespace Corgi
       if (node is not XElement el)
         return;
 
+      // Definitions and metadata are not drawn, nor anything inside them (clip paths, symbols, ...)
+      if (el.Name.LocalName.ToLowerInvariant() is "defs" or "metadata" or "title" or "desc" or "style" or "script")
+        return;
+
       // Save/merge style (inheritance)
       var savedStyle = state.Style;
       var savedXform = state.SvgXform;
@@ -235,6 +239,7 @@ namespace Corgi
         {
           var id = state.Doc.Objects.AddCurve(interp, attr);
           if (id != Guid.Empty) { added++; state.DrawOrder++; AddObjectToGroup(state.Doc, state.CurrentGroupIndex, id); }
+          AddFillHatchIfNeeded(state, new List<Curve> { interp }, attr, ref added);
         }
       }
       else if (name == "rect")
@@ -249,8 +254,8 @@ namespace Corgi
         // rx/ry for rounded rectangles (if supported, generate rounded corners)
         double rx = SvgParse.DoubleOptional(el, "rx");
         double ry = SvgParse.DoubleOptional(el, "ry");
-        if (rx < 0) rx = 0;
-        if (ry < 0) ry = 0;
+        if (rx < 0) rx = Max(ry, 0);
+        if (ry < 0) ry = rx;
         if (rx > w / 2.0) rx = w / 2.0;
         if (ry > h / 2.0) ry = h / 2.0;
 
@@ -302,6 +307,7 @@ namespace Corgi
           var crv = new PolylineCurve(pl);
           var polyId = state.Doc.Objects.AddCurve(crv, attr);
           if (polyId != Guid.Empty) { added++; state.DrawOrder++; AddObjectToGroup(state.Doc, state.CurrentGroupIndex, polyId); }
+          AddFillHatchIfNeeded(state, new List<Curve> { crv }, attr, ref added);
         }
       }
       else if (name == "polyline" || name == "polygon")
@@ -395,6 +401,7 @@ namespace Corgi
           {
             var id = state.Doc.Objects.AddCurve(interp, attr);
             if (id != Guid.Empty) { added++; state.DrawOrder++; AddObjectToGroup(state.Doc, state.CurrentGroupIndex, id); }
+            AddFillHatchIfNeeded(state, new List<Curve> { interp }, attr, ref added);
           }
         }
       }

@@ -55,11 +55,12 @@ namespace Corgi
                     earth_bp.Name = sName;
                     doc.EarthAnchorPoint  = earth_bp;
                     RhinoApp.WriteLine("set Earth Anchor point set to " + sName);
-                    break;
+                    return Result.Success;
                 }
             }
             
-            return Result.Success;
+            RhinoApp.WriteLine(sName + " is not in the city table");
+            return Result.Failure;
         }
     }
 }

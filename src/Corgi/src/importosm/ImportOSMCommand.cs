@@ -400,7 +400,11 @@ namespace Corgi
                 if (!ProcessTile(doc, cached, tilesNeeded[t], toModelTransform, seenWayIds,
                                  layer5Attributes, layer1Attributes, layer0Attributes,
                                  ref added, ref cancelRequested, out tileAdded))
-                    return Result.Cancel;
+                {
+                    if (cancelRequested) return Result.Cancel;
+                    tilesFailed++; // a tile that does not parse fails alone
+                    continue;
+                }
                 tilesProcessed++;
                 doc.Views.Redraw();
                 RhinoApp.Wait();
@@ -448,8 +452,6 @@ namespace Corgi
                     {
                         mirrorBackoff[active.EndpointIndex] = 0;
                         bytesDownloaded += download.Payload.Length;
-                        if (!WriteTileCache(active.Work.Tile, download.Payload))
-                            RhinoApp.WriteLine("ImportOSM: warning — could not write cache for " + active.Work.Tile);
                         TileAssembly assembly = activeAssemblies[active.Work.RootTile.ToString()];
                         assembly.Payloads.Add(download.Payload);
                         assembly.Outstanding--;
@@ -458,7 +460,14 @@ namespace Corgi
                         if (!ProcessTile(doc, download.Payload, active.Work.Tile, toModelTransform, seenWayIds,
                                          layer5Attributes, layer1Attributes, layer0Attributes,
                                          ref added, ref cancelRequested, out tileAdded))
-                            return Result.Cancel;
+                        {
+                            if (cancelRequested) return Result.Cancel;
+                            assembly.Failed = true; // neither it nor its root tile is cached
+                            tilesFailed++;
+                            continue;
+                        }
+                        if (!WriteTileCache(active.Work.Tile, download.Payload))
+                            RhinoApp.WriteLine("ImportOSM: warning — could not write cache for " + active.Work.Tile);
                         tilesProcessed++;
                         FinishTileAssembly(assembly);
                         doc.Views.Redraw();
@@ -773,6 +782,8 @@ namespace Corgi
             catch (XmlException ex)
             {
                 RhinoApp.WriteLine("ImportOSM: error parsing tile " + tile + ": " + ex.Message);
+                foreach (List<TaggedCurve> parsed in new[] { curves, curves1, curves0 }) // another tile that has these ways draws them
+                    foreach (TaggedCurve undrawn in parsed) seenWayIds.Remove(undrawn.WayId);
                 return false;
             }
 
