@@ -80,7 +80,7 @@ namespace Corgi
                 {
                     path = ofdialog.FileNames[fileN];
                     RhinoApp.WriteLine("import " + path);
-                    if (ofdialog.FileNames[fileN].EndsWith(".laz"))
+                    if (ofdialog.FileNames[fileN].EndsWith(".laz", StringComparison.OrdinalIgnoreCase))
                     {
                         laszip laz = new();
                         bool isCompressed = false;
