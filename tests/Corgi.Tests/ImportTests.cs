@@ -143,8 +143,8 @@ namespace Corgi.Tests
         public void ImportLasRefusesCompressedLaz()
         {
             WriteLas("packed.laz", 0x80, (100, 200, 300, 32768, 2));
-            File.Copy(PathIn("packed.laz"), PathIn("PACKED.LAZ"));
-            var printed = Run("ImportLAS \"" + PathIn("packed.laz") + "\" \"" + PathIn("PACKED.LAZ") + "\" _Enter");
+            File.Copy(PathIn("packed.laz"), PathIn("SCAN.LAZ"));
+            var printed = Run("ImportLAS \"" + PathIn("packed.laz") + "\" \"" + PathIn("SCAN.LAZ") + "\" _Enter");
 
             Assert.Contains("pointCount = 0", printed);
             Assert.Empty(Doc.Objects);
