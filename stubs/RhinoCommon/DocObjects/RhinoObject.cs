@@ -74,8 +74,8 @@ namespace Rhino.DocObjects
         public bool CommitChanges()
         {
             if (Document == null) return false;
-            if (_edited == null) return CommitGeometry();
-            CommitGeometry();
+            var geometryCommitted = CommitGeometry();
+            if (_edited == null) return geometryCommitted;
             var edited = _edited;
             _edited = null;
             return Document.Objects.ModifyAttributes(this, edited, true);
