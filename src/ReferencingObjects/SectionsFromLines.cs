@@ -199,7 +199,7 @@ namespace Corgi
 
                 if (detail == null)
                 {
-                    return Result.Success;
+                    return Result.Failure;
                 }
                 else
                 {

@@ -25,41 +25,47 @@ namespace Corgi
 
             doc.Views.RedrawEnabled = false;
 
-            for(int i = 0; i < objrefs.Length; i++)
+            try
             {
-                var brep = objrefs[i].Brep();
-                if(brep == null)
+                for(int i = 0; i < objrefs.Length; i++)
                 {
-                    RhinoApp.WriteLine("skipped object that is not a brep");
-                }
-                else if (brep.Faces.Count < 1)
-                {
-                    RhinoApp.WriteLine("skipped brep with no faces");
-                }
-                else
-                {
-                    var bFace = brep.Faces[0];
-                    if((!(bFace.TryGetPlane(out Plane basePlane))))
+                    var brep = objrefs[i].Brep();
+                    if(brep == null)
                     {
-                        RhinoApp.WriteLine("skipped brep; could not get base plane");
+                        RhinoApp.WriteLine("skipped object that is not a brep");
+                    }
+                    else if (brep.Faces.Count < 1)
+                    {
+                        RhinoApp.WriteLine("skipped brep with no faces");
                     }
                     else
                     {
-                        brep.GetBoundingBox(basePlane, out Box box);
-
-                        var extr = Extrusion.CreateBoxExtrusion(box, true);
-                        if (extr == null)
+                        var bFace = brep.Faces[0];
+                        if((!(bFace.TryGetPlane(out Plane basePlane))))
                         {
-                            RhinoApp.WriteLine("skipped brep; could not make a box");
+                            RhinoApp.WriteLine("skipped brep; could not get base plane");
                         }
                         else
                         {
-                            doc.Objects.Replace(objrefs[i].ObjectId, extr);
+                            brep.GetBoundingBox(basePlane, out Box box);
+
+                            var extr = Extrusion.CreateBoxExtrusion(box, true);
+                            if (extr == null)
+                            {
+                                RhinoApp.WriteLine("skipped brep; could not make a box");
+                            }
+                            else
+                            {
+                                doc.Objects.Replace(objrefs[i].ObjectId, extr);
+                            }
                         }
                     }
                 }
             }
-            doc.Views.RedrawEnabled = true;
+            finally
+            {
+                doc.Views.RedrawEnabled = true;
+            }
             doc.Views.Redraw();
 
             return Result.Success;

@@ -81,11 +81,16 @@ namespace Corgi
                 settings.HiddenObjects = true;
                 settings.VisibleFilter = false;
                 settings.LockedObjects = true;
-                objs = crhd.Objects.FindByFilter(settings);
-                totalTSV += areaToTSV(crhd, objs, modelUnitSystem);
-
-                if (headlessOpened)
-                    crhd.Dispose();
+                try
+                {
+                    objs = crhd.Objects.FindByFilter(settings);
+                    totalTSV += areaToTSV(crhd, objs, modelUnitSystem);
+                }
+                finally
+                {
+                    if (headlessOpened)
+                        crhd.Dispose();
+                }
             }
 
             // save tsv file
