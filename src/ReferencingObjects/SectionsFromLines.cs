@@ -106,6 +106,7 @@ namespace Corgi
                 farClipIndex = doc.Layers.Add(farClipLayer);
             }
 
+            Result result = Result.Success;
             for (int i = 0; i < selectCurves.ObjectCount; i++)
             {
                 RhinoObject crvRef = selectCurves.Object(i).Object();
@@ -119,13 +120,14 @@ namespace Corgi
 
                 Line selLine = new Line(from, to);
 
-                AddSectionFromLine(doc, selLine, scale, farOffset, cutsIndex, farClipIndex);
+                if (AddSectionFromLine(doc, selLine, scale, farOffset, cutsIndex, farClipIndex) != Result.Success)
+                    result = Result.Failure;
             }
 
             doc.EndUndoRecord(undoRecordSerialNumber);
 
 
-            return Result.Success;
+            return result;
         }
 
         //***** AddSection From Line
@@ -199,6 +201,7 @@ namespace Corgi
 
                 if (detail == null)
                 {
+                    pageView.Close();
                     return Result.Failure;
                 }
                 else

@@ -212,6 +212,8 @@ namespace Rhino.Display
         {
             if (Document.Views.RedrawEnabled) DisplayConduit.DrawFrame(this);
         }
+        /// <summary>Removes the view from the document's views.</summary>
+        public bool Close() => Document.Views.Remove(this);
     }
 }
 
@@ -252,5 +254,11 @@ namespace Rhino.DocObjects.Tables
             return page;
         }
         public RhinoPageView[] GetPageViews() => _pages.ToArray();
+        internal bool Remove(RhinoView view)
+        {
+            if (!(_pages.Remove(view as RhinoPageView) || _views.Remove(view))) return false;
+            if (ActiveView == view) ActiveView = _views.LastOrDefault();
+            return true;
+        }
     }
 }
