@@ -93,7 +93,7 @@ namespace Corgi
             if (embeddedWorksessionStr == "true")
             {
                 archive.Read3dmChunkVersion(out var major, out var minor);
-                if (major == 1 && minor == 0)
+                if (major == MAJOR && minor == MINOR)
                 {
                     var readDict = archive.ReadDictionary();
                     // Only replace when the stored dictionary holds entries.
@@ -122,7 +122,7 @@ namespace Corgi
             if (embeddedWorksessionStr == "true")
             {
                 WorksessionEmbed.Embed(doc);
-                archive.Write3dmChunkVersion(1, 0);
+                archive.Write3dmChunkVersion(MAJOR, MINOR);
                 // One dictionary for all embedded sidecars.
                 archive.WriteDictionary(WorksessionEmbed.EmbeddedDict);
             }
