@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Rhino;
 using Rhino.Geometry;
 
 namespace Corgi
@@ -10,7 +11,7 @@ namespace Corgi
         {
             rx = Math.Abs(rx);
             ry = Math.Abs(ry);
-            if (rx <= 2.3283064365386963e-10 || ry <= 2.3283064365386963e-10 || p0.DistanceTo(p1) <= 2.3283064365386963e-10)
+            if (rx <= RhinoMath.ZeroTolerance || ry <= RhinoMath.ZeroTolerance || p0.DistanceTo(p1) <= RhinoMath.ZeroTolerance)
                 return new LineCurve(state.MapPoint(p0), state.MapPoint(p1));
 
             const double TwoPi = 2 * Math.PI;
@@ -35,7 +36,7 @@ namespace Corgi
             double num = rx2 * ry2 - rx2 * y1p2 - ry2 * x1p2;
             double den = rx2 * y1p2 + ry2 * x1p2;
             double coef = 0.0;
-            if (den > 2.3283064365386963e-10 && num > 0)
+            if (den > RhinoMath.ZeroTolerance && num > 0)
                 coef = sgn * Math.Sqrt(num / den);
 
             double cxp = coef * (rx * y1p) / ry;
@@ -66,7 +67,7 @@ namespace Corgi
             Vector3d minorAxis = gcMinorEnd - gc0;
             double aMajor = majorAxis.Length;
             double aMinor = minorAxis.Length;
-            if (aMajor <= 2.3283064365386963e-10 || aMinor <= 2.3283064365386963e-10)
+            if (aMajor <= RhinoMath.ZeroTolerance || aMinor <= RhinoMath.ZeroTolerance)
                 return new LineCurve(state.MapPoint(p0), state.MapPoint(p1));
 
             Plane plane = new Plane(gc0, majorAxis, minorAxis);
@@ -114,7 +115,7 @@ namespace Corgi
             if (a == null) return b;
             if (b == null) return a;
             var list = new List<Curve> { a, b };
-            var joined = Curve.JoinCurves(list, 1.490116119385e-08);
+            var joined = Curve.JoinCurves(list, RhinoMath.SqrtEpsilon);
             if (joined != null && joined.Length > 0)
                 return joined[0];
             var pc = new PolyCurve();
