@@ -244,7 +244,7 @@ namespace Corgi
 						elevationValue = m5.Centroid.Z;
 						break;
 					case ObjectType.Extrusion:
-						AreaMassProperties m6 = AreaMassProperties.Compute((Surface)((Extrusion)(rhinoObjects[i].Geometry)));
+						AreaMassProperties m6 = AreaMassProperties.Compute((Extrusion)(rhinoObjects[i].Geometry));
 						value = m6.Area;
 						elevationValue = m6.Centroid.Z;
 						break;
@@ -459,7 +459,7 @@ namespace Corgi
 							value += m5.Area;
 							break;
 						case ObjectType.Extrusion:
-							AreaMassProperties m6 = AreaMassProperties.Compute((Surface)((Extrusion)(rhinoObjects[i].Geometry)));
+							AreaMassProperties m6 = AreaMassProperties.Compute((Extrusion)(rhinoObjects[i].Geometry));
 							value += m6.Area;
 							break;
 
@@ -569,7 +569,7 @@ namespace Corgi
 						elevationValue = m5.Centroid.Z;
 						break;
 					case ObjectType.Extrusion:
-						AreaMassProperties m6 = AreaMassProperties.Compute((Surface)((Extrusion)(rhinoObjects[i].Geometry)));
+						AreaMassProperties m6 = AreaMassProperties.Compute((Extrusion)(rhinoObjects[i].Geometry));
 						value = m6.Area;
 						elevationValue = m6.Centroid.Z;
 						break;
@@ -704,7 +704,7 @@ namespace Corgi
 						elevationValue = m5.Centroid.Z;
 						break;
 					case ObjectType.Extrusion:
-						AreaMassProperties m6 = AreaMassProperties.Compute((Surface)((Extrusion)(rhinoObjects[i].Geometry)));
+						AreaMassProperties m6 = AreaMassProperties.Compute((Extrusion)(rhinoObjects[i].Geometry));
 						value = m6.Area;
 						elevationValue = m6.Centroid.Z;
 						break;
@@ -839,7 +839,7 @@ namespace Corgi
 						elevationValue = m5.Centroid.Z;
 						break;
 					case ObjectType.Extrusion:
-						AreaMassProperties m6 = AreaMassProperties.Compute((Surface)((Extrusion)(rhinoObjects[i].Geometry)));
+						AreaMassProperties m6 = AreaMassProperties.Compute((Extrusion)(rhinoObjects[i].Geometry));
 						value = m6.Area;
 						elevationValue = m6.Centroid.Z;
 						break;
@@ -974,7 +974,7 @@ namespace Corgi
 						elevationValue = m5.Centroid.Z;
 						break;
 					case ObjectType.Extrusion:
-						AreaMassProperties m6 = AreaMassProperties.Compute((Surface)((Extrusion)(rhinoObjects[i].Geometry)));
+						AreaMassProperties m6 = AreaMassProperties.Compute((Extrusion)(rhinoObjects[i].Geometry));
 						value = m6.Area;
 						elevationValue = m6.Centroid.Z;
 						break;

@@ -99,7 +99,7 @@ namespace Corgi
                             double[] xyz = new double[3];
                             laz.get_coordinates(xyz); // the stored integers with the header's scale and offset
                             verts[i] = new Point3d(xyz[0], xyz[1], xyz[2]);
-                            int col = (int)((double)a.intensity / 65536.0 * 255.0);
+                            int col = (int)(a.intensity / 65536.0 * 255.0);
                             col = Math.Max(col, 0);
                             col = Math.Min(col, 255);
                             cols[i] = Color.FromArgb(col, col, col);

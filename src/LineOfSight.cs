@@ -175,9 +175,9 @@ namespace Corgi
                         catch { }
                     }
 
-                    double rrat = map((double)overlays, 0, viewpointlocations.Length, (double)coloring.R, 255);
-                    double grat = map((double)overlays, 0, viewpointlocations.Length, (double)coloring.G, 255);
-                    double brat = map((double)overlays, 0, viewpointlocations.Length, (double)coloring.B, 255);
+                    double rrat = map(overlays, 0, viewpointlocations.Length, coloring.R, 255);
+                    double grat = map(overlays, 0, viewpointlocations.Length, coloring.G, 255);
+                    double brat = map(overlays, 0, viewpointlocations.Length, coloring.B, 255);
                     rrat = Math.Max(0, Math.Min(255, rrat));
                     grat = Math.Max(0, Math.Min(255, grat));
                     brat = Math.Max(0, Math.Min(255, brat));
