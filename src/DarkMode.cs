@@ -20,9 +20,7 @@ namespace Corgi
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            var c = Color.FromArgb(20, 20, 20);
-
-            Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor = c;
+            Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor = Color.FromArgb(20, 20, 20);
             doc.Views.RedrawEnabled = true;
             doc.Views.Redraw();
 

@@ -52,8 +52,7 @@ namespace Corgi
 
                         Rhino.Geometry.Cylinder cylinder = new Rhino.Geometry.Cylinder(c, -height);
 
-                        var outb = Rhino.Geometry.Extrusion.CreateCylinderExtrusion(cylinder, true, true);
-                        doc.Objects.Replace(objRefs[i].ObjectId, outb);
+                        doc.Objects.Replace(objRefs[i].ObjectId, Rhino.Geometry.Extrusion.CreateCylinderExtrusion(cylinder, true, true));
                     }
                 }
             }

@@ -28,8 +28,7 @@ namespace Corgi
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            Color bac = Color.FromArgb(255, 255, 255);
-            Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor = bac;
+            Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor = Color.FromArgb(255, 255, 255);
             doc.Views.RedrawEnabled = true;
             doc.Views.Redraw();
 

@@ -614,8 +614,7 @@ namespace RhinoCommands
                 new Rhino.Geometry.Point3d(-x, y, 0.0),
                 new Rhino.Geometry.Point3d(-x, -y, 0.0),
             };
-            var pl = new Rhino.Geometry.Polyline(pts);
-            return pl;
+            return new Rhino.Geometry.Polyline(pts);
         }
 
         private Rhino.Geometry.Polyline Flange(double x, double y, double webDepth, double plateDepth)
@@ -638,8 +637,7 @@ namespace RhinoCommands
                 new Rhino.Geometry.Point3d(-x, -y+plateDepth, 0.0),
                 new Rhino.Geometry.Point3d(-x, -y, 0.0),
             };
-            var pl = new Rhino.Geometry.Polyline(pts);
-            return pl;
+            return new Rhino.Geometry.Polyline(pts);
         }
     }
 }
