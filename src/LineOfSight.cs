@@ -75,7 +75,7 @@ namespace Corgi
             Point3d[] viewpointlocations = new Point3d[viewpointsobjects.Length];
             Mesh[] analysisobjectmeshes = new Mesh[analysisobjects.Length];
             Mesh[] opaqueobjectmeshes = new Mesh[opaqueobjects.Length];
-            Mesh everythinggenus = new Mesh();
+            Mesh opaqueMesh = new Mesh();
 
             for (int dd = 0; dd < viewpointlocations.Length; dd++)
             {
@@ -101,24 +101,24 @@ namespace Corgi
             {
                 if (opaqueobjects[tt].Geometry().ObjectType == ObjectType.Mesh)
                 {
-                    Mesh mysh = opaqueobjects[tt].Mesh();
-                    if (mysh != null)
-                        everythinggenus.Append(mysh);
+                    Mesh mesh = opaqueobjects[tt].Mesh();
+                    if (mesh != null)
+                        opaqueMesh.Append(mesh);
                 }
 
                 else
                 {
-                    Brep mysh = opaqueobjects[tt].Brep();
-                    if (mysh == null)
+                    Brep brep = opaqueobjects[tt].Brep();
+                    if (brep == null)
                     {
                         RhinoApp.WriteLine("skipped opaque object that is not a brep or mesh");
                     }
                     else
                     {
-                        Mesh[] subobjs = Mesh.CreateFromBrep(mysh, MeshingParameters.FastRenderMesh);
+                        Mesh[] subobjs = Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);
                         for (int hh = 0; subobjs != null && hh < subobjs.Length; hh++)
                         {
-                            everythinggenus.Append(subobjs[hh]);
+                            opaqueMesh.Append(subobjs[hh]);
                         }
                     } 
                 }
@@ -140,7 +140,7 @@ namespace Corgi
                 if (analysisobjectmeshes[i] == null)
                     continue;
                 Point3d[] analysisob = analysisobjectmeshes[i].Vertices.ToPoint3dArray();
-                Color[] rgberside = new Color[analysisob.Length];
+                Color[] vertexColors = new Color[analysisob.Length];
                 double rrr = rr / analysisob.Length;
 
                 for (int j = 0; j < analysisob.Length; j++)
@@ -149,12 +149,12 @@ namespace Corgi
                     if (diffsum / 10 < percentfactor)
                     {
                         percentfactor--;
-                        string coolio = "";
+                        string progressDots = "";
                         for (int wwww = 0; wwww < percentfactor; wwww++)
                         {
-                            coolio = coolio + ".";
+                            progressDots = progressDots + ".";
                         }
-                        RhinoApp.WriteLine(coolio);
+                        RhinoApp.WriteLine(progressDots);
                     }
 
                     int overlays = 0;
@@ -166,7 +166,7 @@ namespace Corgi
                         try
                         {
                             Line line = new Line(lc.PointAtStart, lc.PointAtEnd);
-                            Intersection.MeshLine(everythinggenus, line, out faceids);
+                            Intersection.MeshLine(opaqueMesh, line, out faceids);
                             if (faceids.Length != 0)
                             {
                                 overlays++;
@@ -182,11 +182,11 @@ namespace Corgi
                     grat = Math.Max(0, Math.Min(255, grat));
                     brat = Math.Max(0, Math.Min(255, brat));
 
-                    rgberside[j] = Color.FromArgb((int)rrat, (int)grat, (int)brat);
+                    vertexColors[j] = Color.FromArgb((int)rrat, (int)grat, (int)brat);
                 }
 
                 analysisobjectmeshes[i].VertexColors.CreateMonotoneMesh(Color.FromArgb(0));
-                analysisobjectmeshes[i].VertexColors.SetColors(rgberside);
+                analysisobjectmeshes[i].VertexColors.SetColors(vertexColors);
                 doc.Objects.Replace(analysisobjects[i], analysisobjectmeshes[i]);
             }
 
