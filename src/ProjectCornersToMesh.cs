@@ -27,14 +27,14 @@ namespace Corgi
 
             if (rc == Result.Cancel) return Result.Cancel;
 
-            ObjRef[] srfs;
-            rc = RhinoGet.GetMultipleObjects("select reference mesh", false, ObjectType.Mesh, out srfs);
+            ObjRef[] meshRefs;
+            rc = RhinoGet.GetMultipleObjects("select reference mesh", false, ObjectType.Mesh, out meshRefs);
             if (rc == Result.Cancel) return Result.Cancel;
 
             doc.Views.RedrawEnabled = false;
             List<Mesh> meshes = new List<Mesh>();
-            for (int i = 0; i < srfs.Length; i++)
-                meshes.Add(srfs[i].Mesh());
+            for (int i = 0; i < meshRefs.Length; i++)
+                meshes.Add(meshRefs[i].Mesh());
 
                 Vector3d dir = new Vector3d(Vector3d.ZAxis);
 
