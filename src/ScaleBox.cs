@@ -264,9 +264,9 @@ namespace Corgi
             }
 
             //Draw yellow box for the selected area
-            Box red = new Box(_box);
-            red.Transform(scaleTransform);
-            e.Display.DrawBox(red, Color.Yellow);
+            Box scaledBox = new Box(_box);
+            scaledBox.Transform(scaleTransform);
+            e.Display.DrawBox(scaledBox, Color.Yellow);
 
             foreach (var box in Boxes)
             {
