@@ -49,9 +49,9 @@ namespace Corgi
                 Line topline = new Line(new Point3d(midpoint.X, midpoint.Y, -1), new Point3d(midpoint.X, midpoint.Y, 1));
 
                 double param;
-                var gg = Rhino.Geometry.Intersect.Intersection.LinePlane(topline, cplaney, out param);
+                var intersects = Rhino.Geometry.Intersect.Intersection.LinePlane(topline, cplaney, out param);
 
-                if (!gg)
+                if (!intersects)
                 {
                     RhinoApp.WriteLine("object skipped: direction parallel to cplane");
                     continue;
