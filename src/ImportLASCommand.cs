@@ -85,14 +85,14 @@ namespace Corgi
                         laszip laz = new();
                         bool isCompressed = false;
                         laz.open_reader(path, out isCompressed);
-                        long temp = 0;
-                        laz.get_number_of_point(ref temp);
-                        pointCount = (UInt64)temp;
+                        long count = 0;
+                        laz.get_number_of_point(ref count);
+                        pointCount = (UInt64)count;
                         RhinoApp.WriteLine("pointCount = " + pointCount);
-                        verts = new Point3d[temp];
-                        cols = new Color[temp];
-                        classes = new int[temp];
-                        for (int i = 0; i < temp; i++)
+                        verts = new Point3d[count];
+                        cols = new Color[count];
+                        classes = new int[count];
+                        for (int i = 0; i < count; i++)
                         {
                             laz.read_point();
                             laszip_point a = laz.point;
@@ -261,9 +261,9 @@ namespace Corgi
             return Result.Success;
         }
 
-        private string getClassification(int hash)
+        private string getClassification(int classification)
         {
-            switch (hash)
+            switch (classification)
             {
                 case 0:
                     return "Never classified";
