@@ -62,14 +62,14 @@ namespace Corgi
             List<Brep> baseb = new List<Brep>();
             for (int i = 0; i < mvat.Length; i++)
             {
-                Brep ballow = mvat[i].Geometry() as Brep;
-                if (ballow == null)
+                Brep baseBrep = mvat[i].Geometry() as Brep;
+                if (baseBrep == null)
                 {
                     RhinoApp.WriteLine("skipped non-surface base object");
                 }
 
                 else
-                    baseb.Add(ballow);
+                    baseb.Add(baseBrep);
             }
 
             for (int i = 0; i < mvin.Length; i++)
@@ -81,11 +81,11 @@ namespace Corgi
                 List<Point3d> projector = new List<Point3d>();
                 projector.Add(midpoint);
 
-                Point3d[] resul = Rhino.Geometry.Intersect.Intersection.ProjectPointsToBreps(baseb, projector, Vector3d.ZAxis, doc.ModelAbsoluteTolerance);
+                Point3d[] projected = Rhino.Geometry.Intersect.Intersection.ProjectPointsToBreps(baseb, projector, Vector3d.ZAxis, doc.ModelAbsoluteTolerance);
                                 
-                if (resul.Length != 0)
+                if (projected.Length != 0)
                 {
-                    Transform xfo = Transform.Translation(resul[0] - midpoint);
+                    Transform xfo = Transform.Translation(projected[0] - midpoint);
                     doc.Objects.Transform(mvin[i].ObjectId, xfo, true);
                 }
 
