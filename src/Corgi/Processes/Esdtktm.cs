@@ -15,7 +15,6 @@ using Eto.Drawing;
 
 using static System.Math;
 using static Rhino.RhinoMath;
-using static Corgi.Essentials;
 
 namespace Corgi
 {
