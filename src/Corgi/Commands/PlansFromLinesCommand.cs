@@ -166,13 +166,13 @@ namespace Corgi
 
             Rhino.Display.RhinoPageView[] pageViews = doc.Views.GetPageViews();
             String zHeight = string.Format("{0:0.000}", sectionLine.FromZ);
-            string s1 = string.Format("Plan " + zHeight, System.Array.Empty<object>());
-            Rhino.Display.RhinoPageView rhinoPageView = doc.Views.AddPageView(s1, viewScaleX, viewScaleY);
+            string planName = string.Format("Plan " + zHeight, System.Array.Empty<object>());
+            Rhino.Display.RhinoPageView rhinoPageView = doc.Views.AddPageView(planName, viewScaleX, viewScaleY);
             if (rhinoPageView != null)
             {
                 Point2d cPlPt = new Point2d(0.0, viewScaleY);
                 Point2d cNrPt = new Point2d(viewScaleX, 0.0);
-                DetailViewObject detail = rhinoPageView.AddDetailView(s1, cPlPt, cNrPt, Rhino.Display.DefinedViewportProjection.Top);
+                DetailViewObject detail = rhinoPageView.AddDetailView(planName, cPlPt, cNrPt, Rhino.Display.DefinedViewportProjection.Top);
 
                 if (detail != null)
                 {
@@ -203,7 +203,7 @@ namespace Corgi
                     ObjectAttributes attr0 = new ObjectAttributes();
                     attr0.Visible = false;
                     attr0.LayerIndex = cutLineIndex;
-                    attr0.Name = s1;
+                    attr0.Name = planName;
 
                     Plane plane0 = new Plane(cPlane.PointAt(0, 0, offset), cPlane.PointAt(-1, 0, offset), cPlane.PointAt(0, 1, offset));
                     Guid nearClipping = doc.Objects.AddClippingPlane(plane0, 1, 1, viewport, attr0);
@@ -211,7 +211,7 @@ namespace Corgi
                     ObjectAttributes attr1 = new ObjectAttributes();
                     attr1.Visible = false;
                     attr1.LayerIndex = farClippingIndex;
-                    attr1.Name = s1;
+                    attr1.Name = planName;
 
                     Plane planeFar = new Plane(cPlane.PointAt(0, 0, -farOffset), cPlane.PointAt(1, 0, -farOffset), cPlane.PointAt(0, 1, -farOffset));
                     Guid farClipping = doc.Objects.AddClippingPlane(planeFar, farOffset * 0.5, farOffset * 0.5, viewport, attr1);
