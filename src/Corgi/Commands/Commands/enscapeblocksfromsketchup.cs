@@ -67,13 +67,13 @@ namespace RhinoCommands
 							for (int k = 0; k < objs.Length; k++)
 							{
 								var brep = objs[k].Geometry as Brep;
-								Mesh[] breps = brep != null ? Rhino.Geometry.Mesh.CreateFromBrep(brep, meshingParams) : objs[k].Geometry is Mesh om ? new[] { om } : null;
-								if (breps == null)
+								Mesh[] meshes = brep != null ? Rhino.Geometry.Mesh.CreateFromBrep(brep, meshingParams) : objs[k].Geometry is Mesh om ? new[] { om } : null;
+								if (meshes == null)
 								{
 									success = false; // a member that is neither a brep nor a mesh, or cannot be meshed
 									break;
 								}
-								foreach (Mesh m in breps)
+								foreach (Mesh m in meshes)
 									mesh.Append(m);
 							}
 						}
