@@ -27,8 +27,8 @@ namespace Corgi
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             RhinoApp.WriteLine("select OSM file");
-            OpenFileDialog filePath = new OpenFileDialog();
-            bool fileIsPicked = filePath.ShowOpenDialog();
+            OpenFileDialog fileDialog = new OpenFileDialog();
+            bool fileIsPicked = fileDialog.ShowOpenDialog();
             XmlDocument osmXmlDocument = new XmlDocument();
             List<string> elevationList = new List<string>();
 
@@ -40,7 +40,7 @@ namespace Corgi
             string filepath;
             if (fileIsPicked)
             {
-                filepath = filePath.FileName;
+                filepath = fileDialog.FileName;
             }
             else
             {
