@@ -106,8 +106,8 @@ namespace Corgi
                         string key = node.Attributes["ref"].Value;
                         if (nodeDict.ContainsKey(key))
                         {
-                            List<double> nodeThing = nodeDict[key];
-                            Point3d tempPoint = new Point3d(nodeThing[1], nodeThing[0], 0);
+                            List<double> nodeLatLon = nodeDict[key];
+                            Point3d tempPoint = new Point3d(nodeLatLon[1], nodeLatLon[0], 0);
                             Point3d rotatedPoint = earthToModel * tempPoint;
 
                             roadPoints.Add(rotatedPoint);
@@ -140,8 +140,8 @@ namespace Corgi
                                 string key = node.Attributes["ref"].Value;
                                 if (nodeDict.ContainsKey(key))
                                 {
-                                    List<double> nodeThing = nodeDict[key];
-                                    Point3d tempPoint = new Point3d(nodeThing[1], nodeThing[0], 0);
+                                    List<double> nodeLatLon = nodeDict[key];
+                                    Point3d tempPoint = new Point3d(nodeLatLon[1], nodeLatLon[0], 0);
                                     Point3d rotatedPoint = earthToModel * tempPoint;
 
                                     buildingPoints.Add(rotatedPoint);
@@ -175,8 +175,8 @@ namespace Corgi
                                 string key = node.Attributes["ref"].Value;
                                 if (nodeDict.ContainsKey(key))
                                 {
-                                    List<double> nodeThing = nodeDict[key];
-                                    Point3d tempPoint = new Point3d(nodeThing[1], nodeThing[0], 0);
+                                    List<double> nodeLatLon = nodeDict[key];
+                                    Point3d tempPoint = new Point3d(nodeLatLon[1], nodeLatLon[0], 0);
                                     Point3d rotatedPoint = earthToModel * tempPoint;
 
                                     airportPoints.Add(rotatedPoint);
