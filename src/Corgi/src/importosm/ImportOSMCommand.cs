@@ -511,11 +511,11 @@ namespace Corgi
                     }
                 }
 
-                int queued = pendingWork.Count, active2 = activeDownloads.Count;
-                int totalWork = tilesProcessed + tilesFailed + queued + active2;
+                int queued = pendingWork.Count, activeCount = activeDownloads.Count;
+                int totalWork = tilesProcessed + tilesFailed + queued + activeCount;
                 int percent = totalWork > 0 ? (int)(100L * (tilesProcessed + tilesFailed) / totalWork) : 100;
                 Rhino.UI.StatusBar.UpdateProgressMeter("ImportOSM: tiles " + tilesProcessed
-                    + " complete, " + queued + " queued, " + active2 + " active", percent, true);
+                    + " complete, " + queued + " queued, " + activeCount + " active", percent, true);
                 RhinoApp.Wait();
                 if (!completedDownload && activeDownloads.Count == 0 && pendingWork.Count > 0)
                     Thread.Sleep(250);
