@@ -40,9 +40,9 @@ namespace Corgi
       if (rc != GetResult.Object)
         return Result.Cancel;
 
-      RhinoObject pipeline = go.Object(0).Object();
+      RhinoObject curveObject = go.Object(0).Object();
       Curve cv;
-      cv = (Curve)pipeline.Geometry;
+      cv = (Curve)curveObject.Geometry;
       double height;
       height =   cv.PointAtEnd.Z - cv.PointAtStart.Z;
       double run;
