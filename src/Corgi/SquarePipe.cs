@@ -117,8 +117,8 @@ namespace Corgi
             var xform3 = Transform.PlaneToPlane(Plane.WorldXY, plane);
 
             profile.Transform(xform3);
-            var mesh_box = Extrusion.Create(profile, nrbCurves[i].GetLength(), true);
-            doc.Objects.AddExtrusion(mesh_box, objAttr);
+            var extrusion = Extrusion.Create(profile, nrbCurves[i].GetLength(), true);
+            doc.Objects.AddExtrusion(extrusion, objAttr);
 
           }
           else
