@@ -34,7 +34,7 @@ namespace Corgi
             //add a marker point so that the pasted objects can be found by serial number
             var nextSerialNumber = RhinoObject.NextRuntimeSerialNumber;
             var originPoint = doc.Objects.AddPoint(Point3d.Origin);
-            var pointDuplicate = doc.Objects.Find(nextSerialNumber);
+            var markerPoint = doc.Objects.Find(nextSerialNumber);
 
             RhinoApp.RunScript("_Paste", true);
 
@@ -42,7 +42,7 @@ namespace Corgi
             {
                 //Successful completion is not the only way to stop this command, but it is the only time where we need to change behavior
                 RhinoApp.WriteLine("last command result error");
-                doc.Objects.Delete(pointDuplicate);
+                doc.Objects.Delete(markerPoint);
                 return Result.Nothing;
             }
 
@@ -74,7 +74,7 @@ namespace Corgi
                 Guid objRef = doc.Objects.Transform(pastedGeometry[i], CPlaneToCPlane, true);
             }
 
-            doc.Objects.Delete(pointDuplicate);
+            doc.Objects.Delete(markerPoint);
 
             RhinoApp.RunScript("_Move 0,0,0 ", true);
 
