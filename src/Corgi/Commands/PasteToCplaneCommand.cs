@@ -66,9 +66,9 @@ namespace Corgi
             RhinoViewport viewport = view.ActiveViewport;
             Transform screenToWorld = viewport.GetTransform(CoordinateSystem.Screen, CoordinateSystem.World);
             var cplane = view.MainViewport.ConstructionPlane();
-            Plane cplaneCopy = new Plane(origin, boundingBoxPoints[1], boundingBoxPoints[3]);
+            Plane pastedPlane = new Plane(origin, boundingBoxPoints[1], boundingBoxPoints[3]);
 
-            Transform CPlaneToCPlane = Transform.PlaneToPlane(cplaneCopy, cplane);
+            Transform CPlaneToCPlane = Transform.PlaneToPlane(pastedPlane, cplane);
             for (int i = 0; i < pastedGeometry.Length; i++)
             {
                 Guid objRef = doc.Objects.Transform(pastedGeometry[i], CPlaneToCPlane, true);
