@@ -624,8 +624,7 @@ namespace Corgi
       int solidPatternIndex = state.Doc.HatchPatterns.Find("Solid", true);
       if (solidPatternIndex < 0) solidPatternIndex = 0;
 
-      var loopArray = validLoops.ToArray();
-      var hatches = Hatch.Create(loopArray, solidPatternIndex, 0.0, 1.0);
+      var hatches = Hatch.Create(validLoops.ToArray(), solidPatternIndex, 0.0, 1.0);
       if (hatches is null || hatches.Length == 0) return;
 
       var attr = (sourceAttr != null) ? sourceAttr.Duplicate() : new ObjectAttributes { LayerIndex = state.LayerIndex };
@@ -642,8 +641,7 @@ namespace Corgi
 
       for (int i = 0; i < hatches.Length; i++)
       {
-        var h = hatches[i];
-        var hid = state.Doc.Objects.AddHatch(h, attr);
+        var hid = state.Doc.Objects.AddHatch(hatches[i], attr);
         if (hid != Guid.Empty)
         {
           added++;
