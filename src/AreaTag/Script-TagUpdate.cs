@@ -53,7 +53,7 @@ namespace RhinoCommands
             var annot = go.Object(i);
 
             if (annot.Object() is not TextObject) continue;
-            if (((RhinoObject)annot.Object()).Geometry is not TextEntity tag) continue;
+            if (annot.Object().Geometry is not TextEntity tag) continue;
 
             if (!Guid.TryParse(hatchIDString, out Guid hatchID))
             {

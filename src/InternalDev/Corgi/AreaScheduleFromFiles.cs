@@ -246,7 +246,7 @@ namespace Corgi
                             break;
 
                         case ObjectType.Extrusion: //1073741824
-                            var extruMP = AreaMassProperties.Compute((Surface)(Extrusion)rhobjs[i].Geometry);
+                            var extruMP = AreaMassProperties.Compute((Extrusion)rhobjs[i].Geometry);
                             if (extruMP == null) break;
                             hatchArea = extruMP.Area * scale * scale;
                             objCen = extruMP.Centroid.Z * scale;
