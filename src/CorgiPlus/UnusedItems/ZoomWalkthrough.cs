@@ -22,13 +22,13 @@ namespace RhinoCommands
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var vp = RhinoDoc.ActiveDoc.Views.ActiveView.MainViewport;
-            var loc = vp.CameraTarget;
-            var target = vp.CameraLocation;
-            var dir = loc - target;
+            var target = vp.CameraTarget;
+            var loc = vp.CameraLocation;
+            var dir = target - loc;
 
             dir.Unitize();
             dir *= 20;
-            vp.SetCameraTarget(target + dir, true);
+            vp.SetCameraTarget(loc + dir, true);
 
             return Result.Success;
         }
