@@ -81,17 +81,17 @@ namespace Corgi
                 for (int i = 0; i < groupOnePointsLoc.Length; i++)
                 {
                     double minDist = double.MaxValue;
-                    int maxindex = 0;
+                    int nearestIndex = 0;
                     for (int j = 0; j < groupTwoPointsLoc.Length; j++)
                     {
                         double dist = groupOnePointsLoc[i].DistanceToSquared(groupTwoPointsLoc[j]);
                         if (dist < minDist)
                         {
                             minDist = dist;
-                            maxindex = j;
+                            nearestIndex = j;
                         }
                     }
-                    Line line = new Line(groupOnePointsLoc[i], groupTwoPointsLoc[maxindex]);
+                    Line line = new Line(groupOnePointsLoc[i], groupTwoPointsLoc[nearestIndex]);
                     allLines.Add(line);
                 }
             }
@@ -100,17 +100,17 @@ namespace Corgi
                 for (int i = 0; i < groupTwoPointsLoc.Length; i++)
                 {
                     double minDist = double.MaxValue;
-                    int maxindex = 0;
+                    int nearestIndex = 0;
                     for (int j = 0; j < groupOnePointsLoc.Length; j++)
                     {
                         double dist = groupTwoPointsLoc[i].DistanceToSquared(groupOnePointsLoc[j]);
                         if (dist < minDist)
                         {
                             minDist = dist;
-                            maxindex = j;
+                            nearestIndex = j;
                         }
                     }
-                    Line line = new Line(groupOnePointsLoc[maxindex], groupTwoPointsLoc[i]);
+                    Line line = new Line(groupOnePointsLoc[nearestIndex], groupTwoPointsLoc[i]);
                     allLines.Add(line);
                 }
             }
