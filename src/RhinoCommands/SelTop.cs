@@ -49,15 +49,15 @@ namespace RhinoCommands
                 attibs = rh_object.Attributes;
                 var brep = (Brep)rh_object.Geometry;
 
-                var arealist = 0.0;
+                var maxArea = 0.0;
                 BrepFace bface = null;
                 for (int j = 0;j<brep.Faces.Count;j++)
                 {
                     var face = brep.Faces[j];
                     var area = AreaMassProperties.Compute(brep.Faces[j]).Area;
-                    if (area>arealist)
+                    if (area>maxArea)
                     {
-                        arealist = area;
+                        maxArea = area;
                         bface = face;
                     }
                     
