@@ -26,7 +26,7 @@ namespace RhinoCommands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            OptionToggle keepOption = new OptionToggle(true, "Keep", "Delete");
+            OptionToggle deleteOption = new OptionToggle(true, "Keep", "Delete");
             GetObject go = new GetObject();
             go.SetCommandPrompt("select top surfaces");
             go.GeometryFilter = ObjectType.Brep;
@@ -34,7 +34,7 @@ namespace RhinoCommands
             go.SubObjectSelect = false;
             go.EnableClearObjectsOnEntry(false);
             go.DeselectAllBeforePostSelect = false;
-            go.AddOptionToggle("DeleteInputSurfaces", ref keepOption);
+            go.AddOptionToggle("DeleteInputSurfaces", ref deleteOption);
             go.SetCommandPrompt("Select Surfaces");
             while (go.GetMultiple(1, 0) == GetResult.Option) { }
             if (go.CommandResult() != Result.Success)
@@ -67,7 +67,7 @@ namespace RhinoCommands
 
                 doc.Objects.AddBrep(DeBrep, attibs);
 
-                if (keepOption.CurrentValue)
+                if (deleteOption.CurrentValue)
                 {
                     doc.Objects.Delete(rh_object, true);
                 }
