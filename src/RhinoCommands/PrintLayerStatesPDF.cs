@@ -88,7 +88,7 @@ namespace RhinoCommands
             }
             StatusBar.ShowProgressMeter(0, pageViews.Length * namedLayerStateTable.Count, str, true, true);
 
-            var temp = 0;
+            var progress = 0;
 
             var filePdf = FilePdf.Create();
             var restoreLayerProps = RestoreLayerProperties.All;
@@ -118,8 +118,8 @@ namespace RhinoCommands
                     viewCapture.FooterText = dlg.FileName + "-layout " + pageView.PageName + "-layerState " + layerState + ".pdf";
                     filePdf.AddPage(viewCapture);
 
-                    temp++;
-                    StatusBar.UpdateProgressMeter(temp, true);
+                    progress++;
+                    StatusBar.UpdateProgressMeter(progress, true);
                 }
             }
 

@@ -91,7 +91,7 @@ namespace RhinoCommands
             }
             StatusBar.ShowProgressMeter(0, pageViews.Length * namedLayerStateTable.Count, str, true, true);
 
-            var temp = 0;
+            var progress = 0;
 
             var restoreLayerProps = RestoreLayerProperties.All;
 
@@ -135,8 +135,8 @@ namespace RhinoCommands
                         bitmap.Save(Path.Combine(saveDir, filename), ImageFormat.Png);
                     }
 
-                    temp++;
-                    StatusBar.UpdateProgressMeter(temp, true);
+                    progress++;
+                    StatusBar.UpdateProgressMeter(progress, true);
                 }
             }
             if (escapeKey)
