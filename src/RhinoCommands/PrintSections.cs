@@ -119,8 +119,8 @@ namespace RhinoCommands
                         for (var j = 0; j < clippings.Length; j++)
                         {
                             var layerIndex = clippings[j].Attributes.LayerIndex;
-                            var guids = doc.Layers.FindIndex(layerIndex).Id;
-                            if (guidToRemove == guids)
+                            var layerId = doc.Layers.FindIndex(layerIndex).Id;
+                            if (guidToRemove == layerId)
                             {
                                 clist.Add(clippings[j].Id);
                                 clippings[j].RemoveClipViewport(pageView.ActiveViewport, true);
