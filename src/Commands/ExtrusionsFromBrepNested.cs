@@ -171,8 +171,7 @@ namespace Corgi
 
             List<Rhino.Geometry.BrepFace> faces = brep.Faces.OrderBy(face =>
             {
-                int count = face.OuterLoop.Trims.Count;
-                return count;
+                return face.OuterLoop.Trims.Count;
             }).ToList();
 
             int count2 = 0;
