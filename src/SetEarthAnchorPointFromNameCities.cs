@@ -3,7 +3,7 @@ namespace Corgi
     public partial class SetEarthAnchorPointFromNameCommand
     {
         /// <summary>Cities the command knows: name, latitude, longitude (invariant culture, degrees), country, airport code.</summary>
-        static string[,] ce()
+        static string[,] cities()
         {
             return new string[,]
             {

@@ -36,7 +36,7 @@ namespace Corgi
             if (gsName.CommandResult() != Result.Success || String.IsNullOrEmpty(sName)) return Result.Cancel;
 
             // reading cities
-            string[,] csCities = ce();
+            string[,] csCities = cities();
             int rowCount = csCities.Length / 5;
             for (int row = 0; row < rowCount; row++)
             {
