@@ -89,7 +89,7 @@ namespace Corgi
                         {
 
                             brep.Surfaces[0].ClosestPoint(close[k], out double u, out double v);
-                            Point3d p = new Point3d((u - minU) / (double)(maxU - minU), (v - minV) / (double)(maxV - minV), 0.0);//mapped u lerp to 0-1
+                            Point3d p = new Point3d((u - minU) / (maxU - minU), (v - minV) / (maxV - minV), 0.0);//mapped u lerp to 0-1
                             Color4f color = te.GetColor(p, normal, normal);
                             System.Drawing.Color c = color.AsSystemColor();
                             pc[id[k]].Color = color.AsSystemColor();

@@ -92,7 +92,7 @@ namespace ZBuffer
 
             img = new ImageView
             {
-                Size = new Size(Width, (int)height),
+                Size = new Size(Width, height),
                 Image = editedBitmap
             };
 
