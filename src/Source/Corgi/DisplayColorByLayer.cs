@@ -60,8 +60,7 @@ namespace Corgi
             if(obj.ObjectType == ObjectType.InstanceReference)
             {
                 var instRef = obj.Geometry as Rhino.Geometry.InstanceReferenceGeometry;
-                var _id = instRef.ParentIdefId;
-                var instDef = doc.InstanceDefinitions.FindId(_id);
+                var instDef = doc.InstanceDefinitions.FindId(instRef.ParentIdefId);
                 var instObjs = instDef.GetObjects();
                 for (int i = 0; i < instObjs.Length; i++)
                 {
