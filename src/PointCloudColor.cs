@@ -49,7 +49,7 @@ namespace Corgi
             for (int j = 0; j < pointCloudsGetSurf.ObjectCount; j++)
             {
                 RhinoObject obj1 = pointCloudsGetSurf.Object(j).Object();
-                Guid gh1 = pointCloudsGetSurf.Object(j).ObjectId;
+                Guid pcId = pointCloudsGetSurf.Object(j).ObjectId;
                 PointCloud pc = (PointCloud)obj1.Geometry;
                 for (int i = 0; i < imagesGetSurf.ObjectCount; i++)
                 {
@@ -97,7 +97,7 @@ namespace Corgi
                         te.Dispose();
                     }
                 }
-                doc.Objects.Replace(gh1, pc);
+                doc.Objects.Replace(pcId, pc);
             }
 
             return Result.Success;

@@ -35,7 +35,7 @@ namespace Corgi
             if (pcGet != GetResult.Object) return Result.Cancel; //User cancelled Command.
 
             RhinoObject obj1 = getPC.Object(0).Object();
-            Guid gh1 = getPC.Object(0).ObjectId;
+            Guid pcId = getPC.Object(0).ObjectId;
             PointCloud pc = (PointCloud)obj1.Geometry;
 
             GetObject getBRep = new GetObject();
@@ -86,7 +86,7 @@ namespace Corgi
 
 
 
-            RhinoDoc.ActiveDoc.Objects.Replace(gh1, newPC);
+            RhinoDoc.ActiveDoc.Objects.Replace(pcId, newPC);
             RhinoApp.WriteLine("clipped " + (points.Length - insidePointsTemp.Count).ToString() + " points");
 
             return Result.Success;
