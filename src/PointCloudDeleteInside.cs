@@ -58,8 +58,8 @@ namespace Corgi
             bool hasColor = pc.ContainsColors;
             Point3d[] points = pc.GetPoints();
             System.Drawing.Color[] colors = pc.GetColors();
-            List<Point3d> insidePointsTemp = new List<Point3d>();
-            List<System.Drawing.Color> insideColorsTemp = new List<System.Drawing.Color>();
+            List<Point3d> outsidePointsTemp = new List<Point3d>();
+            List<System.Drawing.Color> outsideColorsTemp = new List<System.Drawing.Color>();
             double toll = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
             bool walls = true;
             List<int> indexesToRemove = new List<int>();
@@ -68,18 +68,18 @@ namespace Corgi
             {
                 if (!brep.IsPointInside(points[i], toll, walls))
                 {
-                    insidePointsTemp.Add(points[i]);
-                    if (hasColor) insideColorsTemp.Add(colors[i]);
+                    outsidePointsTemp.Add(points[i]);
+                    if (hasColor) outsideColorsTemp.Add(colors[i]);
                 }
             }
 
-            PointCloud newPC = new PointCloud(insidePointsTemp);
+            PointCloud newPC = new PointCloud(outsidePointsTemp);
 
             if (hasColor)
             {
                 for (int i = 0; i < newPC.Count; i++)
                 {
-                    newPC[i].Color = insideColorsTemp[i];
+                    newPC[i].Color = outsideColorsTemp[i];
                 }
 
             }
@@ -87,7 +87,7 @@ namespace Corgi
 
 
             RhinoDoc.ActiveDoc.Objects.Replace(pcId, newPC);
-            RhinoApp.WriteLine("clipped " + (points.Length - insidePointsTemp.Count).ToString() + " points");
+            RhinoApp.WriteLine("clipped " + (points.Length - outsidePointsTemp.Count).ToString() + " points");
 
             return Result.Success;
         }
