@@ -55,8 +55,8 @@ namespace Corgi
                 {
                     RhinoObject obj = imagesGetSurf.Object(i).Object();
                     Brep brep = (Brep)obj.Geometry;
-                    Material change = obj.GetMaterial(true);
-                    RenderMaterial basicMaterial = RenderMaterial.CreateBasicMaterial(change, doc);
+                    Material material = obj.GetMaterial(true);
+                    RenderMaterial basicMaterial = RenderMaterial.CreateBasicMaterial(material, doc);
                     if (basicMaterial == null)
                     {
                         RhinoApp.WriteLine("no render material");
