@@ -113,7 +113,7 @@ namespace Corgi
             double nearOffset = 0.0;
             nearOffset = 1.2 * scaleFactorUnit;
             double scaleFactorPage = RhinoMath.UnitScale(UnitSystem.Inches, doc.PageUnitSystem);
-            double midRes = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.PageUnitSystem);
+            double scaleFactorPageMm = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.PageUnitSystem);
             double ANSIc1 = 17 * scaleFactorPage;
             double ANSIc2 = 11 * scaleFactorPage;
             //Layout Setup
@@ -151,7 +151,7 @@ namespace Corgi
                     break;
             }
 
-            if (ISO) { ANSIc1 = 420 * midRes; ANSIc2 = 297 * midRes; }
+            if (ISO) { ANSIc1 = 420 * scaleFactorPageMm; ANSIc2 = 297 * scaleFactorPageMm; }
 
 
             RhinoPageView[] allViews = doc.Views.GetPageViews();
