@@ -59,7 +59,7 @@ namespace Corgi
             Curve[] curves = new Curve[go.ObjectCount];
             Plane[] planes = new Plane[go.ObjectCount];
             Rectangle3d[] rects = new Rectangle3d[go.ObjectCount];
-            List<int> count = new List<int>();
+            List<int> indices = new List<int>();
             for (int i = 0; i < curves.Length; i++)
             {
                 curves[i] = go.Object(i).Curve();
@@ -74,17 +74,17 @@ namespace Corgi
                 rects[i] = new Rectangle3d(planes[i], boundingsBox.X, boundingsBox.Y);
                 Point3d center = rects[i].Center;
                 planes[i].Origin = center;
-                count.Add(i);
+                indices.Add(i);
             }
             // orders the planes by height from lowest to highest
-            count.Sort((a, b) =>
+            indices.Sort((a, b) =>
             {
                 double heightC1 = planes[a].Origin.Z;
                 return heightC1.CompareTo(planes[b].Origin.Z);
             });
-            for (int i = 0; i < count.Count; i++)
+            for (int i = 0; i < indices.Count; i++)
             {
-                AddPlan(doc, planes[count[i]], scale, rects[count[i]], farOffset, cutLineIndex, farClippingIndex);
+                AddPlan(doc, planes[indices[i]], scale, rects[indices[i]], farOffset, cutLineIndex, farClippingIndex);
             }
             doc.EndUndoRecord(sn);
             return Result.Success;
