@@ -240,9 +240,9 @@ namespace Corgi
                     }
                     if (farClippingIndex >= 0)
                     {
-                        Layer secEmu = doc.Layers.FindIndex(farClippingIndex);
+                        Layer secFar = doc.Layers.FindIndex(farClippingIndex);
                         // set the far clipping plane visibility off for this viewport
-                        secEmu.SetPerViewportVisible(detail1.Id, false);
+                        secFar.SetPerViewportVisible(detail1.Id, false);
                     }
 
                     // sets the user strings for section cut planes
