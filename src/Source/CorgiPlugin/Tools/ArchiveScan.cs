@@ -40,7 +40,7 @@ sealed class ArchiveScan
 
       var chunkEnd = checked((long)reader.CurrentPosition);
       scan.AddTopLevel(typeCode, chunkEnd - chunkStart);
-      if (typeCode == 0x00007FFF)
+      if (typeCode == SyncHash.TCODE_ENDOFFILE)
         break;
       if (chunkEnd <= chunkStart)
         throw new InvalidDataException("The archive reader did not advance at byte " + chunkStart + ".");
@@ -63,18 +63,18 @@ sealed class ArchiveScan
       var end = checked((long)reader.CurrentPosition);
       AddRecord(typeCode, end - start);
 
-      if (tableType == 0x10000017)
+      if (tableType == SyncHash.TCODE_USER_TABLE)
       {
-        if (typeCode == 0x20008080)
+        if (typeCode == SyncHash.TCODE_USER_TABLE_UUID)
           pendingLibraryStart = start;
-        else if (typeCode == 0x20000081)
+        else if (typeCode == SyncHash.TCODE_USER_RECORD)
         {
           PlugInRecordSizes.Add(end - (pendingLibraryStart >= 0 ? pendingLibraryStart : start));
           pendingLibraryStart = -1;
         }
       }
 
-      if (typeCode == 0xFFFFFFFF)
+      if (typeCode == SyncHash.TCODE_ENDOFTABLE)
         break;
       if (end <= start)
         throw new InvalidDataException("The nested archive reader did not advance at byte " + start + ".");
@@ -109,44 +109,44 @@ sealed class ArchiveScan
 
   static readonly HashSet<uint> RecordTables = new()
   {
-    0x10000016, // image table
-    0x10000010, // rendering material/table
-    0x10000011, // layer table
-    0x10000012, // light table
-    0x10000013, // object table
-    0x10000018, // group table
-    0x10000019, // font table
-    0x10000020, // dimension style table
-    0x10000021, // block definition table
-    0x10000022, // hatch pattern table
-    0x10000023, // linetype table
-    0x10000025, // texture mapping table
-    0x10000026, // history record table
-    0x10000017  // render content / plug-in data
+    SyncHash.TCODE_BITMAP_TABLE, // image table
+    SyncHash.TCODE_MATERIAL_TABLE, // rendering material/table
+    SyncHash.TCODE_LAYER_TABLE, // layer table
+    SyncHash.TCODE_LIGHT_TABLE, // light table
+    SyncHash.TCODE_OBJECT_TABLE, // object table
+    SyncHash.TCODE_GROUP_TABLE, // group table
+    SyncHash.TCODE_FONT_TABLE, // font table
+    SyncHash.TCODE_DIMSTYLE_TABLE, // dimension style table
+    SyncHash.TCODE_INSTANCE_DEFINITION_TABLE, // block definition table
+    SyncHash.TCODE_HATCHPATTERN_TABLE, // hatch pattern table
+    SyncHash.TCODE_LINETYPE_TABLE, // linetype table
+    SyncHash.TCODE_TEXTURE_MAPPING_TABLE, // texture mapping table
+    SyncHash.TCODE_HISTORYRECORD_TABLE, // history record table
+    SyncHash.TCODE_USER_TABLE  // render content / plug-in data
   };
 
   public static string TableName(uint typeCode)
   {
     switch (typeCode)
     {
-      case 0x10000014: return "Properties / preview";
-      case 0x10000015: return "Document settings / views";
-      case 0x10000016: return "Embedded images / bitmap table";
-      case 0x10000025: return "Texture mappings";
-      case 0x10000010: return "Materials";
-      case 0x10000023: return "Linetypes";
-      case 0x10000011: return "Layers";
-      case 0x10000018: return "Groups";
-      case 0x10000019: return "Fonts";
-      case 0x10000020: return "Dimension styles";
-      case 0x10000012: return "Lights";
-      case 0x10000022: return "Hatch patterns";
-      case 0x10000021: return "Block definitions";
-      case 0x10000013: return "Objects";
-      case 0x10000026: return "History records";
-      case 0x10000017: return "Plug-in data / render content";
-      case 0x00000001: return "Comments";
-      case 0x00007FFF: return "End mark";
+      case SyncHash.TCODE_PROPERTIES_TABLE: return "Properties / preview";
+      case SyncHash.TCODE_SETTINGS_TABLE: return "Document settings / views";
+      case SyncHash.TCODE_BITMAP_TABLE: return "Embedded images / bitmap table";
+      case SyncHash.TCODE_TEXTURE_MAPPING_TABLE: return "Texture mappings";
+      case SyncHash.TCODE_MATERIAL_TABLE: return "Materials";
+      case SyncHash.TCODE_LINETYPE_TABLE: return "Linetypes";
+      case SyncHash.TCODE_LAYER_TABLE: return "Layers";
+      case SyncHash.TCODE_GROUP_TABLE: return "Groups";
+      case SyncHash.TCODE_FONT_TABLE: return "Fonts";
+      case SyncHash.TCODE_DIMSTYLE_TABLE: return "Dimension styles";
+      case SyncHash.TCODE_LIGHT_TABLE: return "Lights";
+      case SyncHash.TCODE_HATCHPATTERN_TABLE: return "Hatch patterns";
+      case SyncHash.TCODE_INSTANCE_DEFINITION_TABLE: return "Block definitions";
+      case SyncHash.TCODE_OBJECT_TABLE: return "Objects";
+      case SyncHash.TCODE_HISTORYRECORD_TABLE: return "History records";
+      case SyncHash.TCODE_USER_TABLE: return "Plug-in data / render content";
+      case SyncHash.TCODE_COMMENTBLOCK: return "Comments";
+      case SyncHash.TCODE_ENDOFFILE: return "End mark";
       default: return "Other archive section 0x" + typeCode.ToString("X8");
     }
   }

@@ -78,7 +78,7 @@ static class FileSizeAnalyzer
 
   static void BuildObjectRows(FileSizeReport report, ArchiveScan scan, File3dm model)
   {
-    var records = scan.RecordSizes(0x20008070);
+    var records = scan.RecordSizes(SyncHash.TCODE_OBJECT_RECORD);
     var objects = new List<File3dmObject>(model.Objects.Count);
     foreach (var obj in model.Objects)
       objects.Add(obj);
@@ -231,7 +231,7 @@ static class FileSizeAnalyzer
 
   static void BuildTextureRows(FileSizeReport report, ArchiveScan scan, File3dm model)
   {
-    var imageTable = scan.TopLevelSize(0x10000016);
+    var imageTable = scan.TopLevelSize(SyncHash.TCODE_BITMAP_TABLE);
     if (imageTable > 0)
     {
       report.Textures.Add(new FileSizeItem
