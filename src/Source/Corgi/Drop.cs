@@ -56,9 +56,9 @@ namespace Corgi
             {
                 var _geom = rhinoObjects[i].Geometry();
                 if (_geom == null) continue;
-                var tgt_bb = _geom.GetBoundingBox(false);
-                var center = tgt_bb.Center;
-                center.Z = tgt_bb.Min.Z;
+                var geom_bb = _geom.GetBoundingBox(false);
+                var center = geom_bb.Center;
+                center.Z = geom_bb.Min.Z;
                 var ray = new Ray3d(center, -Vector3d.ZAxis);
                 var points = Intersection.RayShoot(ray, tgts.Where(o => o.Id != rhinoObjects[i].ObjectId).Select(o => o.Geometry), 1);
                 if (points.Length > 0)
