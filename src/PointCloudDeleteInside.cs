@@ -35,7 +35,7 @@ namespace Corgi
             if (pcGet != GetResult.Object) return Result.Cancel; //User cancelled Command.
 
             RhinoObject obj1 = getPC.Object(0).Object();
-            Guid gh1 = getPC.Object(0).ObjectId;
+            Guid pcId = getPC.Object(0).ObjectId;
             PointCloud pc = (PointCloud)obj1.Geometry;
 
             GetObject getBRep = new GetObject();
@@ -58,8 +58,8 @@ namespace Corgi
             bool hasColor = pc.ContainsColors;
             Point3d[] points = pc.GetPoints();
             System.Drawing.Color[] colors = pc.GetColors();
-            List<Point3d> insidePointsTemp = new List<Point3d>();
-            List<System.Drawing.Color> insideColorsTemp = new List<System.Drawing.Color>();
+            List<Point3d> outsidePointsTemp = new List<Point3d>();
+            List<System.Drawing.Color> outsideColorsTemp = new List<System.Drawing.Color>();
             double toll = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
             bool walls = true;
             List<int> indexesToRemove = new List<int>();
@@ -68,26 +68,26 @@ namespace Corgi
             {
                 if (!brep.IsPointInside(points[i], toll, walls))
                 {
-                    insidePointsTemp.Add(points[i]);
-                    if (hasColor) insideColorsTemp.Add(colors[i]);
+                    outsidePointsTemp.Add(points[i]);
+                    if (hasColor) outsideColorsTemp.Add(colors[i]);
                 }
             }
 
-            PointCloud newPC = new PointCloud(insidePointsTemp);
+            PointCloud newPC = new PointCloud(outsidePointsTemp);
 
             if (hasColor)
             {
                 for (int i = 0; i < newPC.Count; i++)
                 {
-                    newPC[i].Color = insideColorsTemp[i];
+                    newPC[i].Color = outsideColorsTemp[i];
                 }
 
             }
 
 
 
-            RhinoDoc.ActiveDoc.Objects.Replace(gh1, newPC);
-            RhinoApp.WriteLine("clipped " + (points.Length - insidePointsTemp.Count).ToString() + " points");
+            RhinoDoc.ActiveDoc.Objects.Replace(pcId, newPC);
+            RhinoApp.WriteLine("clipped " + (points.Length - outsidePointsTemp.Count).ToString() + " points");
 
             return Result.Success;
         }

@@ -49,14 +49,14 @@ namespace Corgi
             for (int j = 0; j < pointCloudsGetSurf.ObjectCount; j++)
             {
                 RhinoObject obj1 = pointCloudsGetSurf.Object(j).Object();
-                Guid gh1 = pointCloudsGetSurf.Object(j).ObjectId;
+                Guid pcId = pointCloudsGetSurf.Object(j).ObjectId;
                 PointCloud pc = (PointCloud)obj1.Geometry;
                 for (int i = 0; i < imagesGetSurf.ObjectCount; i++)
                 {
                     RhinoObject obj = imagesGetSurf.Object(i).Object();
                     Brep brep = (Brep)obj.Geometry;
-                    Material change = obj.GetMaterial(true);
-                    RenderMaterial basicMaterial = RenderMaterial.CreateBasicMaterial(change, doc);
+                    Material material = obj.GetMaterial(true);
+                    RenderMaterial basicMaterial = RenderMaterial.CreateBasicMaterial(material, doc);
                     if (basicMaterial == null)
                     {
                         RhinoApp.WriteLine("no render material");
@@ -89,7 +89,7 @@ namespace Corgi
                         {
 
                             brep.Surfaces[0].ClosestPoint(close[k], out double u, out double v);
-                            Point3d p = new Point3d((u - minU) / (double)(maxU - minU), (v - minV) / (double)(maxV - minV), 0.0);//mapped u lerp to 0-1
+                            Point3d p = new Point3d((u - minU) / (maxU - minU), (v - minV) / (maxV - minV), 0.0);//mapped u lerp to 0-1
                             Color4f color = te.GetColor(p, normal, normal);
                             System.Drawing.Color c = color.AsSystemColor();
                             pc[id[k]].Color = color.AsSystemColor();
@@ -97,7 +97,7 @@ namespace Corgi
                         te.Dispose();
                     }
                 }
-                doc.Objects.Replace(gh1, pc);
+                doc.Objects.Replace(pcId, pc);
             }
 
             return Result.Success;

@@ -14,77 +14,49 @@ using System.Runtime.InteropServices;
 
 namespace Corgi
 {
-    public class PlansFromRectangles : Command
+    public class PlansFromNamedCPlanes : Command
     {
-        public PlansFromRectangles()
+        public PlansFromNamedCPlanes()
         {
             Instance = this;
         }
 
-        public static PlansFromRectangles Instance { get; private set; }
+        public static PlansFromNamedCPlanes Instance { get; private set; }
 
-        public override string EnglishName => "PlansFromRectangles";
+        public override string EnglishName => "PlansFromNamedCPlanes";
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            GetObject go = new GetObject();
-            go.SetCommandPrompt("select Rectangles");
-            go.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
-            go.GroupSelect = true;
-            go.SubObjectSelect = true;
-            go.EnableClearObjectsOnEntry(false);
-            go.DeselectAllBeforePostSelect = false;
-            go.EnableHighlight(true);
-            // options menus
-            OptionDouble oScale = new OptionDouble(0);
-            OptionDouble oFarClipping = new OptionDouble(4, 0, Double.MaxValue);
-            go.AddOptionDouble("Scale", ref oScale);
-            go.AddOptionDouble("Far_Clipping", ref oFarClipping);
-            // asks for the geometry. repeats if the geometry is invalid
-            GetResult selectResult;
-            do
+            // run this command, and it will generate from named cplanes plan sections and plan layouts
+            if (doc.NamedConstructionPlanes.Count < 1)
             {
-                selectResult = go.GetMultiple(1, 0);
-                if (selectResult == GetResult.Option) continue;
-                Result commandResult = go.CommandResult();
-                if (commandResult != Result.Success) return commandResult;
-                break;
-            } while (true);
-            double scale = oScale.CurrentValue;
-            double farOffset = oFarClipping.CurrentValue;
-            uint sn = doc.BeginUndoRecord("PlansFromRectangles");
+                RhinoApp.WriteLine("no Named CPlanes saved in the file. Make 1 Named CPlane to start. Command cancelled.");
+                return Result.Nothing;
+            }
+            double scale = 1200;
+            Result r = RhinoGet.GetNumber("Scale 1:x", true, ref scale);
+            if (r != Result.Success) return Result.Cancel;
+            double farOffset = 4;
+            r = RhinoGet.GetNumber("Clipping Offset", true, ref farOffset);
+            if (r != Result.Success) return Result.Cancel;
+            uint sn = doc.BeginUndoRecord("PlansFromNamedCPlanes");
             int cutLineIndex = 0;
             int farClippingIndex = 0;
             MakeLayers(doc, ref cutLineIndex, ref farClippingIndex);
-            Curve[] curves = new Curve[go.ObjectCount];
-            Plane[] planes = new Plane[go.ObjectCount];
-            Rectangle3d[] rects = new Rectangle3d[go.ObjectCount];
-            List<int> count = new List<int>();
-            for (int i = 0; i < curves.Length; i++)
+            Plane[] planes = new Plane[doc.NamedConstructionPlanes.Count];
+            for (int i = 0; i < planes.Length; i++)
             {
-                curves[i] = go.Object(i).Curve();
-
-                if (!curves[i].TryGetPlane(out planes[i]))
-                {
-                    RhinoApp.WriteLine("skipped non-planar curve");
-                    continue;
-                }
-
-                BoundingBox bbox = curves[i].GetBoundingBox(planes[i], out var boundingsBox);
-                rects[i] = new Rectangle3d(planes[i], boundingsBox.X, boundingsBox.Y);
-                Point3d center = rects[i].Center;
-                planes[i].Origin = center;
-                count.Add(i);
+                planes[i] = doc.NamedConstructionPlanes[i].Plane;
             }
             // orders the planes by height from lowest to highest
-            count.Sort((a, b) =>
+            Array.Sort(planes, (c1, c2) =>
             {
-                double heightC1 = planes[a].Origin.Z;
-                return heightC1.CompareTo(planes[b].Origin.Z);
+                double heightC1 = c1.Origin.Z;
+                return heightC1.CompareTo(c2.Origin.Z);
             });
-            for (int i = 0; i < count.Count; i++)
+            for (int i = 0; i < planes.Length; i++)
             {
-                AddPlan(doc, planes[count[i]], scale, rects[count[i]], farOffset, cutLineIndex, farClippingIndex);
+                AddPlan(doc, planes[i], scale, farOffset, cutLineIndex, farClippingIndex);
             }
             doc.EndUndoRecord(sn);
             return Result.Success;
@@ -123,7 +95,7 @@ namespace Corgi
             if (farClippingIndex == -1)
             {
                 Layer newLayer = new Layer();
-                
+
                 newLayer.ParentLayerId = parentLayer.Id;
                 newLayer.Name = "Section Far Clipping";
                 newLayer.Color = System.Drawing.Color.FromArgb(127, 127, 127);
@@ -135,17 +107,15 @@ namespace Corgi
             return rc;
         }
 
-        public static Result AddPlan(RhinoDoc doc, Plane cPlane, double scale, Rectangle3d rect, double farOffset, int cutLineIndex, int farClippingIndex)
+        public static Result AddPlan(RhinoDoc doc, Plane cPlane, double scale, double farOffset, int cutLineIndex, int farClippingIndex)
         {
             double scaleFactorUnit = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
             double nearOffset = 0.0;
             nearOffset = 1.2 * scaleFactorUnit;
             double scaleFactorPage = RhinoMath.UnitScale(UnitSystem.Inches, doc.PageUnitSystem);
-            double midRes = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.PageUnitSystem);
+            double scaleFactorPageMm = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.PageUnitSystem);
             double ANSIc1 = 17 * scaleFactorPage;
             double ANSIc2 = 11 * scaleFactorPage;
-
-
             //Layout Setup
             bool ISO = false;
 
@@ -181,7 +151,7 @@ namespace Corgi
                     break;
             }
 
-            if (ISO) { ANSIc1 = 420 * midRes; ANSIc2 = 297 * midRes; }
+            if (ISO) { ANSIc1 = 420 * scaleFactorPageMm; ANSIc2 = 297 * scaleFactorPageMm; }
 
 
             RhinoPageView[] allViews = doc.Views.GetPageViews();
@@ -209,20 +179,16 @@ namespace Corgi
                     detail1.Viewport.ConstructionAxesVisible = false; // disables construction axis lines
                     detail1.Viewport.WorldAxesVisible = false; // disables world axis lines
                     detail1.CommitViewportChanges();
-
-                    // scales the detail accordingly: scale/userInput or height of rect/page size
-                    if (scale <= 0) detail1.DetailGeometry.SetScale(rect.Height, doc.ModelUnitSystem, ANSIc2, doc.PageUnitSystem);
-                    else detail1.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, doc.ModelUnitSystem);
+                    detail1.DetailGeometry.SetScale(scale, doc.ModelUnitSystem, 1, doc.ModelUnitSystem);
                     detail1.DetailGeometry.IsProjectionLocked = true;
                     detail1.CommitChanges();
-                    // adds far and near clipping planes to the detail
+                    // add cut planes
                     List<Guid> clippedObjects = new List<Guid>();
                     clippedObjects.Add(detail1.Viewport.Id);
                     var cutParams = new ObjectAttributes();
                     cutParams.Visible = false;
                     cutParams.LayerIndex = cutLineIndex;
                     cutParams.Name = name;
-
                     var nearCutPlane = new Plane(cPlane.PointAt(0, 0, nearOffset), cPlane.PointAt(-1, 0, nearOffset), cPlane.PointAt(0, 1, nearOffset));
                     Guid nearCutPlaneId = doc.Objects.AddClippingPlane(nearCutPlane, 1, 1, clippedObjects, cutParams);
                     var farCutPlane = new Plane(cPlane.PointAt(0, 0, -farOffset), cPlane.PointAt(1, 0, -farOffset), cPlane.PointAt(0, 1, -farOffset));
@@ -230,22 +196,7 @@ namespace Corgi
                     farParams.Visible = false;
                     farParams.LayerIndex = farClippingIndex;
                     farParams.Name = name;
-                    Guid farCutPlaneId = doc.Objects.AddClippingPlane(farCutPlane, farOffset * .5, farOffset * .5, clippedObjects, farParams);
-
-                    if (cutLineIndex >= 0)
-                    {
-                        Layer secLine = doc.Layers.FindIndex(cutLineIndex);
-                        // set the cut plane visibility off for this viewport
-                        secLine.SetPerViewportVisible(detail1.Id, false);
-                    }
-                    if (farClippingIndex >= 0)
-                    {
-                        Layer secEmu = doc.Layers.FindIndex(farClippingIndex);
-                        // set the far clipping plane visibility off for this viewport
-                        secEmu.SetPerViewportVisible(detail1.Id, false);
-                    }
-
-                    // sets the user strings for section cut planes
+                    Guid farCutPlaneId = doc.Objects.AddClippingPlane(farCutPlane, farOffset*.5, farOffset*.5, clippedObjects, farParams);
                     detail1.DetailGeometry.SetUserString("nearClipID", nearCutPlaneId.ToString());
                     detail1.DetailGeometry.SetUserString("nearClip offset", nearOffset.ToString());
                     detail1.DetailGeometry.SetUserString("farClipID", farCutPlaneId.ToString());
