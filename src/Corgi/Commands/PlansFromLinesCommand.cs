@@ -166,7 +166,7 @@ namespace Corgi
 
             Rhino.Display.RhinoPageView[] pageViews = doc.Views.GetPageViews();
             String zHeight = string.Format("{0:0.000}", sectionLine.FromZ);
-            string planName = string.Format("Plan " + zHeight, System.Array.Empty<object>());
+            string planName = "Plan " + zHeight;
             Rhino.Display.RhinoPageView rhinoPageView = doc.Views.AddPageView(planName, viewScaleX, viewScaleY);
             if (rhinoPageView != null)
             {
